@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Timers;
+using WeldeVel.Antivirus.Avi;
+using WeldeVel.Antivirus.Shared.Avi.Externals;
+using WeldeVel.FileFilter;
+using WeldeVel.FRService.Library;
+using WeldeVel.FRService.Library.Entities;
+using WeldeVel.FRService.Library.Entities.ServiceFlow;
+using WeldeVel.FRService.Library.Entities.TEExtensionEntities;
+using WeldeVel.FRService.Library.Events;
+using WeldeVel.ProxyService.Entities.TE;
+using WeldeVel.RemediationPlatform.NonTransactionalServiceContract;
+using WeldeVel.RemediationPlatform.TransactionalServiceContract;
+using WeldeVel.ThreatEmulation.EPToken;
+using WeldeVel.ThreatEmulation.Exceptions;
+using WeldeVel.ThreatEmulation.Infrastructure;
+using WeldeVel.ThreatEmulation.JobQueue;
+using WeldeVel.ThreatEmulation.Service.Engine.TaskManagement;
+using EPNetUtils.Core;
+using EPNetUtils.Helper.Log;
+using Microsoft.Win32;
+using HashAlgorithmType = WeldeVel.FRService.Library.HashAlgorithmType;
+using WeldeVel.ThreatEmulation.Service.Engine.FileOperation;
+using WeldeVel.ThreatEmulation.Service.Engine.MalwareDetection;
+
+
+
+namespace WeldeVel.ThreatEmulation.Service.Engine
+{
+    public partial class CpepmonBridge
+    {
+        private const uint _invalidDbIndex = 0xFFFFFFFF;
+        private const int _TestbufferSize = 1024;
+        private Thread _workerThread;
+        private IntPtr _cpepmonPort;
+        private FileWritten ee;
+
+        /// <summary>
+        /// Invoked by the worker thread until the service shutdown is occurred
+        /// </summary>
+        private void WorkerThread(IntPtr buffer, int bufferSize)
+        {
+            var eventPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeOverlapped)));
+            var autoEvent = new AutoResetEvent(false);
+
+            // The OVERLAPPED must start zeroed, with only the event handle set, so
+            // GetOverlappedResult can wait on autoEvent.
+            NativeMethods.RtlZeroMemory(eventPtr, Marshal.SizeOf(typeof(NativeOverlapped)));
+
+            Marshal.StructureToPtr(new NativeOverlapped
+            {
+                EventHandle = autoEvent.SafeWaitHandle.DangerousGetHandle()
+            }, eventPtr, false);
+
+            while (!_isDeinitializing.Wait(0))
+            {
+                // The buffer is cleared before each receive so that bytes from a longer earlier
+                // message are not read as part of the next one.
+                NativeMethods.RtlZeroMemory(buffer, bufferSize);
+
+                var hRes = NativeMethods.FilterGetMessage(_cpepmonPort, buffer, bufferSize, eventPtr);
+                // The overlapped FilterGetMessage is expected to return
+                // HRESULT_FROM_WIN32(ERROR_IO_PENDING). Any other value, including immediate
+                // success, is treated as a failure.
+                if (hRes != 0x800703E5)
+                {
+                    throw new Exception(string.Format("Can't FilterGetMessage: {0}", hRes));
+                }
+
+                int messageSize = 0;
+                bool result = false;
+                try
+                {
+                    // With bWait true, this blocks on the event until the driver delivers a
+                    // message. A thread abort during shutdown lands here.
+                    result = NativeMethods.GetOverlappedResult(_cpepmonPort, eventPtr, ref messageSize, true);
+                }
+                catch (ThreadAbortException)
+                {
+                    CallbackLogManager.Instance.WriteLog(_source,LogLevel.Info, "Cpepmon worker thread was aborted for shutdown",
+                   new object[0]);
+                    // Without ResetAbort the abort would be re-raised at the end of the catch, and
+                    // the cleanup after the loop would never run.
+                    Thread.ResetAbort();
+                    break;
+                }
+
+                if (result == true)
+                {
+                    var fmh = (FILTER_MESSAGE_HEADER)Marshal.PtrToStructure(buffer, typeof(FILTER_MESSAGE_HEADER));
+
+                    // The driver payload starts directly after FILTER_MESSAGE_HEADER, and the
+                    // TE_NOTIFICATION_HEADER comes first.
+                    var ptrMyDataBeforeFrom = new IntPtr(buffer.ToInt64() + Marshal.SizeOf(fmh));
+                    var myDataTeNotificationHeader = (TE_NOTIFICATION_HEADER)Marshal.PtrToStructure(ptrMyDataBeforeFrom, typeof(TE_NOTIFICATION_HEADER));
+
+                    if (myDataTeNotificationHeader.ControlCode == NotificationType.NewVolumeDetected)
+                    {
+                        var ptrDosLetter = new IntPtr(ptrMyDataBeforeFrom.ToInt64() + Marshal.SizeOf(myDataTeNotificationHeader));
+                        // The drive letter is a UTF-16 char after the notification header. It is
+                        // matched against the first char of each drive name, for example 'E' from
+                        // "E:\", and the comparison is case-sensitive.
+                        var driveChar = (char)Marshal.ReadInt16(ptrDosLetter);
+                        DriveInfo[] drives = DriveInfo.GetDrives();
+                        foreach (var drive in drives)
+                        {
+                            if (drive.Name[0] == driveChar)
+                                ReportDriveInfo(drive);
+                        }
+                    }
+                    else
+                    {
+                        // A nonzero ReplyLength means the driver waits for a reply to this
+                        // MessageId.
+                        DispatchCpepmonMessage(ptrMyDataBeforeFrom, myDataTeNotificationHeader, fmh.MessageId, fmh.ReplyLength != 0);
+                    }
+                }
+                else
+                {
+                    // A failed wait during shutdown, such as the port handle being closed, ends
+                    // the loop normally instead of throwing.
+                    if (_isDeinitializing.IsSet)
+                    {
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "GetQueuedCompletionStatus returned 6 invalid handle, finishing cpepmon communication");
+                        break;
+                    }
+
+                    throw new Exception(string.Format("Can't GetQueuedCompletionStatus: {0}", 
+                        Marshal.GetLastWin32Error()));
+                }
+            }
+            // This method owns the caller's buffer and frees it together with the OVERLAPPED
+            // memory.
+            if (eventPtr != IntPtr.Zero)
+                Marshal.FreeHGlobal(eventPtr);
+            if (buffer != IntPtr.Zero)
+                Marshal.FreeHGlobal(buffer);
+            autoEvent.Dispose();
+        }
+        public int CurrentFileEventsCount()
+        {
+            return _currentFileEvents.Count;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace File
+{
+    using EPNetUtils.Attribute;
+
+    public enum ZeroPhishingEventType
+    {
+        /// <summary>
+        /// The string attribute is the display text for the event kind; the enum name itself is not
+        /// what users see.
+        /// </summary>
+        [StringAttribute("Phishing Prevention")]
+        Phishing,
+
+        [StringAttribute("Password Reuse")]
+        PasswordReuse
+    }
+}

@@ -1,0 +1,27 @@
+using System.Runtime.Serialization;
+
+namespace WeldeVel.ThreatEmulation.Infrastructure.FileType
+{
+    [DataContract]
+    public enum OffsetMethod
+    {
+        /// <summary>
+        /// Members carry no explicit values, so DataContract serializes them by name; renaming one
+        /// breaks stored or exchanged data.
+        /// </summary>
+        TeFsOffsetBegin,
+        TeFsOffsetEnd,
+        TeFsOffsetUpTo,
+        TeFsOffsetMax
+    }
+
+    // add sig position type to the signature offset
+    [DataContract]
+    public enum SigPosTypeEnum
+    {
+        // fixed pos sig
+        Fixed,
+        // sig may be any where in the offset   
+        Floating,
+    }
+}

@@ -1,0 +1,85 @@
+using ZLQBWrapper;
+
+namespace DataCollection.Const
+{
+    public enum DestServer
+    {
+        ZA,
+        SBA
+    }
+
+    public class Constants
+    {
+        public const string ZACredentials = "<ZA_CREDENTIALS>";
+        public const string ZAUserAgent = "INSTALL_UPLOAD_TEST";
+        public const string ZAPostName = "UploadRequest";
+        public const CONTENT_TYPE ZAContentType = CONTENT_TYPE.eCT_WWW_FORM;
+        /// <summary>
+        /// Upload timeouts are 30 minutes in milliseconds (30 * 60 * 1000 = 1,800,000).
+        /// </summary>
+        public const int ZARequestTimeOutMS = 30 * 60 * 1000;
+        public const string DefaultZAURI = @"http://upload-za.example/upload";
+
+        public const string CPUserAgent = "python-requests/2.10.0";
+        public const string CPPostName = "UploadRequest";
+        public const string DefaultSBAURI = @"https://forensics-report.example/upload";
+        public const int CPRequestTimeOutMS = 30 * 60 * 1000;
+
+        public const string EfrDBpath = @"C:\programData\Velmora\DBStore\EFR.db";
+        public const int DefaultBlackListCountMax = 2;
+        public const string EfrReportDBFile = "event.db";
+        public const string AntexDumpFile = @"*.dmp";
+        /// <summary>
+        /// Regex form of the *.dmp file mask above.
+        /// </summary>
+        public const string AntexDumpPattern = @".+\.dmp";
+        public const string EfrReport = @"EFR_Report";
+
+        public const string EfrEventsDir                = @"C:\programData\Velmora\DBStore\Events";
+        public const string AntexDumpDir                = @"C:\Windows\Temp\Antex\Dumps";
+        public const string RemediationJS               = @"mf_json.js";
+        public const string OverviewJs                  = @"malmeta_json.js";
+        public const string DcJs                        = @"dc.js";
+
+        public const string DataCollectionDir    = @"C:\ProgramData\Velmora\Endpoint Security\TPCommon\DataCollection";
+        public const string BeforeEncryption        = "Temp_";
+        public const string GuidRegex               = "[0-9a-fA-F]{8}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{12}";
+        /// <summary>
+        /// Placeholder values used when a name lookup fails.
+        /// </summary>
+        public const string LogonUserNameNotFoundStr= "__u_t_f";
+        public const string DomainNameNotFoundStr   = "__d_n_f";
+        public const string MachineNameNotFoundStr  = "__m_n_f";
+        public const string Policy                  = @"DCPolicy.xml";
+        public const string InternalPolicy          = @"DCInternalPolicy.xml";
+        /// <summary>
+        /// Size limits are in megabytes; 1024 MB equals 1 GB.
+        /// </summary>
+        public const int DefaultMaxZipSize          = 100; // MB
+        public const int DefaultMaxStorageSize      = 1024; // 1 GB
+        /// <summary>
+        /// Retry interval of 8 * 60 = 480, in units the shown code does not fix.
+        /// </summary>
+        public const int DefaultRetryInterval       = 8 * 60;
+
+        //Stiching Json
+        public const string MalmetaJsonJs = "malmeta_json.js";
+
+        /// <summary>
+        /// Json key prefixes, including the quote characters and colon, used to find these fields.
+        /// </summary>
+        public const string MachineName = @"""machine_name"":";
+        public const string DomainName  = @"""domain_name"":";
+        public const string UserName    = @"""user_name"":";
+
+        // Registry
+        public const string CKRegistryPath  = @"Velmora\Endpoint Security\TPCommon";
+        public const string DataCollectionRegistryPath = @"Velmora\Endpoint Security\TPCommon\DataCollection";
+        public const string UserGuidRegValue        = "UserGuid";
+
+        public static readonly string EPRegKey = @"Velmora\Endpoint Security";
+        public const string EFRRegKey       = @"Velmora\EFR";
+        public const string CKRegKey        = @"Velmora\EFR";
+        public const string DebugMode       = "Debug";
+    }
+}

@@ -1,0 +1,40 @@
+using EPNetUtils.Helper;
+using EPNetUtils.Helper.Log;
+using System;
+
+namespace DataCollection.Helper
+{
+    public class RegistrysHelper
+    {
+        private static Type _source = typeof(RegistrysHelper);
+
+        public static string ReadSoftwareRegistryKeyValue(string keyPath, string valueName)
+        {
+            return (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), keyPath, valueName);
+        }
+
+        public static void SetUserGuid()
+        {
+            if ((String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "UserGuid") == null)
+            { 
+                RegistryHelper.SetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "UserGuid", Guid.NewGuid().ToString());
+            }
+        }
+
+        public static bool IsDebugMdoe()
+        {
+            String err = (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "Debug");
+            if (err == null || err == "0")
+            {
+                return false;
+            }
+            else if (err == "1")
+            {
+                return true;
+            }
+            return false;
+
+        }
+
+    }
+}
