@@ -316,7 +316,7 @@ namespace DradeTia
         {
             get
             {
-                return String.Format("{0}\\{1}", DatabasePath, DatabaseName);
+                return Path.Combine(DatabasePath, DatabaseName);
             }
         }
 
@@ -324,7 +324,7 @@ namespace DradeTia
         {
             get
             {
-                return String.Format("{0}\\{1}.bak", DatabasePath, DatabaseName);
+                return Path.Combine(DatabasePath, DatabaseName + ".bak");
             }
         }
 

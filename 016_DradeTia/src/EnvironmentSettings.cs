@@ -80,7 +80,7 @@ namespace DradeTia
                         {
                             // With defaults: "C:\ProgramData" plus "\WeldeVel" gives the root,
                             // so this yields "C:\ProgramData\WeldeVel\Logs".
-                            _LogsDirectory = string.Format(subDirectoryFormat, _RootDirectory, StripTrailingPathDelimiter(LogsSubdirectory));
+                            _LogsDirectory = Path.Combine(_RootDirectory, StripTrailingPathDelimiter(LogsSubdirectory));
                         }
                     }
                 }
@@ -105,7 +105,7 @@ namespace DradeTia
                         }
                         else
                         {
-                            _DataDirectory = string.Format(subDirectoryFormat, _RootDirectory, StripTrailingPathDelimiter(DataSubdirectory));
+                            _DataDirectory = Path.Combine(_RootDirectory, StripTrailingPathDelimiter(DataSubdirectory));
                         }
                     }
                 }

@@ -609,7 +609,7 @@ namespace DradeTia
 					string eNV_CURRENT_USER_TEST_REG_KEY = EnvironmentSettings.Common.APP_LM_REG_KEY;
 					// A null result means no tester name is set, and the normal OEM lookup is
 					// used.
-					string result = base.Get(eNV_CURRENT_USER_TEST_REG_KEY, "testerName", null);
+					string result = base.Get(eNV_CURRENT_USER_TEST_REG_KEY, "testerName", (string)null);
 					if (result != null)
 					{
 						Logger.Info("Updater found key {0}/testerName with value {0}", new object[]
