@@ -81,7 +81,6 @@ namespace CmnTelem
         LicenseKey,
         LicenseState,
         LicenseStaging,
-        TELEMETRY_DIAGNOSTIC_DATA,
         Success,
         /// <summary>
         /// Sent by name like every other member, so renaming any member changes the reported key

@@ -47,8 +47,9 @@ namespace NorleNo
 
             var request = CreateBasicRequest(TelemSubType.ZAUS_Startup);
 
-            // The whole request travels as one JSON string under the diagnostic data key.
-            var parameters = new Dictionary<Key, string> { { Key.TELEMETRY_DIAGNOSTIC_DATA, JsonConvert.SerializeObject(request) } };
+            // The whole request travels as one JSON string under the DatalakeRequest key, which
+            // DatalakeSink reads.
+            var parameters = new Dictionary<Key, string> { { Key.DatalakeRequest, JsonConvert.SerializeObject(request) } };
 
             Logger.Info(@"Submitting ZAUS_Startup.");
 
@@ -83,7 +84,7 @@ namespace NorleNo
 
             var parameters = new Dictionary<Key, string>();
             var json = JsonConvert.SerializeObject(request);
-            parameters.Add(Key.TELEMETRY_DIAGNOSTIC_DATA, json);
+            parameters.Add(Key.DatalakeRequest, json);
 
             Logger.Info(@"Submitting ZAUS_Startup.");
 
@@ -128,7 +129,7 @@ namespace NorleNo
 
             var parameters = new Dictionary<Key, string>();
             var json = JsonConvert.SerializeObject(request);
-            parameters.Add(Key.TELEMETRY_DIAGNOSTIC_DATA, json);
+            parameters.Add(Key.DatalakeRequest, json);
 
             Logger.Info(@"Submitting ZAUS_ServiceCrash.");
 

@@ -48,6 +48,15 @@ namespace NorleNo
             get { return ((double)base["Upgrade_StartupTimerInterval_ms"]); }
         }
 
+        /// <summary>
+        /// The update server that version.txt, icmversion.txt and the installers come from.
+        /// </summary>
+        [ConfigurationProperty("Upgrade_BaseURL", DefaultValue = @"https://cmsg.vendor.example/upd", IsRequired = false)]
+        public string Upgrade_BaseURL
+        {
+            get { return ((string)base["Upgrade_BaseURL"]); }
+        }
+
 
         public override void Configure()
         {
@@ -58,5 +67,15 @@ namespace NorleNo
         }
 
         protected EnvironmentSettings() { }
+
+        /// <summary>
+        /// The instance read from the config file is the one the service uses, whatever other
+        /// instances the configuration system creates for defaults.
+        /// </summary>
+        protected override void PostDeserialize()
+        {
+            base.PostDeserialize();
+            Singleton = this;
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace NorleNo
         /// </summary>
         private static readonly System.Version NOT_SELF_UPGRADING = new System.Version(2, 2, 18);
 
-        protected const string BASEURL = @"https://cmsg.vendor.example/upd";
+        protected static string BASEURL => EnvironmentSettings.ZAUpdateService.Upgrade_BaseURL;
 
         public static ICMInstaller Instance => SingletonImpl.instance;
 
@@ -71,7 +71,7 @@ namespace NorleNo
         /// ZaIcmSetup_1_2_3_4.exe.
         /// </summary>
         protected override string DownloadFormat => string.Format(@"{0}/{1}/ZaIcmSetup_{2}.exe", BASEURL, OEM, "{0}_{1}_{2}_{3}");
-        protected override string InstallerFilePath => string.Format(@"{0}\upgrade\ZaIcmInstaller.exe", EnvironmentSettings.Common.DataDirectory);
+        protected override string InstallerFilePath => System.IO.Path.Combine(EnvironmentSettings.Common.DataDirectory, "upgrade", "ZaIcmInstaller.exe");
 
     }
 }

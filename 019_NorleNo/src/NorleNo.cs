@@ -161,7 +161,7 @@ namespace NorleNo
         /// </summary>
         private void CheckTelemetry(eAUTO_UPDATE_RESULT result, bool upToDate, Updater updater)
         {
-            if (result == eAUTO_UPDATE_RESULT.UpgradeRouteExecuted && !upToDate)
+            if (result == eAUTO_UPDATE_RESULT.SUCCESS && !upToDate)
             {
                 Logger.Info(@"Sending telemetry for {0}, installer executed.", updater.GetType().Name);
                 DataLakeManager.SubmitUpdaterEvent(TelemSubType.ZAUS_InstallerExecuted, updater);
@@ -170,7 +170,7 @@ namespace NorleNo
 
             // FailCount == 1 reports only the first failure, so repeated failures do not send an
             // event every cycle.
-            if (result == eAUTO_UPDATE_RESULT.Failed && updater.FailCount == 1)
+            if (result == eAUTO_UPDATE_RESULT.ERROR && updater.FailCount == 1)
             {
                 Logger.Info(@"Sending telemetry for {0}, first error occurred.", updater.GetType().Name);
                 DataLakeManager.SubmitUpdaterEvent(TelemSubType.ZAUS_UpdateError, updater);

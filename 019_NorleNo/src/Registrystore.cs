@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using System;
 using DradeTia;
-using static DradeTia.EnvironmentSettings;
+using static NorleNo.EnvironmentSettings;
 using static DradeTia.OSUtils;
 
 namespace NorleNo
@@ -47,8 +47,8 @@ namespace NorleNo
         /// .Value assumes the lookup returns a value, so the default false applies when the entry
         /// is missing.
         /// </summary>
-        public bool IsBundleForTelco => Get(ZAUpdateService.APP_LM_REG_KEY, @"IsBundleForTelco", false).Value;
-        public bool IsBundle => Get(ZAUpdateService.APP_LM_REG_KEY, @"IsBundle", false).Value;
+        public bool IsBundleForTelco => Get(ZAUpdateService.APP_LM_REG_KEY, @"IsBundleForTelco", (bool?)false).Value;
+        public bool IsBundle => Get(ZAUpdateService.APP_LM_REG_KEY, @"IsBundle", (bool?)false).Value;
 
         /// <summary>
         /// ICM values live under a fixed HKLM key, separate from the main application key.
@@ -76,7 +76,7 @@ namespace NorleNo
         /// <summary>
         /// -1 means ProductMode is absent. Callers test for it.
         /// </summary>
-        public int ZAProductMode => Get(ZAUpdateService.ZA_LM_REG_KEY, @"ProductMode", -1).Value;
+        public int ZAProductMode => Get(ZAUpdateService.ZA_LM_REG_KEY, @"ProductMode", (int?)-1).Value;
 
         /// <summary>
         /// Clears only the device GUID. The other properties read the registry on each access.

@@ -12,7 +12,7 @@ namespace NorleNo
     /// </summary>
     public class ZENLAVOUpdater : Updater
     {
-        protected const string BASEURL = @"https://cmsg.vendor.example/upd";
+        protected static string BASEURL => ZAUpdateService.Upgrade_BaseURL;
 
         public static ZENLAVOUpdater Instance => SingletonImpl.instance;
 
@@ -76,7 +76,7 @@ namespace NorleNo
         /// The "{0}_{1}_{2}_{3}" placeholders stay in the URL for the base class to fill in.
         /// </summary>
         protected override string DownloadFormat => string.Format(@"{0}/{1}/ZenlavoSetup_{2}.exe", BASEURL, OEM, "{0}_{1}_{2}_{3}");
-        protected override string InstallerFilePath => string.Format(@"{0}\upgrade\UpgradeZenlavo.exe", EnvironmentSettings.Common.DataDirectory);
+        protected override string InstallerFilePath => System.IO.Path.Combine(EnvironmentSettings.Common.DataDirectory, "upgrade", "UpgradeZenlavo.exe");
 
     }
 }
