@@ -6,10 +6,6 @@ namespace ARActivityDetection
     using System.Runtime.CompilerServices;
     using System.Text;
 
-    using Interfaces;
-
-    using Helpers;
-
     using Entities;
 
     using BackupAndRestoration.Interfaces;
@@ -17,8 +13,6 @@ namespace ARActivityDetection
     using BackupAndRestoration.Policy;
     using BackupAndRestoration.Globals;
     using BackupAndRestoration.Threading;
-
-    using Utils = BackupAndRestoration.Helpers.Utils;
 
     using Logger = BackupAndRestoration.Helpers.Logging.Logger;
     using LogLevel = BackupAndRestoration.Helpers.Logging.LogLevel;
@@ -29,6 +23,10 @@ namespace ARActivityDetection
         /// Detections built by GetDetectionsToRun; null means Detection and Stop do nothing.
         /// </summary>
         protected List<T> lstDetections;
+        /// <summary>
+        /// Processes seen so far, each key mapped to itself so the stored FirstSighting can be read.
+        /// </summary>
+        protected Dictionary<ProcessKey, ProcessKey> trackProcesses;
         public event EventHandler<DetectEventArgs> DetectProcessEvent;
         public event EventHandler<DetectEventArgs> DetectFileEvent;
         /// <summary>
@@ -199,7 +197,7 @@ namespace ARActivityDetection
 
                 string detectDescJSON = null;
 
-                int detectTriggerTypeRank = detection.CalcRank(sender, args, out detectDescJSON);
+                int detectTriggerTypeRank = detection.CalcRank(sender, args, ref detectDescJSON);
 
                 // Only detections with a positive rank add to the sum and the description.
                 if (detectTriggerTypeRank > 0)

@@ -4,10 +4,6 @@ namespace ARActivityDetection
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
 
-    using Interfaces;
-
-    using Helpers;
-
     using Entities;
 
     using Detections;
@@ -16,8 +12,6 @@ namespace ARActivityDetection
     using BackupAndRestoration.Entities;
     using BackupAndRestoration.Policy;
     using BackupAndRestoration.Entities.Policy;
-
-    using Utils = BackupAndRestoration.Helpers.Utils;
 
     using Globals = BackupAndRestoration.Globals;
     using Logger = BackupAndRestoration.Helpers.Logging.Logger;

@@ -1,6 +1,6 @@
 using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers.Logging;
 using BackupAndRestoration.Interfaces;
 using BackupAndRestoration.SystemInternalProcedures;

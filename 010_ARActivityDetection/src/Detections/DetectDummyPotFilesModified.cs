@@ -4,7 +4,7 @@ using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
 using BackupAndRestoration.Extensions;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers;
 using BackupAndRestoration.Helpers.Logging;
 using BackupAndRestoration.Helpers.RandomFiles;
@@ -179,7 +179,7 @@ namespace ARActivityDetection.Detections
         public override DetectionMode DetectionMode=>Policy.Mode;
         
 
-        public override TriggerType TriggerType => TriggerType.DUMMY_FILE_CHANGED;
+        public override TriggerType TriggerType => TriggerType.DummyPotFiles;
 
         public override DetectEventArgs GetDetectArgs(BackupEntity t)
         {

@@ -1,7 +1,7 @@
 using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 
 namespace ARActivityDetection.Detections
 {
@@ -30,7 +30,7 @@ namespace ARActivityDetection.Detections
 
         public override DetectionMode DetectionMode => Policy.Mode;
 
-        public override TriggerType TriggerType => TriggerType.MbrBackupDetected;
+        public override TriggerType TriggerType => TriggerType.MBR;
 
         public override bool ClearDetect(BackupEntity item)
         { return true; }
@@ -52,6 +52,24 @@ namespace ARActivityDetection.Detections
 
         public override void Stop()
         {
+        }
+
+        /// <summary>
+        /// Returns the rank of the first range that contains Count. If no range matches, the rank
+        /// is 0.
+        /// </summary>
+        protected override int CalcRankInternal()
+        {
+            int rank = 0;
+            foreach (RangRank<int> rankRange in Policy.RangeRanks)
+            {
+                if (rankRange.Range.ContainsValue(Count))
+                {
+                    rank = rankRange.Rank;
+                    break;
+                }
+            }
+            return rank;
         }
     }
 }

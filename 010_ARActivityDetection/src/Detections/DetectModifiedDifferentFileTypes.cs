@@ -3,7 +3,7 @@ using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
 using BackupAndRestoration.Extensions;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers.Logging;
 using System;
 using System.Collections.Generic;
@@ -63,7 +63,7 @@ namespace ARActivityDetection.Detections
 
         public override DetectionMode DetectionMode => this.Policy.Mode;
 
-        public override TriggerType TriggerType => TriggerType.ModifyDifferentFileTypes;
+        public override TriggerType TriggerType => TriggerType.ModifiedDifferentFileTypes;
 
         public override DetectEventArgs GetDetectArgs(BackupEntity t)
         {

@@ -2,7 +2,7 @@ using ARActivityDetection.Entities;
 using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers;
 using BackupAndRestoration.Helpers.Logging;
 using System;
@@ -69,7 +69,7 @@ namespace ARActivityDetection.Detections
 
         public override DetectionMode DetectionMode => this.Policy.Mode;
 
-        public override TriggerType TriggerType => TriggerType.PerMinuteModification;
+        public override TriggerType TriggerType => TriggerType.ModifiedFilesPerMinute;
 
         public override DetectEventArgs GetDetectArgs(BackupEntity t)
         {

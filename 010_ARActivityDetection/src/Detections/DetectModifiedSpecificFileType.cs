@@ -3,7 +3,7 @@ using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
 using BackupAndRestoration.Extensions;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers.Logging;
 using System;
 using System.Collections.Generic;
@@ -64,7 +64,7 @@ namespace ARActivityDetection.Detections
 
         public override DetectionMode DetectionMode => this.Policy.Mode;
 
-        public override TriggerType TriggerType => TriggerType.CanaryFileModification;
+        public override TriggerType TriggerType => TriggerType.ModifiedSpecificFileType;
 
         public override DetectEventArgs GetDetectArgs(BackupEntity t)
         {

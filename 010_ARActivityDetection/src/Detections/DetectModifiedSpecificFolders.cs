@@ -1,9 +1,8 @@
 using ARActivityDetection.Entities;
 using BackupAndRestoration;
-using BackupAndRestoration.Client;
 using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Rank;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers;
 using BackupAndRestoration.Helpers.Logging;
 using BackupAndRestoration.Policy;

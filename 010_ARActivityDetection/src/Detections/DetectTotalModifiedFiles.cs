@@ -2,7 +2,7 @@ using ARActivityDetection.Entities;
 using BackupAndRestoration.Entities;
 using BackupAndRestoration.Entities.Policy;
 using BackupAndRestoration.Entities.Rank;
-using BackupAndRestoration.Globals.Enumerations;
+using static BackupAndRestoration.Globals.Enumerations;
 using BackupAndRestoration.Helpers.Logging;
 using System;
 using System.Collections.Generic;
@@ -59,7 +59,7 @@ namespace ARActivityDetection.Detections
 
         public override DetectionMode DetectionMode => this.Policy.Mode;
 
-        public override TriggerType TriggerType => TriggerType.RansomHotSpot;
+        public override TriggerType TriggerType => TriggerType.TotalModifiedFiles;
 
         public override DetectEventArgs GetDetectArgs(BackupEntity t)
         {

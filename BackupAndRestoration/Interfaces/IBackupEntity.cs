@@ -1,0 +1,7 @@
+namespace BackupAndRestoration.Interfaces
+{
+    public interface IBackupEntity
+    {
+        string ProccessPath { get; }
+    }
+}

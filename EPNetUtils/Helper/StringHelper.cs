@@ -1,0 +1,32 @@
+using System;
+using System.Linq;
+
+namespace EPNetUtils.Helper
+{
+    public static class StringHelper
+    {
+        public static bool IsNullOrWhiteSpace(string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
+        }
+
+        /// <summary>
+        /// The number the text holds, or 0 when it holds none.
+        /// </summary>
+        public static int ToSafeInt(string value)
+        {
+            int result;
+            return int.TryParse(value, out result) ? result : 0;
+        }
+
+        public static string ByteArrayToHexString(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", "");
+        }
+
+        public static byte[] HexStringToByteArray(string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace EPNetUtils.NativeCode
+{
+    public enum TokenSource
+    {
+        CurrentProcess,
+        CurrentThread
+    }
+}
