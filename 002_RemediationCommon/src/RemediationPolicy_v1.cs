@@ -7,8 +7,8 @@ namespace RemediationCommon {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.vendor.example/policy/v1/")]
-    [System.Xml.Serialization.XmlRootAttribute(ElementName="RemediationPolicy", Namespace="http://schema.vendor.example/policy/v1/", IsNullable=false)]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.weldevel.com/policy/v1/")]
+    [System.Xml.Serialization.XmlRootAttribute(ElementName="RemediationPolicy", Namespace="http://schema.weldevel.com/policy/v1/", IsNullable=false)]
     public partial class EFRPolicyRemediationPolicy {
         
         private EFRPolicyRemediationPolicyExclusionPolicy exclusionPolicyField;
@@ -58,7 +58,7 @@ namespace RemediationCommon {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.33440")]
     [System.SerializableAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.vendor.example/policy/v1/")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.weldevel.com/policy/v1/")]
     public enum EFRPolicyRemediationPolicyEntryListType {
         
         /// <remarks/>
@@ -78,6 +78,9 @@ namespace RemediationCommon {
         
         /// <remarks/>
         FileExtension,
+
+        /// <summary>Not a path: the entry's value names a switch, such as EnableVerboseTelemetry.</summary>
+        Setting,
     }
     
     /// <remarks/>
@@ -85,7 +88,7 @@ namespace RemediationCommon {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.vendor.example/policy/v1/")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.weldevel.com/policy/v1/")]
     public partial class EFRPolicyRemediationPolicyExclusionPolicy {
         
         private bool checkReputationByDefaultField;
@@ -118,7 +121,7 @@ namespace RemediationCommon {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.vendor.example/policy/v1/")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.weldevel.com/policy/v1/")]
     public partial class EFRPolicyUepmPolicyInfo {
         
         private string policyNameField;

@@ -7,8 +7,8 @@ namespace RemediationCommon {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.vendor.example/remediationSettings/v1/")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://schema.vendor.example/remediationSettings/v1/", IsNullable=false)]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schema.weldevel.com/remediationSettings/v1/")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://schema.weldevel.com/remediationSettings/v1/", IsNullable=false)]
     public partial class Settings {
         
         private string logConfigurationFileField;

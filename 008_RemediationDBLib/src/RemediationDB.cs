@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using EPNetTelemetry;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
@@ -257,6 +256,12 @@ namespace RemediationDBLib
 
         internal static void SetDbFullControlToUsers(string path = null)
         {
+            // Mono has no Windows ACLs; there the file keeps its owner's rights.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
+
             bool hasFullControl = false;
 
             if (path == null)
@@ -396,7 +401,7 @@ namespace RemediationDBLib
 
         public static void Initialize(string dbDirectory, string dbBackupDirectory, string dbCorruptedBackupDirectory)
         {
-            _connection = string.Format("Data Source = {0}\\{1}", dbDirectory, "RemediationDB.sdf");
+            _connection = string.Format("Data Source = {0}", Path.Combine(dbDirectory, "RemediationDB.sdf"));
             _dbDirectory = dbDirectory;
             _dbBackupDirectory = dbBackupDirectory;
             _dbCorruptedBackupDirectory = dbCorruptedBackupDirectory;
@@ -661,9 +666,11 @@ namespace RemediationDBLib
         {
             using (var context = new RemediationDBContext(_connection))
             {
+                // The cutoff is worked out here: SQL has no TimeSpan.TotalDays.
+                DateTime cutoff = DateTime.UtcNow.AddDays(-daysExpirationNumber);
                 var response = from r in context.GetTable<Request>()
                                join q in context.GetTable<Quarantine>() on r.Id equals q.RequestId
-                               where (DateTime.UtcNow - r.DateTime).TotalDays > daysExpirationNumber && q.DeleteId == null
+                               where r.DateTime < cutoff && q.DeleteId == null
                                select q.RequestId;
 
                 return response.ToList();
@@ -684,7 +691,7 @@ namespace RemediationDBLib
                 foreach (var qfileInfo in qFileInfos)
                 {
                     yield return qfileInfo.Quarantine.RequestId;
-                    size += qfileInfo.Quarantine.ArchiveSize;
+                    size += (long)qfileInfo.Quarantine.ArchiveSize;
                     if (size > quotaInBytes)
                         break;
                 }

@@ -22,6 +22,7 @@ namespace QuarantineOperationsLib
 	{
 		None = 0,
 		LockFile = 1,
+		FileStream = 2,
 	}
 
 	public sealed class QuarantineOperations : IDisposable

@@ -8,6 +8,8 @@ using RemediationCommon.Helper;
 using RemediationCommon.Misc;
 using System;
 using System.IO;
+// EPNetUtils.Helper has a ZipHelper of its own.
+using ZipHelper = RemediationCommon.Helper.ZipHelper;
 
 namespace QuarantineOperationsLib
 {

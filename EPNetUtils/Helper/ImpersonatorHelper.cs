@@ -29,6 +29,11 @@ namespace EPNetUtils.Helper
             }
         }
 
+        public static IDisposable Impersonate()
+        {
+            return new ImpersonatorHelper();
+        }
+
         public void Dispose()
         {
             if (_context != null)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace EPNetUtils.Helper
@@ -17,6 +18,17 @@ namespace EPNetUtils.Helper
         {
             int result;
             return int.TryParse(value, out result) ? result : 0;
+        }
+
+        /// <summary>
+        /// The text in pieces of at most size characters.
+        /// </summary>
+        public static IEnumerable<string> SplitBySize(string value, int size)
+        {
+            for (int i = 0; i < value.Length; i += size)
+            {
+                yield return value.Substring(i, Math.Min(size, value.Length - i));
+            }
         }
 
         public static string ByteArrayToHexString(byte[] bytes)

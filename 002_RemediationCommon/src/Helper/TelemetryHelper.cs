@@ -44,7 +44,7 @@ namespace RemediationCommon.Helper
         private void SetRequestStatus(RequestStatus status)
         {
             _status = status;
-            if (status == RequestStatus.failure)
+            if (status == RequestStatus.Error)
             {
                 SetType(TelemetryStability.ExceptionV2);
             }
@@ -79,7 +79,7 @@ namespace RemediationCommon.Helper
             string fullPath = default;
             foreach (var process in processes)
             {
-                ProcessHelper.TryGetFullPath(process, ref fullPath);
+                ProcessHelper.TryGetFullPath(process, out fullPath);
                 var processMetadata = new ProcessMetadata(process.Id, fullPath, creationTime);
                 processesMetadatList.Add(processMetadata);
             }
@@ -99,7 +99,7 @@ namespace RemediationCommon.Helper
         public void Post()
         {
             CallbackLogManager.Instance.DebugFormat(_source, "IsVerboseTelemetryEnabled:{0} ,Status:{1}", IsVerboseTelemetryEnabled, _status);
-            if (IsVerboseTelemetryEnabled || _status == RequestStatus.failure)
+            if (IsVerboseTelemetryEnabled || _status == RequestStatus.Error)
             {
                 EPTelemetry.Instance.PostTelemetryAsync(Data);
             }

@@ -6,6 +6,10 @@ namespace RemediationCommon.Misc
         Exception = 21001,
         ExceptionV2 = 21003,
         DBState = 21004,
+        UpdateLocalDBFailed = 21005,
+        DBRepaired = 21006,
+        ConsumerHandledFailure = 21007,
+        DsError = 21008,
         /// <summary>
         /// Stability codes stay in the 21000-21999 range; new entries go below this marker.
         /// </summary>

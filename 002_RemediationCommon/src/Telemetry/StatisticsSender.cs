@@ -69,10 +69,10 @@ namespace RemediationCommon.Telemetry
                 DateTime? maxCompleted = grouping.Max(r => r.Request.CompletedTime);
                 incidentStats.SessionTime = (long)((maxCompleted - minReceived).Value).TotalSeconds;
 
-                IEnumerable<RequestInfo> quarantines = grouping.Where(r => r.Request.Type == RequestType.quarantine);
+                IEnumerable<RequestInfo> quarantines = grouping.Where(r => r.Request.Type == RequestType.Quarantine);
                 AddRequestDetails(incidentStats.QuarantineRequests, quarantines);
 
-                IEnumerable<RequestInfo> terminations = grouping.Where(r => r.Request.Type == RequestType.terminate);
+                IEnumerable<RequestInfo> terminations = grouping.Where(r => r.Request.Type == RequestType.Terminate);
                 AddRequestDetails(incidentStats.TerminationRequests, terminations);
 
                 SendTelemetry(incidentStats);

@@ -18,5 +18,34 @@ namespace EPNetUtils.Helper.Log
         {
             Loghelper.GetLogger(source).WarnFormat(format, args);
         }
+
+        public void WriteLog(Type source, Core.LogLevel level, string format, params object[] args)
+        {
+            var logger = Loghelper.GetLogger(source);
+            string message = args == null || args.Length == 0 ? format : string.Format(format, args);
+            switch (level)
+            {
+                case Core.LogLevel.Debug: logger.Debug(message); break;
+                case Core.LogLevel.Info: logger.Info(message); break;
+                case Core.LogLevel.Warning: logger.Warn(message); break;
+                case Core.LogLevel.Error: logger.Error(message); break;
+                default: logger.Fatal(message); break;
+            }
+        }
+
+        public void WriteLog(Type source, Core.LogLevel level, Exception exception)
+        {
+            WriteLog(source, level, "{0}", exception);
+        }
+
+        public void Info(Type source, string message)
+        {
+            Loghelper.GetLogger(source).Info(message);
+        }
+
+        public void Error(Type source, Exception exception)
+        {
+            Loghelper.GetLogger(source).Error(exception.Message, exception);
+        }
     }
 }

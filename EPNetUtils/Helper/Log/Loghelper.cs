@@ -36,6 +36,17 @@ namespace EPNetUtils.Helper.Log
             }
         }
 
+        /// <summary>
+        /// Sets the lowest level that the process's loggers write.
+        /// </summary>
+        public static void SetLevel(Core.LogLevel level)
+        {
+            var levels = new[] { log4net.Core.Level.Debug, log4net.Core.Level.Info, log4net.Core.Level.Warn, log4net.Core.Level.Error, log4net.Core.Level.Fatal };
+            var hierarchy = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository(typeof(Loghelper).Assembly);
+            hierarchy.Root.Level = levels[(int)level];
+            hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
+        }
+
         public static ILog GetLogger(Type type)
         {
             return LogManager.GetLogger(type);

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using EPNetUtils.Helper;
+using EPNetUtils.Helper.Log;
+
+namespace RemediationCommon.Helper
+{
+    /// <summary>
+    /// Decides whether a file or process must be left alone: the agent's own self-protected
+    /// files, this process, and whatever the exclusion list names by path, folder, extension,
+    /// hash or signer. No reputation service is asked here.
+    /// </summary>
+    public static class FalsePositiveHelper
+    {
+        private static readonly Type _source = typeof(FalsePositiveHelper);
+
+        public static bool CheckFalsePositiveDeletion(string path, string md5, IEnumerable<string> hashes, bool ignoreReputation)
+        {
+            bool result = IsSelfProtected(path) || IsExcluded(path, hashes.Concat(new[] { md5 }));
+            CallbackLogManager.Instance.InfoFormat(_source, "False positive deletion check for '{0}': {1}", path, result);
+            return result;
+        }
+
+        public static bool CheckFalsePositiveTermination(string path, int pid, bool ignoreReputation)
+        {
+            IEnumerable<string> hashes = Enumerable.Empty<string>();
+            try
+            {
+                hashes = HashDetailsHelper.GetHashDetails(path).ToIEnumerableString();
+            }
+            catch (Exception ex)
+            {
+                CallbackLogManager.Instance.InfoFormat(_source, "No hashes for '{0}': {1}", path, ex.Message);
+            }
+
+            bool result = pid == Process.GetCurrentProcess().Id || IsSelfProtected(path) || IsExcluded(path, hashes);
+            CallbackLogManager.Instance.InfoFormat(_source, "False positive termination check for '{0}' ({1}): {2}", path, pid, result);
+            return result;
+        }
+
+        private static bool IsSelfProtected(string path)
+        {
+            return SelfProtectionHelper.SelfProtectionFiles.Any(f => PathHelper.IsSame(f, path))
+                || SelfProtectionHelper.SelfProtectionFolders.Any(d => IsUnder(path, d));
+        }
+
+        private static bool IsExcluded(string path, IEnumerable<string> hashes)
+        {
+            return ExclusionListHelper.Instance._exclusions.Any(e => Matches(e, path, hashes));
+        }
+
+        private static bool Matches(Exclusion exclusion, string path, IEnumerable<string> hashes)
+        {
+            string pattern = Environment.ExpandEnvironmentVariables(exclusion.Pattern);
+            switch (exclusion.Type)
+            {
+                case ExclusionType.File:
+                    return PathHelper.IsSame(pattern, path);
+                case ExclusionType.Folder:
+                    return IsUnder(path, pattern);
+                case ExclusionType.FileExtension:
+                    return string.Equals(Path.GetExtension(path).TrimStart('.'), pattern.TrimStart('.'), StringComparison.OrdinalIgnoreCase);
+                case ExclusionType.MD5:
+                case ExclusionType.SHA1:
+                    return hashes.Any(h => string.Equals(h, pattern, StringComparison.OrdinalIgnoreCase));
+                case ExclusionType.Certificate:
+                    return IsSignedBy(path, pattern);
+                default:
+                    return false;
+            }
+        }
+
+        private static bool IsUnder(string path, string folder)
+        {
+            string fullFolder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsSignedBy(string path, string signer)
+        {
+            try
+            {
+                return X509Certificate.CreateFromSignedFile(path).Subject.IndexOf(signer, StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}

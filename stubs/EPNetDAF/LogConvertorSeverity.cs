@@ -1,0 +1,11 @@
+// Stand-in for EPNetDAF.LogConvertorSeverity, the severity of an event in the agent's logs.
+namespace EPNetDAF
+{
+    public enum LogConvertorSeverity
+    {
+        Low,
+        Medium,
+        High,
+        Critical
+    }
+}
