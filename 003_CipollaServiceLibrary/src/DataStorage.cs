@@ -26,8 +26,8 @@ namespace CipollaServiceLibrary
 		{
 			EfrPeer = null;
 			Count = 0;
-			_Blades = new ConcurrentDictionary<ICipollaCallback, bool>();
-			_FrontEnds = new ConcurrentDictionary<ICipollaRootCallback, bool>();
+			_Blades = new ConcurrentDictionary<ICipollaCallback, bool>(SameInstanceComparer<ICipollaCallback>.Instance);
+			_FrontEnds = new ConcurrentDictionary<ICipollaRootCallback, bool>(SameInstanceComparer<ICipollaRootCallback>.Instance);
 		}
 		#endregion CONSTRUCTOR
 

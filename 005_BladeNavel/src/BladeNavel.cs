@@ -91,14 +91,14 @@ namespace BladeNavel
         private void SetUpWCFConnection()
         {
             try {
-                EndpointAddress        endpointAddress        = new EndpointAddress("net.pipe://localhost/Cipolla");
+                EndpointAddress        endpointAddress        = new EndpointAddress(CipollaDefs.Address("Cipolla"));
                 // A maximum receive timeout keeps an idle duplex session open between pushes.
                 // Messages, including policies, are capped at 2097152 bytes (2 MiB).
-                NetNamedPipeBinding    netNamedPipeBinding    = new NetNamedPipeBinding() { ReceiveTimeout = System.TimeSpan.MaxValue, MaxReceivedMessageSize = 2097152 };
+                Binding                binding                = CipollaDefs.CreateBinding();
                 // Pushed policies, commands and incidents arrive on this object's ICipollaCallback
                 // methods.
                 InstanceContext        instanceContext        = new InstanceContext(this);
-                DuplexChannelFactory<ICipolla> duplexChannelFactory = new DuplexChannelFactory<ICipolla>(instanceContext, netNamedPipeBinding, endpointAddress);
+                DuplexChannelFactory<ICipolla> duplexChannelFactory = new DuplexChannelFactory<ICipolla>(instanceContext, binding, endpointAddress);
                 ChannelFactoryEx<ICipolla> channelFactoryEx        = new ChannelFactoryEx<ICipolla>(duplexChannelFactory);
                 channelFactoryEx.AddSecureWcfBehaviour();
                 // Each call replaces _proxy with a fresh channel. If setup throws, the previous

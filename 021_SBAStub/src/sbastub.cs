@@ -73,12 +73,8 @@ namespace SBAStub
         {
             try
             {
-                EndpointAddress adrs = new EndpointAddress("net.pipe://localhost/CipollaRoot");
-                NetNamedPipeBinding binding = new NetNamedPipeBinding()
-                {
-                    ReceiveTimeout = TimeSpan.MaxValue,
-                    MaxReceivedMessageSize = 0x1000 * 0x200
-                };
+                EndpointAddress adrs = new EndpointAddress(CipollaDefs.Address("CipollaRoot"));
+                Binding binding = CipollaDefs.CreateBinding();
 
 
                 // The callback context wraps this object, so ICipollaRootCallback calls from the
