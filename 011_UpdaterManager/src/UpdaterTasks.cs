@@ -16,7 +16,7 @@ namespace UpdaterManager
 {
     public class UpdaterTasks
     {
-        private static Type _source = typeof(UpdaterTasks);
+        private static System.Type _source = typeof(UpdaterTasks);
 
         public static ScheduledTask CreateUpdaterPingTask()
         {
@@ -53,7 +53,7 @@ namespace UpdaterManager
 
     public class Updater : ScheduledTask
     {
-        private Type _source = typeof(Updater);
+        private System.Type _source = typeof(Updater);
         private string _pathToRun;
 
         public string PathToRun

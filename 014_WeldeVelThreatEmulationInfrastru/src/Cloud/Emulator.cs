@@ -81,7 +81,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
 
         string _cookie = null;
 
-        Type _source = typeof(Emulator);
+        System.Type _source = typeof(Emulator);
 
         #region no pool
 

@@ -1,4 +1,5 @@
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
+using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
 using System;
@@ -23,9 +24,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
             {
                 var installPath =
                     (String)Utilities.ReadSoftwareRegistryKeyValue(Utilities.EPRegKey + "\\UIFramework", "InstalledDirectory");
-                // The installed directory value is assumed to end with a backslash, since no
-                // separator is added.
-                return installPath + "utils\\wkhtmltopdf.exe";
+                // The installed directory value may end with a separator or not.
+                return Path.Combine(installPath ?? "", "utils", "wkhtmltopdf.exe");
             }
         }
 
@@ -129,16 +129,16 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
             var tempXslFo = _workingDir + Guid.NewGuid() + ".xslfo";
 
             var xslt = new XslCompiledTransform();
-            xslt.Load(_workingDir + @"data\ThreatEmulation_XSLT.xsl");
+            xslt.Load(Path.Combine(_workingDir, "data", "ThreatEmulation_XSLT.xsl"));
             xslt.Transform(_tempXml, tempXslFo);
 
             // Line breaks are removed because the content goes into a single-quoted JavaScript
             // string literal.
             var dataXml = File.ReadAllText(_tempXml).Replace("\r", "").Replace("\n", "");
-            File.WriteAllText(_workingDir + @"data\LinuxXML.js", String.Format("linux_XML_no_lines='{0}';", dataXml));
+            File.WriteAllText(Path.Combine(_workingDir, "data", "LinuxXML.js"), String.Format("linux_XML_no_lines='{0}';", dataXml));
 
             var dataXslFo = File.ReadAllText(tempXslFo).Replace("\r", "").Replace("\n", "");
-            File.WriteAllText(_workingDir + @"data\LinuxXMLData.js", String.Format("linux_dataXML='{0}';", dataXslFo));
+            File.WriteAllText(Path.Combine(_workingDir, "data", "LinuxXMLData.js"), String.Format("linux_dataXML='{0}';", dataXslFo));
         }
 
         private void PersonalizeXml(String fileName, String fileType, String fileSize, String fileMd5,
@@ -181,8 +181,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
         private void PrepareIs(String ISfilePath)
         {
             // A new GUID directory per conversion keeps runs from sharing files.
-            _workingDir = Environment.ExpandEnvironmentVariables("%TEMP%") +
-                          "\\" + Guid.NewGuid() + "\\";
+            _workingDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
             _tempXml = _workingDir + Guid.NewGuid() + ".xml";
 
             if (!Directory.Exists(_workingDir)) Directory.CreateDirectory(_workingDir);

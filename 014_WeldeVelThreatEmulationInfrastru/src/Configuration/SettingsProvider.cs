@@ -14,15 +14,13 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
     using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
     using WeldeVel.ThreatEmulation.Infrastructure.DataAggregation;
     using WeldeVel.ThreatEmulation.Infrastructure.File;
-    using WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
+    using static WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
     using WeldeVel.ThreatEmulation.Infrastructure.Misc;
     using WeldeVel.ThreatEmulation.Infrastructure.Telemetry;
     using WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
     using WeldeVel.ThreatEmulation.Infrastructure.Windows;
 
     using EPNetDAF;
-
-    using EPNetTelemetry;
 
     using EPNetUtils.Core;
     using EPNetUtils.Extensions;
@@ -34,7 +32,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
     public class SettingsProvider
     {
         private static SettingsProvider _instance = new SettingsProvider();
-        private Type _source = typeof(SettingsProvider);
+        private System.Type _source = typeof(SettingsProvider);
         public volatile bool NoTeLicense;
         public bool? Old_BE_FileProtection = null;
         public bool BE_FileProtectionWasChanged = false;
@@ -308,12 +306,11 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
             if (IsDebugMode)
                 ret = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString("TESvc.exe", PolicyFileName);
             else
-                ret = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(Process.GetCurrentProcess().MainModule.FileName, PolicyFileName);
+                ret = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(typeof(SettingsProvider).Assembly.Location, PolicyFileName);
 
             // A policy file next to the calling assembly takes the place of the embedded resource.
-            // In debug mode the resource is read from TESvc.exe rather than from the running
-            // executable.
-            string FileName = EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath() + @"\" + PolicyFileName;
+            // In debug mode the resource is read from TESvc.exe rather than from this assembly.
+            string FileName = Path.Combine(EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath(), PolicyFileName);
             if (File.Exists(FileName))
                 ret = File.ReadAllText(FileName);
 
@@ -322,7 +319,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
 
         public class TeLicenseHolder
         {
-            private Type _source = typeof(TeLicenseHolder);
+            private System.Type _source = typeof(TeLicenseHolder);
             public const string _badLicense = "__NO_TE_LICENSE__";
             public const string _badPayloadXML = "__BAD_XML__";
             private string currentLicense = null;
@@ -498,9 +495,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
             if (IsDebugMode)
                 PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString("TESvc.exe", "StaticPolicy.xml");
             else
-                PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(Process.GetCurrentProcess().MainModule.FileName, "StaticPolicy.xml");
+                PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(typeof(SettingsProvider).Assembly.Location, "StaticPolicy.xml");
 
-            string FileName = EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath() + @"\StaticPolicy.xml";
+            string FileName = Path.Combine(EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath(), "StaticPolicy.xml");
             if (File.Exists(FileName))
                 PolicyXml = File.ReadAllText(FileName);
 
@@ -516,9 +513,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
             if (IsDebugMode)
                 PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString("TESvc.exe", "BMPolicy.xml");
             else
-                PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(Process.GetCurrentProcess().MainModule.FileName, "BMPolicy.xml");
+                PolicyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(typeof(SettingsProvider).Assembly.Location, "BMPolicy.xml");
 
-            string FileName = EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath() + @"\BMPolicy.xml";
+            string FileName = Path.Combine(EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath(), "BMPolicy.xml");
 
             if (File.Exists(FileName))
                 PolicyXml = File.ReadAllText(FileName);
@@ -1042,7 +1039,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
 
         private void ExpandEnviornmentVariableSettings(Object target)
         {
-            Type t = target.GetType();
+            System.Type t = target.GetType();
             foreach (PropertyInfo prop in t.GetProperties().Where(prop => prop.CanRead && prop.CanWrite))
             {
                 // Null values are skipped. Marked properties are assumed to be strings, because of
@@ -1106,7 +1103,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
                 CallbackLogManager.Instance.WriteLog(this._source, LogLevel.Info, "SAPolicy: Applying default SAPolicy");
                 string policyXml = null;
 
-                string FileName = EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath() + @"\StaticAnalysisPolicy.xml";
+                string FileName = Path.Combine(EPNetUtils.Helper.AssemblyHelper.GetCallingAssemblyDirectoryPath(), "StaticAnalysisPolicy.xml");
                 // A local StaticAnalysisPolicy.xml is returned as it is, without taking saMode or
                 // the TE policy SA_mode into account.
                 if (File.Exists(FileName))
@@ -1120,9 +1117,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
                     if (IsDebugMode)
                         policyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString("TESvc.exe", "StaticAnalysisPolicy.xml");
                     else if(Instance.IsZAMode)
-                        policyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(Process.GetCurrentProcess().MainModule.FileName, "StaticAnalysisPolicy_ZA.xml");
+                        policyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(typeof(SettingsProvider).Assembly.Location, "StaticAnalysisPolicy_ZA.xml");
                     else
-                        policyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(Process.GetCurrentProcess().MainModule.FileName, "StaticAnalysisPolicy.xml");
+                        policyXml = EPNetUtils.Helper.EmbeddedResourceHelper.GetResourceString(typeof(SettingsProvider).Assembly.Location, "StaticAnalysisPolicy.xml");
 
                     SAPolicy policy = StringUtilities.DeserializeXmlFromString<SAPolicy>(policyXml);
                     if (!string.IsNullOrWhiteSpace(saMode))

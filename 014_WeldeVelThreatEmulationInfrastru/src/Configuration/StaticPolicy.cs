@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using EPNetUtils.Configuration;
 using EPNetUtils.Core;
 using System.ComponentModel;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud.Licensing;

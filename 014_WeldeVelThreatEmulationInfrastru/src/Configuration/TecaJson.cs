@@ -172,7 +172,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
         [XmlElement(ElementName = "RuleAction", Namespace = "http://schema.weldevel.com/policy/v1/")]
         public RuleActionEnum RuleAction { get; set; }
 
-        private Type _source = typeof(BMRule); //for logging        
+        private System.Type _source = typeof(BMRule); //for logging        
 
         public BMRule()
         {
@@ -296,7 +296,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
         public bool AllowUserUnblockFiles { get; set; }
         [XmlElement(ElementName = "BMRules", Namespace = "http://schema.weldevel.com/policy/v1/")]
         public List<BMRule> BMRules { get; set; }
-        private Type _source = typeof(BMPolicyInfo); //for logging        
+        private System.Type _source = typeof(BMPolicyInfo); //for logging        
 
         public override string ToString()
         {

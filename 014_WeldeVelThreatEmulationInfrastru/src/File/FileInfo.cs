@@ -3,7 +3,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
     using System;
     using System.IO;
     using System.Runtime.Serialization;
-    using Cloud.LoadManager;
+    using static Cloud.LoadManager;
     using Misc;
     /// <summary>
     ///     File for analysis

@@ -16,7 +16,6 @@ using EPNetDAF;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
-using EPNetUtils.Serializer;
 
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 
@@ -42,7 +41,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             ApplianceNoReport
         }
 
-        private static Type _source = typeof(MaliciousFileInfo);
+        private static System.Type _source = typeof(MaliciousFileInfo);
 
         // for ntp - severity of the file - malicious /suspicious /benign. General - malicious
         public LogConvertorSeverity Severity { get; set; }

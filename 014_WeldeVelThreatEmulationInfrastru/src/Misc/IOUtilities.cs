@@ -6,6 +6,8 @@ using EPNetUtils.Helper.Log;
 
 namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 {
+    using File = System.IO.File;
+
     public static class IOUtilities
     {
         private static readonly Type _source = typeof(IOUtilities);

@@ -21,6 +21,8 @@ using Microsoft.Win32;
 
 namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 {
+    using File = System.IO.File;
+
     public static class Utilities
     {
         private static System.Type _source = typeof(Utilities);
@@ -438,8 +440,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
                 {
                     //read chunk of read stream
                     bytesRead = readFrom.Read(buffer, 0, buffer.Length);
-                    //write it
-                    writeTo.Write(buffer, 0, bytesRead);
+                    //write it; an empty write would end a chunked request body under Mono
+                    if (bytesRead > 0)
+                        writeTo.Write(buffer, 0, bytesRead);
 
                     //also hash
                     sha1Hasher.TransformBlock(buffer, 0, bytesRead, buffer, 0);
