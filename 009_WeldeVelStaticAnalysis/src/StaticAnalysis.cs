@@ -22,7 +22,7 @@ namespace WeldeVel.StaticAnalysis
     public class StaticAnalysis
     {
         private Engine _engine;
-        private Type _source = typeof(StaticAnalysis);
+        private System.Type _source = typeof(StaticAnalysis);
         private bool _isRunning;
         public PolicyHandler PolicyHandler { get; private set; }
         private string _modelVersion;
@@ -161,7 +161,7 @@ namespace WeldeVel.StaticAnalysis
             if (SettingsProvider.Instance.StaticPolicy != null)
                 cloudSecret = SettingsProvider.Instance.StaticPolicy.CloudSecret;
 
-            TelemetryData data = null;
+            global::Telemetry.TelemetryData data = null;
 
             // Only one record is sent. A non-Error verdict produces scan data. On Error, a predict
             // error code wins over a feature error code. If both codes report success, nothing is

@@ -12,6 +12,7 @@ namespace EPNetUtils.Core
         Error,
         Critical,
 
+        Trace = Debug,
         DEBUG = Debug,
         LOG_DEBUG = Debug,
         INFO = Info,

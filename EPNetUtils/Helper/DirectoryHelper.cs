@@ -14,6 +14,11 @@ namespace EPNetUtils.Helper
         /// Deletes the folder with all it holds, read-only files too. Errors are thrown only when
         /// throwOnError is set.
         /// </summary>
+        public static void ForceDeleteDirectory(DirectoryInfo directory, bool throwOnError)
+        {
+            ForceDeleteDirectory(directory.FullName, throwOnError);
+        }
+
         public static void ForceDeleteDirectory(string path, bool throwOnError)
         {
             try

@@ -4,6 +4,14 @@ namespace EPNetUtils.Helper
 {
     public static class EnvironmentHelper
     {
+        /// <summary>
+        /// The name of the user this process runs for.
+        /// </summary>
+        public static string GetLogonUserName()
+        {
+            return Environment.UserName;
+        }
+
         public static string ProgramFiles_x86
         {
             get { return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86); }

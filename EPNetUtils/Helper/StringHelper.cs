@@ -14,6 +14,14 @@ namespace EPNetUtils.Helper
         /// <summary>
         /// The number the text holds, or 0 when it holds none.
         /// </summary>
+        /// <summary>
+        /// The object's text, or an empty string for null.
+        /// </summary>
+        public static string ToSafeString(this object value)
+        {
+            return value == null ? string.Empty : value.ToString();
+        }
+
         public static int ToSafeInt(string value)
         {
             int result;

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Threading.Tasks;
+using EPNetUtils.Entities;
 using Newtonsoft.Json;
 
 namespace Telemetry
@@ -32,6 +33,11 @@ namespace Telemetry
         public Task PostTelemetryAsync(TelemetryData data)
         {
             return Task.Run(() => Write(data.type, data));
+        }
+
+        public void PostException(Exception exception, Enum type, string comment, string metaData)
+        {
+            PostTelemetryAsync(new TelemetryData(type) { strField8 = new JException(exception, comment).ToString(), metaData1 = metaData });
         }
 
         public void PostTelemetry(Enum type, string str1, string str2, string str3, string str4, string str5, string str6, string str7,

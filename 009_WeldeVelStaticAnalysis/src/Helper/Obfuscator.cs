@@ -5,6 +5,8 @@ using System.Text;
 
 namespace WeldeVel.StaticAnalysis.Helper
 {
+    using File = System.IO.File;
+
     /// <summary>
     /// Reverses the packaging of the model file: 3DES-ECB decrypt, then strip the signature markers
     /// around the payload.

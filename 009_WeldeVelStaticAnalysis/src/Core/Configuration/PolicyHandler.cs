@@ -17,7 +17,7 @@ namespace WeldeVel.StaticAnalysis.Core.Configuration
     {
 
         #region private vars
-        private readonly Type _source = typeof(PolicyHandler);
+        private readonly System.Type _source = typeof(PolicyHandler);
         List<string> _supportedExtensions = new List<string>();
 
 

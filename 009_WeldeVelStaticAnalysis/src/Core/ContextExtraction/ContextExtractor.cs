@@ -15,7 +15,7 @@ namespace WeldeVel.StaticAnalysis.Core.ContextExtraction
     /// </summary>
     public class ContextExtractor : IContextExtractor
     {
-        private readonly Type _source = typeof(ContextExtractor);
+        private readonly System.Type _source = typeof(ContextExtractor);
         private List<IExtraction> _extractors = new List<IExtraction>();
    
    

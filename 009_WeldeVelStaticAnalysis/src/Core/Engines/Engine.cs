@@ -21,7 +21,7 @@ namespace WeldeVel.StaticAnalysis.Core.Engines
     /// </summary>
     public class Engine
     {
-        private readonly Type _source = typeof(Engine);
+        private readonly System.Type _source = typeof(Engine);
 
 
 

@@ -11,6 +11,8 @@ using EPNetUtils.Helper.Log;
 
 namespace WeldeVel.StaticAnalysis.Core.Model
 {
+    using File = System.IO.File;
+
     /// <summary>
     /// Wraps the native blender light engine: Start unpacks the model into a per-instance temp
     /// folder, loads it, then deletes the folder; ExtractFeatures and GetVerdict require a
@@ -62,7 +64,7 @@ namespace WeldeVel.StaticAnalysis.Core.Model
 
             // The native side reports success through result; _blender may be set even when result
             // signals failure, and Start then returns false.
-            _blender = NativeMethdods.blender_light_init(_configPath, out result);
+            _blender = NativeMethdods.blender_light_init(_configPath, ref result);
             // Runs after init whatever its outcome, so the unpacked model never stays on disk once
             // the native engine has read it.
             deleteConfigFile();
@@ -147,7 +149,7 @@ namespace WeldeVel.StaticAnalysis.Core.Model
             uint lenOpaque = 0;
             IntPtr opaque = IntPtr.Zero;
 
-            finalResult.ErrorCode = NativeMethdods.blender_light_predict(_blender, featureExtractionJson, lenJson, out resultCode, out opaque, out lenOpaque);
+            finalResult.ErrorCode = NativeMethdods.blender_light_predict(_blender, featureExtractionJson, lenJson, ref resultCode, ref opaque, ref lenOpaque);
             finalResult.verdict = parseVerdictCode(resultCode);
             // Defaults to an empty JSON object so telemetry that embeds this value as raw JSON
             // still parses when no opaque data is returned.
