@@ -8,7 +8,7 @@ using System.Security.Principal;
 using ZAAR;
 using ZAAR.Utils;
 using DradeTia;
-using ZAAR.SBA;
+using Registrystore = ZAAR.Utils.Registrystore;
 using System.Threading;
 
 namespace ARStatus
@@ -140,7 +140,7 @@ namespace ARStatus
 
             // A licence that is already active is reported as a replay, so no second activation is
             // attempted with the same key.
-            if (clm.LicenseState == LicenseStates.Active)
+            if (clm.LicenseState == LicenseStates.Subscription)
             {
                 Logger.Info("ARStatus: Already actived: {0}", ExitCodes.ERROR_ACTIVATING_REPLAY.ToString());
 
@@ -149,12 +149,12 @@ namespace ARStatus
 
             CUMULUS_RETURN_CODE rc = clm.ActivateOTP(otp, null, false);
 
-            if (rc == CUMULUS_RETURN_CODE.CUMULUS_OK)
+            if (rc == CUMULUS_RETURN_CODE.OK)
             {
                 Logger.Info("ARStatus: OTP activation succeeded");
                 Logger.Info("ARStatus: License valid: {0}, state: {1}, user {2}", clm.IsLicenseValid, clm.LicenseState, clm.User);
                 // The running application is told about the new key only after activation has
-                // returned CUMULUS_OK.
+                // returned OK.
                 OSUtils.SendMessageToProcess("ZAAR", WindowUtils.WM_ENTER_KEY, 
                                              WindowUtils.WM_SECRET_WPARAM, WindowUtils.WM_SECRET_WPARAM);
                 SendActivationTelemetry();

@@ -902,15 +902,23 @@ namespace License
             return GetBaseServerURL(c) + "/api/v1/postclientevent.htm";
         }
 
+        /// <summary>
+        /// Where the servers are: the program sets these from its settings; the defaults are the
+        /// cloud's own.
+        /// </summary>
+        public static string Scheme = "https";
+        public static string ProductionHost = "cumulus.example";
+        public static string StagingHost = "cumulus-stg.example";
+
         private static string GetActivationHost(CumulusHost Host)
         {
             // Staging is chosen only for STAGING; every other value uses production.
-            return (Host == CumulusHost.STAGING) ? "cumulus-stg.example" : "cumulus.example";
+            return (Host == CumulusHost.STAGING) ? StagingHost : ProductionHost;
         }
 
         private static string GetActivationURL(CumulusHost Host)
         {
-            return string.Format("https://{0}/{1}", 
+            return string.Format("{0}://{1}/{2}", Scheme,
                 GetActivationHost(Host),
                 "activate.php");
         }
@@ -927,7 +935,7 @@ namespace License
                 return string.Empty;
             }
 
-            return string.Format("https://{0}", credentials.host);
+            return string.Format("{0}://{1}", Scheme, credentials.host);
         }
         #endregion HelperURLs
 

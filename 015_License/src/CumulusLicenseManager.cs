@@ -82,7 +82,7 @@ namespace License
         {
             if (this.IsStagingClient())
             {
-                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, System.Windows.Visibility.Visible, true);
+                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, Visibility.Visible, true);
             }
 
             this.OnLicenseRefresh += RefreshLicense;
@@ -643,14 +643,14 @@ namespace License
 
             if (IsStagingClient())
             {
-                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, System.Windows.Visibility.Visible, true);
+                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, Visibility.Visible, true);
                 // This is combined with any existing callback each time the license is fetched for
                 // staging.
                 ServicePointManager.ServerCertificateValidationCallback = ServicePointManager.ServerCertificateValidationCallback + CertCallBack;
             }
             else
             {
-                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, System.Windows.Visibility.Collapsed, false);
+                this.Features[FeatureIdentifiers.StagingClient] = new Feature(FeatureIdentifiers.StagingClient, Visibility.Collapsed, false);
             }
 
             lic = null;
@@ -705,7 +705,7 @@ namespace License
             }
 
             // First, check if we have an invalidation error.
-            if (CumulusData.LastCheckErrorCode >= CUMULUS_RETURN_CODE.ERROR_DEVICE_NOT_FOUND)
+            if (CumulusData.LastCheckErrorCode >= CUMULUS_RETURN_CODE.ERROR_NO_DEVICE)
             {
                 Logger.Info("CheckFailed: Device Error {0}, invalidating license now.", CumulusData.LastCheckErrorCode.ToString());
 

@@ -1,5 +1,5 @@
 using System;
-using CumulusAPI;
+using static License.CumulusAPI;
 
 namespace License
 {
