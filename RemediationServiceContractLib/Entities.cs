@@ -82,6 +82,11 @@ namespace RemediationServiceContractLib
 
         [Association(Storage = "_request", ThisKey = "RequestId", OtherKey = "Id")]
         public Request Request { get { return _request.Entity; } set { _request.Entity = value; } }
+
+        /// <summary>
+        /// The file's path before quarantine, as the service hands the entry to its clients.
+        /// </summary>
+        [DataMember] public string OriginalPath { get; set; }
     }
 
     [Table]

@@ -482,6 +482,11 @@ namespace RemediationDBLib
             quarantine = request.Quarantine;
         }
 
+        public void GetProcessTermination(long requestId, out ProcessTerminationRequest termination)
+        {
+            termination = _context.GetTable<ProcessTerminationRequest>().First(p => p.RequestId == requestId);
+        }
+
         public void UpdateRequestStatusAndSubmit(RequestInfo requestInfo)
         {
             var result = from r in _context.GetTable<Request>()

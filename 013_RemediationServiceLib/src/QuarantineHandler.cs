@@ -148,7 +148,7 @@ namespace RemediationServiceLib
         /// Needs OriginalFileSize and LastModificationTime to be set, because .Value throws if
         /// either is null. Missing attributes become 0.
         /// </summary>
-        public RemediationDBLib.Quarantine MetadataToQuarantine(FileMetadata metadata)
+        public Quarantine MetadataToQuarantine(FileMetadata metadata)
         {
             FileSecurityInfo info = null;
 
@@ -159,7 +159,7 @@ namespace RemediationServiceLib
             var fileInfo = new FileInfo(metadata.QuarantinePath);
             ulong size = (ulong)fileInfo.Length;
 
-            var quarantine = new RemediationDBLib.Quarantine
+            var quarantine = new Quarantine
             {
                 RequestId = _requestInfo.RequestId,
                 ArchivePath = metadata.QuarantinePath,
@@ -181,7 +181,7 @@ namespace RemediationServiceLib
 
         public void SaveMetadata(FileMetadata metadata)
         {
-            RemediationDBLib.Quarantine quarantine = MetadataToQuarantine(metadata);
+            Quarantine quarantine = MetadataToQuarantine(metadata);
             _db.AddRequest(quarantine);
         }
 

@@ -84,13 +84,13 @@ namespace RemediationServiceLib
         {
             try
             {
-                // Stored with status None; the final status is written only after the operation
-                // ends.
+                // Stored as InProgress, so a request cut off by a service stop is resumed at the
+                // next start; the final status is written only after the operation ends.
                 _db.AddRequest(new Request
                 {
                     Id = _requestInfo.RequestId,
                     Type = _requestType,
-                    Status = RequestStatus.None,
+                    Status = RequestStatus.InProgress,
                     DateTime = DateTime.UtcNow
                 });
 
