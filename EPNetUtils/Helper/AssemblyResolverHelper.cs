@@ -15,6 +15,10 @@ namespace EPNetUtils.Helper
 
         public static void AddDirectory(string directory)
         {
+            if (string.IsNullOrEmpty(directory))
+            {
+                return;
+            }
             lock (_directories)
             {
                 if (_directories.Count == 0)

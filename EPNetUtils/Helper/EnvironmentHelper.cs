@@ -12,6 +12,14 @@ namespace EPNetUtils.Helper
             return Environment.UserName;
         }
 
+        /// <summary>
+        /// The domain of the user this process runs for.
+        /// </summary>
+        public static string GetDomainName()
+        {
+            return Environment.UserDomainName;
+        }
+
         public static string ProgramFiles_x86
         {
             get { return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86); }

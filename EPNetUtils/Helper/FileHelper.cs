@@ -27,6 +27,25 @@ namespace EPNetUtils.Helper
             }
         }
 
+        public static long GetFilesSize(List<string> files)
+        {
+            long size = 0;
+            files.ForEach(file => size += new FileInfo(file).Length);
+            return size;
+        }
+
+        /// <summary>
+        /// Copies the file, also while another process holds it open for writing.
+        /// </summary>
+        public static void CopyFile(string source, string destination)
+        {
+            using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var output = new FileStream(destination, FileMode.Create, FileAccess.Write))
+            {
+                input.CopyTo(output);
+            }
+        }
+
         private static bool IsWindows
         {
             get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }

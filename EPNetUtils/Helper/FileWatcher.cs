@@ -15,9 +15,12 @@ namespace EPNetUtils.Helper
             Instance.EnableRaisingEvents = true;
         }
 
+        /// <summary>
+        /// Disposing ends the events; unlike the EnableRaisingEvents setter on Mono, it may be
+        /// called again.
+        /// </summary>
         public void Stop()
         {
-            Instance.EnableRaisingEvents = false;
             Instance.Dispose();
         }
     }

@@ -15,5 +15,16 @@ namespace EPNetUtils.Helper
                 return StringHelper.ByteArrayToHexString(sha1.ComputeHash(encoding.GetBytes(text)));
             }
         }
+
+        /// <summary>
+        /// MD5 of the text (UTF-8), as upper-case hex.
+        /// </summary>
+        public static string ComputeMD5(string text)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return StringHelper.ByteArrayToHexString(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+            }
+        }
     }
 }

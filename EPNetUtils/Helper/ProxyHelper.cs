@@ -29,6 +29,15 @@ namespace EPNetUtils.Helper
             }
         }
 
+        /// <summary>
+        /// The proxy the system uses for the address; null when it goes direct.
+        /// </summary>
+        public static Uri GetProxyUri(Uri address)
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            return proxy == null || proxy.IsBypassed(address) ? null : proxy.GetProxy(address);
+        }
+
         public static IWebProxy GetDefaultUserProxy()
         {
             return WebRequest.DefaultWebProxy;

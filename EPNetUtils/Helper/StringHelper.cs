@@ -39,6 +39,18 @@ namespace EPNetUtils.Helper
             }
         }
 
+        /// <summary>
+        /// The MD5 of the text's UTF-8 bytes in hex, upper or lower case.
+        /// </summary>
+        public static string StringToMD5(string value, bool upperCase)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                string hex = ByteArrayToHexString(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value)));
+                return upperCase ? hex : hex.ToLowerInvariant();
+            }
+        }
+
         public static string ByteArrayToHexString(byte[] bytes)
         {
             return BitConverter.ToString(bytes).Replace("-", "");

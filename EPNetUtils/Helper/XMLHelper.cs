@@ -19,6 +19,16 @@ namespace EPNetUtils.Helper
             }
         }
 
+        public static T XMLDeserializeObjectFromPath<T>(string path)
+        {
+            return XMLDeserializeObject<T>(File.ReadAllText(path));
+        }
+
+        public static string XMLSerialize<T>(T obj, bool indent, bool omitXmlDeclaration)
+        {
+            return XMLSerialize((object)obj, indent, omitXmlDeclaration);
+        }
+
         public static string XMLSerialize(object obj, bool indent, bool omitXmlDeclaration = false)
         {
             var settings = new XmlWriterSettings { Indent = indent, OmitXmlDeclaration = omitXmlDeclaration, Encoding = new UTF8Encoding(false) };

@@ -15,6 +15,7 @@ namespace DataCollectionTest
     {
         private IDataCollectionEntryPoint iDataCollectionEntryPoint = new DataCollectionEntryPoint();
         [TestMethod]
+        [Ignore("An endless soak loop (Start every 10 minutes); it never ends.")]
         public void StartAndStopAppTest()
         {
             while(true)

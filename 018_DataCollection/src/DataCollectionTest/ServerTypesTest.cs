@@ -10,7 +10,7 @@ namespace DataCollectionTest
     [TestClass]
     public class ServerTypesTest
     {
-        private const string _fileToUpload = @"C:\ProgramData\Fabrikam\Endpoint Security\DataCollection\testFile.zip";
+        private const string _fileToUpload = @"Tests/Resources/testFile.zip";
         [TestMethod]
         public void UploadTest()
         {

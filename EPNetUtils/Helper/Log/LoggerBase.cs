@@ -27,6 +27,11 @@ namespace EPNetUtils.Helper.Log
             Loghelper.GetLogger(source).ErrorFormat(format, args);
         }
 
+        public void Error(Type source, string message)
+        {
+            Loghelper.GetLogger(source).Error(message);
+        }
+
         public void Error(Type source, string message, Exception exception)
         {
             Loghelper.GetLogger(source).Error(message, exception);

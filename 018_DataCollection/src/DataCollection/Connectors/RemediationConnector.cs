@@ -16,8 +16,9 @@ namespace DataCollection.Connectors
     /// </summary>
     public class RemediationConnector
     {
-        private static readonly RemediationConnector _instance = new RemediationConnector();
+        // Set before _instance, whose constructor logs with it.
         private static Type _source = typeof(RemediationConnector);
+        private static readonly RemediationConnector _instance = new RemediationConnector();
         private RemediationProxy _proxy;
 
         public static RemediationConnector Instance

@@ -13,8 +13,9 @@ namespace DataCollection.Connectors
     {
         public IFRService Fr { get; set; }
 
-        private static readonly ReputationConnector _instance = new ReputationConnector();
+        // Set before _instance, whose constructor logs with it.
         private static Type _source = typeof(ReputationConnector);
+        private static readonly ReputationConnector _instance = new ReputationConnector();
 
         public static ReputationConnector Instance
         {

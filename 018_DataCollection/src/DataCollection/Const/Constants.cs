@@ -1,13 +1,7 @@
-using ZLQBWrapper;
+using System;
 
 namespace DataCollection.Const
 {
-    public enum DestServer
-    {
-        ZA,
-        SBA
-    }
-
     public class Constants
     {
         public const string ZACredentials = "<ZA_CREDENTIALS>";
@@ -35,13 +29,17 @@ namespace DataCollection.Const
         public const string AntexDumpPattern = @".+\.dmp";
         public const string EfrReport = @"EFR_Report";
 
-        public const string EfrEventsDir                = @"C:\programData\Velmora\DBStore\Events";
-        public const string AntexDumpDir                = @"C:\Windows\Temp\Antex\Dumps";
+        /// <summary>
+        /// The data folders lie under %ProgramData% and %SystemRoot% (C:\ProgramData and C:\Windows
+        /// on Windows; set both on Linux).
+        /// </summary>
+        public static readonly string EfrEventsDir      = Environment.ExpandEnvironmentVariables(@"%ProgramData%/Velmora/DBStore/Events");
+        public static readonly string AntexDumpDir      = Environment.ExpandEnvironmentVariables(@"%SystemRoot%/Temp/Antex/Dumps");
         public const string RemediationJS               = @"mf_json.js";
         public const string OverviewJs                  = @"malmeta_json.js";
         public const string DcJs                        = @"dc.js";
 
-        public const string DataCollectionDir    = @"C:\ProgramData\Velmora\Endpoint Security\TPCommon\DataCollection";
+        public static readonly string DataCollectionDir = Environment.ExpandEnvironmentVariables(@"%ProgramData%/Velmora/Endpoint Security/TPCommon/DataCollection");
         public const string BeforeEncryption        = "Temp_";
         public const string GuidRegex               = "[0-9a-fA-F]{8}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{12}";
         /// <summary>

@@ -52,7 +52,8 @@ public enum Reputation
 	Suspicious,
 	Malicious,
 	Unavailable,
-	Uncalculated
+	Uncalculated,
+	Innocent
 }
 public enum TaskType
 {

@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Telemetry.Core.Tasks;
-using ZLQBWrapper;
 
 namespace DataCollection.Engine
 {
@@ -158,9 +157,9 @@ namespace DataCollection.Engine
         public void Reload()
         {
             CallbackLogManager.Instance.Info(_source, "Reloading tasks");
-            // Stopped tasks stay in the list and new ones are appended, so the list grows with
-            // each reload.
+            // The stopped tasks leave the list, so that only the new policy's tasks start.
             StopTasks(_tasks);
+            _tasks.Clear();
             _tasks.AddRange(CreateTasks(Policy.Instance.Info.UploadConfig.Archives));
             StartTasks(_tasks);
         }

@@ -17,7 +17,7 @@ namespace DataCollection.Entities
 {
     public class PostCollection
     {
-        private const string EndpointRootFolder = @"C:\ProgramData\WeldeVel\Endpoint Security\TPCommon\DataCollection";
+        private static readonly string EndpointRootFolder = Constants.DataCollectionDir;
 
         protected AutoResetEvent _event = new AutoResetEvent(false);
         private Thread _t;
@@ -123,27 +123,31 @@ namespace DataCollection.Entities
                 ZipFile.ExtractToDirectory(upoadZip, tempZipFolderPath);
 
                 Parsers.ParserXmlRequestInfo decryptionKeyFile = XMLHelper.XMLDeserializeObjectFromPath<Parsers.ParserXmlRequestInfo>(Path.Combine(EndpointRootFolder, fileNameWithoutExtension, "RequestInfo.xml"));
+                // The zip is deleted once every server has it, as after a task's upload.
+                bool uploaded = true;
                 foreach (var ds in decryptionKeyFile.DestServers)
                 {
                     if (_upoadFailedServers.Any((upoadFailedServer) => upoadFailedServer == ds))
                     {
+                        uploaded = false;
                         continue;
                     }
 
                     using (ServerTypeBase server = ServerTypeFactory.GetServer(ds))
                     {
-                        if (server.WebUploadFile(upoadZip))
+                        if (!server.WebUploadFile(upoadZip))
                         {
-                            System.IO.File.Delete(upoadZip);
-                        }
-                        else
-                        {
+                            uploaded = false;
                             _upoadFailedServers.Add(ds);
                         }
                     }
                 }
 
                 IOHelper.DeleteFolder(tempZipFolderPath);
+                if (uploaded)
+                {
+                    System.IO.File.Delete(upoadZip);
+                }
             }
         }
 

@@ -82,7 +82,7 @@ namespace DataCollection.Helper
             return RMCrypto.Key;
         }
 
-        public static void AsymmetricGenerateKey(ref string publicKey, ref string privateKey)
+        public static void AsymmetricGenerateKey(out string publicKey, out string privateKey)
         {
             CspParameters cspParams = new CspParameters { ProviderType = 1 };
             RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(1024, cspParams);

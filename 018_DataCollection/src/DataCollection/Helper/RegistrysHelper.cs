@@ -15,15 +15,15 @@ namespace DataCollection.Helper
 
         public static void SetUserGuid()
         {
-            if ((String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "UserGuid") == null)
+            if ((String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), Const.Constants.DataCollectionRegistryPath, Const.Constants.UserGuidRegValue) == null)
             { 
-                RegistryHelper.SetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "UserGuid", Guid.NewGuid().ToString());
+                RegistryHelper.SetValueByPath(RegistryHelper.OpenKey_Software_x86(false), Const.Constants.DataCollectionRegistryPath, Const.Constants.UserGuidRegValue, Guid.NewGuid().ToString());
             }
         }
 
         public static bool IsDebugMdoe()
         {
-            String err = (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\TPCommon\\DataCollection", "Debug");
+            String err = (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), Const.Constants.DataCollectionRegistryPath, Const.Constants.DebugMode);
             if (err == null || err == "0")
             {
                 return false;

@@ -1,6 +1,5 @@
 using System;
 using DataCollection.Entities.ServersTypes;
-using DataCollection.Serializer;
 using DataCollection.Const;
 using DataCollection.Settings;
 using DataCollection.Connectors;

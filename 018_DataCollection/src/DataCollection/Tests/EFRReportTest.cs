@@ -11,7 +11,6 @@ using DataCollection.ServersTypes;
 using DataCollection.Settings;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using RemediationProxyLib.Entities.TC.Consts;
-using RemediationServiceContractLib.Entities;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
@@ -30,8 +29,8 @@ namespace DataCollection.Tests
             forensicsReport.ExcludedTriggers = new List<TriggerType>();
             forensicsReport.IncludedFilesByReputation = new List<Reputation>();
             forensicsReport.ExcludedFile = new List<string>();
-            string testsDirPath = @"Tests\Resources";
-            string eventDBFilePath = @"Tests\Resources\4b0a04cd-b2c8-466d-9503-9687c4a1059c\event.db";
+            string testsDirPath = @"Tests/Resources";
+            string eventDBFilePath = @"Tests/Resources/4b0a04cd-b2c8-466d-9503-9687c4a1059c/event.db";
 
             string dirToCollect = Path.Combine(testsDirPath, "report_collection_output");
             IOHelper.DeleteFolder(dirToCollect);

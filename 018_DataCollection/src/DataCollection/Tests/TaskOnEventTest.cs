@@ -9,6 +9,7 @@ namespace DataCollection.Tests
     public class TaskOnEventTest
     {
         [TestMethod]
+        [Ignore("Run() waits for events until the task is stopped, and nothing here stops it; the watched folder is a fixed Windows desktop path.")]
         public void runTest( )
         {
             Policy.Instance.Init();

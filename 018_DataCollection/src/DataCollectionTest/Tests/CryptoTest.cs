@@ -10,8 +10,8 @@ namespace DataCollectionTest.Tests
     {
         #region Data Members
         
-        private const string _inputFilePath = @"D:\Test\Periodic.xml";
-        private const string _outputFilePath = @"D:\Test\NewPeriodic.xml";
+        private const string _inputFilePath = @"Tests/Resources/Periodic.xml";
+        private const string _outputFilePath = @"Tests/Resources/NewPeriodic.xml";
 
         private string _privateKey;
         private string _publicKey;

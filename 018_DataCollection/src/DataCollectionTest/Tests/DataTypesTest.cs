@@ -11,7 +11,6 @@ using DataCollection.ServersTypes;
 using DataCollection.Settings;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using RemediationProxyLib.Entities.TC.Consts;
-using RemediationServiceContractLib.Entities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +31,7 @@ namespace DataCollectionTest.Tests
             genericFile.ExcludedFile.Add(@"efrsal.+");
             genericFile.IsDirectory = true;
 
-            var zipPath1 = Path.Combine("Tests\\Resources", Guid.NewGuid().ToString());
+            var zipPath1 = Path.Combine("Tests/Resources", Guid.NewGuid().ToString());
             IOHelper.DeleteFolder(zipPath1);
             Directory.CreateDirectory(zipPath1);
 
@@ -59,8 +58,8 @@ namespace DataCollectionTest.Tests
             Policy.Instance.Info.ObfuscationTypes.Add(ObfuscationTypes.MN);
             Policy.Instance.Info.ObfuscationTypes.Add(ObfuscationTypes.DN);
 
-            string testsDirPath = @"Tests\Resources";
-            string eventDBFilePath = @"Tests\Resources\4b0a04cd-b2c8-466d-9503-9687c4a1059c\event.db";
+            string testsDirPath = @"Tests/Resources";
+            string eventDBFilePath = @"Tests/Resources/4b0a04cd-b2c8-466d-9503-9687c4a1059c/event.db";
 
             var zipPath2 = Path.Combine(testsDirPath, Guid.NewGuid().ToString());
             IOHelper.DeleteFolder(zipPath2);
@@ -90,8 +89,8 @@ namespace DataCollectionTest.Tests
             forensicsReport.IncludedFilesByReputation.Add(Reputation.Malicious);
             forensicsReport.IncludedFilesByReputation.Add(Reputation.Suspicious);
 
-            string testsDirPath = @"Tests\Resources";
-            string eventDBFilePath = @"Tests\Resources\4b0a04cd-b2c8-466d-9503-9687c4a1059c\event.db";
+            string testsDirPath = @"Tests/Resources";
+            string eventDBFilePath = @"Tests/Resources/4b0a04cd-b2c8-466d-9503-9687c4a1059c/event.db";
 
             var zipPath3 = Path.Combine(testsDirPath, Guid.NewGuid().ToString());
             IOHelper.DeleteFolder(zipPath3);

@@ -150,7 +150,7 @@ namespace DataCollection.Entities.DataCollectionTypes
             {
                 // The quarantine MD5 is stored as raw bytes, so it is Base64 encoded to serve as
                 // the dedupe key.
-                AddFileTofilesFromRemediationDir(f.ArchivePath, Convert.ToBase64String(f.MD5));
+                AddFileTofilesFromRemediationDir(f.ArchivePath, Convert.ToBase64String(f.MD5.ToArray()));
             }
             else
             {

@@ -18,7 +18,7 @@ namespace DataCollection.Entities.Interfaces
 {
     public abstract class TaskBase
     {
-        private const string EndpointRootFolder = @"C:\ProgramData\WeldeVel\Endpoint Security\TPCommon\DataCollection";
+        private static readonly string EndpointRootFolder = Constants.DataCollectionDir;
 
         private static Type _source = typeof(TaskBase);
         protected AutoResetEvent Event = new AutoResetEvent(false);
@@ -236,7 +236,7 @@ namespace DataCollection.Entities.Interfaces
 
             requestInfo.MachineName = machineName;
 
-            string environment = RegistrysHelper.ReadSoftwareRegistryKeyValue(@"WeldeVel\EFR", "EFRInstallMode");
+            string environment = RegistrysHelper.ReadSoftwareRegistryKeyValue(Constants.EFRRegKey, "EFRInstallMode");
                 
             if (environment == null)
             {
@@ -260,7 +260,7 @@ namespace DataCollection.Entities.Interfaces
 
             requestInfo.Environment = environment;
 
-            requestInfo.CK = RegistrysHelper.ReadSoftwareRegistryKeyValue(@"WeldeVel\Endpoint Security\TPCommon", "CK");
+            requestInfo.CK = RegistrysHelper.ReadSoftwareRegistryKeyValue(Constants.CKRegistryPath, "CK");
             
             XmlHelper.WriteServerList(taskDir, requestInfo);
 

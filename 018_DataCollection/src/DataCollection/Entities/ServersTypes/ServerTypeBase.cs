@@ -44,7 +44,7 @@ namespace DataCollection.Entities.ServersTypes
                 this.Credentials = new NetworkCredential(UserName, Password);
                 this.Headers.Add("user-agent", UserAgent);
                 this.Proxy = _proxy == null ? null : new WebProxy(_proxy);
-                if (ContentType != CONTENT_TYPE.Notset)
+                if (ContentType != CONTENT_TYPE.None)
                 {
                     this.Headers.Add("Content-Type", EnumsHelper.FromContentTypeEnumToStr(ContentType));
                 }
@@ -68,8 +68,7 @@ namespace DataCollection.Entities.ServersTypes
             if (!string.IsNullOrEmpty(CartificatePath))
             {
                 string certToString = EmbeddedResourceHelper.GetResourceString(_assemblyPath, CartificatePath);
-                var cert = new X509Certificate();
-                cert.Import(Encoding.ASCII.GetBytes(certToString));
+                var cert = new X509Certificate(Encoding.ASCII.GetBytes(certToString));
 
                 request.ClientCertificates.Add(new X509Certificate(cert));
 

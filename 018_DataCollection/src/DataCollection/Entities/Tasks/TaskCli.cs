@@ -12,9 +12,9 @@ namespace DataCollection.Entities.Tasks
 {
     public class TaskCli : TaskBase
     {
-        private const string Antex64DumpSource = @"C:\Windows\Temp\Antex\Dumps";
+        private static readonly string Antex64DumpSource = Constants.AntexDumpDir;
         private const string Antex64DumpFilesPattern = @".+\.dmp";
-        private const string ForensicsReportRootFolder = @"C:\programData\WeldeVel\DBStore\Events";
+        private static readonly string ForensicsReportRootFolder = Constants.EfrEventsDir;
         private const string ForensicsReportFileName = "event.db";
 
         private static Type _source = typeof(TaskCli);

@@ -13,7 +13,7 @@ namespace DataCollection.Entities.Tasks
 {
     public class TaskOnEvent : TaskBase
     {
-        private const string Antex64DumpSource = @"C:\Windows\Temp\Antex\Dumps";
+        private static readonly string Antex64DumpSource = Constants.AntexDumpDir;
 
         private static Type _source = typeof(TaskOnEvent);
         private FileWatcher _fw;
@@ -65,7 +65,7 @@ namespace DataCollection.Entities.Tasks
             switch (eType)
             {
                 case EventType.EFRreportGeneration:
-                    RegistarToEvent("event.db", @"C:\programData\WeldeVel\DBStore\Events", eType);
+                    RegistarToEvent("event.db", Constants.EfrEventsDir, eType);
                     break;
                 case EventType.AntexDumpGeneration:
                     Directory.CreateDirectory(Antex64DumpSource);

@@ -11,7 +11,7 @@ namespace DataCollection.Tests.Helper
         {
             //Arrange
             //Act
-            var mfJson = JsonsHelper.DeserializeForensicsRemediation(@"Tests\Resources\mf_json.js");
+            var mfJson = JsonsHelper.DeserializeForensicsRemediation(@"Tests/Resources/mf_json.js");
 
             //Assert
             Assert.AreEqual(6, mfJson.remediationFiles.Count);
@@ -29,7 +29,7 @@ namespace DataCollection.Tests.Helper
         {
             //Arrange
             //Act
-            var overviewJson = JsonsHelper.DeserializeForensicsOverview(@"Tests\Resources\malmeta_json.js");
+            var overviewJson = JsonsHelper.DeserializeForensicsOverview(@"Tests/Resources/malmeta_json.js");
 
             //Assert
             Assert.AreEqual(@"sample.example", overviewJson.domain_name);
@@ -44,7 +44,7 @@ namespace DataCollection.Tests.Helper
         {
             //Arrange
             //Act
-            var dcJson = JsonsHelper.DeserializeDataCollection(@"Tests\Resources\dc.js");
+            var dcJson = JsonsHelper.DeserializeDataCollection(@"Tests/Resources/dc.js");
 
             //Assert
             Assert.AreEqual(@"asdf", dcJson.protection_name);

@@ -1,0 +1,1 @@
+{"protection_name": "asdf"}
