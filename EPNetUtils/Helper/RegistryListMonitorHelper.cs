@@ -10,13 +10,14 @@ namespace EPNetUtils.Helper
 {
     /// <summary>
     /// Watches a list of registry keys and raises RegChanged when a value or subkey of one of them
-    /// changes. Mono's registry gives no change notice, so each key is compared with its last
-    /// state every half second; a key that can no longer be read raises Error.
+    /// changes, or the key goes. Mono's registry gives no change notice, so each key is read again
+    /// by its name every half second and compared with its last state (Mono's handles to a key
+    /// stop working once any handle to it is closed); a key that cannot be read raises Error.
     /// </summary>
     public class RegistryListMonitorHelper
     {
         private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
-        private readonly Dictionary<RegistryKey, string> _keys = new Dictionary<RegistryKey, string>();
+        private readonly Dictionary<string, string> _keys = new Dictionary<string, string>();
         private Timer _timer;
 
         public event EventHandler RegChanged;
@@ -27,7 +28,7 @@ namespace EPNetUtils.Helper
             if (key == null)
                 return;
             lock (_keys)
-                _keys[key] = State(key);
+                _keys[key.Name] = State(key.Name);
         }
 
         public void ClearRegistries()
@@ -40,7 +41,7 @@ namespace EPNetUtils.Helper
         {
             lock (_keys)
             {
-                foreach (RegistryKey key in _keys.Keys.ToList())
+                foreach (string key in _keys.Keys.ToList())
                     _keys[key] = State(key);
                 if (_timer == null)
                     _timer = new Timer(Poll, null, PollInterval, PollInterval);
@@ -64,7 +65,7 @@ namespace EPNetUtils.Helper
             {
                 if (_timer == null)
                     return;
-                foreach (RegistryKey key in _keys.Keys.ToList())
+                foreach (string key in _keys.Keys.ToList())
                 {
                     try
                     {
@@ -82,8 +83,13 @@ namespace EPNetUtils.Helper
                 RegChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        private static string State(RegistryKey key)
+        private static string State(string keyName)
         {
+            string[] path = keyName.Split(new[] { '\\' }, 2);
+            RegistryKey root = new[] { Registry.ClassesRoot, Registry.CurrentUser, Registry.LocalMachine, Registry.Users, Registry.CurrentConfig, Registry.PerformanceData }.First(r => r.Name == path[0]);
+            RegistryKey key = path.Length == 1 ? root : root.OpenSubKey(path[1]);
+            if (key == null)
+                return null;
             var state = new StringBuilder();
             foreach (string name in key.GetValueNames().OrderBy(n => n))
             {

@@ -41,7 +41,7 @@ namespace Telemetry
         }
 
         public void PostTelemetry(Enum type, string str1, string str2, string str3, string str4, string str5, string str6, string str7,
-            int int1, int int2, int int3, int int4, int int5, int int6, int int7, int int8, int int9, string metaData)
+            int int1, int int2, int int3, int int4, int int5, int int6, int int7, int int8, int int9, string metaData = "")
         {
             Write(type, new { str1, str2, str3, str4, str5, str6, str7, int1, int2, int3, int4, int5, int6, int7, int8, int9, metaData });
         }

@@ -90,7 +90,7 @@ namespace NGAV.Const
         public static readonly double FeaturesDefaultValue = 0;
 
         // Logger
-        public static readonly string EndpointLogsDirectory = @"WeldeVel\Logs";
+        public static readonly string EndpointLogsDirectory = Path.Combine("WeldeVel", "Logs");
 
         public static readonly string EfrLogName = "EFRService.log";
 
@@ -175,17 +175,17 @@ namespace NGAV.Const
 
         public static readonly string OptimusAutomationSettingsXmlPath = System.IO.Path.Combine(@"C:\BehavioralGuardAutomation", "OptimusAutomationSettings.xml");
 
-        public static readonly string DumpDir = Path.Combine(ProgramData, @"WeldeVel\Endpoint Security\EFR");
+        public static readonly string DumpDir = Path.Combine(ProgramData, "WeldeVel", "Endpoint Security", "EFR");
 
-        public static readonly string NgavProgramData = Path.Combine(ProgramData, @"WeldeVel\Endpoint Security\NGAV");
+        public static readonly string NgavProgramData = Path.Combine(ProgramData, "WeldeVel", "Endpoint Security", "NGAV");
 
-        public static readonly string SenTreeRulesDirectory = @"sentree\protections";
+        public static readonly string SenTreeRulesDirectory = Path.Combine("sentree", "protections");
 
         public static readonly string SenTreeIndicatorsDirectory = @"indicators";
 
-        public static readonly string YaraDirectory = @"shared\protections";
+        public static readonly string YaraDirectory = Path.Combine("shared", "protections");
 
-        public static readonly string ForensicsEventDirectory = Path.Combine(Constants.ProgramData, @"WeldeVel\DBStore\Events");
+        public static readonly string ForensicsEventDirectory = Path.Combine(Constants.ProgramData, "WeldeVel", "DBStore", "Events");
         
         // Zip File Paths
 

@@ -8,5 +8,6 @@ namespace NGAV.Const
         Unknown = 0,
         DummyPotFilesModified = 0x20,
         MBRDetection = 0x40,
+        FsScan = 0x80,
     }
 }

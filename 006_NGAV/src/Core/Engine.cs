@@ -27,9 +27,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using NGAV.Reputation;
+using NGAV.ML;
 using EPNetTelemetry = Telemetry.EPTelemetry;
 using Telemetry.Core.Tasks;
-using ReputationProvider.Entities;
 
 namespace NGAV.Core
 {
@@ -203,6 +203,10 @@ namespace NGAV.Core
             ParserManager.Instance.Compile();
 
             SuspiciousEvents.Instance.Initialize();
+            if (Policy.Instance.MachineLearningValidation)
+            {
+                MLMatrix.Instance.Start();
+            }
             if (IsDynamicInitializionStarted)
             {
                 // Engine already started

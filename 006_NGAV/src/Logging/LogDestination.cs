@@ -9,6 +9,7 @@ namespace NGAV.Logging
     public enum LogDestination : int
     {
         None                 = 0,
+        Null                 = None,
         LocalFile            = 1 << 0,
         Console              = 1 << 1
     }

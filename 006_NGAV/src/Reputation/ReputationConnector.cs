@@ -8,7 +8,6 @@ using NGAV.FeedManager;
 using NGAV.Core.DataAggregation;
 using NGAV.Core.DataAggregation.Records;
 using System.Collections.Generic;
-using ReputationProvider.Entities.Core;
 using ReputationProvider.Entities.TC.Enum;
 using FR.Entities.DTOs;
 using NGAV.Engine.DataAggregation.Process;

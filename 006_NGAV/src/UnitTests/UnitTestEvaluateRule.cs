@@ -1,20 +1,12 @@
 using System.Security.Principal;
-using EfrUnitTests;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using NGAV.Core.DataAggregation.Indicators;
 using NGAV.Core.Reporting;
 using NGAV.Core.Signatures;
-using NGAV.DiskDbCache.Helpers;
-using NGAV.Engine.CPack;
 using NGAV.Engine.DataAggregation.Process;
 using NGAV.Core.DataAggregation.Records;
 using NGAV.Engine.DataAggregation.Tree;
-using NGAV.Engine.FileScanning;
-using NGAV.Engine.QueueServices;
-using NGAV.Engine.Signatures;
-using NGAV.Engine.Watchdog;
 using NGAV.Helpers;
-using NGAV.Service.CPackTelemetry;
 using NGAV.Const;
 using NGAV.Logging;
 

@@ -5,8 +5,6 @@ using NGAV.Core.DataAggregation.Records;
 using NGAV.Core.Reporting;
 using NGAV.Core.Signatures;
 using NGAV.Engine.DataAggregation.Tree;
-using NGAV.FRService.Serializer;
-using ReputationProvider.Entities;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,8 +8,6 @@ using System.Threading;
 using NGAV.Engine.DataAggregation.Tree;
 using NGAV.Engine.DataAggregation;
 using NGAV.Core.DataAggregation.Records;
-using NGAV.Engine.DataCollection.Events;
-using NGAV.Client.Diagnostics;
 using NGAV.Core.Signatures;
 using System.IO;
 using NGAV.Const;

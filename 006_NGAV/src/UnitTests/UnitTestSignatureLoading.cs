@@ -138,7 +138,7 @@ namespace NGAV.UnitTests
             // the current directory.
             string LocalPolicyString = File.ReadAllText(Path.Combine(Constants.CurrentDirectory, Constants.NgavPolicy));
             string ServerPolicyString = File.ReadAllText(Path.Combine(Constants.CurrentDirectory, Constants.NgavPolicyFromServer));
-            Engine.Instance.ApplyPolicy(ServerPolicyString, LocalPolicyString);
+            Core.Engine.Instance.ApplyPolicy(ServerPolicyString, LocalPolicyString);
         }
 
         private string[] GetSentreeRuleFilesToLoad()

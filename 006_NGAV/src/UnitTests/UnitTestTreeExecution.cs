@@ -10,19 +10,11 @@ using NGAV.Engine.DataAggregation.Process;
 using NGAV.Core.DataAggregation.Records;
 using NGAV.Engine.DataAggregation.Tree;
 using NGAV.Helpers;
-using NGAV.Engine.Blocking;
-using NGAV.Engine.Communication;
-using NGAV.Engine.CPack;
-using NGAV.Engine.FileScanning;
-using NGAV.Engine.QueueServices;
 using NGAV.Core.DataAggregation.Indicators;
 using NGAV.Core.Signatures.Parser;
 using NGAV.Logging;
-using NGAV.Logging.Entities;
-using ReputationProvider.Entities;
 using NGAV.UnitTests;
 using NGAV.Const;
-using NGAV.Engine.RepProvider;
 
 namespace NGAV.UnitTests
 {

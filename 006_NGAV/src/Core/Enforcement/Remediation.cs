@@ -136,12 +136,12 @@ namespace NGAV.Core.Enforcement
                 RequestId ID: {1}
                 Status: {2}
                 IncidentId: {3}
-                Value: {4}",
+                ErrorMessage: {4}",
                 requestInfo.QuarantineId,
                 requestInfo.RequestId,
                 requestInfo.Status,
                 requestInfo.IncidentId,
-                requestInfo.Value);
+                requestInfo.ErrorMessage);
         }
 
         public RemediationCallback GetRemediationCallback()

@@ -412,7 +412,7 @@ namespace NGAV.Core.Signatures
         /// its type, only process records pass. That keeps process records flowing so the process
         /// tree stays complete.
         /// </summary>
-        public bool MatchIndicators(Engine.DataAggregation.Records.RecordBase rec)
+        public bool MatchIndicators(global::NGAV.Engine.DataAggregation.Records.RecordBase rec)
         {
             try
             {
@@ -446,7 +446,7 @@ namespace NGAV.Core.Signatures
             catch (InvalidOperationException ex)
             {
                 // Uptime is measured from this process's start time.
-                string data = $"Failed to match indicator. EFR is on for: {DateTime.Now.Subtract(Process.GetCurrentProcess().StartTime)}";
+                string data = $"Failed to match indicator. EFR is on for: {DateTime.Now.Subtract(System.Diagnostics.Process.GetCurrentProcess().StartTime)}";
                 ReporteringTelemetry.ReportException(_source, ex, TelemetryStability.Exception, data);
             }
             catch (ArgumentException ex)
@@ -470,7 +470,7 @@ namespace NGAV.Core.Signatures
         /// Adds each indicator of the record's type whose lower-cased ID equals triggerType.
         /// triggerType is compared as given, so it must already be lower case.
         /// </summary>
-        public bool MatchExternalInfo(Engine.DataAggregation.Records.RecordBase rec,string triggerType)
+        public bool MatchExternalInfo(global::NGAV.Engine.DataAggregation.Records.RecordBase rec,string triggerType)
         {
             List<Indicator> indicators;
             if (!Indicators.TryGetValue(rec.RecordType, out indicators))
@@ -508,7 +508,7 @@ namespace NGAV.Core.Signatures
                     continue;
                 }
 
-                recReg.AddIndicator(currentIndicator.ID);
+                recReg.AddIndicator(currentIndicator);
             }
 
             return recReg.ContainMatchedIndicators();
@@ -551,7 +551,7 @@ namespace NGAV.Core.Signatures
                     continue;
                 }
 
-                recNet.AddIndicator(currentIndicator.ID);
+                recNet.AddIndicator(currentIndicator);
             }
 
             return recNet.ContainMatchedIndicators();
@@ -596,7 +596,7 @@ namespace NGAV.Core.Signatures
                     continue;
                 }
 
-                recPs.AddIndicator(currentIndicator.ID);
+                recPs.AddIndicator(currentIndicator);
             }
 
             // Always true. Process records are passed on even without a matched indicator.
@@ -694,7 +694,7 @@ namespace NGAV.Core.Signatures
                     continue;
                 }
 
-                recFile.AddIndicator(currentIndicator.ID);
+                recFile.AddIndicator(currentIndicator);
             }
 
             return recFile.ContainMatchedIndicators();
@@ -717,7 +717,7 @@ namespace NGAV.Core.Signatures
                     continue;
                 }
 
-                recScript.AddIndicator(currentIndicator.ID);
+                recScript.AddIndicator(currentIndicator);
             }
 
             return recScript.ContainMatchedIndicators();
@@ -727,7 +727,7 @@ namespace NGAV.Core.Signatures
         /// A field with no patterns always matches, so unset attributes do not filter. A field with
         /// patterns never matches a null or empty value.
         /// </summary>
-        private bool MatchIndicator(string indicatorID, ParserBaseIndicatorAttribute indicator, string recStr, Count count, Engine.DataAggregation.Records.RecordBase rec)
+        private bool MatchIndicator(string indicatorID, ParserBaseIndicatorAttribute indicator, string recStr, Count count, global::NGAV.Engine.DataAggregation.Records.RecordBase rec)
         {
             if (indicator.RegexPattens.Count == 0)
             {
@@ -746,7 +746,7 @@ namespace NGAV.Core.Signatures
         /// Any one pattern is enough. The count is updated only for the first pattern that matches,
         /// and only when the count is in use.
         /// </summary>
-        private bool MatchRegex(string indicatorID, ParserBaseIndicatorAttribute indicatorFromConfig, string salRecStr, Count count, Engine.DataAggregation.Records.RecordBase rec)
+        private bool MatchRegex(string indicatorID, ParserBaseIndicatorAttribute indicatorFromConfig, string salRecStr, Count count, global::NGAV.Engine.DataAggregation.Records.RecordBase rec)
         {
             foreach (Regex regexPattern in indicatorFromConfig.RegexPattens)
             {

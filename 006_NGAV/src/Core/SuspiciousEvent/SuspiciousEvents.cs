@@ -75,7 +75,7 @@ namespace NGAV.Core.SuspiciousEvent
             // GetExtension returns the extension with its leading dot, so Remove(0, 1) strips it;
             // "a.PDF" gives "PDF", and the comparisons below are case-sensitive.
             var ext = Path.GetExtension(filePath).Remove(0, 1);
-            var magicType = magicFileType.FromStringToFileMagicType();
+            var magicType = HelperEnum.FromStringToFileMagicType(magicFileType);
             switch (magicType)
             {
                 case FileMagicType.Executable:

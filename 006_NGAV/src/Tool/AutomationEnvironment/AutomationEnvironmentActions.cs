@@ -3,11 +3,7 @@ using System.IO;
 using NGAV.Const;
 using EPNetUtils.Helper;
 using NGAV.Logging;
-using EPNetUtils.Helper;
 using System.Xml.Serialization;
-using NGAV.Const;
-using NGAV.Logging;
-using System;
 
 namespace NGAV.Tool.AutomationEnvironment
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using EPNetTelemetry.Base;
 using NGAV.Core.DataAggregation.Indicators;
 using NGAV.Engine.DataAggregation.Process;
-using NGAV.Engine.Rule;
 using NGAV.Helpers;
 using NGAV.Logging;
 using NGAV.ML;

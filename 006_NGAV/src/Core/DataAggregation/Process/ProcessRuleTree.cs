@@ -6,8 +6,6 @@ using System.Data;
 using System.Linq;
 using NGAV.Const;
 using NGAV.Core.DataAggregation.Indicators;
-using NGAV.Core.Signatures.Evaluator;
-using NGAV.Engine.Rule;
 using NGAV.Logging;
 #endregion
 

@@ -74,6 +74,10 @@ namespace NGAV.Core.Signatures.Parser
         /// The setter lower-cases its value and throws on null. A rule file that gives an explicit
         /// null uid fails here.
         /// </summary>
+        private string _uid;
+        private string _name;
+        private string _description;
+
         public string uid
         {
             get

@@ -3,8 +3,6 @@ using System.Linq;
 using NGAV.Core.Signatures;
 using NGAV.Core.DataAggregation.Process;
 using NGAV.Core.Signatures.Parser;
-using NGAV.Core.Signatures.Rules;
-using NGAV.Engine.Watchdog;
 using Newtonsoft.Json;
 
 

@@ -1,11 +1,8 @@
-using EfrUnitTests;
 using NGAV.Core.DataAggregation.Indicators;
 using NGAV.Core.DataAggregation.Process;
 using NGAV.Core.Signatures;
 using NGAV.Engine.DataAggregation.Records;
 using NGAV.Engine.DataAggregation.Tree;
-using NGAV.Engine.FileScanning;
-using NGAV.Engine.QueueServices;
 using NGAV.Helpers;
 using NGAV.Logging;
 using System;

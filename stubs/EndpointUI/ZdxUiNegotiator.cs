@@ -1,0 +1,56 @@
+// Stand-in for EPNetUtils.EndpointUI.ZdxUiNegotiator, through which a part talks to the endpoint's
+// tray UI program (absent here): each call becomes one line (time, client, function, JSON of the
+// payload) in the file named by appSettings "EndpointUI.LogFile", by default endpointui.log beside
+// the program.
+using System;
+using System.Configuration;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace EPNetUtils.EndpointUI
+{
+    public class ZdxUiNegotiator
+    {
+        public enum NegotiationResult { Success, Failure }
+
+        public enum OperationResult { SyncSuccess, AsyncSuccess, Failure }
+
+        private static readonly object _lock = new object();
+        private string _client;
+
+        public static string LogFile
+        {
+            get
+            {
+                return ConfigurationManager.AppSettings["EndpointUI.LogFile"]
+                    ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "endpointui.log");
+            }
+        }
+
+        public NegotiationResult InitializeNegotiation(string client)
+        {
+            _client = client;
+            Write("InitializeNegotiation", null);
+            return NegotiationResult.Success;
+        }
+
+        public OperationResult PerformZdxCall(string function, object payload, bool async)
+        {
+            if (_client == null)
+            {
+                return OperationResult.Failure;
+            }
+            Write(function, payload);
+            return async ? OperationResult.AsyncSuccess : OperationResult.SyncSuccess;
+        }
+
+        private void Write(string function, object payload)
+        {
+            string line = string.Format("{0:o}\t{1}\t{2}\t{3}", DateTime.UtcNow, _client, function, JsonConvert.SerializeObject(payload));
+            lock (_lock)
+            {
+                File.AppendAllText(LogFile, line + Environment.NewLine);
+            }
+        }
+    }
+}
