@@ -14,16 +14,18 @@ using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.DataAggregation;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
-using WeldeVel.ThreatEmulation.Infrastructure.Environment;
 using System.Globalization;
 using Microsoft.Win32;
 using WeldeVel.ThreatEmulation.ExtensionsConnector.Entities;
 using System.Diagnostics;
 using System.Collections.Generic;
 using FileInfo = WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
+using File;
 
 namespace WeldeVel.ThreatEmulation.ExtensionsConnector
 {
+    using TelemetryTypes = WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
+
     public class ExtensionsConnector
     {
         public WeldeVel.ThreatEmulation.ExtensionsConnector.Entities.ExtensionDeploymentMonitoring isChromeAlive;
@@ -32,7 +34,7 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
         private ScheduledTask forceBypassProxyTask = null;
 
         private const string logonUserNameNotFoundStr = "__user_not_found";
-        private Type _source = typeof(ExtensionsConnector);
+        private System.Type _source = typeof(ExtensionsConnector);
         private HttpListener listener = null;
         private Infrastructure.IEngine.IEngine engine = null;
         private bool isInitialized = false;

@@ -13,7 +13,7 @@ using WeldeVel.ThreatEmulation.EventLogManagerExceptions;
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.Globals;
-using WeldeVel.ThreatEmulation.Infrastructure.Globals.Enumerations;
+using static WeldeVel.ThreatEmulation.Infrastructure.Globals.Enumerations;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc.EventManager;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc.Settings;
@@ -30,9 +30,12 @@ using Telemetry.Core.Tasks;
 
 namespace WeldeVel.ThreatEmulation.TEAntexConnector
 {
+    using File = System.IO.File;
+    using TelemetryTypes = WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
+
     public class TEAntexConnector
     {
-        readonly Type _source = typeof(TEAntexConnector);
+        readonly System.Type _source = typeof(TEAntexConnector);
         public event EventHandler<DetectionNotificationEventArgs> AntexTrigger;
         private ExternalFunctions.AntexNotificationCallback antexCallback = null;
         private ExternalFunctions.AntexTelemtryCallback antexTelemetryCallback = null;
@@ -494,18 +497,18 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector
             }
 
            
-            // GENERAL_FAILURE and NONE are engine errors, not detections, so they go to telemetry
+            // Internal errors and unknown types are engine errors, not detections, so they go to telemetry
             // and are not raised as AntexTrigger.
-            if ((args.Detection == AntexAttackType.GENERAL_FAILURE) ||
-                (args.Detection == AntexAttackType.NONE))
+            if ((args.Detection == AntexAttackType.ANTEX_AK_INTERNAL_ERROR) ||
+                (args.Detection == AntexAttackType.ANTEX_AK_UNKNOWN))
             {
                 ReportAntexCoreResponse(MethodBase.GetCurrentMethod().Name, "Antex internal error", "Code: " + args.Code.ToString() + "args.ProcessPath: " + args.ProcessPath);
                 CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Antex internal error, err code: 0x{0:X}", args.Code);
             }
 
-            else if (args.Detection == AntexAttackType.UNHANDLED_EXCEPTION)
+            else if (args.Detection == AntexAttackType.ANTEX_AK_UNHANDLED_EXCEPTION)
             {
-                DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryInformation.CANARY_DLL_TRAP, "", "", string.Empty, args.ProcessPath, "TriggerType::Antex", args.Response.ToString(), args.Details);
+                DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryInformation.AntiExploitUnhandledException, "", "", string.Empty, args.ProcessPath, "TriggerType::Antex", args.Response.ToString(), args.Details);
                 CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Antex UNHANDLED_EXCEPTION, dmp path: {0}", args.DumpPath);
             }
             else
@@ -658,12 +661,12 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector
         
         private void ReportAntexConnectorException(string execption, string description = "")
         {
-            DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryStability.ANTEX_CONNECTOR_EXCEPTION, "", "", "", "Exception: " + execption, "description " + description);
+            DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryStability.AntexConnectorException, "", "", "", "Exception: " + execption, "description " + description);
         }
 
         private void ReportAntexCoreResponse(string functionName, string execption, string description = "")
         {
-            DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryInformation.ANTEX_CORE_RESPONSE, "", "", "Function name: " + functionName, "Error code " + execption, "Description: " + description);
+            DataAggregator.Instance.PostTelemetry(TelemetryTypes.TelemetryInformation.UnexpectedAntexCoreResponse, "", "", "Function name: " + functionName, "Error code " + execption, "Description: " + description);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector.Entities
             firefox = 2,
         }
 
-        static readonly Type _source;
+        static readonly System.Type _source;
         static System.Timers.Timer aTimer;
 
         /// <summary>

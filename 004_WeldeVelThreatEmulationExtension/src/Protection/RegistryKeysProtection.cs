@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using WeldeVel.ThreatEmulation.ExtensionsConnector.Entities;
 using WeldeVel.ThreatEmulation.Infrastructure.DataAggregation;
-using WeldeVel.ThreatEmulation.Infrastructure.Globals.Enumerations;
+using static WeldeVel.ThreatEmulation.Infrastructure.Globals.Enumerations;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
@@ -54,7 +54,7 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector.Protection
     public class RegistryKeysProtection
     {
         private Thread _threadRestore;
-        private readonly Type _source = typeof(RegistryKeysProtection);
+        private readonly System.Type _source = typeof(RegistryKeysProtection);
 
         private readonly RegistryListMonitorHelper monitorHelper = new RegistryListMonitorHelper();
         private readonly Dictionary<string, RegistryKeyDetails> keys = new Dictionary<string, RegistryKeyDetails>();
@@ -69,9 +69,9 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector.Protection
             monitorHelper.RegChanged += watcher_RegChanged;
             monitorHelper.Error += regMonitor_Error;
 
-            // The restore thread is a foreground thread with an endless loop, so it keeps the
-            // process alive until it ends.
-            _threadRestore = new Thread(new ThreadStart(Restore));
+            // The restore thread loops for the life of the process; as a background thread it
+            // lets the process end.
+            _threadRestore = new Thread(new ThreadStart(Restore)) { IsBackground = true };
             _threadRestore.Start();
         }
 

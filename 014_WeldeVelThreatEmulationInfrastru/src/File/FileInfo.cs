@@ -305,7 +305,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             Quarantine,
             Prevented,
             NotTreated,
-            Detected
+            Detected,
+            HandledByExtension,
+            DetectFile,
+            BlockFile
         }
 
         [DataContract]

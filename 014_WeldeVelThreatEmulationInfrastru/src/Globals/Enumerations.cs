@@ -17,7 +17,14 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Globals
             HKEY_CURRENT_USER,          // Default key name  
             HKEY_LOCAL_MACHINE,         // Default key name  
             HKEY_PERFORMANCE_DATA,     // Default key name  
-            HKEY_USERS                  // Default key name  
+            HKEY_USERS,                 // Default key name  
+
+            ClassesRoot = HKEY_CLASSES_ROOT,
+            CurrentConfig = HKEY_CURRENT_CONFIG,
+            CurrentUser = HKEY_CURRENT_USER,
+            LocalMachine = HKEY_LOCAL_MACHINE,
+            PerformanceData = HKEY_PERFORMANCE_DATA,
+            Users = HKEY_USERS
         }
 
         public enum AntexAttackType

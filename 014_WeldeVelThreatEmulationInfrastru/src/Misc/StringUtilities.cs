@@ -24,7 +24,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
             }
         }
 
-        public static T DeserializeJson<T>(string json)
+        public static T DeserializeJson<T>(this string json)
         {
             return JsonConvert.DeserializeObject<T>(json);
         }

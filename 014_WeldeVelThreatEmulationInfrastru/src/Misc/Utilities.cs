@@ -105,7 +105,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static readonly string SrcName = "TESvc";
 
-        public static readonly string AntexFolder = @"C:\programData\WeldeVel\Endpoint Security\Antex";
+        public static readonly string AntexFolder = Environment.ExpandEnvironmentVariables(@"%ProgramData%/WeldeVel/Endpoint Security/Antex");
         public static readonly string ForensicsEventFolder = @"C:\programData\WeldeVel\DBStore\Events";
 
         public static readonly string Chrome = @"chrome";

@@ -19,6 +19,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes
         NotFoundWhilePending = 19002,
         UnexpectedCloudResponse = 19003,
         AntexConnectorException = 19004,
+        ExtensionConnectorException = 19005,
+        FailedToSetRegistry = 19006,
         LastSavedNumber = 19999
     }
 
@@ -68,6 +70,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes
         /// already uses those numbers.
         /// </summary>
         AntiExploitDetection = 119025,
+        ANTEX_WEEKLY_TELEMETRY = 119026,
+        ExtensionPingEventRate = 119027,
+        FirefoxDisableProfileUpdate = 119028,
+        KillBrowserProcess = 119029,
         AntiExploitUnhandledException = 119030,
 
         TeLicenseChangeInformation = 119038,

@@ -20,7 +20,7 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector.AppScanner
     /// </summary>
     public class AppScannerManager
     {
-        private Type _source = typeof(AppScannerManager);
+        private System.Type _source = typeof(AppScannerManager);
         /// <summary>
         /// Entries whose sbaVersionMin is above this value are skipped during the registry scan, so
         /// they never mark an app or add-in as present.

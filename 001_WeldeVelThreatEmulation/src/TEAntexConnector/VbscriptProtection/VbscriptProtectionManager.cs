@@ -8,13 +8,15 @@ using System.IO;
 
 namespace WeldeVel.ThreatEmulation.TEAntexConnector.VbscriptProtection
 {
+    using File = System.IO.File;
+
     /// <summary>
     /// Injects the hook definitions read from VbscriptProtection.xml into anti-exploit policies for
     /// iexplore.exe, either from the server or from local policy files.
     /// </summary>
     public class VbscriptProtectionManager
     {
-        private Type _source = typeof(VbscriptProtectionManager);
+        private System.Type _source = typeof(VbscriptProtectionManager);
         private bool _isInitAntex;
         private bool _isInitTE;
         private string _vbscriptProtectionData;
@@ -163,7 +165,7 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector.VbscriptProtection
                             continue;
                         }
 
-                        protection.Hook = _protection.Hook;
+                        protection.Hooks = _protection.Hooks;
                     }
                 }
             }

@@ -49,6 +49,32 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud.Json.Response
         public string summary_report;
     }
 
+    /// <summary>
+    /// What threat extraction made of a file: the method, the cleaned file and its details.
+    /// </summary>
+    public class Tex
+    {
+        public string extract_result;
+        public string method;
+        public string output_file_name;
+        public ExtractionData extraction_data;
+    }
+
+    public class ExtractionData
+    {
+        public string input_extension;
+        public string input_real_extension;
+        public string message;
+        public string orig_file_url;
+        public string output_file_name;
+        public string protection_name;
+        public string protection_type;
+        public string protocol_version;
+        public string risk;
+        public string scrub_activity;
+        public string scrub_method;
+    }
+
     public class MalwareInfo
     {
         public int confidence;

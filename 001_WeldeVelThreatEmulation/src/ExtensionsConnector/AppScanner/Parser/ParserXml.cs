@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 
 namespace WeldeVel.ThreatEmulation.ExtensionsConnector.AppScanner.Parser
 {
+    using File = System.IO.File;
+
     public class ParserXml
     {
         public static string Serialize<T>(T obj)

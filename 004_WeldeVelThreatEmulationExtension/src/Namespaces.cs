@@ -1,0 +1,2 @@
+// Namespaces that the files import and that hold no type of their own.
+namespace EPNetUtils.Helper.Misc { }
