@@ -2,7 +2,6 @@ using System;
 using WeldeVel.ThreatEmulation.ExtensionsConnector;
 using WeldeVel.ThreatEmulation.Service.Engine;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
-using WeldeVel.ThreatEmulation.Service.Swat;
 using System.ServiceProcess;
 using System.Management;
 using WeldeVel.ThreatEmulation.Service.Misc;
@@ -23,7 +22,11 @@ namespace WeldeVel.ThreatEmulation.Service
 
         public EntryPoint()
         {
-            this.CanStop = false;
+            // Stopping is allowed only where AllowProcessStopService is TRUE (custom command 157).
+            // mono-service has no custom commands, only SIGTERM, which it passes on as a stop
+            // when CanStop is set; so under Mono the same rule sets CanStop.
+            this.CanStop = Type.GetType("Mono.Runtime") != null &&
+                (String)Utilities.ReadSoftwareRegistryKeyValue(Utilities.EPRegKey, "AllowProcessStopService") == "TRUE";
             this.CanShutdown = true;
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using EPNetDAF;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
+using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
 using static WeldeVel.ThreatEmulation.Infrastructure.Configuration.SettingsProvider;
 using FileInfo = WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;

@@ -21,6 +21,13 @@ namespace EPNetUtils.Core
         LOG_WARNNING = Warning,
         ERROR = Error,
         LOG_ERROR = Error,
-        LOG_CRITICAL = Critical
+        LOG_CRITICAL = Critical,
+        DBG = Debug,
+        Flow = Debug,
+        Verbose = Debug,
+        INF = Info,
+        WRN = Warning,
+        ERR = Error,
+        Emergency = Critical
     }
 }

@@ -39,7 +39,7 @@ namespace EPNetDAF
         public string PolicyXml { get; set; }
     }
 
-    public sealed class DAFBridge
+    public sealed partial class DAFBridge
     {
         private readonly string _folder;
         private FileSystemWatcher _watcher;

@@ -4,6 +4,7 @@ namespace EPNetDAF
     public enum LogConvertorSeverity
     {
         Low,
+        LCS_LOW = Low,
         Medium,
         High,
         Critical

@@ -13,7 +13,7 @@ namespace EPNetUtils.EndpointUI
     {
         public enum NegotiationResult { Success, Failure }
 
-        public enum OperationResult { SyncSuccess, AsyncSuccess, Failure }
+        public enum OperationResult { SyncSuccess, AsyncSuccess, Failure, Success = SyncSuccess }
 
         private static readonly object _lock = new object();
         private string _client;
@@ -42,6 +42,25 @@ namespace EPNetUtils.EndpointUI
             }
             Write(function, payload);
             return async ? OperationResult.AsyncSuccess : OperationResult.SyncSuccess;
+        }
+
+        /// <summary>
+        /// The tray program that would send these messages is absent: the subscription is recorded.
+        /// </summary>
+        public void SubscribeToTrayMessages<T>(string message, Action<T> handler)
+        {
+            Write("SubscribeToTrayMessages", message);
+        }
+
+        public OperationResult PerformZdxAdvise(object state)
+        {
+            return PerformZdxCall("Advise", state, false);
+        }
+
+        public void DestroyConnections()
+        {
+            Write("DestroyConnections", null);
+            _client = null;
         }
 
         private void Write(string function, object payload)

@@ -90,10 +90,17 @@ namespace System.Data.SqlServerCe
 
         /// <summary>
         /// "SELECT TOP (n) ..." becomes "SELECT ... LIMIT n"; CONVERT(type, x) becomes (x), since
-        /// SQLite keeps any value in any column; @@IDENTITY becomes last_insert_rowid().
+        /// SQLite keeps any value in any column; @@IDENTITY becomes last_insert_rowid(); an
+        /// IDENTITY column of a new table becomes SQLite's INTEGER PRIMARY KEY AUTOINCREMENT (the
+        /// table's own PRIMARY KEY constraint then goes).
         /// </summary>
         private static string ToSqlite(string sql)
         {
+            if (sql.StartsWith("CREATE TABLE") && Regex.IsMatch(sql, @"\bInt NOT NULL IDENTITY\b", RegexOptions.IgnoreCase))
+            {
+                sql = Regex.Replace(sql, @"\bInt NOT NULL IDENTITY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
+                sql = Regex.Replace(sql, @",\s*CONSTRAINT \[\w+\] PRIMARY KEY \([^)]*\)", "");
+            }
             sql = Regex.Replace(sql, @"^SELECT TOP \((\d+)\) (.*)$", "SELECT $2 LIMIT $1", RegexOptions.Singleline);
             sql = Regex.Replace(sql, @"CONVERT\(\w+(\(\d+\))?,", "(");
             return sql.Replace("@@IDENTITY", "last_insert_rowid()");

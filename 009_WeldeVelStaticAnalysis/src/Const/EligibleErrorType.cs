@@ -7,6 +7,7 @@ namespace WeldeVel.StaticAnalysis.Const
         /// Eligible is the only value that allows a scan.
         /// </summary>
         Eligible,
+        Success = Eligible,
         UnInitialized,
         NotSupportedExtension,
         NotSupportedFileSize,

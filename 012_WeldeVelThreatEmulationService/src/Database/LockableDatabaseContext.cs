@@ -1,5 +1,3 @@
-using WeldeVel.ThreatEmulation.BusinessLogicLayer.FlowManager;
-using WeldeVel.ThreatEmulation.Common;
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.DataAggregation;
 using EPNetUtils.Helper.Log;
@@ -7,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
+using TelemetryTypes = WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
 
 namespace WeldeVel.ThreatEmulation.Service.Database
 {

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
+using FileInfo = WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using System.IO;
 using LogCallback = EPNetUtils.Helper.Log.CallbackLogManager;
@@ -22,7 +23,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             remove { ee -= value; }
         }
         
-		bool FilterSendMessagedWrapped(TeControlMessageWrapper msg, bool nonThrow = false)
+		bool FilterSendMessagedWrapped(TeControlMessageWrapper msg, bool synchronous = false)
 		{
 			int bytesWritten = 0;
 			try
@@ -39,9 +40,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 			catch (Exception ex)
 			{
                 LogCallback.Instance.WriteLog(_source, LogLevel.Error, ex);
-				// With nonThrow set, a failure is logged and reported as false; otherwise the same
-				// exception is rethrown after logging.
-				if (!nonThrow)
+				// With synchronous set, a failure is logged and reported as false to the caller that
+				// waits on it; otherwise the same exception is rethrown after logging.
+				if (!synchronous)
 					throw;
 
 				return false;

@@ -1,10 +1,8 @@
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
-using WeldeVel.ThreatEmulation.Infrastructure.Engine.Entities;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
 using WeldeVel.ThreatEmulation.Infrastructure.FileType;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
-using WeldeVel.ThreatEmulation.Service.Cache;
 using EPNetUtils.Helper.Log;
 using Microsoft.Win32;
 using System;
@@ -18,6 +16,8 @@ using FileInfo = WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
 
 namespace WeldeVel.ThreatEmulation.Service.Engine
 {
+    using File = System.IO.File;
+
     public partial class CpepmonBridge
     {
         private void ConfigureAssociations(List<Signature> signatures, List<string> eligibleExts)
@@ -312,131 +312,18 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         throw new Exception(string.Format("Can't Marshal.AllocHGlobal in CpepmonBridge.KickStart: {0}", Marshal.GetLastWin32Error()));
                     }
 
+                    // The overlapped reader (CpepmonBridge.cs) owns and frees the buffer.
                     _workerThread = new Thread(
                         () =>
                         {
-                            KernelVersionNotification.TheBuffer = tfnPtr;
-                            KernelVersionNotification.TheBufferSize = tfnSize;
-                            while (!_isDeinitializing.IsSet)
+                            try
                             {
-                                try
-                                {
-                                    int outBuffSize = 0;
-                                    FILTER_MESSAGE_HEADER fh = new FILTER_MESSAGE_HEADER();
-                                    // A zero-size buffer is passed, so only the header is wanted.
-                                    // In the normal case the call is expected to fail with a
-                                    // size-related code, and an outright S_OK is treated as an
-                                    // error.
-                                    uint hr = NativeMethods.FilterGetMessage(_cpepmonPort, ref fh, 0, out outBuffSize);
-
-                                    switch (hr)
-                                    {
-                                        case NativeMethods.S_OK:
-                                            {
-                                                throw new Exception(string.Format("Got a weird S_OK from FilterGetMessage"));
-                                            }
-                                        case NativeMethods.E_NOT_VALID_STATE:
-                                            {
-                                                hr = NativeMethods.FilterGetMessage(_cpepmonPort, ref fh, 0, out outBuffSize);
-                                                while (hr != NativeMethods.S_OK && !_isDeinitializing.Wait(0))
-                                                {
-                                                    hr = NativeMethods.FilterGetMessage(_cpepmonPort, ref fh, 0, out outBuffSize);
-                                                }
-                                                break;
-                                            }
-                                        default:
-                                            {
-                                                // Until the driver reports its version, every other
-                                                // message is dropped.
-                                                if (!_driversAreLoaded && fh.dwMessageId != _softwareVersion) break;
-
-                                                if (hr != NativeMethods.S_OK && hr != NativeMethods.E_NOT_VALID_STATE)
-                                                {
-                                                    throw new Exception(string.Format("Got error from FilterGetMessage: {0}", hr));
-
-                                                }
-                                                else
-                                                {
-                                                    if (outBuffSize > 0)
-                                                    {
-                                                        // The message body is copied into the shared buffer
-                                                        // and then decoded from it. This is why the buffer
-                                                        // pointer and its size are set when the thread
-                                                        // starts.
-                                                        KernelVersionNotification.Write(0, outBuffSize);
-                                                        switch (fh.dwMessageId)
-                                                        {
-                                                            case _eventType_s:
-                                                                {
-                                                                    c_message_file_event fe = (c_message_file_event)KernelVersionNotification.Read(typeof(c_message_file_event));
-                                                                    fe.hdr = fh;
-                                                                    FsFileEventQueue.EnqueueItem(new CpepmonFsFileEvent(fe, _cpepmonPort, this));
-                                                                    break;
-                                                                }
-                                                            case _softwareVersion:
-                                                            {
-                                                                    if (_driversAreLoaded) break;
-
-                                                                    // On the first version message, the mode and size
-                                                                    // limit are sent again so a driver loaded after
-                                                                    // Configure gets the current settings.
-                                                                    Thread.Sleep(500);
-
-                                                                    if (hr != NativeMethods.S_OK)
-                                                                    {
-                                                                        using (var notif = TeControlMessageWrapper.BuildEnableRequest(_OperatingMode, true))
-                                                                        {
-                                                                            FilterSendMessagedWrapped(notif, true);
-                                                                        }
-
-                                                                        using (var notif = TeControlMessageWrapper.BuildMaxFileSizeRequest(_maxFileSize))
-                                                                        {
-                                                                            FilterSendMessagedWrapped(notif, true);
-                                                                        }
-
-                                                                    }
-
-                                                                    _driversAreLoaded = true;
-
-                                                                    break;
-                                                            }
-                                                            default:
-                                                                {
-                                                                    CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.WRN, "Unknown notification: {0}, size {1}", fh.dwMessageId, outBuffSize);
-                                                                    break;
-                                                                }
-                                                        }
-                                                    }
-                                                }
-                                                break;
-                                            }
-                                    }
-
-                                    byte waitCount = 0;
-                                    // This loop only sleeps while shutdown is signalled, up to
-                                    // about 11 rounds of 56 ms. It gives ShutDown time before the
-                                    // outer loop exits.
-                                    while (_isDeinitializing.Wait(0) && waitCount <= 10)
-                                    {
-                                        waitCount++;
-                                        Thread.Sleep((int)(112 / 2));
-                                    }
-                                }
-                                catch (Exception error)
-                                {
-                                    CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.ERR, error);
-                                    while (_isDeinitializing.Wait(0))
-                                    {
-                                        Thread.Sleep((int)(112 / 2));
-                                    }
-                                }
+                                WorkerThread(tfnPtr, tfnSize);
                             }
-                            #region Worker deinitialize
-                            // The buffer is owned by this thread and is freed only when the worker
-                            // exits normally. If the thread is aborted, it is not freed.
-                            if (tfnPtr != IntPtr.Zero) Marshal.FreeHGlobal(tfnPtr);
-                            CpepmonBridge.KernelVersionNotification.TheBuffer = (tfnPtr = IntPtr.Zero);
-                            #endregion
+                            catch (Exception error)
+                            {
+                                CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.ERR, error);
+                            }
                         }
                         )
                     { IsBackground = true };
@@ -602,7 +489,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     // original stream, so callers always get an Md5 and Sha1 value.
                     if (fileInfo.Md5 == null || fileInfo.Sha1 == null)
                     {
-                        Utilities.CalcStreamHashes(originalStream, ref digest, ref digest2);
+                        Utilities.CalcStreamHashes(originalStream, out digest, out digest2);
                         if (fileInfo.Md5 == null) fileInfo.Md5 = digest;
                         if (fileInfo.Sha1 == null) fileInfo.Sha1 = digest2;
                     }

@@ -16,17 +16,12 @@ using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.FileType;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
-using WeldeVel.ThreatEmulation.Infrastructure.Analysis;
-using WeldeVel.ThreatEmulation.Infrastructure.Interprocess.Remediation;
 using WeldeVel.ThreatEmulation.Service.UserInterface;
-using WeldeVel.ThreatEmulation.Service.Database.Database;
-using WeldeVel.ThreatEmulation.Service.Database.Connector;
-using WeldeVel.ThreatEmulation.Service.Utils;
-using WeldeVel.ThreatEmulation.Service.Configuration;
-using WeldeVel.ThreatEmulation.Service.Processing;
 
 namespace WeldeVel.ThreatEmulation.Service.Engine
 {
+    using File = System.IO.File;
+
     public partial class CpepmonBridge
     {
         #region Constructor
@@ -210,7 +205,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         List<Signature> _reportedSignatures = new List<Signature>();
         List<string> _eligibleExts = new List<string>();
         Dictionary<string, HashSet<string>> _applicationAssociations = new Dictionary<string, HashSet<string>>();
-        static Type _source = typeof(CpepmonBridge);
+        static System.Type _source = typeof(CpepmonBridge);
         /// <summary>
         /// A single instance shared by all bridges and returned by GetFRService.
         /// </summary>

@@ -2,24 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using EPNetUtils.Helper.Log;
-using EPNetUtils.Helper.CRC32;
 using EPNetUtils.Core;
-using EPNetUtils.Configuration;
-using EPNetUtils.Event;
 using EPNetUtils.Helper;
-using EPNetUtils.Telemetry;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
 using WeldeVel.ThreatEmulation.Service.Database;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using System.Threading;
 using WeldeVel.ThreatEmulation.Infrastructure;
-using EPNetTelemetry.Interfaces;
-using EPNetTelemetry;
-using EPNetDAF.BF;
 using System.Diagnostics;
-using WeldeVel.ThreatEmulation.Service.CPAnalysis;
-using EPNetUtils.Helper.Cache;
-using SecureWrapper;
 
 namespace WeldeVel.ThreatEmulation.Service.Engine
 {

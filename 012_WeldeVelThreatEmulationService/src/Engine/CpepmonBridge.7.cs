@@ -12,17 +12,13 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
     using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
     using WeldeVel.ThreatEmulation.Infrastructure.File;
     using WeldeVel.ThreatEmulation.Infrastructure.FileType;
-    using WeldeVel.ThreatEmulation.Infrastructure.Helper;
-    using WeldeVel.ThreatEmulation.Infrastructure.Information;
-    using WeldeVel.ThreatEmulation.Infrastructure.IPC;
-    using WeldeVel.ThreatEmulation.Infrastructure.Provisioning;
-    using WeldeVel.ThreatEmulation.Infrastructure.Reputation;
     using WeldeVel.ThreatEmulation.Service.Database;
     using WeldeVel.ThreatEmulation.Service.Reporting;
     using System.Runtime.CompilerServices;
     using Microsoft.Win32.SafeHandles;
-    using Infrastructure.Helper.TripwiseCounter;
     using System.IO;
+    using EPNetUtils.Core;
+    using EPNetUtils.Helper.Log;
 
     /// <summary>
     /// Managed part between TE service and native part of TeCpepmon: TeFltDrv-TeCpepmon-TESvc. 
@@ -31,23 +27,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
     /// </summary>
     public partial class CpepmonBridge
     {
-        public abstract class CpepmonFsFileEvent : CpepmonFsEvent
+        public abstract partial class CpepmonFsFileEvent : CpepmonFsEvent
         {
-            public ManualResetEventSlim FileInfoReadyEvent
-            {
-                get;
-                set;
-            }
-
-            public bool CreatingProcessAssociated
-            {
-                get;
-                set;
-            }
-
             public volatile bool AllowAccess = false;
-
-            public MaliciousFileInfo FileInfo { get; set; }
 
             public List<CpepmonFsEventAccessToProcessingFile> _fileAccessStats =
                 new List<CpepmonFsEventAccessToProcessingFile>();
@@ -79,14 +61,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         Database.Instance.InsertPathEntryIfCopy(FileInfo);
                         ReplyRequired = false;
 
-                        _source.InfoFormat("File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
-                        _source.DebugFormat("File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
                         return result = ImageInfo.VerdictSourceEnum.DontProcessFileCopy;
                     }
 
                     if (TryFilterByRulles())
                     {
-                        _source.InfoFormat("Process {0} was filtered access to dbIdx: {1}", FileInfo.CreatingProcess.ProcessPath, DbIndex);
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Process {0} was filtered access to dbIdx: {1}", FileInfo.CreatingProcess.ProcessPath, DbIndex);
                         return result = ImageInfo.VerdictSourceEnum.SkippedByBrowserHandlerOrOtherException;
                     }
 
@@ -112,7 +94,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     }
 
 //Check sign
-                    _source.InfoFormat("Before using Reputation service for File '{0}'", FileInfo.Path);
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Before using Reputation service for File '{0}'", FileInfo.Path);
                     // A failed certificate check is only logged, and the file falls through to the
                     // association and policy checks as if it were unsigned.
                     try
@@ -127,16 +109,16 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         // General condition to trust a file that is signed with a valid microsoft certificate switch here to more restrictive cases
                         if (FileInfo.IsSignedByTrustedVendor)   
                         {
-                            _source.InfoFormat("File '{0}' is signed by trusted vendor", FileInfo.Path);
+                            CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File '{0}' is signed by trusted vendor", FileInfo.Path);
                             FileInfo.ImageStatus = ImageInfo.ImageStatusEnum.Clean;
                             return result = ImageInfo.VerdictSourceEnum.ReputationTrust; //MS File, don't Process.
                         }
                     }
                     catch (Exception ex)  
                     {
-                        _source.Error(ex);
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, ex);
                     }
-                    _source.InfoFormat("After using Reputation service for File '{0}'", FileInfo.Path);
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "After using Reputation service for File '{0}'", FileInfo.Path);
 
 
                     // Computed for every event that reaches this point, because the
@@ -154,7 +136,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         }
                         else if (NotificationType == NotificationType.CreateLocalFile && CreatingProcessAssociated)
                         {
-                            _source.InfoFormat("Associated Process {0} create local file {1}", FileInfo.CreatingProcess.ToString(), FileInfo.Path);
+                            CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Associated Process {0} create local file {1}", FileInfo.CreatingProcess.ToString(), FileInfo.Path);
                             result = ImageInfo.VerdictSourceEnum.ProcessCreatedLocalFile;
                         }
                         else
@@ -184,7 +166,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 }
                 catch (Exception ex)
                 {
-                    _source.Error(ex);
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, ex);
                     result = ImageInfo.VerdictSourceEnum.InternalError;
                     return result;
                 }
@@ -199,11 +181,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         AllowAccess = true;
                         FileInfo.VerdictSource = result;
 
-                        _source.InfoFormat("File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
                             result,
                             FileInfo.Path,
                             DbIndex);
-                        _source.DebugFormat("File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
                             result,
                             FileInfo.Path,
                             DbIndex);
@@ -263,7 +245,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     }
                     catch (Exception)
                     {
-                        _source.ErrorFormat("More then one Signature with same Id: {0}", FileInfo.SignatureId);
+                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "More then one Signature with same Id: {0}", FileInfo.SignatureId);
                     }
                 }             
 
@@ -305,10 +287,10 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                             // cleanup so that local state is still released.
                             var er = NativeMethods.FilterSendMessage(cpepmonBridge._cpepmonPort,
                                                    request.MemPtr, request.RequestSize, IntPtr.Zero,
-                                                    0, out bytesReturned);
+                                                    0, ref bytesReturned);
                             if (er != 0)
                             {
-                                _source.ErrorFormat("Can't FilterSendMessage TE_CTRL_FINISH_FILE_PROCESSING: {0} to dbindex:{1}", er, FileInfo.CpepmonDbIndex);
+                                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Can't FilterSendMessage TE_CTRL_FINISH_FILE_PROCESSING: {0} to dbindex:{1}", er, FileInfo.CpepmonDbIndex);
                             }
                         }
                     }                   
@@ -323,11 +305,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 }
                 catch (Exception e)
                 {
-                    _source.Error("Exception in collecting cpepmon telemetry");
-                    _source.Error(e);
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Exception in collecting cpepmon telemetry");
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, e);
                 }
 
-                _source.InfoFormat("FinishFileProcessing dbindex:{4}, file '{0}', FsType '{1}' allow access '{2}', messages in process: '{3}'",
+                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "FinishFileProcessing dbindex:{4}, file '{0}', FsType '{1}' allow access '{2}', messages in process: '{3}'",
                                     FileInfo.Path,
                                     signatureType,
                                     allowAccess,
@@ -341,7 +323,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 // For a skipped file, its stored device path is deleted.
                 if (FileInfo.FileStatus == MaliciousFileInfo.FileStatusEnum.Skipped)
                 {
-                    _source.InfoFormat("Update info in DB about '{0}' File status: {1}",
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Update info in DB about '{0}' File status: {1}",
                                         FileInfo.Path,
                                         FileInfo.FileStatus);
                     Database.Instance.DeletePath(FileInfo.DevicePath);
@@ -371,7 +353,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return false;
                 else if (action == RuleActionEnum.Skip)
                 {
-                    _source.InfoFormat("First Try policy exclusion for file {0}",
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "First Try policy exclusion for file {0}",
                         FileInfo.Path);
                     MatchingRule = matchingRule;
                     return true;
@@ -407,7 +389,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 {
                     AddTimeEvent("proces start");
                     ProcessingResult = HandleFileToBeProcessed();
-                    _source.DebugFormat("File event '{0}' info collected, result is '{1}', fi obj is '{2}'",
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File event '{0}' info collected, result is '{1}', fi obj is '{2}'",
                         FileInfo.Path, ProcessingResult, FileInfo);
                 }
                 finally
@@ -430,7 +412,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             {
                 FinishFileProcessing();
                 AddTimeEvent("proces finish");
-                _source.InfoFormat("CpepmonFsEventReprocessing: file '{1}', Times: {0}", GetAllTimeStats(), FileInfo.Path);
+                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "CpepmonFsEventReprocessing: file '{1}', Times: {0}", GetAllTimeStats(), FileInfo.Path);
             }
 
             public override Boolean TryFilterByRulles()
@@ -447,7 +429,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return false;
                 else if (action == RuleActionEnum.Skip)
                 {
-                    _source.InfoFormat("First Try policy exclusion for file {0}",
+                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "First Try policy exclusion for file {0}",
                         FileInfo.Path);
                     MatchingRule = matchingRule;
                     return true;
@@ -479,7 +461,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// <summary>
         /// Events related to accessing non local file.
         /// </summary>
-        public class CpepmonFsEventAccessToNonLocalFile : CpepmonFsFileEvent
+        public partial class CpepmonFsEventAccessToNonLocalFile : CpepmonFsFileEvent
         {
             public CpepmonFsEventAccessToNonLocalFile(CpepmonBridge bridge)
             {

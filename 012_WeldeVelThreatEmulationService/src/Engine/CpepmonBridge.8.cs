@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using WeldeVel.ThreatEmulation.Infrastructure;
-using WeldeVel.ThreatEmulation.Infrastructure.CommonDirs;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
 using WeldeVel.ThreatEmulation.Infrastructure.FileType;

@@ -6,26 +6,11 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
-using WeldeVel.ThreatEmulation.Infrastructure.Common.CommandLineParser;
-using WeldeVel.ThreatEmulation.Infrastructure.Common.Interfaces;
-using WeldeVel.ThreatEmulation.Infrastructure.Common.Notifications;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
-using WeldeVel.ThreatEmulation.Infrastructure.File.FileDataBase;
-using WeldeVel.ThreatEmulation.Infrastructure.File.ImageInfo;
-using WeldeVel.ThreatEmulation.Infrastructure.Process;
-using WeldeVel.ThreatEmulation.Infrastructure.Service;
-using WeldeVel.ThreatEmulation.Service.Service;
-using WeldeVel.ThreatEmulation.StaticAnalysis;
 using EPNetUtils.Helper.Log;
-using EPNetUtils.Utils;
-using EPNetUtils.ConfigurationTools;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
-using TelemetryAPI;
-using WeldeVel.ThreatEmulation.Infrastructure.Agent;
-using WeldeVel.ThreatEmulation.Infrastructure.Traps;
-using WeldeVel.ThreatEmulation.Infrastructure.Common.GUIDialogs.Dialogs;
 
 namespace WeldeVel.ThreatEmulation.Service.Engine
 {

@@ -4,28 +4,10 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Timers;
-using WeldeVel.Antivirus.Avi;
-using WeldeVel.Antivirus.Shared.Avi.Externals;
-using WeldeVel.FileFilter;
-using WeldeVel.FRService.Library;
-using WeldeVel.FRService.Library.Entities;
-using WeldeVel.FRService.Library.Entities.ServiceFlow;
-using WeldeVel.FRService.Library.Entities.TEExtensionEntities;
-using WeldeVel.FRService.Library.Events;
-using WeldeVel.ProxyService.Entities.TE;
-using WeldeVel.RemediationPlatform.NonTransactionalServiceContract;
-using WeldeVel.RemediationPlatform.TransactionalServiceContract;
-using WeldeVel.ThreatEmulation.EPToken;
-using WeldeVel.ThreatEmulation.Exceptions;
 using WeldeVel.ThreatEmulation.Infrastructure;
-using WeldeVel.ThreatEmulation.JobQueue;
-using WeldeVel.ThreatEmulation.Service.Engine.TaskManagement;
 using EPNetUtils.Core;
 using EPNetUtils.Helper.Log;
 using Microsoft.Win32;
-using HashAlgorithmType = WeldeVel.FRService.Library.HashAlgorithmType;
-using WeldeVel.ThreatEmulation.Service.Engine.FileOperation;
-using WeldeVel.ThreatEmulation.Service.Engine.MalwareDetection;
 
 
 

@@ -23,7 +23,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 		private static readonly EmulatorWrapper _instance = new EmulatorWrapper();
 		public static EmulatorWrapper Instance { get { return _instance; } }
 
-		private Type _source = typeof(EmulatorWrapper);
+		private System.Type _source = typeof(EmulatorWrapper);
 		private readonly UploadScheduler _uploadScheduler = new UploadScheduler();
 
 		public QueryResultEnum ProduceVerdict(FileInfo fi)
@@ -351,7 +351,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 			fileUploadsDuringLastDay = fileUploadsDuringLastDay.Where(x => x.Extension == fi.StrongExt).ToList();
 			return fileUploadsDuringLastDay.Count >= SettingsProvider.Instance.StaticPolicy.UploadLimitPerDayPerType;
 		}
-		private Type _source = typeof(UploadScheduler);
+		private System.Type _source = typeof(UploadScheduler);
 
 		private static readonly object _syncLock = new object();
 

@@ -2,7 +2,6 @@ using System;
 using WeldeVel.StaticAnalysis;
 using WeldeVel.StaticAnalysis.Const;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
-using WeldeVel.ThreatEmulation.Infrastructure.File.ImageInfo;
 
 using EPNetUtils.Core;
 using EPNetUtils.Helper.Log;
@@ -32,7 +31,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             get { return _instance; }
         }
 
-        private Type _source = typeof (StaticAnalysisConnector);
+        private System.Type _source = typeof (StaticAnalysisConnector);
         private StaticAnalysis.StaticAnalysis _sa = null;
         private bool succeddToInit = false;
 

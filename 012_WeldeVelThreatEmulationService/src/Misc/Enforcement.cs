@@ -18,7 +18,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
 {
     internal class Enforcement
     {
-        private readonly Type _source = typeof (Enforcement);
+        private readonly System.Type _source = typeof (Enforcement);
         private RemediationProxy _remediationProxy;
 
         /// <summary>
@@ -124,13 +124,13 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             switch (mfi.EnforcementActionRequested)
             {
                 case FileInfo.EnforcementActionEnum.Prevent:
-                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, DradeTia.Quarantine, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
+                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, RemediationType.Quarantine, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
                     break;
                 case FileInfo.EnforcementActionEnum.Delete:
-                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, DradeTia.DeleteFile, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
+                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, RemediationType.DeleteFile, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
                     break;
                 case FileInfo.EnforcementActionEnum.Sanitize:
-                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, DradeTia.Reconstruct, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
+                    mfi.QuarantineId = _remediationProxy.RemediateFile(mfi.Path, RemediationType.Reconstruct, mfi.IncidentId.ToString(), true, remediationCallbackWrapper.GetRemediationCallback());
                     break;
                 case FileInfo.EnforcementActionEnum.Terminate:
                 // Terminate is not handled for endpoint files. Returning here leaves
@@ -149,10 +149,10 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             }
 
             // Blocks until the remediation callback reports. A null result counts as failure, and
-            // so does any status other than SUCCESS or REMEDIATION_OVERWRITTEN_ORIGINAL.
+            // so does any status other than Finished.
             var remediationInfo = remediationCallbackWrapper.WaitResult();
             if (remediationInfo != null &&
-                (remediationInfo.Status == RequestStatus.SUCCESS || remediationInfo.Status == RequestStatus.REMEDIATION_OVERWRITTEN_ORIGINAL))
+                remediationInfo.Status == RequestStatus.Finished)
             {
                 mfi.IsEnforcementSuccessful = true;
             }
@@ -193,7 +193,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
 
             var remediationInfo = remediationCallbackWrapper.WaitResult();
             if (remediationInfo != null &&
-                (remediationInfo.Status == RequestStatus.SUCCESS || remediationInfo.Status == RequestStatus.REMEDIATION_OVERWRITTEN_ORIGINAL))
+                remediationInfo.Status == RequestStatus.Finished)
             {
                 CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Extension enforcement action success for '{0}'", mfi.Path);
                 mfi.IsEnforcementSuccessful = true;
@@ -269,13 +269,13 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             var remediationInfo = remediationCallbackWrapper.WaitResult();
             // Success is set before the status check on purpose: a failed terminate does not mark
             // the incident unsuccessful, it lowers the recorded action to Detect instead.
-            // PROCESS_ALREADY_TERMINATED counts as success here because the process is gone either
+            // ProcessNotExist (already terminated) counts as success here because the process is gone either
             // way.
             mfi.IsEnforcementSuccessful = true;
            
             if (remediationInfo == null ||
-                (remediationInfo.Status != RequestStatus.SUCCESS && remediationInfo.Status != RequestStatus.REMEDIATION_OVERWRITTEN_ORIGINAL &&
-                 remediationInfo.Status != RequestStatus.PROCESS_ALREADY_TERMINATED))
+                (remediationInfo.Status != RequestStatus.Finished &&
+                 remediationInfo.Status != RequestStatus.ProcessNotExist))
             {
                 mfi.EnforcementActionRequested = FileInfo.EnforcementActionEnum.Detect;
                 CallbackLogManager.Instance.WriteLog(_source, LogLevel.Warn, "Anti-exploit enforcement action failed for: {0}, changing do detect action", mfi.IncidentId);

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using WeldeVel.ThreatEmulation.Data.Entities;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using EPNetUtils.Helper.Log;
 

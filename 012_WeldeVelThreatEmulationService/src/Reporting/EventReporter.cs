@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
-using WeldeVel.ThreatEmulation.Infrastructure.ThreatEmulation.Entities;
 using WeldeVel.ThreatEmulation.Infrastructure.DataAggregation;
 using WeldeVel.ThreatEmulation.Service.Engine;
 using WeldeVel.ThreatEmulation.Service.Database;
@@ -19,7 +18,7 @@ using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using EPNetDAF;
 using EPNetUtils.Helper.Log;
 using EPNetUtils.Helper;
-using EPNetTelemetry;
+using TelemetryTypes = WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
 
 namespace WeldeVel.ThreatEmulation.Service.Reporting
@@ -29,7 +28,7 @@ internal static class EventReporter
     #region Private Members
 
     // Static Members
-    private static Type _source = typeof(EventReporter);
+    private static System.Type _source = typeof(EventReporter);
     private static readonly WaitCallback _triggerWc = new WaitCallback(TriggerForensicsAnalysis);
 
     private class TriggerParams

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using WeldeVel.ThreatEmulation.Data;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.TEAntexConnector;
 using EPNetUtils.Helper;

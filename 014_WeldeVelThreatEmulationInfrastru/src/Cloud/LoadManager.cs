@@ -51,7 +51,12 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
         public enum InspectionSiteTypeEnum
         {
             GlobalCloud = 0,
-            Appliance = 1
+            Appliance = 1,
+            // The service's (012) names: the public cloud reached directly, or a site behind the
+            // management server (an appliance).
+            Public = GlobalCloud,
+            CloudDirect = GlobalCloud,
+            CloudFromHorizon = Appliance
         }
 
         [DataContract]

@@ -36,7 +36,13 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
     {
         Off,
         Block,
-        Silent
+        Silent,
+        // The cpepmon bridge's modes (012).
+        Disabled,
+        Detect,
+        Prevent,
+        Prevention = Prevent,
+        SimplePrevent
     }
 
     public enum RuleActionEnum
@@ -44,7 +50,16 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
         Ignore,
         Block,
         Detect,
-        Default
+        Default,
+        // The cpepmon bridge's decisions (012).
+        NotDefined,
+        Unknown,
+        Skip,
+        Allow,
+        Inspect,
+        Prevent,
+        Background,
+        Wait4Verdict
     }
 
     public enum RuleTypeEnum

@@ -307,8 +307,21 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             NotTreated,
             Detected,
             HandledByExtension,
-            DetectFile,
-            BlockFile
+            // The service's (012) and the extension connector's (004) names: the action asked
+            // for (block is quarantine, detect is detected), and what was done.
+            Sanitize,
+            Terminate,
+            Error,
+            NotApplicable,
+            AllowWithPolicyMngOverride,
+            Prevent = Quarantine,
+            BlockFile = Quarantine,
+            Detect = Detected,
+            DetectFile = Detected,
+            Ignored = Ignore,
+            Deleted = Delete,
+            BackedUp = Backup,
+            Quarantined = Quarantine
         }
 
         [DataContract]
@@ -320,7 +333,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             FailedToRead,
             FailedToEmulate,
             OtherFailure,
-            Processed
+            Processed,
+            Browser,
+            Skipped
         };
 
         /// <summary>
@@ -339,6 +354,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             FileWasAppended = 0x0010,
             LocalCopy = 0x0020,
             AssociatedProcessCreateNonLocalFile = 0x0040,
+            // A copy of another local file (the driver's value is not known here; chosen free).
+            FileCopy = 0x0080,
             /// <summary>
             /// Set apart from the low bits, so adding members between 0x0040 and 0x8000 keeps
             /// existing values unchanged.

@@ -81,7 +81,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             return Sha1 == null ? 0 : Sha1.ToLowerInvariant().GetHashCode();
         }
     }
+}
 
+namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
+{
     /// <summary>
     /// How sure a malicious verdict is.
     /// </summary>

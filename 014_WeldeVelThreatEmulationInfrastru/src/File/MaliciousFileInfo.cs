@@ -38,7 +38,19 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
             CloudNoReport,
             ApplianceTarReport,
             ApplianceXmlReport,
-            ApplianceNoReport
+            ApplianceNoReport,
+            // The service's (012) names for the same results.
+            PdfAlreadyPresent = CloudCachePdfReport,
+            PdfAlreadyPresentReUploaded1 = CloudUploadPdfReport,
+            PdfAlreadyPresentReUploaded2 = CloudReupload1Report,
+            PdfAlreadyPresentReUploaded3 = CloudReupload2Report,
+            PdfAlreadyPresentReUploadedMore = CloudReupload3Report,
+            PdfGeneratedFromTarByThreatEmulation = CloudTarReport,
+            PdfGeneratedFromXmlByThreatEmulation = CloudXmlReport,
+            PdfGenerationFailed = CloudNoReport,
+            PdfGeneratedFromTarByThreatEmulationFromHorizon = ApplianceTarReport,
+            PdfGeneratedFromXmlByThreatEmulationFromHorizon = ApplianceXmlReport,
+            PdfGenerationFailedFromHorizon = ApplianceNoReport
         }
 
         private static System.Type _source = typeof(MaliciousFileInfo);
@@ -57,6 +69,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
         // clean file id, to communicate with RC - from RC after sent. needed for quarantine
         [DataMember]
         public long QuarantineId { get; set; }
+        // signed by a vendor the reputation service trusts (012's file monitor)
+        public bool IsSignedByTrustedVendor { get; set; }
         // folder name to save the report in
         [DataMember]
         public string ReportDir { get; set; }

@@ -10,6 +10,7 @@ namespace File
         /// </summary>
         [StringAttribute("Phishing Prevention")]
         Phishing,
+        ZeroPhishing = Phishing,
 
         [StringAttribute("Password Reuse")]
         PasswordReuse

@@ -12,7 +12,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.FileType
         TeFsOffsetBegin,
         TeFsOffsetEnd,
         TeFsOffsetUpTo,
-        TeFsOffsetMax
+        TeFsOffsetMax,
+        TE_OM_FIXED = TeFsOffsetBegin
     }
 
     // add sig position type to the signature offset

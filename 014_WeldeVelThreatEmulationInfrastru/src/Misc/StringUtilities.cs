@@ -36,6 +36,35 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         }
 
         /// <summary>
+        /// Control characters and white space, e.g. the line breaks in a pasted certificate list.
+        /// </summary>
+        public static readonly Regex RemAllSpecialChars = new Regex(@"[\p{C}\s]", RegexOptions.Compiled);
+
+        public static string RemoveSpecialCharacters(string text, Regex chars)
+        {
+            return chars.Replace(text, string.Empty);
+        }
+
+        /// <summary>
+        /// The path with the user's folder name under Users (or home) replaced by %USERNAME%.
+        /// </summary>
+        public static string DepersonalizePath(string path)
+        {
+            return path == null ? null : Regex.Replace(path, @"(?i)([\\/](?:users|home)[\\/])[^\\/]+", "$1%USERNAME%");
+        }
+
+        /// <summary>
+        /// The bytes of a hex string (the reverse of ByteArrayToString).
+        /// </summary>
+        public static byte[] StringToByteArray(string hex)
+        {
+            var bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+                bytes[i] = System.Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            return bytes;
+        }
+
+        /// <summary>
         /// Lower-case hex of the bytes.
         /// </summary>
         public static string ByteArrayToString(byte[] bytes)

@@ -23,7 +23,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         /// Exceptions thrown by wc are logged and reported, not left unhandled on a pool thread,
         /// where they would end the process.
         /// </summary>
-        public static void QueueNonThrowingWorkItem(WaitCallback wc, object state)
+        public static void QueueNonThrowingWorkItem(WaitCallback wc, object state = null)
         {
             ThreadPool.QueueUserWorkItem(_queueNonThrowingWorkItemCallback, new WorkItemParams { Wc = wc, State = state });
         }

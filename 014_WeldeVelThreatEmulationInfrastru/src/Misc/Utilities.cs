@@ -647,8 +647,35 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         {
             // The count includes the current process, so 2 or more means another copy is already
             // running. The process then exits with code -1 without cleanup.
-            if (Process.GetProcessesByName(processName).Length >=2)
+            if (Process.GetProcessesByName(processName).Length >=2 || MonoCopies() >= 2)
                 Environment.Exit(-1); 
+        }
+
+        /// <summary>
+        /// Under Mono every managed program's process carries the runtime's name (mono-sgen,
+        /// mono-service), so the copies of this program are the runtime's processes whose command
+        /// line names its assembly; 0 elsewhere.
+        /// </summary>
+        private static int MonoCopies()
+        {
+            if (Type.GetType("Mono.Runtime") == null || !Directory.Exists("/proc"))
+                return 0;
+            string program = Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location);
+            int copies = 0;
+            foreach (string dir in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+            {
+                try
+                {
+                    string[] args = System.IO.File.ReadAllText(Path.Combine(dir, "cmdline")).Split('\0');
+                    if (Path.GetFileName(args[0]).StartsWith("mono") && args.Any(arg => string.Equals(Path.GetFileName(arg), program, StringComparison.OrdinalIgnoreCase)))
+                        copies++;
+                }
+                catch (Exception)
+                {
+                    // Not a process, or it ended meanwhile.
+                }
+            }
+            return copies;
         }
 
         /// <summary>

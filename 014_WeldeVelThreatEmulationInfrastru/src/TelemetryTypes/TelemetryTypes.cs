@@ -21,6 +21,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes
         AntexConnectorException = 19004,
         ExtensionConnectorException = 19005,
         FailedToSetRegistry = 19006,
+        TaasServerInitFailed = 19007,
+        ServiceWeldevelDatabaseException = 19008,
+        StabilityExceptionPid = 19009,
         LastSavedNumber = 19999
     }
 
@@ -77,6 +80,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes
         AntiExploitUnhandledException = 119030,
 
         TeLicenseChangeInformation = 119038,
+        TelemetryInformationFileInspectionVerdictExtension = 119039,
+        TelemetryInformationFileInspectionVerdictAgent = 119040,
+        TelemetryInformationPhishingVerdict = 119041,
 
         /// <summary>
         /// Sits just below LastSavedNumber, away from the sequential run, so ordinary additions do
