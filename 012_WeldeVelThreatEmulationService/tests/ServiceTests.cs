@@ -32,7 +32,11 @@ namespace ThreatEmulationServiceTests
         private const string Product = @"SOFTWARE\wow6432node\WeldeVel\Endpoint Security\";
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Log = Path.Combine(Dir, "Logs", "ThreatEmulationService.log");
+        private static readonly Guid PdfReportId = Guid.NewGuid();
+        private const string Malicious = "MZ malicious sample", Benign = "MZ benign sample", LowMalicious = "MZ low-confidence sample";
+        private static readonly string Replies = Path.Combine(Dir, "cpepmon_replies.log");
         private static string _quarantine;
+        private static Process _cloud;
         private long _logStart;
         private DateTime _started;
 
@@ -50,10 +54,26 @@ namespace ThreatEmulationServiceTests
             RemediationWinService.Start();
 
             // The service finds the remediation service at the tests' port.
-            File.WriteAllText(Path.Combine(Dir, "ThreatEmulationService.exe.config"), "<configuration><appSettings><add key=\"RemediationServicePort\" value=\"" +
-                ConfigurationManager.AppSettings["RemediationServicePort"] + "\" /></appSettings></configuration>");
-            // The management server's TE policy: the browser extension on, with its id.
-            File.WriteAllText(Path.Combine(Dir, "DAF", "TE_POLICY.xml"), TestEnvironment.TePolicyXml("").Replace("<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled>",
+            string config = Path.Combine(Dir, "ThreatEmulationService.exe.config");
+            XDocument xconfig = XDocument.Load(config);
+            xconfig.Root.Elements("appSettings").Remove();
+            xconfig.Root.Add(new XElement("appSettings", new XElement("add", new XAttribute("key", "RemediationServicePort"),
+                new XAttribute("value", ConfigurationManager.AppSettings["RemediationServicePort"]))));
+            xconfig.Save(config);
+            // The TE cloud stand-in, with its verdicts and a PDF report.
+            string cloud = Path.Combine(TestEnvironment.Root, "tecloud");
+            Directory.CreateDirectory(Path.Combine(cloud, "reports"));
+            File.WriteAllText(Path.Combine(cloud, "reports", PdfReportId + ".pdf"), "%PDF-1.4 report");
+            File.WriteAllText(Path.Combine(cloud, "verdicts.json"), "{\"" + Sha1(Malicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"High\", \"severity\": \"Critical\", \"pdf_report\": \"" +
+                PdfReportId + "\", \"after_upload\": true}, \"" + Sha1(LowMalicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"Low\", \"severity\": \"Low\", \"pdf_report\": \"" + PdfReportId + "\"}, \"" + Sha1(Benign) + "\": {\"verdict\": \"benign\"}}");
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _cloud = Process.Start(new ProcessStartInfo("python3", "TECloud/tecloud-server \"" + cloud + "\" " + port) { UseShellExecute = false, WorkingDirectory = Dir });
+            // The management server's TE policy: the browser extension on, with its id; prevent
+            // mode; the cloud stand-in.
+            File.WriteAllText(Path.Combine(Dir, "DAF", "TE_POLICY.xml"), TestEnvironment.TePolicyXml("te_bm_status=on;sa_mode=Detect;upload_limit_per_day=1", "http://127.0.0.1:" + port + "/tecloud/api/v1/file/").Replace("<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled>",
                 "<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled><ChromeExtensionId>" + ExtensionId + "</ChromeExtensionId>"));
             // The installer's part: the anti-exploit folder with the local policy, the backup folder.
             string antex = Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "Antex");
@@ -67,6 +87,7 @@ namespace ThreatEmulationServiceTests
         public static void Cleanup()
         {
             RemediationWinService.Stop();
+            _cloud.Kill();
         }
 
         [TestInitialize]
@@ -186,6 +207,45 @@ namespace ThreatEmulationServiceTests
             }
         }
 
+        private static string Sha1(string content)
+        {
+            using (var sha1 = System.Security.Cryptography.SHA1.Create())
+                return BitConverter.ToString(sha1.ComputeHash(System.Text.Encoding.ASCII.GetBytes(content))).Replace("-", "").ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// A file made here, named to the driver stand-in as the driver names it, and what the
+        /// replies log says of it once the answer (reply or finish) is there.
+        /// </summary>
+        private static string Feed(string kind, string path, string content, string answer)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (content != null)
+                File.WriteAllText(path, content);
+            long start = File.Exists(Replies) ? new System.IO.FileInfo(Replies).Length : 0;
+            Process.Start(new ProcessStartInfo("sh", "cpepmon-feed " + kind + " \"" + path + "\" " + Process.GetCurrentProcess().Id) { UseShellExecute = false, WorkingDirectory = Dir }).WaitForExit();
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60; Thread.Sleep(200))
+            {
+                string[] lines = ReadFrom(Replies, start).Split('\n').Where(l => l.EndsWith("path=" + path)).ToArray();
+                if (lines.Any(l => l.Contains(" " + answer + " ")))
+                    return string.Join("\n", lines);
+            }
+            Assert.Fail("the driver stand-in has no " + answer + " for " + path + "\n" + ReadFrom(Replies, start));
+            return null;
+        }
+
+        private static string ReadFrom(string file, long start)
+        {
+            if (!File.Exists(file))
+                return "";
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Seek(start, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
         #endregion
 
         [TestMethod]
@@ -195,8 +255,7 @@ namespace ThreatEmulationServiceTests
             string log = WaitForLog("Engine running");
             foreach (string part in new[] { "policy", "TLS verifier", "database", "UI", "enforcement", "anti-exploit connector", "updates manager", "static analysis", "extensions connector" })
                 StringAssert.Contains(log, "Engine " + part + ": started");
-            // No cpepmon driver here: the bridge's start fails, is logged, and the rest runs.
-            StringAssert.Contains(log, "Engine cpepmon bridge: failed: System.DllNotFoundException: fltlib.dll");
+            StringAssert.Contains(log, "Engine cpepmon bridge: started");
             Assert.AreEqual("Success", Post("Ping", "{\"Pingjson\":{\"browser\":\"chrome\",\"userAgent\":\"UA\",\"pingMessage\":\"chrome ping\"}}"));
 
             Process second = Start("mono", "ThreatEmulationService.exe");
@@ -299,6 +358,63 @@ namespace ThreatEmulationServiceTests
             WaitForLog("Engine running");
             CtrlC(console);
             StringAssert.Contains(File.ReadAllLines(ui).First(l => l.Contains("\tAdvise\t")), incident);
+        }
+    
+        [TestMethod]
+        public void NewFiles_MaliciousIsHeldEmulatedQuarantinedAndReported_BenignAllowedAndCached()
+        {
+            string files = Path.Combine(TestEnvironment.Root, "files");
+            string server = Path.Combine(Dir, "DAF", "server.log");
+            string ui = Path.Combine(Dir, "endpointui.log");
+            File.Delete(server);
+            File.Delete(ui);
+            Process console = StartInConsole();
+            try
+            {
+                WaitForLog("Engine running");
+                // Held (sync) while processed; uploaded, emulated, quarantined; then released as not benign.
+                string malicious = Path.Combine(files, "dropper.exe");
+                string replies = Feed("new", malicious, Malicious, "finish");
+                StringAssert.Contains(replies, " sync ");
+                StringAssert.Contains(replies, " benign=0 ");
+                string log = LogSinceStart();
+                StringAssert.Contains(log, "Cloud verdict for '" + malicious + "': Infected (MaliciousByTe)");
+                Assert.IsTrue(File.Exists(Path.Combine(TestEnvironment.Root, "tecloud", "uploads", Sha1(Malicious))), "not uploaded");
+                string report = Directory.GetFiles(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Reports"), PdfReportId + ".pdf", SearchOption.AllDirectories).Single();
+                Assert.AreEqual("%PDF-1.4 report", File.ReadAllText(report));
+                Assert.IsFalse(File.Exists(malicious), "not quarantined");
+                Assert.IsTrue(Directory.GetFiles(_quarantine, "*", SearchOption.AllDirectories).Any(), "nothing quarantined");
+                string[] reported = File.ReadAllLines(server);
+                StringAssert.Contains(reported.Single(l => l.Split('\t')[1] == "log"), "dropper.exe");
+                Assert.IsTrue(reported.Any(l => l.Split('\t')[1] == "incident"), "no incident");
+                StringAssert.Contains(File.ReadAllText(ui), "dropper.exe");
+
+                // A benign file is allowed; a second copy is answered from the local cache.
+                StringAssert.Contains(Feed("new", Path.Combine(files, "tool.exe"), Benign, "finish"), " benign=1 ");
+                StringAssert.Contains(Feed("new", Path.Combine(files, "copy", "tool.exe"), Benign, "finish"), " benign=1 ");
+                log = LogSinceStart();
+                Assert.AreEqual(1, log.Split('\n').Count(l => l.Contains("First query") && l.Contains(Sha1(Benign))), "the copy was queried");
+                Assert.IsTrue(File.Exists(Path.Combine(files, "copy", "tool.exe")));
+
+                // A type the policy doesn't inspect is skipped at once.
+                StringAssert.Contains(Feed("new", Path.Combine(files, "notes.txt"), "plain text", "finish"), " benign=1 ");
+                // The day's one upload (the policy's limit) is spent: an unseen file is allowed, not uploaded.
+                StringAssert.Contains(Feed("new", Path.Combine(files, "unseen.exe"), "MZ never seen", "finish"), " benign=1 ");
+                // The policy detects only a low-confidence verdict: reported, the file stays.
+                string detected = Path.Combine(files, "suspect.exe");
+                Feed("new", detected, LowMalicious, "finish");
+                log = LogSinceStart();
+                StringAssert.Contains(log, "Enforcement action requested for '" + detected + "' is 'Detected'");
+                Assert.IsTrue(File.Exists(detected), "a detected file was removed");
+                Assert.IsTrue(File.ReadAllLines(server).Any(l => l.Split('\t')[1] == "log" && l.Contains("suspect.exe")), "not reported");
+                Assert.IsFalse(log.Contains("file_name\": \"notes.txt"), "notes.txt went to the cloud");
+                StringAssert.Contains(log, "UploadLimitReachedException: Daily upload limit reached");
+                Assert.IsFalse(File.Exists(Path.Combine(TestEnvironment.Root, "tecloud", "uploads", Sha1("MZ never seen"))), "uploaded over the limit");
+            }
+            finally
+            {
+                CtrlC(console);
+            }
         }
     }
 }

@@ -229,8 +229,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return ImageInfo.VerdictSourceEnum.ProcessWhiteList;
                 }
                 
-                // NotApplicable means no shortcut applied and the file still needs analysis.
-                return ImageInfo.VerdictSourceEnum.NotApplicable;
+                // Unknown means no shortcut applied and the file still needs analysis (the caller
+                // goes on only on Unknown).
+                return ImageInfo.VerdictSourceEnum.Unknown;
             }
         }
     }

@@ -409,7 +409,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                     // The extension name is copied as UTF-16 with a terminating zero, which is why
                     // the size grew by (length + 1) * 2 bytes; for example, "pdf" takes 8 bytes.
-                    isg.ExtensionName = (ushort)((nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32()));
+                    isg.ExtensionName = (ushort)((nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64()));
 
                     nextFreeMemPtr = PutStringToMem(nextFreeMemPtr, sig.Exts[0]);
                 }
@@ -488,7 +488,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 var isg = new TE_FILE_SIGNATURE_ASSOC_PROCESS();
                 var nextFreeMemPtr = new IntPtr(requestMemPtr.ToInt64() + Marshal.SizeOf(typeof(TE_FILE_SIGNATURE_ASSOC_PROCESS)));
 
-                isg.ProcessNameOffset = (ushort)(nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32());
+                isg.ProcessNameOffset = (ushort)(nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64());
                 nextFreeMemPtr = PutStringToMem(nextFreeMemPtr, processPath);
 
                 isg.SignatureId = sig.Id;
@@ -516,7 +516,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                 if (processName != null)
                 {
-                    isg.NameOffset = (ushort)(nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32());
+                    isg.NameOffset = (ushort)(nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64());
                     nextFreeMemPtr = PutStringToMem(nextFreeMemPtr, processName);
                 }
 
@@ -525,19 +525,19 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 // absent.
                 if (signerName != null)
                 {
-                    isg.SignerNameOffset = (ushort)(nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32());
+                    isg.SignerNameOffset = (ushort)(nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64());
                     nextFreeMemPtr = PutStringToMem(nextFreeMemPtr, signerName, true);
                 }
 
                 if (originalFileName != null)
                 {
-                    isg.OriginalFileNameOffset = (ushort)(nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32());
+                    isg.OriginalFileNameOffset = (ushort)(nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64());
                     nextFreeMemPtr = PutStringToMem(nextFreeMemPtr, originalFileName);
                 }
 
                 if (md5 != null)
                 {
-                    isg.Md5Offset = (ushort)(nextFreeMemPtr.ToInt32() - requestMemPtr.ToInt32());
+                    isg.Md5Offset = (ushort)(nextFreeMemPtr.ToInt64() - requestMemPtr.ToInt64());
                     // The size reserved above assumes the hex string turns into exactly 16 bytes;
                     // a longer string would write past the allocation.
                     byte[] md5Bytes = StringUtilities.StringToByteArray(md5);
@@ -574,9 +574,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     if (pstr != IntPtr.Zero) Marshal.FreeHGlobal(pstr);
                 }
 
-                // Reducing the address to 32 bits here and in the offset arithmetic assumes the
-                // buffer lies below 4 GB.
-                return new IntPtr(currentPtr.ToInt32() + strSize);
+                return new IntPtr(currentPtr.ToInt64() + strSize);
             }
 
             public void Dispose()

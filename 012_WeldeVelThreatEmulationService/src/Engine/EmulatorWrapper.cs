@@ -55,14 +55,16 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 				case QueryResultEnum.Pending:
 				case QueryResultEnum.Sync:
 					return QueryTillFound(fi);
+				case QueryResultEnum.NotFound:
 				case QueryResultEnum.PendingTimeout:
-					// The re-upload requests only te and av, not extraction. It also goes through
+					// A file the cloud has not seen is uploaded, as is one whose emulation timed
+					// out. The upload requests only te and av, not extraction. It also goes through
 					// the scheduler, so it can throw UploadLimitReachedException.
 					this.UploadScheduled(fi, new List<string> { "te", "av" });
 					Database.Database.Instance.InsertUploadStatistics(fi);
 					return QueryTillFound(fi);
 			}
-			// Any TE result other than Pending, Sync or PendingTimeout is returned unchanged.
+			// Any TE result other than Pending, Sync, NotFound or PendingTimeout is returned unchanged.
 			return qrTE;
 		}
 
@@ -172,7 +174,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 		{
 			// Reports are grouped in one directory per SHA-1, so repeated downloads for the same
 			// content land in the same folder.
-			mfi.ReportDir = SettingsProvider.Instance.StaticPolicy.ReportDir + mfi.Sha1 + "\\";
+			mfi.ReportDir = SettingsProvider.Instance.StaticPolicy.ReportDir + mfi.Sha1 + System.IO.Path.DirectorySeparatorChar;
 			Utilities.CreateDirIfDoesntExist(mfi.ReportDir);
 			// When new reports are enabled and a summary id exists, only the summary archive is
 			// fetched. PDF, TAR and XML are skipped in that case.
@@ -260,6 +262,8 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 						return qrAV;
 					if (qrExtraction == QueryResultEnum.FailureDontRetry)
 						return qrExtraction;
+					// Any other settled TE result (a verdict, not found) ends the polling too.
+					return qrTE;
 				}
 				// Error and DontCare from TE end the polling at once, whatever AV or extraction
 				// reported.

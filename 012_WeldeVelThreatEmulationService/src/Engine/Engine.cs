@@ -60,6 +60,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                             Log("{0} from the management server: {1}", type, settings.ApplyPolicy(new PolicyContainer(xml, ePAC.GUIDB, type)));
                     }
                 });
+                Start("cloud", () =>
+                {
+                    // The policy's cloud server is the site that files are queried and uploaded to.
+                    LoadManager.Instance.ClearInspectionSites();
+                    LoadManager.Instance.AddInspectionSite(LoadManager.InspectionSiteTypeEnum.GlobalCloud, settings.TePolicy.EmulationEnvironment.CloudServerAddress, "");
+                    LoadManager.Instance.OrganizeInspectionSitePool(LoadManager.LoadManagerMode.GlobalCloud);
+                    Emulator.Instance.KickStart();
+                });
                 Start("TLS verifier", () =>
                 {
                     string keys = settings.TePolicy?.EmulationEnvironment?.TrustedPublicKeys;
@@ -87,7 +95,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     bridge.OnFileWritten += OnFileWritten;
                     bridge.KickStart();
                     Dispatcher.Instance.Bridge = _bridge = bridge;
-                    _bridge.Configure(settings.GetCpepmonOperatingMode(), 0, new System.Collections.Generic.List<Infrastructure.FileType.Signature>(), settings.ProcessExclusions, settings.FileMonitoringFileExtensions);
+                    _bridge.Configure(settings.GetCpepmonOperatingMode(), (uint)settings.TePolicy.EmulationEnvironment.Max_file_size_file_monitor.GetValueOrDefault(), new System.Collections.Generic.List<Infrastructure.FileType.Signature>(), settings.ProcessExclusions, settings.FileMonitoringFileExtensions);
                 });
                 Start("extensions connector", () =>
                 {
@@ -113,6 +121,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 if (_bridge != null)
                     Start("stop cpepmon bridge", () => _bridge.ShutDown());
                 Dispatcher.Instance.Bridge = _bridge = null;
+                Start("stop cloud", () => Emulator.Instance.ShutDown());
                 Start("stop static analysis", () => StaticAnalysisConnector.Instance.Stop());
                 Start("stop updates manager", () => UpdatesManager.Instance.Stop());
                 Start("stop anti-exploit connector", () =>

@@ -775,6 +775,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         // output:  \\network\subdir
         private static string FromMappedDriveLetterToNetworkPath(string path)
         {
+            // Only a path with a drive letter can start with a mapped drive's DeviceID ("Z:"); other
+            // paths skip the WMI query (which Mono does not implement).
+            if (path == null || path.Length < 2 || path[1] != ':')
+                return path;
             using (var impersonator = ImpersonatorHelper.Impersonate())
             {
                 try
@@ -835,7 +839,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
             //from present it to user as:
             //\\??\\UNC\\computer-name\\path
 
-            foreach (var di in DriveInfo.GetDrives())
+            // Only drives with letters have DOS device names (Mono on Linux gives "/" and the like).
+            foreach (var di in DriveInfo.GetDrives().Where(d => d.Name.Length > 1 && d.Name[1] == ':'))
             {
                 var targetPath = new StringBuilder(1024);
 
