@@ -71,6 +71,12 @@ namespace ThreatEmulationServiceTests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             _cloud = Process.Start(new ProcessStartInfo("python3", "TECloud/tecloud-server \"" + cloud + "\" " + port) { UseShellExecute = false, WorkingDirectory = Dir });
+            // Listening before the service's first query, however loaded the machine is.
+            for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(100))
+            {
+                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) break; }
+                catch (System.Net.Sockets.SocketException) { Assert.IsTrue(watch.Elapsed.TotalSeconds < 30, "the TE cloud stand-in did not start"); }
+            }
             // The management server's TE policy: the browser extension on, with its id; prevent
             // mode; the cloud stand-in.
             File.WriteAllText(Path.Combine(Dir, "DAF", "TE_POLICY.xml"), TestEnvironment.TePolicyXml("te_bm_status=on;sa_mode=Detect;upload_limit_per_day=1", "http://127.0.0.1:" + port + "/tecloud/api/v1/file/").Replace("<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled>",
@@ -234,6 +240,11 @@ namespace ThreatEmulationServiceTests
             return null;
         }
 
+        private static void Until(Func<bool> done)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 30 && !done(); Thread.Sleep(200)) { }
+        }
+
         private static string ReadFrom(string file, long start)
         {
             if (!File.Exists(file))
@@ -377,6 +388,8 @@ namespace ThreatEmulationServiceTests
                 string replies = Feed("new", malicious, Malicious, "finish");
                 StringAssert.Contains(replies, " sync ");
                 StringAssert.Contains(replies, " benign=0 ");
+                // Quarantine, reports and logs may land just after the driver's answer.
+                Until(() => !File.Exists(malicious) && File.Exists(server) && File.ReadAllText(server).Contains("\tincident") && File.Exists(ui));
                 string log = LogSinceStart();
                 StringAssert.Contains(log, "Cloud verdict for '" + malicious + "': Infected (MaliciousByTe)");
                 Assert.IsTrue(File.Exists(Path.Combine(TestEnvironment.Root, "tecloud", "uploads", Sha1(Malicious))), "not uploaded");
@@ -403,6 +416,7 @@ namespace ThreatEmulationServiceTests
                 // The policy detects only a low-confidence verdict: reported, the file stays.
                 string detected = Path.Combine(files, "suspect.exe");
                 Feed("new", detected, LowMalicious, "finish");
+                Until(() => File.ReadAllLines(server).Any(l => l.Split('\t')[1] == "log" && l.Contains("suspect.exe")));
                 log = LogSinceStart();
                 StringAssert.Contains(log, "Enforcement action requested for '" + detected + "' is 'Detected'");
                 Assert.IsTrue(File.Exists(detected), "a detected file was removed");
