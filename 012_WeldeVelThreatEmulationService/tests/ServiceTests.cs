@@ -34,9 +34,11 @@ namespace ThreatEmulationServiceTests
         private static readonly string Log = Path.Combine(Dir, "Logs", "ThreatEmulationService.log");
         private static readonly Guid PdfReportId = Guid.NewGuid();
         private const string Malicious = "MZ malicious sample", Benign = "MZ benign sample", LowMalicious = "MZ low-confidence sample";
+        private const string Held = "MZ sample held in prevent mode", Allowed = "MZ sample opened in detect mode";
         private static readonly string Replies = Path.Combine(Dir, "cpepmon_replies.log");
         private static string _quarantine;
         private static Process _cloud;
+        private static string _cloudAddress;
         private long _logStart;
         private DateTime _started;
 
@@ -65,7 +67,8 @@ namespace ThreatEmulationServiceTests
             Directory.CreateDirectory(Path.Combine(cloud, "reports"));
             File.WriteAllText(Path.Combine(cloud, "reports", PdfReportId + ".pdf"), "%PDF-1.4 report");
             File.WriteAllText(Path.Combine(cloud, "verdicts.json"), "{\"" + Sha1(Malicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"High\", \"severity\": \"Critical\", \"pdf_report\": \"" +
-                PdfReportId + "\", \"after_upload\": true}, \"" + Sha1(LowMalicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"Low\", \"severity\": \"Low\", \"pdf_report\": \"" + PdfReportId + "\"}, \"" + Sha1(Benign) + "\": {\"verdict\": \"benign\"}}");
+                PdfReportId + "\", \"after_upload\": true}, \"" + Sha1(LowMalicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"Low\", \"severity\": \"Low\", \"pdf_report\": \"" + PdfReportId + "\"}, \"" + Sha1(Benign) + "\": {\"verdict\": \"benign\"}" +
+                string.Concat(new[] { Held, Allowed }.Select(c => ", \"" + Sha1(c) + "\": {\"verdict\": \"malicious\", \"confidence\": \"High\", \"severity\": \"High\", \"after_upload\": true}")) + "}");
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -77,16 +80,31 @@ namespace ThreatEmulationServiceTests
                 try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) break; }
                 catch (System.Net.Sockets.SocketException) { Assert.IsTrue(watch.Elapsed.TotalSeconds < 30, "the TE cloud stand-in did not start"); }
             }
-            // The management server's TE policy: the browser extension on, with its id; prevent
-            // mode; the cloud stand-in.
-            File.WriteAllText(Path.Combine(Dir, "DAF", "TE_POLICY.xml"), TestEnvironment.TePolicyXml("te_bm_status=on;sa_mode=Detect;upload_limit_per_day=1", "http://127.0.0.1:" + port + "/tecloud/api/v1/file/").Replace("<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled>",
-                "<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled><ChromeExtensionId>" + ExtensionId + "</ChromeExtensionId>"));
+            _cloudAddress = "http://127.0.0.1:" + port + "/tecloud/api/v1/file/";
+            WriteTePolicy("on");
+            // The management server's file-monitor rules: sleep is kept from files being processed.
+            File.WriteAllText(Path.Combine(TestEnvironment.Root, "BMPolicy.xml"), "<BMPolicyInfo xmlns=\"http://schema.weldevel.com/policy/v1/\"><BMRules><RuleConditions>" +
+                "<RuleType>ProcessPath</RuleType><RuleValue>*/sleep</RuleValue></RuleConditions><RuleAction>Block</RuleAction></BMRules></BMPolicyInfo>");
             // The installer's part: the anti-exploit folder with the local policy, the backup folder.
             string antex = Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "Antex");
             Directory.CreateDirectory(antex);
             File.Copy(Path.Combine(Dir, "AntexPolicy.xml"), Path.Combine(antex, "AntexPolicy.xml"), true);
             Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Backup"));
             SetRegistry(Product, "AllowProcessStopService", "TRUE");
+        }
+
+        /// <summary>
+        /// The management server's TE policy: the browser extension on, with its id; the given
+        /// file-monitor mode (on: prevent, off: detect) and rules; the cloud stand-in; a daily
+        /// limit of one upload more than the cloud stand-in has had.
+        /// </summary>
+        private static void WriteTePolicy(string bmStatus)
+        {
+            string uploads = Path.Combine(TestEnvironment.Root, "tecloud", "uploads");
+            int limit = (Directory.Exists(uploads) ? Directory.GetFiles(uploads).Length : 0) + 1;
+            File.WriteAllText(Path.Combine(Dir, "DAF", "TE_POLICY.xml"), TestEnvironment.TePolicyXml("te_bm_status=" + bmStatus + ";bm_policy_path=" + Path.Combine(TestEnvironment.Root, "BMPolicy.xml") +
+                ";sa_mode=Detect;upload_limit_per_day=" + limit, _cloudAddress).Replace("<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled>",
+                "<BrowserExtensionsEnabled>true</BrowserExtensionsEnabled><ChromeExtensionId>" + ExtensionId + "</ChromeExtensionId>"));
         }
 
         [ClassCleanup]
@@ -223,13 +241,18 @@ namespace ThreatEmulationServiceTests
         /// A file made here, named to the driver stand-in as the driver names it, and what the
         /// replies log says of it once the answer (reply or finish) is there.
         /// </summary>
-        private static string Feed(string kind, string path, string content, string answer)
+        private static string Feed(string kind, string path, string content, string answer, int pid = 0, string keys = "")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (content != null)
                 File.WriteAllText(path, content);
             long start = File.Exists(Replies) ? new System.IO.FileInfo(Replies).Length : 0;
-            Process.Start(new ProcessStartInfo("sh", "cpepmon-feed " + kind + " \"" + path + "\" " + Process.GetCurrentProcess().Id) { UseShellExecute = false, WorkingDirectory = Dir }).WaitForExit();
+            Process.Start(new ProcessStartInfo("sh", "cpepmon-feed " + kind + " \"" + path + "\" " + (pid == 0 ? Process.GetCurrentProcess().Id : pid) + " " + keys) { UseShellExecute = false, WorkingDirectory = Dir }).WaitForExit();
+            return Answer(path, start, answer);
+        }
+
+        private static string Answer(string path, long start, string answer)
+        {
             for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 60; Thread.Sleep(200))
             {
                 string[] lines = ReadFrom(Replies, start).Split('\n').Where(l => l.EndsWith("path=" + path)).ToArray();
@@ -379,6 +402,7 @@ namespace ThreatEmulationServiceTests
             string ui = Path.Combine(Dir, "endpointui.log");
             File.Delete(server);
             File.Delete(ui);
+            WriteTePolicy("on");
             Process console = StartInConsole();
             try
             {
@@ -409,6 +433,14 @@ namespace ThreatEmulationServiceTests
                 Assert.AreEqual(1, log.Split('\n').Count(l => l.Contains("First query") && l.Contains(Sha1(Benign))), "the copy was queried");
                 Assert.IsTrue(File.Exists(Path.Combine(files, "copy", "tool.exe")));
 
+                // A file renamed into place is processed as a new one: quarantined.
+                string renamed = Path.Combine(files, "renamed.exe"), before = Path.Combine(files, "download.tmp");
+                File.WriteAllText(before, Malicious);
+                File.Move(before, renamed);
+                StringAssert.Contains(Feed("rename", renamed, null, "finish", 0, "from=" + before), " benign=0 ");
+                Until(() => !File.Exists(renamed));
+                Assert.IsFalse(File.Exists(renamed), "the renamed file was not quarantined");
+
                 // A type the policy doesn't inspect is skipped at once.
                 StringAssert.Contains(Feed("new", Path.Combine(files, "notes.txt"), "plain text", "finish"), " benign=1 ");
                 // The day's one upload (the policy's limit) is spent: an unseen file is allowed, not uploaded.
@@ -428,6 +460,61 @@ namespace ThreatEmulationServiceTests
             finally
             {
                 CtrlC(console);
+            }
+        }
+
+        /// <summary>
+        /// The policy's rule keeps sleep from files being processed: in prevent mode it waits for
+        /// the verdict (denied, the file being malicious), in detect mode it is let through at
+        /// once. Other processes are let through at once in both.
+        /// </summary>
+        [TestMethod]
+        public void AccessWhileProcessing_HeldTillTheVerdictInPreventMode_AllowedInDetectMode()
+        {
+            string files = Path.Combine(TestEnvironment.Root, "access");
+            string ui = Path.Combine(Dir, "endpointui.log");
+            Process sleep = Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false });
+            try
+            {
+                foreach (string mode in new[] { "on", "off" })
+                {
+                    File.Delete(ui);
+                    WriteTePolicy(mode);
+                    MarkLog();
+                    Process console = StartInConsole();
+                    try
+                    {
+                        WaitForLog("Engine running");
+                        string file = Path.Combine(files, mode + ".exe");
+                        long start = File.Exists(Replies) ? new System.IO.FileInfo(Replies).Length : 0;
+                        Feed("new", file, mode == "on" ? Held : Allowed, "sync");
+                        StringAssert.Contains(Feed("access", file, null, "allow"), "kind=access");
+                        string[] replies = Feed("access", file, null, mode == "on" ? "deny" : "allow", sleep.Id).Split('\n');
+                        int answered = Array.FindIndex(replies, l => l.Contains(" reply ") && l.Contains("kind=access")), finished = Array.FindIndex(replies, l => l.Contains(" finish "));
+                        if (mode == "on")
+                        {
+                            // Answered with the verdict, as processing ends; the user was told.
+                            StringAssert.Contains(replies[answered], " deny ");
+                            StringAssert.Contains(Answer(file, start, "finish"), " benign=0 ");
+                            StringAssert.Contains(File.ReadAllText(ui), "ShowTEFileAnalysisUC");
+                        }
+                        else
+                        {
+                            StringAssert.Contains(replies[answered], " allow ");
+                            Assert.IsTrue(finished < 0 || finished > answered, "held till the verdict in detect mode");
+                            Assert.IsFalse(File.Exists(ui) && File.ReadAllText(ui).Contains("ShowTEFileAnalysisUC"), "a blocking prompt in detect mode");
+                        }
+                    }
+                    finally
+                    {
+                        CtrlC(console);
+                    }
+                }
+            }
+            finally
+            {
+                sleep.Kill();
+                WriteTePolicy("on");
             }
         }
     }

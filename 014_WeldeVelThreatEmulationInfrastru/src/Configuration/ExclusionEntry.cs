@@ -37,11 +37,11 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
         Off,
         Block,
         Silent,
-        // The cpepmon bridge's modes (012).
-        Disabled,
-        Detect,
-        Prevent,
-        Prevention = Prevent,
+        // The cpepmon bridge's names (012) for the same modes.
+        Disabled = Off,
+        Prevent = Block,
+        Prevention = Block,
+        Detect = Silent,
         SimplePrevent
     }
 
