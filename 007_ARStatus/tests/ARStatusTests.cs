@@ -10,13 +10,23 @@ using Microsoft.VisualStudio.TestTools.UnitTesting;
 namespace ARStatusTests
 {
     /// <summary>
-    /// Runs the built ARStatus.exe with mono, as a user would, each test with its own data folder
-    /// (the config's root is LocalApplicationData, which is $XDG_DATA_HOME on Linux).
+    /// Runs the built ARStatus.exe with mono, as a user would, each test with its own data folder:
+    /// the tests' copy of its config puts the data under LocalApplicationData, which is
+    /// $XDG_DATA_HOME on Linux, in place of the machine-wide folder.
     /// </summary>
     [TestClass]
     public class ARStatusTests
     {
         private string _dataHome;
+
+        [ClassInitialize]
+        public static void PerTestDataFolders(TestContext context)
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ARStatus.exe.config");
+            var xconfig = System.Xml.Linq.XDocument.Load(config);
+            xconfig.Root.Element("ZAARConfig").Element("EnvironmentSettings").SetAttributeValue("RootName", "LocalApplicationData");
+            xconfig.Save(config);
+        }
 
         [TestInitialize]
         public void NewDataHome()

@@ -61,8 +61,9 @@ namespace RemediationServiceHost
 
             _host = new ServiceHost(typeof(RemediationService));
             _host.AddServiceEndpoint(typeof(IRemediationService), RemediationServiceEndpoint.CreateBinding(), RemediationServiceEndpoint.Address);
+            var unfinished = RemediationDB.GetUnfinishedRequests();
             _host.Open();
-            new Thread(RemediationService.ResumeUnfinishedRequests) { IsBackground = true }.Start();
+            new Thread(() => RemediationService.ResumeUnfinishedRequests(unfinished)) { IsBackground = true }.Start();
         }
 
         public static void Stop()

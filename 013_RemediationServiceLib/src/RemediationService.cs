@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading;
 using EPNetUtils.Helper;
@@ -95,11 +96,11 @@ namespace RemediationServiceLib
 
         /// <summary>
         /// Carries out, one after another, the requests that were still running when the service
-        /// last stopped.
+        /// last stopped (read before the service takes new ones, which are stored as running too).
         /// </summary>
-        public static void ResumeUnfinishedRequests()
+        public static void ResumeUnfinishedRequests(IList<Request> unfinished)
         {
-            foreach (Request request in RemediationDB.GetUnfinishedRequests())
+            foreach (Request request in unfinished)
             {
                 try
                 {
@@ -107,10 +108,6 @@ namespace RemediationServiceLib
                     {
                         handler.ProcessRequest();
                     }
-                }
-                catch (ServiceShutdownException)
-                {
-                    return;
                 }
                 catch (Exception e)
                 {

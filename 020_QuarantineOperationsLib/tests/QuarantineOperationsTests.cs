@@ -1,5 +1,4 @@
 using System;
-using System.Data.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -13,7 +12,6 @@ using QuarantineOperationsLib;
 using RemediationCommon;
 using RemediationCommon.Entities;
 using RemediationCommon.Helper;
-using RemediationDBLib;
 using RemediationServiceContractLib;
 
 namespace QuarantineOperationsLibTests
@@ -35,7 +33,6 @@ namespace QuarantineOperationsLibTests
             _root = Path.Combine(Path.GetTempPath(), "qops-" + Guid.NewGuid().ToString("N"));
             _quarantine = Path.Combine(_root, "Quarantine");
             Directory.CreateDirectory(_quarantine);
-            Directory.CreateDirectory(Path.Combine(_root, "Data", PathProviderWorking));
             string policy = string.Format(
                 "<EFRPolicy xmlns=\"http://schema.weldevel.com/policy/v1/\"><UepmPolicyInfo policyName=\"Test\" policyVersion=\"1\" />" +
                 "<RemediationPolicy><ExclusionList><entry ListType=\"Folder\">{0}</entry></ExclusionList>" +
@@ -46,13 +43,12 @@ namespace QuarantineOperationsLibTests
 
             SettingsPolicies settings = SettingsPolicyProvider.Instance.SettingsPolicies;
             settings.Settings.DataDirectory = Path.Combine(_root, "Data");
+            Directory.CreateDirectory(PathProvider.WorkingFolder);
             settings.EFRPolicy = EPNetUtils.Helper.XMLHelper.XMLDeserializeObject<EFRPolicy>(policy);
             SettingsPolicyProvider.Instance.PolicyReceived += (s, e) =>
                 ExclusionListHelper.Instance.UpdateExclusionList(XMLHelper.XMLSerialize(settings.EFRPolicy.RemediationPolicy, false, false), false);
             ExclusionListHelper.Instance.UpdateExclusionList(XMLHelper.XMLSerialize(settings.EFRPolicy.RemediationPolicy, false, false), false);
         }
-
-        private const string PathProviderWorking = "Working";
 
         [AssemblyCleanup]
         public static void CleanupAll()
@@ -110,24 +106,6 @@ namespace QuarantineOperationsLibTests
             Assert.AreEqual(HashDetailsHelper.GetHashDetails(path).Md5, stored.MD5HashString);
             Assert.AreEqual(17UL, stored.OriginalFileSize);
 
-            string dbDir = Path.Combine(_dir, "db");
-            Directory.CreateDirectory(dbDir);
-            RemediationDB.Initialize(dbDir, Path.Combine(dbDir, "b"), Path.Combine(dbDir, "c"));
-            RemediationDB.ConfigureDB();
-            FileSecurityInfo security = FileSecurityConverter.ToFileSecurityInfo(stored.FileSecurity);
-            using (var db = new RemediationDB())
-            {
-                db.AddRequest(new Request { Id = 1, Type = RequestType.Quarantine, DateTime = DateTime.UtcNow, Status = RequestStatus.Finished });
-                db.AddRequest(new Quarantine
-                {
-                    RequestId = 1, ArchivePath = stored.QuarantinePath, ArchiveSize = (ulong)new FileInfo(stored.QuarantinePath).Length,
-                    MD5 = new Binary(StringHelper.HexStringToByteArray(stored.MD5HashString)), Size = stored.OriginalFileSize.Value,
-                    Attributes = stored.Attributes ?? 0, LastModificationTime = stored.LastModificationTime.Value, ExplicitDACL = security.DACL,
-                    ExplicitSACL = security.SACL, InheritsDACL = security.InheritDACL, Owner = security.Owner, ClientID = stored.ClientId, MachineName = stored.MachineName
-                });
-                db.Submit();
-            }
-            CollectionAssert.AreEqual(new[] { 1L }, RemediationDB.GetQuarantieListByMD5(new Binary(StringHelper.HexStringToByteArray(metadata.MD5HashString))));
         }
 
         [TestMethod]

@@ -1,5 +1,4 @@
 using System;
-using System.Text.RegularExpressions;
 
 namespace BackupAndRestoration.Helpers
 {
@@ -13,18 +12,12 @@ namespace BackupAndRestoration.Helpers
         }
 
         /// <summary>
-        /// Expands %NAME% variables; one that is not set stays as it is, or throws when
-        /// throwOnUnresolved is set.
+        /// Expands %NAME% variables; one that is not set stays as it is (every caller passes
+        /// throwOnUnresolved false).
         /// </summary>
         public string ExpandEnvironmentVariables(string value, bool throwOnUnresolved)
         {
-            string expanded = Environment.ExpandEnvironmentVariables(value);
-            if (throwOnUnresolved && Regex.IsMatch(expanded, "%[^%]+%"))
-            {
-                throw new ArgumentException("Unresolved environment variable in " + value);
-            }
-
-            return expanded;
+            return Environment.ExpandEnvironmentVariables(value);
         }
     }
 }

@@ -21,10 +21,7 @@ namespace EPNetUtils.Helper
         /// </summary>
         public static string ComputeMD5(string text)
         {
-            using (var md5 = MD5.Create())
-            {
-                return StringHelper.ByteArrayToHexString(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
-            }
+            return StringHelper.StringToMD5(text, true);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace RemediationClient
                     long creationTime = 0;
                     try
                     {
-                        creationTime = (Process.GetProcessById(pid).StartTime.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond;
+                        creationTime = new DateTimeOffset(Process.GetProcessById(pid).StartTime).ToUnixTimeMilliseconds();
                     }
                     catch (ArgumentException)
                     {

@@ -34,13 +34,10 @@ namespace EPNetDAF
             }
         }
 
-        public DAFType Type { get; private set; }
-
         public DAFBridge DAFBridge { get; private set; }
 
         public void Configure(DAFType type)
         {
-            Type = type;
         }
 
         /// <summary>

@@ -5,8 +5,10 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using EPNetUtils.Entities;
+using EPNetUtils.Helper;
 using Newtonsoft.Json;
 
 namespace Telemetry
@@ -51,12 +53,7 @@ namespace Telemetry
         /// </summary>
         public List<string> SplitData(string data)
         {
-            var parts = new List<string>();
-            for (int i = 0; i < data.Length; i += MaxFieldLength)
-            {
-                parts.Add(data.Substring(i, Math.Min(MaxFieldLength, data.Length - i)));
-            }
-            return parts;
+            return StringHelper.SplitBySize(data, MaxFieldLength).ToList();
         }
 
         private static void Write(Enum type, object fields)

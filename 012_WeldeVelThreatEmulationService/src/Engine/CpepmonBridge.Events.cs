@@ -36,11 +36,6 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
         public enum BackupResult { Success, OutOfSpace, FileUpdated, Exception }
 
-        public class FileWrittenMoreThenExpected : Exception
-        {
-            public FileWrittenMoreThenExpected(string message) : base(message) { }
-        }
-
         public delegate void FileWritten(CpepmonFsFileEvent fileEvent);
 
         [StructLayout(LayoutKind.Sequential)]

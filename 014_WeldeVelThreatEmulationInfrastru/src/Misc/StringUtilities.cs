@@ -1,8 +1,4 @@
-using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Xml;
-using System.Xml.Serialization;
 using EPNetUtils.Helper;
 using Newtonsoft.Json;
 
@@ -17,11 +13,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static T DeserializeXmlFromString<T>(this string xml)
         {
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            using (var reader = XmlReader.Create(new StringReader(xml), settings))
-            {
-                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
-            }
+            return XMLHelper.XMLDeserializeObject<T>(xml);
         }
 
         public static T DeserializeJson<T>(this string json)
@@ -58,10 +50,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         /// </summary>
         public static byte[] StringToByteArray(string hex)
         {
-            var bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-                bytes[i] = System.Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return bytes;
+            return StringHelper.HexStringToByteArray(hex);
         }
 
         /// <summary>
@@ -69,10 +58,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         /// </summary>
         public static string ByteArrayToString(byte[] bytes)
         {
-            var hex = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes)
-                hex.Append(b.ToString("x2"));
-            return hex.ToString();
+            return StringHelper.ByteArrayToHexString(bytes).ToLowerInvariant();
         }
 
         public static string WildcardToRegex(this string pattern)

@@ -13,12 +13,9 @@ namespace BackupAndRestoration.Helpers.RandomFiles
     /// </summary>
     public abstract class BaseRandomFile
     {
-        private readonly BufferManager _buffers;
-
-        protected BaseRandomFile(RandomFileName fileName, BufferManager buffers)
+        protected BaseRandomFile(RandomFileName fileName)
         {
             this.FileName = fileName;
-            this._buffers = buffers;
         }
 
         protected RandomFileName FileName { get; private set; }
@@ -29,25 +26,26 @@ namespace BackupAndRestoration.Helpers.RandomFiles
         }
 
         /// <summary>
-        /// The writer for the file's extension, or null when there is none.
+        /// The writer for the file's extension, or null when there is none. The buffers are not
+        /// needed: the content is written at once.
         /// </summary>
         public static BaseRandomFile CreateRandomFile(RandomFileName fileName, BufferManager buffers)
         {
             switch (fileName.Extension)
             {
                 case Extension.lnk:
-                    return new LnkRandomFile(fileName, buffers);
+                    return new LnkRandomFile(fileName);
                 case Extension.txt:
                 case Extension.csv:
                 case Extension.rtf:
-                    return new TextRandomFile(fileName, buffers);
+                    return new TextRandomFile(fileName);
                 case Extension.pdf:
-                    return new PdfRandomFile(fileName, buffers);
+                    return new PdfRandomFile(fileName);
                 case Extension.png:
-                    return new PngRandomFile(fileName, buffers);
+                    return new PngRandomFile(fileName);
                 case Extension.docx:
                 case Extension.xlsx:
-                    return new OfficeRandomFile(fileName, buffers);
+                    return new OfficeRandomFile(fileName);
                 default:
                     return null;
             }
@@ -57,24 +55,7 @@ namespace BackupAndRestoration.Helpers.RandomFiles
         {
             try
             {
-                byte[] content = this.CreateContent();
-                byte[] buffer = this._buffers.TakeBuffer(1024);
-                try
-                {
-                    using (FileStream file = File.Create(this.FileName.FullPath))
-                    {
-                        for (int offset = 0; offset < content.Length; offset += buffer.Length)
-                        {
-                            int count = Math.Min(buffer.Length, content.Length - offset);
-                            Buffer.BlockCopy(content, offset, buffer, 0, count);
-                            file.Write(buffer, 0, count);
-                        }
-                    }
-                }
-                finally
-                {
-                    this._buffers.ReturnBuffer(buffer);
-                }
+                File.WriteAllBytes(this.FileName.FullPath, this.CreateContent());
 
                 File.SetLastWriteTime(this.FileName.FullPath, DateTime.Now.AddDays(-this.Random.Next(1, 700)));
                 return true;

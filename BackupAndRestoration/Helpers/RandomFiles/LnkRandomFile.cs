@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.ServiceModel.Channels;
 using System.Text;
 
 namespace BackupAndRestoration.Helpers.RandomFiles
@@ -12,8 +11,8 @@ namespace BackupAndRestoration.Helpers.RandomFiles
     {
         private static readonly byte[] LinkClsid = new Guid("00021401-0000-0000-C000-000000000046").ToByteArray();
 
-        public LnkRandomFile(RandomFileName fileName, BufferManager buffers)
-            : base(fileName, buffers)
+        public LnkRandomFile(RandomFileName fileName)
+            : base(fileName)
         {
         }
 

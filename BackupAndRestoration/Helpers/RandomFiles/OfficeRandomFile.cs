@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using System.ServiceModel.Channels;
 using System.Text;
 using static BackupAndRestoration.Globals.Enumerations;
 
@@ -15,8 +14,8 @@ namespace BackupAndRestoration.Helpers.RandomFiles
         private const string RelationshipsNs = "http://schemas.openxmlformats.org/package/2006/relationships";
         private const string DocumentType = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
 
-        public OfficeRandomFile(RandomFileName fileName, BufferManager buffers)
-            : base(fileName, buffers)
+        public OfficeRandomFile(RandomFileName fileName)
+            : base(fileName)
         {
         }
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ServiceModel.Channels;
 using System.Text;
 
 namespace BackupAndRestoration.Helpers.RandomFiles
@@ -9,8 +8,8 @@ namespace BackupAndRestoration.Helpers.RandomFiles
     /// </summary>
     public class PdfRandomFile : BaseRandomFile
     {
-        public PdfRandomFile(RandomFileName fileName, BufferManager buffers)
-            : base(fileName, buffers)
+        public PdfRandomFile(RandomFileName fileName)
+            : base(fileName)
         {
         }
 

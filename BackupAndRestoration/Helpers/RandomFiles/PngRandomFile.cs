@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.ServiceModel.Channels;
 using System.Text;
 
 namespace BackupAndRestoration.Helpers.RandomFiles
@@ -13,8 +12,8 @@ namespace BackupAndRestoration.Helpers.RandomFiles
     {
         private static readonly uint[] CrcTable = CreateCrcTable();
 
-        public PngRandomFile(RandomFileName fileName, BufferManager buffers)
-            : base(fileName, buffers)
+        public PngRandomFile(RandomFileName fileName)
+            : base(fileName)
         {
         }
 

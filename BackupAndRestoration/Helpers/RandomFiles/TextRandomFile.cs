@@ -1,4 +1,3 @@
-using System.ServiceModel.Channels;
 using System.Text;
 using static BackupAndRestoration.Globals.Enumerations;
 
@@ -9,8 +8,8 @@ namespace BackupAndRestoration.Helpers.RandomFiles
     /// </summary>
     public class TextRandomFile : BaseRandomFile
     {
-        public TextRandomFile(RandomFileName fileName, BufferManager buffers)
-            : base(fileName, buffers)
+        public TextRandomFile(RandomFileName fileName)
+            : base(fileName)
         {
         }
 

@@ -19,7 +19,7 @@ namespace DataCollection.Const
         public const string DefaultSBAURI = @"https://forensics-report.example/upload";
         public const int CPRequestTimeOutMS = 30 * 60 * 1000;
 
-        public const string EfrDBpath = @"C:\programData\Velmora\DBStore\EFR.db";
+        public const string EfrDBpath = @"C:\programData\WeldeVel\DBStore\EFR.db";
         public const int DefaultBlackListCountMax = 2;
         public const string EfrReportDBFile = "event.db";
         public const string AntexDumpFile = @"*.dmp";
@@ -33,13 +33,13 @@ namespace DataCollection.Const
         /// The data folders lie under %ProgramData% and %SystemRoot% (C:\ProgramData and C:\Windows
         /// on Windows; set both on Linux).
         /// </summary>
-        public static readonly string EfrEventsDir      = Environment.ExpandEnvironmentVariables(@"%ProgramData%/Velmora/DBStore/Events");
+        public static readonly string EfrEventsDir      = Environment.ExpandEnvironmentVariables(@"%ProgramData%/WeldeVel/DBStore/Events");
         public static readonly string AntexDumpDir      = Environment.ExpandEnvironmentVariables(@"%SystemRoot%/Temp/Antex/Dumps");
         public const string RemediationJS               = @"mf_json.js";
         public const string OverviewJs                  = @"malmeta_json.js";
         public const string DcJs                        = @"dc.js";
 
-        public static readonly string DataCollectionDir = Environment.ExpandEnvironmentVariables(@"%ProgramData%/Velmora/Endpoint Security/TPCommon/DataCollection");
+        public static readonly string DataCollectionDir = Environment.ExpandEnvironmentVariables(@"%ProgramData%/WeldeVel/Endpoint Security/TPCommon/DataCollection");
         public const string BeforeEncryption        = "Temp_";
         public const string GuidRegex               = "[0-9a-fA-F]{8}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{12}";
         /// <summary>
@@ -71,13 +71,13 @@ namespace DataCollection.Const
         public const string UserName    = @"""user_name"":";
 
         // Registry
-        public const string CKRegistryPath  = @"Velmora\Endpoint Security\TPCommon";
-        public const string DataCollectionRegistryPath = @"Velmora\Endpoint Security\TPCommon\DataCollection";
+        public const string CKRegistryPath  = @"WeldeVel\Endpoint Security\TPCommon";
+        public const string DataCollectionRegistryPath = @"WeldeVel\Endpoint Security\TPCommon\DataCollection";
         public const string UserGuidRegValue        = "UserGuid";
 
-        public static readonly string EPRegKey = @"Velmora\Endpoint Security";
-        public const string EFRRegKey       = @"Velmora\EFR";
-        public const string CKRegKey        = @"Velmora\EFR";
+        public static readonly string EPRegKey = @"WeldeVel\Endpoint Security";
+        public const string EFRRegKey       = @"WeldeVel\EFR";
+        public const string CKRegKey        = @"WeldeVel\EFR";
         public const string DebugMode       = "Debug";
     }
 }
