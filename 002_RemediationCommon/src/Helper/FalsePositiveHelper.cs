@@ -74,10 +74,16 @@ namespace RemediationCommon.Helper
             }
         }
 
+        /// <summary>
+        /// True when one of the path's parent folders is the folder (compared as PathHelper.IsSame
+        /// compares a file exclusion).
+        /// </summary>
         private static bool IsUnder(string path, string folder)
         {
-            string fullFolder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase);
+            for (string dir = Path.GetDirectoryName(Path.GetFullPath(path)); dir != null; dir = Path.GetDirectoryName(dir))
+                if (PathHelper.IsSame(dir, folder))
+                    return true;
+            return false;
         }
 
         private static bool IsSignedBy(string path, string signer)
