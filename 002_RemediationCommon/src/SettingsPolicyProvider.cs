@@ -65,7 +65,7 @@ namespace RemediationCommon
                     CallbackLogManager.Instance.InfoFormat(_source, "Failed to get policies. Try again in 5 seconds");
                     Thread.Sleep(5000);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         #endregion Constructor

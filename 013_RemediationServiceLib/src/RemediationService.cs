@@ -60,8 +60,15 @@ namespace RemediationServiceLib
             return RemediationDB.GetQuarantineListByIncidentId(incidentId);
         }
 
+        /// <summary>
+        /// Null for an id that is no quarantine (the database throws for an unknown request).
+        /// </summary>
         public Quarantine GetQuarantineById(long quarantineId)
         {
+            if (Array.IndexOf(RemediationDB.GetQuarantieList(), quarantineId) < 0)
+            {
+                return null;
+            }
             using (var db = new RemediationDB())
             {
                 Quarantine quarantine;

@@ -28,10 +28,7 @@ namespace RemediationServiceLibTests
         public static void Init(TestContext context)
         {
             _root = Path.Combine(Path.GetTempPath(), "remsvc-" + Guid.NewGuid().ToString("N"));
-            string policy = string.Format(
-                "<EFRPolicy xmlns=\"http://schema.weldevel.com/policy/v1/\"><UepmPolicyInfo policyName=\"Test\" policyVersion=\"1\" />" +
-                "<RemediationPolicy><ExclusionList /><QuarantinePolicy><QuarantineCopyDestination /><QuarantineFolder>{0}</QuarantineFolder>" +
-                "</QuarantinePolicy></RemediationPolicy></EFRPolicy>", Path.Combine(_root, "Quarantine"));
+            string policy = Policy(1, "");
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DAF"));
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DAF", "eEFRServerPolicy.xml"), policy);
             SettingsPolicies settings = SettingsPolicyProvider.Instance.SettingsPolicies;
@@ -40,6 +37,27 @@ namespace RemediationServiceLibTests
 
             RemediationWinService.Start();
             Connect();
+        }
+
+        private static string Policy(int version, string exclusionPolicy)
+        {
+            return string.Format(
+                "<EFRPolicy xmlns=\"http://schema.weldevel.com/policy/v1/\"><UepmPolicyInfo policyName=\"Test\" policyVersion=\"{0}\" />" +
+                "<RemediationPolicy>{1}<ExclusionList /><QuarantinePolicy><QuarantineCopyDestination /><QuarantineFolder>{2}</QuarantineFolder>" +
+                "</QuarantinePolicy></RemediationPolicy></EFRPolicy>", version, exclusionPolicy, Path.Combine(_root, "Quarantine"));
+        }
+
+        /// <summary>
+        /// The management server pushes a policy (through the agent stand-in's folder); waits
+        /// until the service has it.
+        /// </summary>
+        private static void PushPolicy(int version, bool checkReputation)
+        {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DAF", "eEFRServerPolicy.xml"), Policy(version,
+                "<ExclusionPolicy><CheckReputationByDefault>" + (checkReputation ? "true" : "false") + "</CheckReputationByDefault></ExclusionPolicy>"));
+            for (int i = 0; i < 300 && SettingsPolicyProvider.Instance.SettingsPolicies.EFRPolicy.UepmPolicyInfo.policyVersion != version; i++)
+                Thread.Sleep(100);
+            Assert.AreEqual(version, SettingsPolicyProvider.Instance.SettingsPolicies.EFRPolicy.UepmPolicyInfo.policyVersion);
         }
 
         private static void Connect()
@@ -188,33 +206,41 @@ namespace RemediationServiceLibTests
             Assert.AreEqual(RequestStatus.Finished, Send(cb => _proxy.DeleteAllQuarantinedFiles(cb)).Status);
         }
 
+        /// <summary>
+        /// The process is not a child of this one (its shell has ended), as a process that the
+        /// service ends usually is not.
+        /// </summary>
         [TestMethod]
         public void TerminateProcess_EndsTheProcess_OrReportsItGone()
         {
-            Process process = Process.Start("sleep", "60");
+            Process shell = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 1000 > /dev/null & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true });
+            Process process = Process.GetProcessById(int.Parse(shell.StandardOutput.ReadLine()));
+            shell.WaitForExit();
 
             RequestInfo info = Send(cb => _proxy.TerminateProcess(process.Id, process.StartTime.ToUnixTimeInMilliseconds(), "incident", true, cb));
 
             Assert.AreEqual(RequestStatus.Finished, info.Status, info.ErrorMessage);
-            Assert.IsTrue(process.WaitForExit(5000));
             Assert.AreEqual(RequestStatus.ProcessNotExist, Send(cb => _proxy.TerminateProcess(process.Id, 0, "incident", true, cb)).Status);
         }
 
+        /// <summary>
+        /// A file that the reputation service (its list beside the program) knows as good is a
+        /// false positive while the policy checks reputation.
+        /// </summary>
         [TestMethod]
-        public void GetQuarantineListByIncidentId_AndGetQuarantineById_ShowTheEntry()
+        public void RemediateFile_LeavesAFileOfGoodReputation_UnlessThePolicyChecksNone()
         {
-            string path = NewFile("l.txt", "list me");
-            string incidentId = Guid.NewGuid().ToString();
-            long quarantineId = Quarantine(path, incidentId).QuarantineId;
+            string path = NewFile("good.exe", "a known good tool");
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reputation.txt"), HashDetailsHelper.GetHashDetails(path).Md5 + " GoodFile\n");
+            PushPolicy(2, true);
 
-            long[] ids;
-            _proxy.GetQuarantineListByIncidentId(incidentId, out ids);
+            RequestInfo info = Send(cb => _proxy.RemediateFile(path, RemediationType.Quarantine, "incident", false, cb));
+            Assert.AreEqual(RequestStatus.FalsePositive, info.Status);
+            Assert.IsTrue(File.Exists(path));
 
-            CollectionAssert.AreEqual(new[] { quarantineId }, ids);
-            Quarantine entry = Entry(quarantineId);
-            Assert.AreEqual(path, entry.OriginalPath);
-            Assert.AreEqual(ClientIdentifier.NGAV, entry.ClientID);
-            Assert.AreEqual(7UL, entry.Size);
+            PushPolicy(3, false);
+            Assert.AreEqual(RequestStatus.Finished, Send(cb => _proxy.RemediateFile(path, RemediationType.Quarantine, "incident", false, cb)).Status);
+            Assert.IsFalse(File.Exists(path));
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace EPNetUtils.Helper
 {
@@ -36,7 +37,8 @@ namespace EPNetUtils.Helper
 
         /// <summary>
         /// Ends the process and waits up to waitMilliseconds for it to go. Only Windows can set the
-        /// exit code; elsewhere the process is killed.
+        /// exit code; elsewhere the process is killed. Mono's WaitForExit returns early for a
+        /// process that is not this one's child, so HasExited is polled for the rest of the wait.
         /// </summary>
         public static void Terminate(Process process, uint exitCode, int waitMilliseconds)
         {
@@ -48,7 +50,14 @@ namespace EPNetUtils.Helper
             {
                 process.Kill();
             }
+            var watch = Stopwatch.StartNew();
             process.WaitForExit(waitMilliseconds);
+            process.Refresh();
+            while (!process.HasExited && watch.ElapsedMilliseconds < waitMilliseconds)
+            {
+                Thread.Sleep(50);
+                process.Refresh();
+            }
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -13,7 +13,7 @@ namespace RemediationClient
     /// </summary>
     static class Program
     {
-        const string Usage = "usage: RemediationClient.exe quarantine PATH [INCIDENT] | stream FILE [INCIDENT] | delete PATH | " +
+        const string Usage = "usage: RemediationClient.exe quarantine PATH [INCIDENT [check-reputation]] | stream FILE [INCIDENT] | delete PATH | " +
             "restore QUARANTINE_ID [delete] | delete-quarantined QUARANTINE_ID | delete-all | terminate PID [INCIDENT] | " +
             "list INCIDENT | get QUARANTINE_ID";
 
@@ -38,7 +38,9 @@ namespace RemediationClient
             switch (args[0])
             {
                 case "quarantine":
-                    requestId = proxy.RemediateFile(Path.GetFullPath(args[1]), RemediationType.Quarantine, incident, true, print);
+                    // The agent's clients ignore reputation; check-reputation lets the service ask it.
+                    bool ignoreReputation = args.Length < 4 || args[3] != "check-reputation";
+                    requestId = proxy.RemediateFile(Path.GetFullPath(args[1]), RemediationType.Quarantine, incident, ignoreReputation, print);
                     break;
                 case "stream":
                     requestId = proxy.RemediateFileStream(Path.GetFileName(args[1]), File.ReadAllBytes(args[1]), incident, print);

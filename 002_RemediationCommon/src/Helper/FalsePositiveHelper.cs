@@ -4,15 +4,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using EPNetUtils.Entities;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
+using FR.Entities.Core;
+using ReputationProvider.Entities.TC.Enum;
 
 namespace RemediationCommon.Helper
 {
     /// <summary>
     /// Decides whether a file or process must be left alone: the agent's own self-protected
     /// files, this process, and whatever the exclusion list names by path, folder, extension,
-    /// hash or signer. No reputation service is asked here.
+    /// hash or signer, and a file that the reputation service knows as good.
     /// </summary>
     public static class FalsePositiveHelper
     {
@@ -20,26 +23,42 @@ namespace RemediationCommon.Helper
 
         public static bool CheckFalsePositiveDeletion(string path, string md5, IEnumerable<string> hashes, bool ignoreReputation)
         {
-            bool result = IsSelfProtected(path) || IsExcluded(path, hashes.Concat(new[] { md5 }));
+            bool result = IsSelfProtected(path) || IsExcluded(path, hashes.Concat(new[] { md5 })) || IsKnownGood(md5, ignoreReputation);
             CallbackLogManager.Instance.InfoFormat(_source, "False positive deletion check for '{0}': {1}", path, result);
             return result;
         }
 
         public static bool CheckFalsePositiveTermination(string path, int pid, bool ignoreReputation)
         {
-            IEnumerable<string> hashes = Enumerable.Empty<string>();
+            HashDetails details = null;
             try
             {
-                hashes = HashDetailsHelper.GetHashDetails(path).ToIEnumerableString();
+                details = HashDetailsHelper.GetHashDetails(path);
             }
             catch (Exception ex)
             {
                 CallbackLogManager.Instance.InfoFormat(_source, "No hashes for '{0}': {1}", path, ex.Message);
             }
 
-            bool result = pid == Process.GetCurrentProcess().Id || IsSelfProtected(path) || IsExcluded(path, hashes);
+            IEnumerable<string> hashes = details == null ? Enumerable.Empty<string>() : details.ToIEnumerableString();
+            bool result = pid == Process.GetCurrentProcess().Id || IsSelfProtected(path) || IsExcluded(path, hashes)
+                || (details != null && IsKnownGood(details.Md5, ignoreReputation));
             CallbackLogManager.Instance.InfoFormat(_source, "False positive termination check for '{0}' ({1}): {2}", path, pid, result);
             return result;
+        }
+
+        /// <summary>
+        /// Asks the reputation service, unless the caller ignores reputation or the policy's
+        /// CheckReputationByDefault is off.
+        /// </summary>
+        private static bool IsKnownGood(string md5, bool ignoreReputation)
+        {
+            EFRPolicyRemediationPolicyExclusionPolicy exclusionPolicy = SettingsPolicyProvider.Instance.SettingsPolicies.EFRPolicy.RemediationPolicy.ExclusionPolicy;
+            if (ignoreReputation || exclusionPolicy == null || !exclusionPolicy.CheckReputationByDefault)
+                return false;
+            var reputation = new FRService.Library.FRService().GetFileReputation(md5);
+            CallbackLogManager.Instance.InfoFormat(_source, "Reputation of {0}: {1} {2}", md5, reputation.ResponseCode, reputation.Classification);
+            return reputation.ResponseCode == ResponseCode.Success && reputation.Classification == FileClassification.GoodFile;
         }
 
         private static bool IsSelfProtected(string path)
