@@ -34,7 +34,6 @@ namespace StaticAnalysisTests
             Directory.CreateDirectory(_root);
             Environment.SetEnvironmentVariable("TEMP", _root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(_root, "registry"));
-            // Start deletes the plain model zip once it has unpacked it, so each test puts it back.
             _model = File.ReadAllBytes(_modelZip);
             SettingsProvider.Instance.ApplySAPolicy("Detect");
         }
@@ -42,14 +41,7 @@ namespace StaticAnalysisTests
         [ClassCleanup]
         public static void Cleanup()
         {
-            File.WriteAllBytes(_modelZip, _model);
             Directory.Delete(_root, true);
-        }
-
-        [TestInitialize]
-        public void RestoreModel()
-        {
-            File.WriteAllBytes(_modelZip, _model);
         }
 
         static WeldeVel.StaticAnalysis.StaticAnalysis StartEngine(Engine engine = null)
@@ -80,20 +72,34 @@ namespace StaticAnalysisTests
             return new FileInfo { Path = path, Name = name, StrongExt = "exe", NaiveExt = "exe", Sha1 = Guid.NewGuid().ToString("N"), Size = bytes.Length };
         }
 
+        /// <summary>
+        /// The shipped model stays beside the assembly, so a second start (as after a restart of
+        /// the service) scans with it too.
+        /// </summary>
         [TestMethod]
-        public void Start_WithShippedModel_RunsUntilStopped()
+        public void Start_WithShippedModel_RunsUntilStopped_AndAgain()
         {
-            var sa = StartEngine();
-            Assert.AreEqual(EligibleErrorType.Eligible, sa.EligibleForEngine(PeFile("a.exe", false)));
-            sa.Stop();
-            Assert.AreEqual(EligibleErrorType.UnInitialized, sa.EligibleForEngine(PeFile("a.exe", false)));
+            for (int start = 0; start < 2; start++)
+            {
+                var sa = StartEngine();
+                Assert.AreEqual(VerdictConfidence.High, sa.Calculate(PeFile("a.exe", true)).VerdictData.verdict);
+                sa.Stop();
+                Assert.AreEqual(EligibleErrorType.UnInitialized, sa.EligibleForEngine(PeFile("a.exe", false)));
+            }
         }
 
         [TestMethod]
         public void Start_WithoutModel_Fails()
         {
             File.Delete(_modelZip);
-            Assert.IsFalse(new WeldeVel.StaticAnalysis.StaticAnalysis().Start());
+            try
+            {
+                Assert.IsFalse(new WeldeVel.StaticAnalysis.StaticAnalysis().Start());
+            }
+            finally
+            {
+                File.WriteAllBytes(_modelZip, _model);
+            }
         }
 
         [TestMethod]

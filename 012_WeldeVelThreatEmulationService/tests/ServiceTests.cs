@@ -32,7 +32,7 @@ namespace ThreatEmulationServiceTests
         private const string Product = @"SOFTWARE\wow6432node\WeldeVel\Endpoint Security\";
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Log = Path.Combine(Dir, "Logs", "ThreatEmulationService.log");
-        private static readonly Guid PdfReportId = Guid.NewGuid();
+        private static readonly Guid PdfReportId = Guid.NewGuid(), XmlReportId = Guid.NewGuid();
         private const string Malicious = "MZ malicious sample", Benign = "MZ benign sample", LowMalicious = "MZ low-confidence sample";
         private const string Held = "MZ sample held in prevent mode", Allowed = "MZ sample opened in detect mode";
         private static readonly string Replies = Path.Combine(Dir, "cpepmon_replies.log");
@@ -62,12 +62,14 @@ namespace ThreatEmulationServiceTests
             xconfig.Root.Add(new XElement("appSettings", new XElement("add", new XAttribute("key", "RemediationServicePort"),
                 new XAttribute("value", ConfigurationManager.AppSettings["RemediationServicePort"]))));
             xconfig.Save(config);
-            // The TE cloud stand-in, with its verdicts and a PDF report.
+            // The TE cloud stand-in, with its verdicts and reports: of the malicious sample's, only
+            // the XML one is there.
             string cloud = Path.Combine(TestEnvironment.Root, "tecloud");
             Directory.CreateDirectory(Path.Combine(cloud, "reports"));
             File.WriteAllText(Path.Combine(cloud, "reports", PdfReportId + ".pdf"), "%PDF-1.4 report");
+            File.WriteAllText(Path.Combine(cloud, "reports", XmlReportId + ".xml"), "<report><reportDate>2024-01-01</reportDate><ThreatType>Trojan</ThreatType></report>");
             File.WriteAllText(Path.Combine(cloud, "verdicts.json"), "{\"" + Sha1(Malicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"High\", \"severity\": \"Critical\", \"pdf_report\": \"" +
-                PdfReportId + "\", \"after_upload\": true}, \"" + Sha1(LowMalicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"Low\", \"severity\": \"Low\", \"pdf_report\": \"" + PdfReportId + "\"}, \"" + Sha1(Benign) + "\": {\"verdict\": \"benign\"}" +
+                Guid.NewGuid() + "\", \"xml_report\": \"" + XmlReportId + "\", \"after_upload\": true}, \"" + Sha1(LowMalicious) + "\": {\"verdict\": \"malicious\", \"confidence\": \"Low\", \"severity\": \"Low\", \"pdf_report\": \"" + PdfReportId + "\"}, \"" + Sha1(Benign) + "\": {\"verdict\": \"benign\"}" +
                 string.Concat(new[] { Held, Allowed }.Select(c => ", \"" + Sha1(c) + "\": {\"verdict\": \"malicious\", \"confidence\": \"High\", \"severity\": \"High\", \"after_upload\": true}")) + "}");
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -91,6 +93,11 @@ namespace ThreatEmulationServiceTests
             File.Copy(Path.Combine(Dir, "AntexPolicy.xml"), Path.Combine(antex, "AntexPolicy.xml"), true);
             Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Backup"));
             SetRegistry(Product, "AllowProcessStopService", "TRUE");
+            // The UI framework's folder holds utils/wkhtmltopdf.exe, which turns reports into PDF.
+            string installed = Path.Combine(TestEnvironment.Root, "UIFramework");
+            Directory.CreateDirectory(Path.Combine(installed, "utils"));
+            Process.Start("ln", "-sf /usr/bin/wkhtmltopdf \"" + Path.Combine(installed, "utils", "wkhtmltopdf.exe") + "\"").WaitForExit();
+            SetRegistry(Product + "UIFramework", "InstalledDirectory", installed);
         }
 
         /// <summary>
@@ -417,8 +424,12 @@ namespace ThreatEmulationServiceTests
                 string log = LogSinceStart();
                 StringAssert.Contains(log, "Cloud verdict for '" + malicious + "': Infected (MaliciousByTe)");
                 Assert.IsTrue(File.Exists(Path.Combine(TestEnvironment.Root, "tecloud", "uploads", Sha1(Malicious))), "not uploaded");
-                string report = Directory.GetFiles(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Reports"), PdfReportId + ".pdf", SearchOption.AllDirectories).Single();
-                Assert.AreEqual("%PDF-1.4 report", File.ReadAllText(report));
+                // The cloud's XML report, and the PDF made of it.
+                string reports = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Reports"), XmlReportId + ".xml", SearchOption.AllDirectories).Single());
+                Assert.AreEqual(Sha1(Malicious), Path.GetFileName(reports).ToLowerInvariant());
+                StringAssert.StartsWith(File.ReadAllText(Directory.GetFiles(reports, "*.pdf").Single()), "%PDF");
+                Assert.IsTrue(replies.Split('\n').Any(l => l.Contains(" finish ") && l.Contains(" fstype=Executable ")), "not finished as an executable");
+                Assert.IsFalse(log.Contains("More then one Signature"), "the file's signature is not the driver's");
                 Assert.IsFalse(File.Exists(malicious), "not quarantined");
                 Assert.IsTrue(Directory.GetFiles(_quarantine, "*", SearchOption.AllDirectories).Any(), "nothing quarantined");
                 string[] reported = File.ReadAllLines(server);

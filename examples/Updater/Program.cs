@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Threading;
 using EPNetDAF;
+using EPNetUtils.Helper.Log;
 using Telemetry;
 using UpdaterManager;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
@@ -24,6 +26,7 @@ namespace UpdaterExample
                 Console.Error.WriteLine("usage: UpdaterExample.exe <path of EPNetUpdater.exe>");
                 return 2;
             }
+            Loghelper.CreateInstance(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdaterExample.log.xml"));
             Utilities.WriteSoftwareRegistryKeyValue(Constants.UpdaterRegKey, Constants.UpdaterExecutePathRegValue, args[0]);
 
             SettingsProvider settings = SettingsProvider.Instance;

@@ -9,13 +9,16 @@
  * "kind<TAB>pid<TAB>path[<TAB>key=value...]", and becomes the notification struct of
  * CpepmonBridge.9.cs that the bridge's FilterGetMessage receives. Kinds: new, rename,
  * exclusive, append, nonlocal, run, access, volume. Keys: md5, sha1 (of the file), pmd5 (of the
- * process), ppath, origname, signer, reason (FileNotificationReason flags), sig (signature id; none matched when absent),
+ * process), ppath, origname, signer, reason (FileNotificationReason flags), sig (signature id; when
+ * absent, the id of the first configured file-type signature whose magic bytes stand at its offset
+ * in the file, or 0xFFFF where none does),
  * copied (original of a local copy), from (old name of a renamed file), vol (VolumeType of a
  * run), noreply (a run that needs no answer). The file's size and attributes and the process's
  * path and start time are read here. Files keep a database index (DbIndex) by path, as the
  * driver's table does.
  *
- * Every notification, reply (allow/deny/sync) and finish-processing request is one line in
+ * Every notification, reply (allow/deny/sync), finish-processing request (with the file's FsType)
+ * and configured signature is one line in
  * $CPEPMON_LOG (default cpepmon_replies.log beside this library). A map request maps the file
  * read-only (mmap) and answers with its address; unmap releases it.
  */
@@ -62,7 +65,8 @@ typedef uint16_t wchar16;
 enum { NewFile = 1, Rename, ExclusiveAccess, AppendToProcessingFile, AccessToNonLocalFile,
        RunNonLocalProcess, AccessToProcessingFile, NewVolumeDetected };
 /* TeControlMessageWrapper.ControlTypeEnum */
-enum { TE_CTRL_SET_ENABLE = 0x8004, TE_CTRL_FINISH_FILE_PROCESSING = 0x800D,
+enum { TE_CTRL_SET_ENABLE = 0x8004, TE_CTRL_FILE_SIGNATURE_CONFIGURE = 0x8008, TE_CTRL_CLEAR_FILE_SIGNATURES = 0x800C,
+       TE_CTRL_FINISH_FILE_PROCESSING = 0x800D,
        TE_CTRL_GET_LATEST_FILE_NAME = 0x800F, TE_CTRL_GET_MAP_FILE = 0x8010, TE_CTRL_UNMAP_FILE = 0x8011 };
 
 #define FILTER_MESSAGE_HEADER_SIZE 16   /* ULONG ReplyLength; (pad) ULONGLONG MessageId */
@@ -70,6 +74,10 @@ enum { TE_CTRL_SET_ENABLE = 0x8004, TE_CTRL_FINISH_FILE_PROCESSING = 0x800D,
 #define TE_REPLY_ACCESS_SIZE 9          /* TE_REPLY_HEADER (ReplyType, TotalSize) + AllowAccess */
 #define TE_CONTROL_MESSAGE_SIZE 24      /* ControlCode, Param, (Int64) InputBufferPtr, InputBufferSize */
 #define TE_MAP_FILE_RESPONSE_SIZE 24    /* BaseAddress @0, ViewSize @8, FileSize @12, DbIndex @20 */
+#define TE_FILE_SIGNATURE_CONFIG_SIZE 24 /* MagicBytes @2 (offset), length @4, OffsetInFile @6, FsType @18, SignatureId @22 */
+
+/* CpepmonBridge's FileSignatureType */
+static const char *const fs_types[] = { "Unknown", "Executable", "Document", "Archive" };
 
 typedef struct {           /* OVERLAPPED / NativeOverlapped */
     uintptr_t Internal, InternalHigh;
@@ -97,11 +105,13 @@ typedef struct port {
 } port;
 
 typedef struct { uint32_t db; char *path; } dbentry;
+typedef struct sig { struct sig *next; uint16_t id; int64_t offset; uint16_t len; unsigned char bytes[]; } sig;
 
 static pthread_mutex_t g_mu = PTHREAD_MUTEX_INITIALIZER;
 static port *g_ports;
 static dbentry *g_db;
 static uint32_t g_dbn;
+static sig *g_sigs;     /* the configured file-type signatures, in the order they came */
 
 /* A file beside this library, or the path the environment variable names. */
 static void setting(const char *env, const char *name, char *path)
@@ -215,6 +225,21 @@ static void db_rename(uint32_t db, const char *path)
     pthread_mutex_lock(&g_mu);
     if (db >= 1 && db <= g_dbn) { free(g_db[db - 1].path); g_db[db - 1].path = strdup(path); }
     pthread_mutex_unlock(&g_mu);
+}
+
+/* The id of the first signature whose magic bytes stand at its offset in the file, or 0xFFFF. */
+static uint16_t signature_of(const char *path)
+{
+    uint16_t id = 0xFFFF;
+    unsigned char buf[256];
+    int fd = open(path, O_RDONLY | O_CLOEXEC);
+    pthread_mutex_lock(&g_mu);
+    for (sig *s = g_sigs; s && fd >= 0 && id == 0xFFFF; s = s->next)
+        if (s->len <= sizeof buf && pread(fd, buf, s->len, s->offset) == s->len && memcmp(buf, s->bytes, s->len) == 0)
+            id = s->id;
+    pthread_mutex_unlock(&g_mu);
+    if (fd >= 0) close(fd);
+    return id;
 }
 
 static void put16(unsigned char *b, size_t o, uint16_t v) { memcpy(b + o, &v, 2); }
@@ -345,7 +370,7 @@ static void feed_line(port *p, char *line)
         if (have && !(st.st_mode & S_IWUSR)) attr |= 0x1;        /* FILE_ATTRIBUTE_READONLY */
         if (basename(tmp)[0] == '.') attr |= 0x2;               /* FILE_ATTRIBUTE_HIDDEN */
         put32(m.b, 8, db);
-        put16(m.b, 12, opt(keys, nk, "sig") ? strtoul(opt(keys, nk, "sig"), NULL, 0) : 0xFFFF);
+        put16(m.b, 12, opt(keys, nk, "sig") ? strtoul(opt(keys, nk, "sig"), NULL, 0) : signature_of(path));
         put64(m.b, 14, have ? (uint64_t)st.st_size : 0);
         put32(m.b, 22, attr ? attr : 0x80);                     /* FILE_ATTRIBUTE_NORMAL */
         at(&m, 26, add_wstr(&m, path));
@@ -656,12 +681,37 @@ uint32_t FilterSendMessage(void *h, const unsigned char *in, uint32_t inSize, vo
         else if ((n + 1) * 2 > outSize) hr = HR_INSUFFICIENT_BUFFER;
         else { to_utf16(path, out); *returned = (n + 1) * 2; }
         free(path);
-    } else if (code == TE_CTRL_FINISH_FILE_PROCESSING && buf && bufSize >= 5) {
-        uint32_t db;
+    } else if (code == TE_CTRL_FINISH_FILE_PROCESSING && buf && bufSize >= 12) {
+        uint32_t db, fs;
         memcpy(&db, buf, 4);
+        memcpy(&fs, buf + 8, 4);   /* DbIndex, Benign, (pad) FsType */
         char *path = db_path(db);
-        log_line("finish db=%u benign=%d path=%s", db, buf[4] != 0, path ? path : "");
+        log_line("finish db=%u benign=%d fstype=%s path=%s", db, buf[4] != 0, fs < 4 ? fs_types[fs] : "?", path ? path : "");
         free(path);
+    } else if (code == TE_CTRL_CLEAR_FILE_SIGNATURES) {
+        pthread_mutex_lock(&g_mu);
+        for (sig *s = g_sigs, *n; s; s = n) { n = s->next; free(s); }
+        g_sigs = NULL;
+        pthread_mutex_unlock(&g_mu);
+    } else if (code == TE_CTRL_FILE_SIGNATURE_CONFIGURE && buf && bufSize >= TE_FILE_SIGNATURE_CONFIG_SIZE) {
+        uint16_t magic, len, id;
+        uint32_t fs;
+        int64_t offset;
+        memcpy(&magic, buf + 2, 2);
+        memcpy(&len, buf + 4, 2);
+        memcpy(&offset, buf + 6, 8);
+        memcpy(&fs, buf + 18, 4);
+        memcpy(&id, buf + 22, 2);
+        if (len && (uint32_t)magic + len <= bufSize) {   /* one by extension alone matches no bytes */
+            sig *s = malloc(sizeof *s + len), **end = &g_sigs;
+            *s = (sig){ NULL, id, offset, len };
+            memcpy(s->bytes, buf + magic, len);
+            pthread_mutex_lock(&g_mu);
+            while (*end) end = &(*end)->next;
+            *end = s;
+            pthread_mutex_unlock(&g_mu);
+        }
+        log_line("signature id=%u offset=%lld bytes=%u fstype=%s", id, (long long)offset, len, fs < 4 ? fs_types[fs] : "?");
     } else if (code == TE_CTRL_SET_ENABLE) {
         log_line("enable mode=%u", param);
     }

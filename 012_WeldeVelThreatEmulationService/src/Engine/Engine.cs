@@ -95,7 +95,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     bridge.OnFileWritten += OnFileWritten;
                     bridge.KickStart();
                     Dispatcher.Instance.Bridge = _bridge = bridge;
-                    _bridge.Configure(settings.GetCpepmonOperatingMode(), (uint)settings.TePolicy.EmulationEnvironment.Max_file_size_file_monitor.GetValueOrDefault(), new System.Collections.Generic.List<Infrastructure.FileType.Signature>(), settings.ProcessExclusions, settings.FileMonitoringFileExtensions);
+                    _bridge.Configure(settings.GetCpepmonOperatingMode(), (uint)settings.TePolicy.EmulationEnvironment.Max_file_size_file_monitor.GetValueOrDefault(), Infrastructure.FileType.Classifier.Instance.Signatures, settings.ProcessExclusions, settings.FileMonitoringFileExtensions);
                 });
                 Start("extensions connector", () =>
                 {

@@ -235,9 +235,12 @@ namespace WeldeVel.StaticAnalysis.Core.Model
 
             if (File.Exists(_configPathZip))
             {
-                // The plain zip is extracted in place, and unzipFile then deletes it from beside
-                // the assembly.
-                return unzipFile(_configPathZip);
+                // A copy of the plain zip is extracted in the temp folder, as the .enc one is, so
+                // unzipFile deletes the copy and the shipped zip stays beside the assembly.
+                if (!Directory.Exists(_configTempPath))
+                    Directory.CreateDirectory(_configTempPath);
+                File.Copy(_configPathZip, _configTempZip, true);
+                return unzipFile(_configTempZip);
             }
 
             string encFile = _configPathZip + "." + encryptExt;
