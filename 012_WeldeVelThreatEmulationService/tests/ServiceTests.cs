@@ -427,7 +427,11 @@ namespace ThreatEmulationServiceTests
                 // The cloud's XML report, and the PDF made of it.
                 string reports = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "WeldeVel", "Endpoint Security", "TE", "Reports"), XmlReportId + ".xml", SearchOption.AllDirectories).Single());
                 Assert.AreEqual(Sha1(Malicious), Path.GetFileName(reports).ToLowerInvariant());
-                StringAssert.StartsWith(File.ReadAllText(Directory.GetFiles(reports, "*.pdf").Single()), "%PDF");
+                string pdf = Directory.GetFiles(reports, "*.pdf").Single();
+                StringAssert.StartsWith(File.ReadAllText(pdf), "%PDF");
+                // The tray's list of cases (from the infection entry) names it.
+                Until(() => File.ReadAllText(ui).Contains("\"ReportPath\":\"" + pdf + "\""));
+                StringAssert.Contains(File.ReadAllText(ui), "\"ReportPath\":\"" + pdf + "\"");
                 Assert.IsTrue(replies.Split('\n').Any(l => l.Contains(" finish ") && l.Contains(" fstype=Executable ")), "not finished as an executable");
                 Assert.IsFalse(log.Contains("More then one Signature"), "the file's signature is not the driver's");
                 Assert.IsFalse(File.Exists(malicious), "not quarantined");

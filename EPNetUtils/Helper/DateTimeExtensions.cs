@@ -11,5 +11,10 @@ namespace EPNetUtils.Helper
         {
             return new DateTimeOffset(dateTime.ToUniversalTime()).ToUnixTimeSeconds();
         }
+
+        public static long ToUnixTimeInMilliseconds(this DateTime dateTime)
+        {
+            return new DateTimeOffset(dateTime.ToUniversalTime()).ToUnixTimeMilliseconds();
+        }
     }
 }

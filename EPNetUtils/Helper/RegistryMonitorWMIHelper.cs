@@ -44,8 +44,7 @@ namespace EPNetUtils.Helper
 
         private string Read()
         {
-            using (RegistryKey key = _hive.OpenSubKey(_keyPath))
-                return key == null ? null : Convert.ToString(key.GetValue(_valueName));
+            return Convert.ToString(RegistryHelper.GetValueByPath(_hive, _keyPath, _valueName));
         }
 
         public void Start()

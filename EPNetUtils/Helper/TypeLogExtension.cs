@@ -14,9 +14,24 @@ namespace EPNetUtils.Helper
             Loghelper.GetLogger(source).InfoFormat(format, args);
         }
 
+        public static void DebugFormat(this Type source, string format, params object[] args)
+        {
+            Loghelper.GetLogger(source).DebugFormat(format, args);
+        }
+
         public static void ErrorFormat(this Type source, string format, params object[] args)
         {
             Loghelper.GetLogger(source).ErrorFormat(format, args);
+        }
+
+        public static void Error(this Type source, string message)
+        {
+            Loghelper.GetLogger(source).Error(message);
+        }
+
+        public static void Error(this Type source, Exception exception)
+        {
+            Loghelper.GetLogger(source).Error(exception);
         }
 
         public static void Debug(this Type source, string message, Exception exception)

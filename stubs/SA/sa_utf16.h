@@ -1,5 +1,5 @@
-/* Stand-in helper shared by report.c and predict.c (the SA native libraries' stand-ins): the
-   UTF-16 paths they are given, as UTF-8 for fopen. */
+/* Stand-in helper shared by report.c and predict.c (the SA native libraries' stand-ins) and
+   stubs/cpepmon: the UTF-16 strings they are given, as UTF-8. */
 #ifndef SA_UTF16_H
 #define SA_UTF16_H
 #include <stdint.h>

@@ -41,6 +41,7 @@
 #include <time.h>
 #include <unistd.h>
 #include <fcntl.h>
+#include "../SA/sa_utf16.h"   /* sa_utf16_to_utf8 */
 
 typedef uint16_t wchar16;
 
@@ -169,23 +170,6 @@ static size_t to_utf16(const char *s, wchar16 *out)
     }
     if (out) out[i] = 0;
     return i;
-}
-
-static char *from_utf16(const wchar16 *w)
-{
-    size_t n = 0, o = 0;
-    while (w[n]) n++;
-    char *s = malloc(n * 3 + 1);
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = w[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) c = 0x10000 + ((c - 0xD800) << 10) + (w[++i] - 0xDC00);
-        if (c < 0x80) s[o++] = c;
-        else if (c < 0x800) { s[o++] = 0xC0 | c >> 6; s[o++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { s[o++] = 0xE0 | c >> 12; s[o++] = 0x80 | ((c >> 6) & 0x3F); s[o++] = 0x80 | (c & 0x3F); }
-        else { s[o++] = 0xF0 | c >> 18; s[o++] = 0x80 | ((c >> 12) & 0x3F); s[o++] = 0x80 | ((c >> 6) & 0x3F); s[o++] = 0x80 | (c & 0x3F); }
-    }
-    s[o] = 0;
-    return s;
 }
 
 /* A device path from the bridge: "\??\" (NT) prefix dropped. */
@@ -335,7 +319,10 @@ static void add_process(nbuf *m, size_t base, uint32_t pid, char **keys, int nk,
     const char *signer = opt(keys, nk, "signer");
     at(m, base, add_wstr(m, nt));
     at(m, base + 4, add_wstr(m, orig ? orig : *exe ? basename(tmp) : ""));
-    at(m, base + 8, add_hex(m, opt(keys, nk, "pmd5"), 16));
+    uint32_t md5 = add_hex(m, opt(keys, nk, "pmd5"), 16);
+    static const unsigned char no_md5[16];
+    if (!md5 && always) md5 = add_bytes(m, no_md5, sizeof no_md5);   /* the bridge reads it unchecked */
+    at(m, base + 8, md5);
     if (signer || always) at(m, base + 12, add_bytes(m, signer ? signer : "", strlen(signer ? signer : "") + 1));
     put32(m->b, base + 16, pid);
     put64(m->b, base + 20, ft);
@@ -520,7 +507,7 @@ uint32_t FilterConnectCommunicationPort(const wchar16 *name, uint32_t options, c
                                         uint16_t contextSize, void *security, void **out)
 {
     (void)options; (void)context; (void)contextSize; (void)security;
-    char *n = from_utf16(name);
+    char *n = sa_utf16_to_utf8(name);
     int ours = strcmp(n, "\\CPEP_FORENSIC_FILTER_PORT") == 0;
     free(n);
     if (!ours) return HR_FILE_NOT_FOUND;
@@ -546,33 +533,21 @@ uint32_t FilterConnectCommunicationPort(const wchar16 *name, uint32_t options, c
     return S_OK;
 }
 
-/* With an OVERLAPPED the call pends (HRESULT of ERROR_IO_PENDING) and GetOverlappedResult waits
- * for it; without one it blocks until a message arrives. */
+/* The call pends (HRESULT of ERROR_IO_PENDING) and GetOverlappedResult waits for it; the bridge
+ * always passes an OVERLAPPED. */
 uint32_t FilterGetMessage(void *h, void *buffer, uint32_t size, OVERLAPPED *ov)
 {
+    if (!ov) return HR_INVALIDARG;
     port *p = lookup(h);
     if (!p) return HR_INVALID_HANDLE;
-    uint32_t hr = HR_IO_PENDING;
     pthread_mutex_lock(&p->mu);
-    if (ov) {
-        ov->Internal = STATUS_PENDING;
-        ov->InternalHigh = 0;
-        p->get_buf = buffer; p->get_size = size; p->get_ov = ov;
-        deliver_locked(p);
-    } else {
-        while (!p->head && !p->closed) pthread_cond_wait(&p->cv, &p->mu);
-        if (p->closed) hr = HR_INVALID_HANDLE;
-        else if (p->head->size > size) hr = HR_INSUFFICIENT_BUFFER;
-        else {
-            OVERLAPPED own;
-            p->get_buf = buffer; p->get_size = size; p->get_ov = &own;
-            deliver_locked(p);
-            hr = S_OK;
-        }
-    }
+    ov->Internal = STATUS_PENDING;
+    ov->InternalHigh = 0;
+    p->get_buf = buffer; p->get_size = size; p->get_ov = ov;
+    deliver_locked(p);
     pthread_mutex_unlock(&p->mu);
     release(p);
-    return hr;
+    return HR_IO_PENDING;
 }
 
 int cpepmon_GetOverlappedResult(void *h, OVERLAPPED *ov, uint32_t *transferred, int wait)
@@ -636,7 +611,7 @@ uint32_t FilterSendMessage(void *h, const unsigned char *in, uint32_t inSize, vo
     const unsigned char *buf = (const unsigned char *)(intptr_t)bufPtr;
 
     if (code == TE_CTRL_GET_MAP_FILE) {
-        char *dev = from_utf16((const wchar16 *)buf);
+        char *dev = sa_utf16_to_utf8((const wchar16 *)buf);
         const char *path = local_path(dev);
         int fd = open(path, O_RDONLY | O_CLOEXEC);
         struct stat st;
@@ -729,6 +704,7 @@ int cpepmon_CloseHandle(void *h)
     if (!p) { errno = ERROR_INVALID_HANDLE; return 0; }
     pthread_mutex_lock(&p->mu);
     p->closed = 1;
+    p->get_ov = NULL;   /* the bridge frees its buffer once the port is gone */
     pthread_cond_broadcast(&p->cv);
     while (p->users) pthread_cond_wait(&p->cv, &p->mu);   /* woken waiters leave first */
     pthread_mutex_unlock(&p->mu);

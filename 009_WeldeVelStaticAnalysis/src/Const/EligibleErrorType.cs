@@ -7,7 +7,6 @@ namespace WeldeVel.StaticAnalysis.Const
         /// Eligible is the only value that allows a scan.
         /// </summary>
         Eligible,
-        Success = Eligible,
         UnInitialized,
         NotSupportedExtension,
         NotSupportedFileSize,

@@ -14,12 +14,8 @@ namespace WeldeVel.StaticAnalysis.Const
         Medium = 2,
         High = 3,
         TimeOut = 4,
-        // The names the threat-emulation service (012) uses; ExactMatch, a known file matched
-        // exactly, is not produced by this engine.
+        // A known file matched exactly, as the threat-emulation service (012) names it; not
+        // produced by this engine.
         ExactMatch = 5,
-        None = Benign,
-        LowConfidence = Low,
-        MediumConfidence = Medium,
-        HighConfidence = High,
     }
 }

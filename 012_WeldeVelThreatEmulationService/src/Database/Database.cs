@@ -5,6 +5,7 @@ using System.Linq;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
 using WeldeVel.ThreatEmulation.Service.Engine;
+using WeldeVel.ThreatEmulation.Service.Reporting;
 using EPNetUtils.Core;
 using EPNetUtils.Helper.Log;
 using FileInfo = WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
@@ -80,7 +81,7 @@ namespace WeldeVel.ThreatEmulation.Service.Database
         /// <summary>
         /// Stores the file's verdict for its hash, and a malicious file as an infection.
         /// </summary>
-        public void InsertVerdict(MaliciousFileInfo mfi)
+        public void InsertVerdict(MaliciousFileInfo mfi, DetectionSource source = DetectionSource.ThreatEmulation)
         {
             string sha1 = mfi.Sha1.ToLowerInvariant();
             Use(c =>
@@ -95,7 +96,7 @@ namespace WeldeVel.ThreatEmulation.Service.Database
                     {
                         Sha1 = sha1, FilePath = mfi.Path ?? mfi.Name ?? "", DetectionTime = DateTime.Now, XmlReportPath = mfi.XmlReportPath,
                         PdfReportPath = mfi.PdfReportPath, VerdictConfidence = (int)mfi.VerdictConfidence, EnforcementAction = (int)mfi.EnforcementActionRequested,
-                        IsVisibleInUi = 1, RemediationId = (int)mfi.QuarantineId, IncidentId = mfi.IncidentId.ToString()
+                        IsVisibleInUi = 1, RemediationId = (int)mfi.QuarantineId, IncidentId = mfi.IncidentId.ToString(), DetectionType = (int)source
                     });
                 return 0;
             }, true);

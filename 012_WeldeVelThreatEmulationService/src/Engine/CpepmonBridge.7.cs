@@ -17,8 +17,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
     using System.Runtime.CompilerServices;
     using Microsoft.Win32.SafeHandles;
     using System.IO;
-    using EPNetUtils.Core;
-    using EPNetUtils.Helper.Log;
+    using EPNetUtils.Helper;
 
     /// <summary>
     /// Managed part between TE service and native part of TeCpepmon: TeFltDrv-TeCpepmon-TESvc. 
@@ -61,14 +60,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         Database.Instance.InsertPathEntryIfCopy(FileInfo);
                         ReplyRequired = false;
 
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
+                        _source.InfoFormat("File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
+                        _source.DebugFormat("File Copy detected: {0}, dbIdx: {1}, NotificationReason: {2}", FileInfo.Path, FileInfo.CpepmonDbIndex, FileInfo.NotificationReason.ToString());
                         return result = ImageInfo.VerdictSourceEnum.DontProcessFileCopy;
                     }
 
                     if (TryFilterByRulles())
                     {
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Process {0} was filtered access to dbIdx: {1}", FileInfo.CreatingProcess.ProcessPath, DbIndex);
+                        _source.InfoFormat("Process {0} was filtered access to dbIdx: {1}", FileInfo.CreatingProcess.ProcessPath, DbIndex);
                         return result = ImageInfo.VerdictSourceEnum.SkippedByBrowserHandlerOrOtherException;
                     }
 
@@ -94,7 +93,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     }
 
 //Check sign
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Before using Reputation service for File '{0}'", FileInfo.Path);
+                    _source.InfoFormat("Before using Reputation service for File '{0}'", FileInfo.Path);
                     // A failed certificate check is only logged, and the file falls through to the
                     // association and policy checks as if it were unsigned.
                     try
@@ -109,16 +108,16 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         // General condition to trust a file that is signed with a valid microsoft certificate switch here to more restrictive cases
                         if (FileInfo.IsSignedByTrustedVendor)   
                         {
-                            CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File '{0}' is signed by trusted vendor", FileInfo.Path);
+                            _source.InfoFormat("File '{0}' is signed by trusted vendor", FileInfo.Path);
                             FileInfo.ImageStatus = ImageInfo.ImageStatusEnum.Clean;
                             return result = ImageInfo.VerdictSourceEnum.ReputationTrust; //MS File, don't Process.
                         }
                     }
                     catch (Exception ex)  
                     {
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, ex);
+                        _source.Error(ex);
                     }
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "After using Reputation service for File '{0}'", FileInfo.Path);
+                    _source.InfoFormat("After using Reputation service for File '{0}'", FileInfo.Path);
 
 
                     // Computed for every event that reaches this point, because the
@@ -136,7 +135,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         }
                         else if (NotificationType == NotificationType.CreateLocalFile && CreatingProcessAssociated)
                         {
-                            CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Associated Process {0} create local file {1}", FileInfo.CreatingProcess.ToString(), FileInfo.Path);
+                            _source.InfoFormat("Associated Process {0} create local file {1}", FileInfo.CreatingProcess.ToString(), FileInfo.Path);
                             result = ImageInfo.VerdictSourceEnum.ProcessCreatedLocalFile;
                         }
                         else
@@ -166,7 +165,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 }
                 catch (Exception ex)
                 {
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, ex);
+                    _source.Error(ex);
                     result = ImageInfo.VerdictSourceEnum.InternalError;
                     return result;
                 }
@@ -181,11 +180,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         AllowAccess = true;
                         FileInfo.VerdictSource = result;
 
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
+                        _source.InfoFormat("File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
                             result,
                             FileInfo.Path,
                             DbIndex);
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
+                        _source.DebugFormat("File should not be processed: '{0}', allowing. Path: '{1}' Db index: '{2}'",
                             result,
                             FileInfo.Path,
                             DbIndex);
@@ -245,7 +244,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     }
                     catch (Exception)
                     {
-                        CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "More then one Signature with same Id: {0}", FileInfo.SignatureId);
+                        _source.ErrorFormat("More then one Signature with same Id: {0}", FileInfo.SignatureId);
                     }
                 }             
 
@@ -290,7 +289,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                                                     0, ref bytesReturned);
                             if (er != 0)
                             {
-                                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Can't FilterSendMessage TE_CTRL_FINISH_FILE_PROCESSING: {0} to dbindex:{1}", er, FileInfo.CpepmonDbIndex);
+                                _source.ErrorFormat("Can't FilterSendMessage TE_CTRL_FINISH_FILE_PROCESSING: {0} to dbindex:{1}", er, FileInfo.CpepmonDbIndex);
                             }
                         }
                     }                   
@@ -305,11 +304,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 }
                 catch (Exception e)
                 {
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, "Exception in collecting cpepmon telemetry");
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Error, e);
+                    _source.Error("Exception in collecting cpepmon telemetry");
+                    _source.Error(e);
                 }
 
-                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "FinishFileProcessing dbindex:{4}, file '{0}', FsType '{1}' allow access '{2}', messages in process: '{3}'",
+                _source.InfoFormat("FinishFileProcessing dbindex:{4}, file '{0}', FsType '{1}' allow access '{2}', messages in process: '{3}'",
                                     FileInfo.Path,
                                     signatureType,
                                     allowAccess,
@@ -323,7 +322,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 // For a skipped file, its stored device path is deleted.
                 if (FileInfo.FileStatus == MaliciousFileInfo.FileStatusEnum.Skipped)
                 {
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "Update info in DB about '{0}' File status: {1}",
+                    _source.InfoFormat("Update info in DB about '{0}' File status: {1}",
                                         FileInfo.Path,
                                         FileInfo.FileStatus);
                     Database.Instance.DeletePath(FileInfo.DevicePath);
@@ -353,7 +352,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return false;
                 else if (action == RuleActionEnum.Skip)
                 {
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "First Try policy exclusion for file {0}",
+                    _source.InfoFormat("First Try policy exclusion for file {0}",
                         FileInfo.Path);
                     MatchingRule = matchingRule;
                     return true;
@@ -389,7 +388,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 {
                     AddTimeEvent("proces start");
                     ProcessingResult = HandleFileToBeProcessed();
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "File event '{0}' info collected, result is '{1}', fi obj is '{2}'",
+                    _source.DebugFormat("File event '{0}' info collected, result is '{1}', fi obj is '{2}'",
                         FileInfo.Path, ProcessingResult, FileInfo);
                 }
                 finally
@@ -412,7 +411,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             {
                 FinishFileProcessing();
                 AddTimeEvent("proces finish");
-                CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "CpepmonFsEventReprocessing: file '{1}', Times: {0}", GetAllTimeStats(), FileInfo.Path);
+                _source.InfoFormat("CpepmonFsEventReprocessing: file '{1}', Times: {0}", GetAllTimeStats(), FileInfo.Path);
             }
 
             public override Boolean TryFilterByRulles()
@@ -429,7 +428,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return false;
                 else if (action == RuleActionEnum.Skip)
                 {
-                    CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info, "First Try policy exclusion for file {0}",
+                    _source.InfoFormat("First Try policy exclusion for file {0}",
                         FileInfo.Path);
                     MatchingRule = matchingRule;
                     return true;

@@ -202,15 +202,19 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     Reply(true);
                     return;
                 }
-                if (FileEvent.UserAcknowledgedBlocking)
-                {
-                    Reply(false);
-                    return;
-                }
-                // Answered by FinishFileProcessing with the verdict, or by the user's choice.
+                // Answered by FinishFileProcessing with the verdict, or by the user's choice; a file
+                // that finished meanwhile (no longer a current event) is answered here.
+                bool waiting;
                 lock (FileEvent.AccessToProcessingEventList)
-                    FileEvent.AccessToProcessingEventList.Add(this);
-                if (FileEvent.Processed)
+                {
+                    lock (cpepmonBridge._currentFileEvents)
+                        waiting = cpepmonBridge._currentFileEvents.Contains(FileEvent);
+                    if (waiting)
+                        FileEvent.AccessToProcessingEventList.Add(this);
+                }
+                if (!waiting)
+                    Reply(FileEvent.FileInfo.ImageStatus != Infrastructure.File.ImageInfo.ImageStatusEnum.Infected);
+                else if (FileEvent.Processed)
                     Reply(true);
                 else if (action == RuleActionEnum.Block)
                     UiWrapper.Instance.ShowFileBeingProcessedUserCheckWithCallback(FileEvent, SettingsProvider.Instance.BMPolicy.AllowUserUnblockFiles, cpepmonBridge.OnUserInteraction);

@@ -199,19 +199,30 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             }
         }
 
+        /// <summary>
+        /// A malicious file's reports and enforcement come first, so its infection entry holds
+        /// their outcome; the verdict is stored even when they fail.
+        /// </summary>
         private void Process(MaliciousFileInfo mfi, DetectionSource source)
         {
-            if (!string.IsNullOrEmpty(mfi.Sha1))
-                Database.Database.Instance.InsertVerdict(mfi);
-            if (mfi.ImageStatus != ImageInfo.ImageStatusEnum.Malicious)
+            bool malicious = mfi.ImageStatus == ImageInfo.ImageStatusEnum.Malicious;
+            try
+            {
+                if (malicious && source == DetectionSource.ThreatEmulation)
+                    EmulatorWrapper.Instance.ProduceReports(mfi);
+                if (malicious && _enforcement != null)
+                    _enforcement.DecideAndEnforce(mfi, source == DetectionSource.BrowserExtension);
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(mfi.Sha1))
+                    Database.Database.Instance.InsertVerdict(mfi, source);
+            }
+            if (!malicious)
             {
                 EventReporter.SendBenignLog(mfi, source);
                 return;
             }
-            if (source == DetectionSource.ThreatEmulation)
-                EmulatorWrapper.Instance.ProduceReports(mfi);
-            if (_enforcement != null)
-                _enforcement.DecideAndEnforce(mfi, source == DetectionSource.BrowserExtension);
             EventReporter.SendMaliciousLog(mfi, source);
             EventReporter.MaliciousFileNotifyUi(mfi, source);
             EventReporter.TriggerForensicsAnalysis(mfi, source);

@@ -103,7 +103,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         public void SendTelemetry(SAResponse res, FileInfo fileInfo, FileReputationInfoDTO reputationInfo = null)
         {
             // Verdicts of None are not reported.
-            if (res == null || res.VerdictData.verdict == VerdictConfidence.None)
+            if (res == null || res.VerdictData.verdict == VerdictConfidence.Benign)
                 return;
             _sa.PostTelemetry(res, fileInfo, reputationInfo);
         }
@@ -139,9 +139,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             {
                 case WeldeVel.StaticAnalysis.Const.VerdictConfidence.ExactMatch:
                     return ImageInfo.ImageStatusEnum.ImageStatusMalicious;
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.LowConfidence:
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.MediumConfidence:
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.HighConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Low:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Medium:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.High:
                     if (SettingsProvider.Instance.SAPolicy.ShouldDetectByPolicy(VerdictConfidenceToSAConfidenceEnum(verdict)))
                         return ImageInfo.ImageStatusEnum.ImageStatusSuspicious;
                     else
@@ -155,11 +155,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         {
             switch (verdict)
             {
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.LowConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Low:
                     return SAConfidenceEnum.Low;
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.MediumConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Medium:
                     return SAConfidenceEnum.Medium;
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.HighConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.High:
                     return SAConfidenceEnum.High;
                 // Only ExactMatch and unknown values reach here, and only the three confidence
                 // levels are passed in from the status mapping.
@@ -191,7 +191,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 return false;
             }
             var eligible = _sa.EligibleForEngine(fileInfo);
-            if (eligible != EligibleErrorType.Success)
+            if (eligible != EligibleErrorType.Eligible)
             {
                 CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug,
                     "SA Calculation - {0} is not eligible , reason =  {1}",fileInfo.Path, eligible.ToString());
@@ -204,11 +204,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         {
             switch (verdict)
             {
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.LowConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Low:
                     return VerdictConfidenceEnum.LowConfidence;
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.MediumConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.Medium:
                     return VerdictConfidenceEnum.MediumConfidence;
-                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.HighConfidence:
+                case WeldeVel.StaticAnalysis.Const.VerdictConfidence.High:
                     return VerdictConfidenceEnum.HighConfidence;
                 // Any verdict other than Low, Medium or High, including None and ExactMatch, maps
                 // to LowConfidence.

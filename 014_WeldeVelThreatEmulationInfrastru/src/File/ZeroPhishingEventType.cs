@@ -10,6 +10,8 @@ namespace File
         /// </summary>
         [StringAttribute("Phishing Prevention")]
         Phishing,
+        // The service's (012) name; Mono may name Phishing by it, so it carries the same key.
+        [StringAttribute("Phishing Prevention")]
         ZeroPhishing = Phishing,
 
         [StringAttribute("Password Reuse")]

@@ -34,7 +34,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static string RemoveSpecialCharacters(string text, Regex chars)
         {
-            return chars.Replace(text, string.Empty);
+            return EPNetUtils.Extensions.StringExtensions.RemoveSpecialCharacters(text, chars);
         }
 
         /// <summary>
