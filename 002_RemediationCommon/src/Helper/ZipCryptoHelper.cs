@@ -41,7 +41,7 @@ namespace RemediationCommon.Helper
 
             Directory.CreateDirectory(Path.GetDirectoryName(destZipFile));
 
-            using (FileStream destinationFile = new FileStream(destZipFile, FileMode.OpenOrCreate))
+            using (FileStream destinationFile = new FileStream(destZipFile, FileMode.Create))
             {
                 using (ZipArchive archiveDestination = new ZipArchive(destinationFile, ZipArchiveMode.Create, false))
                 {
