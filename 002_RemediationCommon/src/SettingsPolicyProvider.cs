@@ -83,7 +83,15 @@ namespace RemediationCommon
                 return false;
             }
 
-            return UpdatePolicy(policy);
+            try
+            {
+                return UpdatePolicy(policy);
+            }
+            catch (Exception)
+            {
+                // UpdatePolicy has already logged the error; returning false makes the fetch thread retry.
+                return false;
+            }
         }
 
 
