@@ -67,7 +67,7 @@ namespace RemediationCommon.Telemetry
                 incidentStats.TotalRequests = grouping.Count();
                 DateTime? minReceived = grouping.Min(r => r.Request.ReceivedTime);
                 DateTime? maxCompleted = grouping.Max(r => r.Request.CompletedTime);
-                incidentStats.SessionTime = (long)((maxCompleted - minReceived).Value).TotalSeconds;
+                incidentStats.SessionTime = (long)((maxCompleted - minReceived)?.TotalSeconds ?? 0);
 
                 IEnumerable<RequestInfo> quarantines = grouping.Where(r => r.Request.Type == RequestType.Quarantine);
                 AddRequestDetails(incidentStats.QuarantineRequests, quarantines);
