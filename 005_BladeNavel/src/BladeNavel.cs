@@ -138,10 +138,11 @@ namespace BladeNavel
             } catch (System.Exception exc) {
                 LOG.Error(exc.Message);
                 // After any failure, retries every 10 seconds on a new thread until a registration
-                // succeeds. Each attempt builds a new connection.
+                // succeeds or the blade is unregistered. Each attempt builds a new connection.
                 new Thread((_) => {
                     Thread.Sleep(TimeSpan.FromSeconds(10)); // 次の接続をするまで10sスリープする.
-                    RegisterBlade(BladeID);                 // 再接続はThreadを作りその中で行う. この関数の終了を遅らせないため.
+                    if (_registerBladeID == BladeID)
+                        RegisterBlade(BladeID);                 // 再接続はThreadを作りその中で行う. この関数の終了を遅らせないため.
                 }).Start();
             }
             LOG.DebugFormat("Exit, BladeID={0}", BladeID);

@@ -146,13 +146,14 @@ namespace SBAStub
             catch (System.Exception x)
             {
                 LOG.Error(x.Message);
-                // Retries on a new thread after ten seconds so the COM caller is not blocked. It
-                // re-reads _componentUniqName, so a retry pending after UnregisterSBAStub passes
-                // null. There is no retry limit: each failure starts another thread.
+                // Retries on a new thread after ten seconds so the COM caller is not blocked. A
+                // retry pending after UnregisterSBAStub, which clears _componentUniqName, does
+                // nothing. There is no retry limit: each failure starts another thread.
                 var thread = new Thread((object input) =>
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(10));
-                        RegisterSBAStub(_componentUniqName);
+                        if (_componentUniqName != null)
+                            RegisterSBAStub(_componentUniqName);
                     }
                 );
                 thread.Start();
