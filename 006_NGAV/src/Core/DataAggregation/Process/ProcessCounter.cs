@@ -57,9 +57,9 @@ namespace NGAV.Core.DataAggregation.Process
             // reset and the t=70 hit makes it 1.
             if (_diff >= TimeSpan.FromSeconds(interval))
             {
-                // Only Count is cleared, not HitsInfo. After a reset, the next unique hit sets
-                // Count back to the full size of the set.
+                // Both Count and HitsInfo are cleared, so hits before the reset no longer count.
                 Count = 0;
+                HitsInfo.Clear();
             }
         }
 
