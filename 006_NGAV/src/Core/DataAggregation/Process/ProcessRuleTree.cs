@@ -99,14 +99,14 @@ namespace NGAV.Core.DataAggregation.Process
         }
 
         /// <summary>
-        /// Tokens are substituted by plain string Replace in dictionary order. A key that is a
-        /// substring of another key or of an operator will also alter that text.
+        /// Tokens are substituted by plain string Replace, longest key first. A key that is a
+        /// substring of an operator will also alter that text.
         /// </summary>
         private bool CheckCondition()
         {
             var res = Condition;
 
-            foreach (KeyValuePair<string, bool> token in IndicatorsTokens)
+            foreach (KeyValuePair<string, bool> token in IndicatorsTokens.OrderByDescending(t => t.Key.Length))
             {
                 res = res.Replace(token.Key, token.Value.ToString());
             }
@@ -123,10 +123,8 @@ namespace NGAV.Core.DataAggregation.Process
             // token.
             string[] tokens = Condition.Split(' ');
 
-            // This runs before filtering, so placeholder characters become spaces in the token
-            // keys. The Condition string itself keeps the placeholder.
-            PrepareYaraCondition(tokens);
-
+            // YARA indicator IDs keep Constants.SpaceToAvoidSplit in place of their spaces
+            // (YaraParser), and so do the token keys and the Condition.
             foreach (string token in tokens)
             {
                 if (token == Constants.OperatorAnd
@@ -140,29 +138,6 @@ namespace NGAV.Core.DataAggregation.Process
                     continue;
                 }
                 IndicatorsTokens[token.Trim()] = false;
-            }
-        }
-
-        /// <summary>
-        /// We do the preparation to the matched provider.
-        /// Some providers like WMI can contain space like: Write.Actions: test\Script\test.txt
-        /// We will replace this with spec sign to avoid from slipt
-        /// </summary>
-        /// <param name="tokens"></param>
-        private void PrepareYaraCondition(string[] tokens)
-        {
-            if (!Condition.Contains(Constants.WeldeVelRulePrefix))
-            {
-                return;
-            }
-            if (!Condition.Contains(Constants.SpaceToAvoidSplit))
-            {
-                return;
-            }
-
-            for (int i = 0; i < tokens.Length; i++)
-            {
-                tokens[i] = tokens[i].Replace(Constants.SpaceToAvoidSplit, " ");
             }
         }
     }
