@@ -126,13 +126,14 @@ namespace NGAV.UnitTests
                 "</BackupProcessList></BackupProcessExclusion></BackupAndRestore></AntiRansomeWare></EFRPolicy>";
         }
 
-        private void Apply(string ngavPolicy, string serverPolicy = null)
+        private IEntryPoint Apply(string ngavPolicy, string serverPolicy = null)
         {
             _host = _host ?? new Host();
             IEntryPoint entryPoint = new EntryPoint();
             entryPoint.Init(_host);
             entryPoint.Start();
             entryPoint.ApplyPolicy(serverPolicy ?? ServerPolicy(), ngavPolicy);
+            return entryPoint;
         }
 
         private static void Start(int pid, string path, string args = "", string md5 = "0cc175b9c0f1b6a831c399e269772661", string signer = "", int ppid = 0, long creationTime = 1)
@@ -286,6 +287,28 @@ namespace NGAV.UnitTests
                 foreach (Process process in new[] { detected, prevented }.Where(p => !p.HasExited))
                 {
                     process.Kill();
+                }
+            }
+        }
+
+        [TestMethod]
+        public void PreventMode_AfterTheEngineIsStoppedAndStartedAgain_StillEndsTheProcess()
+        {
+            Process prevented = Process.Start("sleep", "120");
+            try
+            {
+                Apply(NgavPolicy("prevent")).Stop();
+                Apply(NgavPolicy("prevent"));
+                Start(prevented.Id, @"c:\users\a\scvhost.exe", creationTime: prevented.StartTime.ToFileTime());
+                _host.WaitFor("gen.win.camflge", prevented.Id + "_" + prevented.StartTime.ToFileTime());
+
+                Assert.IsTrue(prevented.WaitForExit(30000), "the prevented process still runs");
+            }
+            finally
+            {
+                if (!prevented.HasExited)
+                {
+                    prevented.Kill();
                 }
             }
         }

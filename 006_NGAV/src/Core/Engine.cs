@@ -259,13 +259,14 @@ namespace NGAV.Core
 
         public void StaticDeinitializion()
         {
-            // IsStaticInitializionStarted is never reset here, so a later StaticInitializion call
-            // returns early without initializing remediation again.
+            // IsStaticInitializionStarted is reset here, so a later StaticInitializion call
+            // initializes remediation again.
             if (!IsStaticInitializionStarted)
             {
                 // Engine already stopped
                 return;
             }
+            IsStaticInitializionStarted = false;
             Remediation.Instance.Deinitialize();
         }
 
