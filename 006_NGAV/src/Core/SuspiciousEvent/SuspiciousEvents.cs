@@ -84,8 +84,8 @@ namespace NGAV.Core.SuspiciousEvent
                     return MatchOffice(ext);
                 default:
                     // For other magic types, the extension text must equal the magic type string
-                    // exactly, and this returns true when it does.
-                    return ext == magicFileType;
+                    // exactly, and this returns true when it does not.
+                    return ext != magicFileType;
             }
         }
 
