@@ -149,7 +149,10 @@ namespace NGAV.Helpers
                 return null;
             }
             // Detaches the node from its old parent first so it is never listed under two parents.
-            node.DeleteNode();
+            if (node.Parent != null)
+            {
+                node.DeleteNode();
+            }
             node.Parent = this;
             this.Children.Add(node);
             return node;
