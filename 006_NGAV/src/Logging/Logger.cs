@@ -122,7 +122,7 @@ namespace NGAV.Logging
 
         public void StopLogging()
         {
-            if (!_logWriterThread.IsAlive)
+            if (_logWriterThread == null || !_logWriterThread.IsAlive)
             {
                 return;
             }
@@ -186,11 +186,12 @@ namespace NGAV.Logging
 
         private void LogQueueDrainerThread()
         {
-            // WaitOne() without a timeout returns true, so the loop only ends through the exit
-            // check below. The exit event is only checked after a write wakes the thread.
-            while (_writeEvent.WaitOne() || _exitWriteThreadEvent.WaitOne())
+            // WaitAny() without a timeout never returns WaitTimeout, so the loop only ends through
+            // the exit check below. Either a write or the exit signal wakes the thread.
+            var exitEvent = _exitWriteThreadEvent;
+            while (WaitHandle.WaitAny(new WaitHandle[] { _writeEvent, exitEvent }) != WaitHandle.WaitTimeout)
             {
-                if (_exitWriteThreadEvent.WaitOne(0))
+                if (exitEvent.WaitOne(0))
                 {
                     break;
                 }
@@ -380,7 +381,7 @@ namespace NGAV.Logging
                 "] [" + Process.GetCurrentProcess().Id.ToString("x") + 
                 ":" + ThreadId.ToString("x") + 
                 "] [" + Level.ToString() +
-                "] source: (" + Source.ToString() + ") message: ( " + formattedMsg + " )\r\n";
+                "] source: (" + (Source == null ? string.Empty : Source.ToString()) + ") message: ( " + formattedMsg + " )\r\n";
             // A round trip through the strict encoder, so the text written to the file is always
             // valid UTF-8.
             fullLogEntry = Utf8Encoder.GetString(Utf8Encoder.GetBytes(fullLogEntry));
