@@ -242,11 +242,14 @@ namespace NGAV.ML
             // and Start catches that, leaving _started false.
             _randomForest = new MLRandomForest();
             // Define relevant columns in MLMatrix
-            DataColumn processNameColumn = new DataColumn();
-            processNameColumn.ColumnName = Constants.MLRootsMatrixColumnName;
+            if (!Matrix.Columns.Contains(Constants.MLRootsMatrixColumnName))
+            {
+                DataColumn processNameColumn = new DataColumn();
+                processNameColumn.ColumnName = Constants.MLRootsMatrixColumnName;
 
-            Matrix.Columns.Add(processNameColumn);
-            Matrix.SetColumnAsPrimaryKey(processNameColumn);
+                Matrix.Columns.Add(processNameColumn);
+                Matrix.SetColumnAsPrimaryKey(processNameColumn);
+            }
 
             MLConfig desirializedFile = DeserializeConfigFile();
 
