@@ -47,7 +47,10 @@ namespace NGAV.Reputation
 
             if (_repuationCash != null)
             {
-                _repuationCash.Clear();
+                lock (_guard)
+                {
+                    _repuationCash.Clear();
+                }
             }
 
             Logger.Instance.Log(LogLevel.Info, _source, "Reputation deinitialized");
@@ -64,15 +67,21 @@ namespace NGAV.Reputation
                 return;
             }
 
-            if (_repuationCash.ContainsKey(recPs.MD5))
+            lock (_guard)
             {
-                return;
+                if (_repuationCash.ContainsKey(recPs.MD5))
+                {
+                    return;
+                }
             }
 
             // The certificate check uses the file path, but the result is stored under the MD5.
             if (_fr.HasTrustedCertificate(recPs.Path))
             {
-                _repuationCash[recPs.MD5] = ReputationDecision.Trusted;
+                lock (_guard)
+                {
+                    _repuationCash[recPs.MD5] = ReputationDecision.Trusted;
+                }
                 return;
             }            
             
@@ -91,9 +100,12 @@ namespace NGAV.Reputation
             }
 
             ReputationDecision result;
-            if (_repuationCash.TryGetValue(md5, out result))
+            lock (_guard)
             {
-                return result;
+                if (_repuationCash.TryGetValue(md5, out result))
+                {
+                    return result;
+                }
             }
 
             return ReputationDecision.NoExistYet;
