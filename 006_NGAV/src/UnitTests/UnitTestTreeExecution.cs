@@ -65,11 +65,10 @@ namespace NGAV.UnitTests
             // Create ExecutionTree as excpected
             var evaluatedTreeRoot = TreeExecution.Instance.Root;
             // The expected parent creation time for 101 and 109 is 6, while the input record for
-            // 101 has 7, so MatchTrees must not compare record fields.
+            // 101 has 7, so MatchTrees compares only each node's own pid and creation time.
             var fakeTreeRoot = GenerateFakeTreeForHandleIndicator();
 
-            // MatchTrees compares only shape and child counts, so this checks structure and not
-            // node values.
+            // MatchTrees compares shape, child counts and each node's pid and creation time.
             Assert.IsTrue(MatchTrees(fakeTreeRoot, evaluatedTreeRoot));
             
         }
@@ -215,15 +214,18 @@ namespace NGAV.UnitTests
             {
                 var fakeNode = fakeQue.Dequeue();
                 var evaNode = evaQue.Dequeue();
-                // Ends with true even if the expected node has more children than the evaluated
-                // one, so extra expected nodes go unnoticed.
+                // Both nodes must have the same number of children.
+                if (fakeNode.Children.Count() != evaNode.Children.Count())
+                {
+                    return false;
+                }
                 HashSet<string> alreadyMatchedChildren = new HashSet<string>();
 
                 foreach (var child in evaNode.Children)
                 {
                     TreeNode<ProcessExecutionTree> matchedNode = null;
-                    // Each evaluated child is paired with the first expected child not yet taken,
-                    // in list order, with no comparison of values.
+                    // Each evaluated child is paired with the expected child not yet taken that
+                    // has the same PidCreationTime.
                     if (!MatchChildren(alreadyMatchedChildren, child, fakeNode, ref matchedNode))
                     {
                         return false;
@@ -242,8 +244,8 @@ namespace NGAV.UnitTests
         }
 
         /// <summary>
-        /// Pairs by PidCreationTime only to stop reuse of one expected child; returns false once
-        /// every expected child is taken.
+        /// Pairs by equal PidCreationTime, without reusing one expected child; returns false when
+        /// no untaken expected child matches.
         /// </summary>
         private bool MatchChildren(HashSet<string> matchedProcsFromTree, TreeNode<ProcessExecutionTree> ruleNodeChild, TreeNode<ProcessExecutionTree> treeNode, ref TreeNode<ProcessExecutionTree> matchedNode)
         {
@@ -251,7 +253,8 @@ namespace NGAV.UnitTests
             foreach (TreeNode<ProcessExecutionTree> child in treeNode.Children)
             {
 
-                if (!matchedProcsFromTree.Contains(child.Value.PidCreationTime))
+                if (!matchedProcsFromTree.Contains(child.Value.PidCreationTime) &&
+                    child.Value.PidCreationTime == ruleNodeChild.Value.PidCreationTime)
                 {
                     matchedNode = child;
 
