@@ -202,10 +202,10 @@ namespace ARActivityDetection.Detections
             //too many processes were born and still not have hold any pot-file, this is DOS attack.
             if (_processes.Count < MaxProcessesStartClear) return;
 
-            // Sorted by creation time descending, so the newest 30% are removed; e.g. with 1000
-            // entries, 300 of the most recently created processes are dropped.
+            // Sorted by creation time ascending, so the oldest 30% are removed; e.g. with 1000
+            // entries, 300 of the earliest created processes are dropped.
             var toBeRemovedItems = (from item in _processes.ToList()
-                orderby item.Key.Time descending
+                orderby item.Key.Time ascending
                 select item).Take((int) (_processes.Count*0.3));
 
             var countRemoved = 0;
@@ -328,9 +328,8 @@ namespace ARActivityDetection.Detections
                     {
                         Logger.Instance.Log(LogLevel.Info, _source,
                             $"Create Dummy Directory with path '{randomDirPath}' for folderPolicy='{policyFolder1}' and requestType='{monitoredFolder.Type}'");
-                        // The lookup uses the expanded path, so the key must be the same before
-                        // and after expansion or the dictionary throws KeyNotFoundException.
-                        foreach (var extension in Policy.PolicyExtensionsPerPath[policyFolder1])
+                        // The lookup uses the original policy key, not the expanded path.
+                        foreach (var extension in Policy.PolicyExtensionsPerPath[policyFolder])
                         {
                             string randomFilePath;
                             if (CreateRandomPath(randomDirPath, extension, null, out randomFilePath))
