@@ -104,12 +104,13 @@ namespace ARActivityDetection.Detections
 
             // Comparison below ignores case anyway, so the lowered path only affects the stored
             // key-free lookup and the empty check.
-            var path = args.OriginalPath.ToLower();
+            var path = (args.OriginalPath ?? string.Empty).ToLower();
             if (string.IsNullOrEmpty(path)) { return 0; }
 
-            // May return null when no folder matches and no Other group was loaded; the Points
-            // read below would then throw.
+            // May return null when no folder matches and no Other group was loaded; such an
+            // event scores nothing.
             var folder = GetFolderByPath(path);
+            if (folder == null) { return 0; }
 
             HashSet<Folder> fileSet;
             var processKey = new ProcessKey(args.ProcessID, args.ProcessCreationTimeStamp);
@@ -224,9 +225,9 @@ namespace ARActivityDetection.Detections
             if (processes == null) { return; }
             if (processes.Count < MaxProcessesStartClear) { return; }
 
-            // Sorted newest process first, so the 30 percent removed are the most recently created
+            // Sorted oldest process first, so the 30 percent removed are the least recently created
             // processes.
-            var sortedDict = (from entry in processes.ToList().OrderByDescending(item => item.Key.Time) select entry);
+            var sortedDict = (from entry in processes.ToList().OrderBy(item => item.Key.Time) select entry);
 
             // At the 850 threshold this removes 255 entries; the cast truncates toward zero.
             var removableProcesses = sortedDict.Take((int)(processes.Count * 0.30));
