@@ -78,7 +78,7 @@ namespace ARActivityDetection.Detections
             if (processes.Count < MaxProcessesStartClear) return;
 
             //Kill 30% of records
-            var removeItems = processes.ToList().OrderByDescending(item => item.Key.Time).Take((int)(processes.Count * 0.3));
+            var removeItems = processes.ToList().OrderBy(item => item.Key.Time).Take((int)(processes.Count * 0.3));
             int count = 0;
             foreach (var item in removeItems)
             {
