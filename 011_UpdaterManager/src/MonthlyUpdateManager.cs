@@ -30,8 +30,8 @@ namespace UpdaterManager
         {
             foreach (var tag in ConfigurationManager.Instance.TagMapping)
             {
-                // The first matching pattern wins; Regex.Match throws when the policy tag is null.
-                if (tag.Key.Match(policyTag).Success)
+                // The first matching pattern wins; a missing tag is matched as an empty one.
+                if (tag.Key.Match(policyTag ?? string.Empty).Success)
                 {
                     return tag.Value;
                 }
