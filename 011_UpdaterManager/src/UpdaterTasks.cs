@@ -41,9 +41,8 @@ namespace UpdaterManager
 
             updater.taskName = "Updater";
             updater.startsAt = DateTime.Now;
-            // Here IntervalHours must have a value or this throws; Run later falls back to six
-            // hours when it is unset.
-            updater.occursEach = new TimeSpan(SettingsProvider.Instance.Updatability.IntervalHours.Value, 0, 0);
+            // When IntervalHours is unset this falls back to six hours, as Run does.
+            updater.occursEach = new TimeSpan(SettingsProvider.Instance.Updatability.IntervalHours ?? 6, 0, 0);
             // Int32.MaxValue occurrences makes the task repeat for as long as the service runs.
             updater.occurTimes = Int32.MaxValue;
 

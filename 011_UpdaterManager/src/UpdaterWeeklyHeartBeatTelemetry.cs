@@ -21,9 +21,9 @@ namespace UpdaterManager
             _data.strField6 = versionFlag;
             _data.strField7 = SettingsProvider.Instance.AllowTelemetry.ToString();
             _data.strField8 = SettingsProvider.Instance.Updatability.Enabled.ToString();
-            // Throws when IntervalHours has no value, since the task is built at construction
-            // time.
-            _data.intField2 = SettingsProvider.Instance.Updatability.IntervalHours.Value;
+            // When IntervalHours is unset this reports six hours, the interval that Updater.Run
+            // falls back to.
+            _data.intField2 = SettingsProvider.Instance.Updatability.IntervalHours ?? 6;
             // The connector name falls back to the default when the registry value is missing or
             // not a string.
             _data.strField10 = (Utilities.ReadSoftwareRegistryKeyValue(Constants.UpdaterRegKey, Constants.DownloadCenterConnector) as string) ?? Constants.DownloadCenterConnectorDefault;

@@ -85,6 +85,23 @@ namespace UpdaterManagerTests
             Assert.AreEqual("Release_7", MonthlyUpdateManager.GetMonthlyUpdateUpdaterTag("Release_7", "80.70.0300", "3"));
         }
 
+        [TestMethod]
+        public void UpdatabilityWithoutIntervalOrDestination_RunsEverySixHoursUnderTheDefaultMonthlyTag()
+        {
+            Apply(ePolicyType.EFR_POLICY, "<EFRPolicy xmlns=\"http://schema.weldevel.com/policy/v1/\"><UepmPolicyInfo policyName=\"efr\" policyVersion=\"2\" />" +
+                "<log /><ThreatEmulation><EnforcementActions><Low>Detected</Low><Medium>Detected</Medium><High>Quarantine</High></EnforcementActions></ThreatEmulation>" +
+                "<Updatability><Enabled>true</Enabled></Updatability></EFRPolicy>");
+            Utilities.WriteSoftwareRegistryKeyValue(Constants.TPCommonRegKey, Constants.MonthlyUpdate, "1");
+            Utilities.WriteSoftwareRegistryKeyValue(Utilities.EPRegKey, "Version", Constants.FermiumHF1Version);
+            Utilities.WriteSoftwareRegistryKeyValue(Constants.UpdaterRegKey, Constants.UpdateVersion, "3");
+
+            Assert.AreEqual(TimeSpan.FromHours(6), UpdaterTasks.CreateUpdaterTask().occursEach);
+            UpdaterTasks.CreateUpdaterPingTask().Run(null);
+            StringAssert.Contains(File.ReadAllLines(EPTelemetry.LogFile).Last(), "\"intField2\":6");
+            MonthlyUpdateManager.Initialize();
+            Assert.AreEqual("Monthly_v3", SettingsProvider.Instance.Updatability.Destination);
+        }
+
         private static void Apply(ePolicyType type, string xml)
         {
             var pc = new PolicyContainer(xml, ePAC.GUIDB, type);
