@@ -444,6 +444,8 @@ namespace ThreatEmulationServiceTests
                 // A benign file is allowed; a second copy is answered from the local cache.
                 StringAssert.Contains(Feed("new", Path.Combine(files, "tool.exe"), Benign, "finish"), " benign=1 ");
                 StringAssert.Contains(Feed("new", Path.Combine(files, "copy", "tool.exe"), Benign, "finish"), " benign=1 ");
+                // An exclusive-access request for a file whose processing has finished is answered.
+                Feed("exclusive", Path.Combine(files, "tool.exe"), null, "sync");
                 log = LogSinceStart();
                 Assert.AreEqual(1, log.Split('\n').Count(l => l.Contains("First query") && l.Contains(Sha1(Benign))), "the copy was queried");
                 Assert.IsTrue(File.Exists(Path.Combine(files, "copy", "tool.exe")));

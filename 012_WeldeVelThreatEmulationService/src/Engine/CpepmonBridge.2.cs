@@ -142,11 +142,17 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                         eventList = _currentFileEvents.Where(x => x.DbIndex == dbIndex).ToList();                                    
                     }
 
+                    if (eventList.Count == 0)
+                    {
+                        //no tracked file event, nothing left to wait for
+                        eaEvent.ReplyMessage();
+                    }
+
                     foreach (var fileEvent in eventList)
                     {
                         // Only the first event with a matching DbIndex is looked at because of the
-                        // break below. If none matches, the exclusive-access request is neither
-                        // replied to nor stored.
+                        // break below. If none matches, the exclusive-access request is replied
+                        // to at once above.
                         if (fileEvent.FileInfo.IsBackupDone)
                         {
                             //dont need to return EA event if file processing already done
