@@ -70,6 +70,9 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
                 return false;
             }
 
+            if (sslPolicyErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
+                return false;
+
             foreach (var cert in _trustedCertificates)
             {
                 foreach (var element in chain.ChainElements)
