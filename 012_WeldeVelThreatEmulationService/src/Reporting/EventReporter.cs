@@ -161,7 +161,7 @@ internal static class EventReporter
         // The numbered placeholders are filled by the string.Format call below and need not appear
         // in order. {5} is the indicator type and {1} is the indicator data. Adding an element
         // here means adding an argument at the same index below, or string.Format throws
-        // FormatException. Values are inserted without XML escaping.
+        // FormatException. Text values from outside are XML-escaped before insertion.
         string customData = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?>\n" +
             "\t\t\t\t\t\t\t\t\t<EFREvent>\n" +
             "\t\t\t\t\t\t\t\t\t\t<IncidentID>{0}</IncidentID>\n" +
@@ -189,16 +189,16 @@ internal static class EventReporter
           // MaliciousFromAntexFileInfo and dereferences it, so Mfi must be of that type.
           forensicsFinalMessage = string.Format(customData,
                                                 incidentID,
-                                                maliciousFilePath,
+                                                System.Security.SecurityElement.Escape(maliciousFilePath),
                                                 tp.Mfi.VerdictConfidence,
                                                 timeStamp,
                                                (tp.Mfi.EnforcementActionRequested == FileInfo.EnforcementActionEnum.Prevent) ? "Prevent" : "Detect",
                                                 indicatorType,
                                                 triggeredBy,
-                                                (string.IsNullOrEmpty(protectionName)) ? string.Empty : protectionName,
+                                                System.Security.SecurityElement.Escape((string.IsNullOrEmpty(protectionName)) ? string.Empty : protectionName),
                                                  EnumHelper.GetEnumStringAttribute(tp.DetectionSource),
                                               (tp.DetectionSource == DetectionSource.AntiExploit) ?
-                                              (tp.Mfi as MaliciousFromAntexFileInfo).AttackTypeDesc : maleactValue,
+                                              System.Security.SecurityElement.Escape((tp.Mfi as MaliciousFromAntexFileInfo).AttackTypeDesc) : System.Security.SecurityElement.Escape(maleactValue),
                                               (tp.DetectionSource == DetectionSource.AntiExploit) ?
                                               EnumHelper.GetEnumStringAttribute(LogConvertorSeverity.High) :
                                               EnumHelper.GetEnumStringAttribute(tp.Mfi.Severity),
