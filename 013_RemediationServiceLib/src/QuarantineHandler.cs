@@ -28,8 +28,8 @@ namespace RemediationServiceLib
         private readonly bool _ignoreReputation;
 
         /// <summary>
-        /// Resumes a stored request. _remediationType is never restored from the Remediate flag, so
-        /// it stays None and a resumed request only backs the file up.
+        /// Resumes a stored request. _remediationType is restored from the Remediate flag as
+        /// Quarantine or None, since the exact type is not stored.
         /// </summary>
         public QuarantineHandler(long unfinishedRequestId)
             : base(unfinishedRequestId, RequestType.Quarantine)
@@ -41,6 +41,8 @@ namespace RemediationServiceLib
 
             _requestInfo.QuarantineId = _requestInfo.RequestId;
             _ignoreReputation = quarantineRequest.Flags.HasFlag(QuarantineFlags.IgnoreReputation);
+            _remediationType = quarantineRequest.Flags.HasFlag(QuarantineFlags.Remediate) ?
+                               RemediationType.Quarantine : RemediationType.None;
             _requestInfo.IncidentId = quarantineRequest.IncidentId;
             _filePath = quarantineRequest.FilePath ??
                 RequestHandlerHelper.GetOriginalFilePath(_db, _requestInfo.QuarantineId);

@@ -273,6 +273,7 @@ namespace RemediationServiceLibTests
             Assert.IsNotNull(entry);
             Assert.IsTrue(File.Exists(entry.ArchivePath));
             Assert.AreEqual(RequestStatus.Finished, RemediationDB.GetRequest(requestId).Status);
+            Assert.IsFalse(File.Exists(path));
         }
     }
 }
