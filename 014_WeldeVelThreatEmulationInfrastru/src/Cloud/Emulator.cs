@@ -659,6 +659,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
                     // delimiter must come after both.
                     RequestWriteMultipartData("request", "request", uploadRequestBoundary, new MemoryStream(reqBytes), reqStream);
 
+                    byte[] partSeparatorBytes = Encoding.UTF8.GetBytes("\r\n");
+                    reqStream.Write(partSeparatorBytes, 0, partSeparatorBytes.Length);
+
                     using (FileStream fs = new FileStream(fi.BackupPath, FileMode.Open, FileAccess.Read))
                     {
                         RequestWriteMultipartData("file", fi.Name, uploadRequestBoundary, fs, reqStream, fi);
@@ -695,8 +698,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
 
         private void RequestFinalizeMultipartData(Stream writeTo, string boundary)
         {
-            // Closing delimiter: newline, "--", boundary, "--", newline.
-            string dataDelimeter = Environment.NewLine + _boundaryPreamble + boundary + _boundaryPreamble + Environment.NewLine;
+            // Closing delimiter: CRLF, "--", boundary, "--", CRLF.
+            string dataDelimeter = "\r\n" + _boundaryPreamble + boundary + _boundaryPreamble + "\r\n";
 
             CallbackLogManager.Instance.WriteLog(_source, LogLevel.INFO, "Finalizing multipart request: {0}", dataDelimeter);
 
