@@ -200,9 +200,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
                     //find the site in exlusion list
                     if (_excludedInspectionSites.Where(x => x.Site == fi.InspectedOn).Any())
                         return;
-                    // The site excluded is the current one, which can differ from fi.InspectedOn
-                    // if the current site changed after the file was sent.
-                    is0 = CurrentInspectionSite;
+                    // The site excluded is the one the file was inspected on, which can differ
+                    // from the current one if the current site changed after the file was sent.
+                    is0 = fi.InspectedOn;
                     //put the site in exclusion list
                     e = new ExcludedInspectionSite
                     {
