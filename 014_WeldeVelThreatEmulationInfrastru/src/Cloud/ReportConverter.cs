@@ -100,10 +100,12 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
 
             try
             {
+                if (File.Exists(pdfReportPath)) File.Delete(pdfReportPath);
+
                 process = Process.Start(psi);
-                // The tool is given 60 seconds, then killed; a partial or missing PDF is handled
-                // by the existence check below.
-                if (!process.WaitForExit(60000)) process.Kill();
+                // The tool is given 60 seconds, then killed; a killed run produces no output, and a
+                // missing PDF is handled by the existence check below.
+                if (!process.WaitForExit(60000)) { process.Kill(); return; }
 
                 if (!File.Exists(temporaryPdfReportPath)) return;
 
@@ -132,12 +134,12 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
             xslt.Load(Path.Combine(_workingDir, "data", "ThreatEmulation_XSLT.xsl"));
             xslt.Transform(_tempXml, tempXslFo);
 
-            // Line breaks are removed because the content goes into a single-quoted JavaScript
-            // string literal.
-            var dataXml = File.ReadAllText(_tempXml).Replace("\r", "").Replace("\n", "");
+            // Backslashes and apostrophes are escaped and line breaks removed because the content
+            // goes into a single-quoted JavaScript string literal.
+            var dataXml = File.ReadAllText(_tempXml).Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "");
             File.WriteAllText(Path.Combine(_workingDir, "data", "LinuxXML.js"), String.Format("linux_XML_no_lines='{0}';", dataXml));
 
-            var dataXslFo = File.ReadAllText(tempXslFo).Replace("\r", "").Replace("\n", "");
+            var dataXslFo = File.ReadAllText(tempXslFo).Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "");
             File.WriteAllText(Path.Combine(_workingDir, "data", "LinuxXMLData.js"), String.Format("linux_dataXML='{0}';", dataXslFo));
         }
 
