@@ -154,7 +154,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
             foreach (var excl in processExclusions)
             {
-                using (var notif = TeControlMessageWrapper.BuildProcessExclusionRequest(excl.ProcessSignerName, excl.ProcessPath, excl.Md5, excl.ProcessOriginalName))
+                using (var notif = TeControlMessageWrapper.BuildProcessExclusionRequest(excl.ProcessSignerName, excl.ProcessPath, excl.ProcessMd5 ?? excl.Md5, excl.ProcessOriginalName))
                 {
                     FilterSendMessagedWrapped(notif, synchronous: true);
                 }

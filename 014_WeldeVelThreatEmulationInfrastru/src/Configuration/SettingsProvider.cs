@@ -170,7 +170,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
                         ExclusionEntry ee = new ExclusionEntry();
                         // MD5 values are stored without dashes. Entries that end up not Valid are
                         // dropped.
-                        if (!string.IsNullOrEmpty(pe.Md5)) ee.Md5 = pe.Md5.Replace("-", "");
+                        if (!string.IsNullOrEmpty(pe.Md5)) ee.ProcessMd5 = pe.Md5.Replace("-", "");
                         if (!string.IsNullOrEmpty(pe.FileName)) ee.ProcessPath = pe.FileName;
                         if (!string.IsNullOrEmpty(pe.Signer)) ee.ProcessSignerName = pe.Signer;
                         if (!string.IsNullOrEmpty(pe.OriginalFileName)) ee.ProcessOriginalName = pe.OriginalFileName;
