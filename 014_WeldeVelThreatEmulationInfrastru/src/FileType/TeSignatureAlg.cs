@@ -9,9 +9,13 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.FileType
         /// Members carry no explicit values, so DataContract serializes them by name; renaming one
         /// breaks stored or exchanged data.
         /// </summary>
+        [EnumMember]
         TeFsOffsetBegin,
+        [EnumMember]
         TeFsOffsetEnd,
+        [EnumMember]
         TeFsOffsetUpTo,
+        [EnumMember]
         TeFsOffsetMax,
         TE_OM_FIXED = TeFsOffsetBegin
     }
@@ -21,8 +25,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.FileType
     public enum SigPosTypeEnum
     {
         // fixed pos sig
+        [EnumMember]
         Fixed,
         // sig may be any where in the offset   
+        [EnumMember]
         Floating,
     }
 }
