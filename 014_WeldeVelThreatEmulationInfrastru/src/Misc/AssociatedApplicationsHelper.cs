@@ -506,7 +506,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
                         if (System.IO.File.Exists(cL))
                             result.Add(cL);
                     }
-                    var path86 = cL.Replace(path32, path84);
+                    var path86 = path84 + cL.Substring(path32.Length);
                     if (System.IO.File.Exists(path86))
                         result.Add(path86);
                 }
