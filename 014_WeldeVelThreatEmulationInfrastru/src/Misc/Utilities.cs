@@ -325,14 +325,17 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         /// <summary>
         /// Reads exactly sizeof(T) bytes and overlays them on T. If the stream has fewer bytes
-        /// left, ReadBytes returns a shorter array and the copy reads past the end of that array.
+        /// left, EndOfStreamException is thrown.
         /// </summary>
         public static T ReadStruct<T>(BinaryReader br)
             where T : struct
         {
             // The buffer is pinned so the GC cannot move it while PtrToStructure copies from its
             // address.
-            GCHandle gch = GCHandle.Alloc(br.ReadBytes(Marshal.SizeOf(typeof(T))), GCHandleType.Pinned);
+            byte[] structBytes = br.ReadBytes(Marshal.SizeOf(typeof(T)));
+            if (structBytes.Length < Marshal.SizeOf(typeof(T)))
+                throw new EndOfStreamException();
+            GCHandle gch = GCHandle.Alloc(structBytes, GCHandleType.Pinned);
             T tempStruct = (T)Marshal.PtrToStructure(gch.AddrOfPinnedObject(), typeof(T));
             gch.Free();
 
