@@ -88,13 +88,14 @@ namespace RemediationDBLib
 
         public static void UpdateDBIfNeeded()
         {
+            bool backupMade = false;
             try
             {
                 int localVersion;
                 if (DbUpdateNeeded(out localVersion))
                 {
                     CallbackLogManager.Instance.InfoFormat(_source, "Upgrading database from version {0} to {1}", localVersion, _currentDbVersion);
-                    Backup();
+                    backupMade = Backup();
 
                     using (RemediationDBContext context = new RemediationDBContext(_connection))
                     {
@@ -123,7 +124,8 @@ namespace RemediationDBLib
                     "Failed to update database",
                     ex,
                     TelemetryStability.UpdateLocalDBFailed);
-                TryRollback();
+                if (backupMade)
+                    TryRollback();
             }
             finally
             {
@@ -300,7 +302,7 @@ namespace RemediationDBLib
         /// Backup data before updating or recreating the database.
         /// Only the last backup is kept.
         /// </summary>
-        static void Backup()
+        static bool Backup()
         {
             try
             {
@@ -308,10 +310,12 @@ namespace RemediationDBLib
                 File.Copy(Path.Combine(_dbDirectory, "RemediationDB.sdf"),
                           Path.Combine(_dbBackupDirectory, "RemediationDB.sdf"),
                           true);
+                return true;
             }
             catch (Exception ex)
             {
                 CallbackLogManager.Instance.ErrorFormat(_source, "Error creating a backup for {0}", ex.Message);
+                return false;
             }
 
         }

@@ -368,6 +368,8 @@ namespace DradeTia
 
                     throw new UnrecoverableException("Database is unrevoverably corrupted", null);
                 }
+
+                isSuccess = true;
             }
 
             return isSuccess;
@@ -492,6 +494,7 @@ namespace DradeTia
             // Every script, including the first one, is recorded in a table named scripts. The
             // first script must therefore create that table.
             bool returnValue = false;
+            bool backupMade = false;
 
             try
             {
@@ -502,6 +505,7 @@ namespace DradeTia
                 // The copy is taken before the script runs, so a failure in either the script or
                 // its registration can roll the file back to this state.
                 File.Copy(DatabaseFile, DatabaseFileBackup);
+                backupMade = true;
 
                 SecureString password = Instance.Password;
                 using (SQLiteConnection connect = new SQLiteConnection(String.Format(Instance.ConnectionString, password == null ? "" : KeyManager.ConvertToUnsecureString(password))))
@@ -532,8 +536,11 @@ namespace DradeTia
                 try
                 {
                     // Attempt to restore the backup
-                    File.Delete(DatabaseFile);
-                    File.Copy(DatabaseFileBackup, DatabaseFile);
+                    if (backupMade)
+                    {
+                        File.Delete(DatabaseFile);
+                        File.Copy(DatabaseFileBackup, DatabaseFile);
+                    }
                 }
                 catch (Exception restoreException)
                 {
