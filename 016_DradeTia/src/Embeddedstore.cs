@@ -49,7 +49,8 @@ namespace DradeTia
 
         protected override string Get(string assemblyName, string resourceName, string defaultValue)
         {
-            var asm = Assemblies?[assemblyName];
+            Assembly asm = null;
+            if (Assemblies != null) Assemblies.TryGetValue(assemblyName, out asm);
             if (asm == null) return defaultValue;
 
             string returnValue = null;
@@ -74,7 +75,8 @@ namespace DradeTia
 
         protected override int? Get(string assemblyName, string resourceName, int? defaultValue)
         {
-            var asm = Assemblies?[assemblyName];
+            Assembly asm = null;
+            if (Assemblies != null) Assemblies.TryGetValue(assemblyName, out asm);
             if (asm == null) return defaultValue;
 
             string returnValue = null;
@@ -98,7 +100,8 @@ namespace DradeTia
 
         protected override byte[] Get(string assemblyName, string resourceName, byte[] defaultValue)
         {
-            var asm = Assemblies?[assemblyName];
+            Assembly asm = null;
+            if (Assemblies != null) Assemblies.TryGetValue(assemblyName, out asm);
             if (asm == null) return defaultValue;
 
             using (Stream s = asm.GetManifestResourceStream(string.Format(FQNPattern, assemblyName, resourceName)))
