@@ -107,26 +107,32 @@ namespace DradeTia
         //---------------------------------------------------------------------------------------------
         public static void InfoOnce(string Message)
         {
-            // The *Once methods share plain Dictionaries with no locking, so they assume one
-            // caller at a time.
-            LimitCache(ONE_TIME_INFO);
-            if (!ONE_TIME_INFO.ContainsKey(Message))
+            // The *Once methods share plain Dictionaries, so each one locks its cache while
+            // using it.
+            lock (ONE_TIME_INFO)
             {
-                Info(Message);
-                ONE_TIME_INFO.Add(Message, VALUE);
+                LimitCache(ONE_TIME_INFO);
+                if (!ONE_TIME_INFO.ContainsKey(Message))
+                {
+                    Info(Message);
+                    ONE_TIME_INFO.Add(Message, VALUE);
+                }
             }
         }
         //---------------------------------------------------------------------------------------------
         public static void InfoOnce(string MessageFmt, params object[] Params)
         {
-            LimitCache(ONE_TIME_INFO);
-            // The formatted text is the key, so the same format with different arguments logs once
-            // per distinct result.
-            string message = string.Format(MessageFmt, Params);
-            if (!ONE_TIME_INFO.ContainsKey(message))
+            lock (ONE_TIME_INFO)
             {
-                Info(MessageFmt, Params);
-                ONE_TIME_INFO.Add(message, VALUE);
+                LimitCache(ONE_TIME_INFO);
+                // The formatted text is the key, so the same format with different arguments logs once
+                // per distinct result.
+                string message = string.Format(MessageFmt, Params);
+                if (!ONE_TIME_INFO.ContainsKey(message))
+                {
+                    Info(MessageFmt, Params);
+                    ONE_TIME_INFO.Add(message, VALUE);
+                }
             }
         }
         #endregion // Info
@@ -144,22 +150,28 @@ namespace DradeTia
         //---------------------------------------------------------------------------------------------
         public static void WarningOnce(string Message)
         {
-            LimitCache(ONE_TIME_WARN);
-            if (!ONE_TIME_WARN.ContainsKey(Message))
+            lock (ONE_TIME_WARN)
             {
-                Warning(Message);
-                ONE_TIME_WARN.Add(Message, VALUE);
+                LimitCache(ONE_TIME_WARN);
+                if (!ONE_TIME_WARN.ContainsKey(Message))
+                {
+                    Warning(Message);
+                    ONE_TIME_WARN.Add(Message, VALUE);
+                }
             }
         }
         //---------------------------------------------------------------------------------------------
         public static void WarningOnce(string MessageFmt, params object[] Params)
         {
-            LimitCache(ONE_TIME_WARN);
-            string message = string.Format(MessageFmt, Params);
-            if (!ONE_TIME_WARN.ContainsKey(message))
+            lock (ONE_TIME_WARN)
             {
-                Warning(MessageFmt, Params);
-                ONE_TIME_WARN.Add(message, VALUE);
+                LimitCache(ONE_TIME_WARN);
+                string message = string.Format(MessageFmt, Params);
+                if (!ONE_TIME_WARN.ContainsKey(message))
+                {
+                    Warning(MessageFmt, Params);
+                    ONE_TIME_WARN.Add(message, VALUE);
+                }
             }
         }
         #endregion // Warning
@@ -178,22 +190,28 @@ namespace DradeTia
         //---------------------------------------------------------------------------------------------
         public static void ErrorOnce(string Message)
         {
-            LimitCache(ONE_TIME_ERROR);
-            if (!ONE_TIME_ERROR.ContainsKey(Message))
+            lock (ONE_TIME_ERROR)
             {
-                Error(Message);
-                ONE_TIME_ERROR.Add(Message, VALUE);
+                LimitCache(ONE_TIME_ERROR);
+                if (!ONE_TIME_ERROR.ContainsKey(Message))
+                {
+                    Error(Message);
+                    ONE_TIME_ERROR.Add(Message, VALUE);
+                }
             }
         }
         //---------------------------------------------------------------------------------------------
         public static void ErrorOnce(string MessageFmt, params object[] Params)
         {
-            LimitCache(ONE_TIME_ERROR);
-            string message = string.Format(MessageFmt, Params);
-            if (!ONE_TIME_ERROR.ContainsKey(message))
+            lock (ONE_TIME_ERROR)
             {
-                Error(MessageFmt, Params);
-                ONE_TIME_ERROR.Add(message, VALUE);
+                LimitCache(ONE_TIME_ERROR);
+                string message = string.Format(MessageFmt, Params);
+                if (!ONE_TIME_ERROR.ContainsKey(message))
+                {
+                    Error(MessageFmt, Params);
+                    ONE_TIME_ERROR.Add(message, VALUE);
+                }
             }
         }
         //---------------------------------------------------------------------------------------------
