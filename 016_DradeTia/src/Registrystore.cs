@@ -93,7 +93,7 @@ namespace DradeTia
 
         protected override T Get<T>(string subKey, string key, T defaultValue)
         {
-            var value = GetRegValue(subKey, key, defaultValue);
+            var value = GetRegValue(subKey, key, null);
             if (value == null) return defaultValue;
 
             // Generic values are stored as JSON text by Set<T>, so the registry value must be a
