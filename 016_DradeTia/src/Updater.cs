@@ -272,7 +272,7 @@ namespace DradeTia
 						return eAUTO_UPDATE_RESULT.ERROR;
 					}
 					this.NewerVersionCached = this.CachedInstallerVersion(out version);
-					if (!this.NewerVersionCached)
+					if (!this.NewerVersionCached || (version != OSUtils.VERSION_NONE && !version.Equivalent(right)))
 					{
 						Logger.Info("Autoupdate cycle gated, downloaded version {0} is not newer than current version {1} even though available version is {2}", new object[]
 						{
