@@ -98,9 +98,9 @@ namespace CmnTelem
                 Logger.Debug("ET1 failed: {0}", error);
             }
 
-            // Always true, even when the request failed, so confirmations from this sink always
-            // report success.
-            return true;
+            // Reflects whether the request succeeded, so confirmations from this sink report the
+            // actual outcome.
+            return ok;
         }
         #endregion
     }
