@@ -152,7 +152,7 @@ namespace DataCollection.Entities.DataCollectionTypes
        
         public override string ToString()
         {
-            return String.Format("trigger app: {0} trigger: {1} protection: {2}", _overview.trigger_app, _overview.trigger, _dcJson.protection_name);
+            return String.Format("trigger app: {0} trigger: {1} protection: {2}", _overview?.trigger_app, _overview?.trigger, _dcJson?.protection_name);
         }
     }
 }
