@@ -176,6 +176,11 @@ namespace DataCollection.Entities.Interfaces
 
         private bool BiggerThenMaxStoregeSize()
         {
+            if (!Directory.Exists(EndpointRootFolder))
+            {
+                return false;
+            }
+
             long currDirSize = (FileHelper.GetFilesSize(Directory.GetFiles(EndpointRootFolder, "*.*", SearchOption.TopDirectoryOnly).ToList())) / 1048576;
             if (Settings.Policy.Instance.Info.MaxStorageSize < currDirSize)
             {
