@@ -74,7 +74,7 @@ namespace DataCollection.Helper
             DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
             FileInfo[] dirfiles = dirInfo.GetFiles();
 
-            var filesOrderdByLastWriteTime = dirfiles.OrderByDescending(f => f.LastWriteTime);
+            var filesOrderdByLastWriteTime = dirfiles.Where(f => string.IsNullOrEmpty(pattern) || Regex.Match(f.Name, pattern).Success).OrderByDescending(f => f.LastWriteTime);
 
             var f2 = filesOrderdByLastWriteTime.FirstOrDefault<FileInfo>();
 
