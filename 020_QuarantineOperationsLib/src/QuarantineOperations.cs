@@ -279,9 +279,10 @@ namespace QuarantineOperationsLib
 		private static void RestoreAccessControl(string path, FileMetadata metadata)
 		{
 			FileInfo fileInfo = new FileInfo(path);
-			// Attributes.Value throws when the metadata carries no attributes, as with file-stream
-			// backups.
-			fileInfo.Attributes = metadata.Attributes.Value;
+			// Attributes are applied only when the metadata carries them; file-stream backups have
+			// none.
+			if (metadata.Attributes.HasValue)
+				fileInfo.Attributes = metadata.Attributes.Value;
 
 			FileSecurity fileSecurity = metadata.FileSecurity;
 			if (fileSecurity != null)
