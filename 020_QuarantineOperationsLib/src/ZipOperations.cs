@@ -73,9 +73,11 @@ namespace QuarantineOperationsLib
 				catch (UnauthorizedAccessException)
 				{
 					// After an access denial ownership of the directory is taken and the copy
-					// retried once; if ownership fails, nothing is copied and no error is raised.
+					// retried once; if ownership fails, the access denial is raised again.
 					if (FileSecurityHelper.TakeOwnership(Path.GetDirectoryName(askingDestination)))
 						File.Copy(tmpDest, askingDestination, true);
+					else
+						throw;
 				}
 				catch (Exception ex)
 				{
