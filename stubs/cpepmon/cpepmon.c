@@ -7,7 +7,7 @@
  * The driver's file events come from a feeder (cpepmon-feed): each line of a file put into the
  * spool folder ($CPEPMON_SPOOL, default cpepmon_spool/ beside this library) names one event,
  * "kind<TAB>pid<TAB>path[<TAB>key=value...]", and becomes the notification struct of
- * CpepmonBridge.9.cs that the bridge's FilterGetMessage receives. Kinds: new, rename,
+ * CpepmonBridge.DriverStructs.cs that the bridge's FilterGetMessage receives. Kinds: new, rename,
  * exclusive, append, nonlocal, run, access, volume. Keys: md5, sha1 (of the file), pmd5 (of the
  * process), ppath, origname, signer, reason (FileNotificationReason flags), sig (signature id; when
  * absent, the id of the first configured file-type signature whose magic bytes stand at its offset
