@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
-using EPNetUtils.Helper.Misc;
 using EPNetUtils.Helper.Tasks;
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.NetworkHelpers;
@@ -920,12 +919,12 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
 
         /// <summary>
         /// Returns true only when the extension entry is inactive and also marked user-disabled.
-        /// The older extension id is tried first and the newer one second. userAgent gets the
+        /// The older extension id is tried first and the newer one second. extensionVersion gets the
         /// extension version when one is found; otherwise it stays null.
         /// </summary>
-        public bool CheckProfile(String path, String user, out String userAgent)
+        public bool CheckProfile(String path, String user, out String extensionVersion)
         {
-            userAgent = null;
+            extensionVersion = null;
             if (Path.IsPathRooted(path))
                 path = Path.Combine(path, Utilities.FirefoxProfileExtensionsFileName);
             else
@@ -958,7 +957,7 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
                                 //'extract version
                                 idx4 += Utilities.FirefoxProfileExtensionsFileVersion.Length + 1;
                                 if ((idx5 = contents.IndexOf('\"', idx4)) != -1)
-                                    userAgent = contents.Substring(idx4, idx5 - idx4);
+                                    extensionVersion = contents.Substring(idx4, idx5 - idx4);
                             }
                             return true;
                         }
@@ -982,7 +981,7 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
                                 //'extract version
                                 idx4 += Utilities.FirefoxProfileExtensionsFileVersion.Length + 1;
                                 if ((idx5 = contents.IndexOf('\"', idx4)) != -1)
-                                    userAgent = contents.Substring(idx4, idx5 - idx4);
+                                    extensionVersion = contents.Substring(idx4, idx5 - idx4);
                             }
 
                             return true;

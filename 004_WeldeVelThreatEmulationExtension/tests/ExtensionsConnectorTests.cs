@@ -24,8 +24,8 @@ namespace ExtensionsConnectorTests
     using File = System.IO.File;
 
     /// <summary>
-    /// The engine's part, which the threat-emulation service's engine plays in the program (not
-    /// built yet): records what reaches it.
+    /// The engine's part, which the threat-emulation service's engine plays in the program:
+    /// records what reaches it.
     /// </summary>
     internal class RecordingEngine : IEngine
     {

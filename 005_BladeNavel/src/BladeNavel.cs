@@ -71,10 +71,6 @@ namespace BladeNavel
             string logFilename    = Path.Combine(assemblyFolder, @"BladeNavel.log.xml");
             if (!Loghelper.HasInstance())
                 Loghelper.CreateInstance(logFilename);
-            else
-            {
-                Loghelper logHelper   = Loghelper.Instance;
-            }
             LOG                   = Loghelper.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         }
 

@@ -24,8 +24,4 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector
         ANTEX_RESP_AUDIT,
         ANTEX_RESP_PREVENT
     };
-
-    // AntexAttackType is Infrastructure.Globals.Enumerations.AntexAttackType, which
-    // DetectionNotificationEventArgs carries; this file held a second copy of it.
-
 }

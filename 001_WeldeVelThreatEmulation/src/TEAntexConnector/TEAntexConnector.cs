@@ -9,19 +9,15 @@ using System.Threading;
 using System.Timers;
 using System.Xml;
 using System.Xml.Serialization;
-using WeldeVel.ThreatEmulation.EventLogManagerExceptions;
 using WeldeVel.ThreatEmulation.Infrastructure;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.Globals;
 using static WeldeVel.ThreatEmulation.Infrastructure.Globals.Enumerations;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
-using WeldeVel.ThreatEmulation.Infrastructure.Misc.EventManager;
-using WeldeVel.ThreatEmulation.Infrastructure.Misc.Settings;
 using EPNetUtils;
 using EPNetUtils.Core;
 using EPNetUtils.Helper.Log;
 using EPNetUtils.Helper.Tasks;
-using WeldeVel.ThreatEmulation.Infrastructure.Misc.Logger;
 using EPNetUtils.Helper;
 using WeldeVel.ThreatEmulation.TEAntexConnector.VbscriptProtection;
 using WeldeVel.ThreatEmulation.TEAntexConnector.AppScanner;
@@ -693,16 +689,14 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector
 
         private void SetAdditionalServerInfo()
         {
-            Protection antexProtSend;
             foreach (Image image in SettingsProvider.Instance.TePolicy.AntiExploit.Image)
             {
                 bool sendInStack = false;
                 foreach (Protection prot in image.Protection)
                 {
-                    antexProtSend = prot;
                     // Every server image gets protection "4" enabled in mode "all" unless it
                     // already has one; the check stops at the first match.
-                    if (antexProtSend.Id == "4")
+                    if (prot.Id == "4")
                     {
                         sendInStack = true;
                         break;
@@ -722,12 +716,11 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector
 
                 foreach (Protection prot in image.Protection)
                 {
-                    antexProtSend = prot;
                     // Each protection "1" is set to ignore untracked DLLs, whatever the server
                     // sent.
-                    if (antexProtSend.Id == "1")
+                    if (prot.Id == "1")
                     {
-                        antexProtSend.IgnoreNonTrackedDll = true;
+                        prot.IgnoreNonTrackedDll = true;
                     }
                 }
 

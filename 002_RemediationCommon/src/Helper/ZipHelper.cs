@@ -12,7 +12,6 @@ namespace RemediationCommon.Helper
             encoding ??= Encoding.UTF8;
             string stringData = null;
             using (ZipArchive archiveSource = ZipFile.OpenRead(sourceZipFile))
-            using (new MemoryStream())
             {
                 var sourceEntry = archiveSource.GetEntry(entryName);
                 if (sourceEntry != null)

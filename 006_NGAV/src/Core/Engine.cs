@@ -103,8 +103,8 @@ namespace NGAV.Core
             {
                 try
                 {
-                    // Removes processes older than 15, in whatever unit RemoveOldProcs uses.
-                    TreeExecution.Instance.RemoveOldProcs(15d);
+                    // Removes processes stopped more than TimeToLiveAfterprocStoppedInMinutes minutes ago.
+                    TreeExecution.Instance.RemoveOldProcs(Constants.TimeToLiveAfterprocStoppedInMinutes);
                 }
                 catch (Exception ex)
                 {

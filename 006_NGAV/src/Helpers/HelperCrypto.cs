@@ -35,14 +35,14 @@ namespace NGAV.Helpers
             tripleDESCryptoServiceProvider.Key = _inkey;
             tripleDESCryptoServiceProvider.Mode = CipherMode.ECB;
             tripleDESCryptoServiceProvider.Padding = PaddingMode.None;
-            var bytes2 = tripleDESCryptoServiceProvider.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length);
+            var decrypted = tripleDESCryptoServiceProvider.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length);
             tripleDESCryptoServiceProvider.Clear();
-            var num = bytes2.Length - _magic.Length;
-            var array2 = new byte[num];
-            Array.Copy(bytes2, _magic.Length, array2, 0, num);
-            var num2 = array2.IndexOf(_magic);
-            Array.Resize(ref array2, num2);
-            return Decompress(array2);
+            var payloadLength = decrypted.Length - _magic.Length;
+            var payload = new byte[payloadLength];
+            Array.Copy(decrypted, _magic.Length, payload, 0, payloadLength);
+            var payloadEnd = payload.IndexOf(_magic);
+            Array.Resize(ref payload, payloadEnd);
+            return Decompress(payload);
         }
 
         public static string Decompress(byte[] compressed)
@@ -80,19 +80,19 @@ namespace NGAV.Helpers
 
         public static int IndexOf(this byte[] source, byte[] pattern)
         {
-            var notExist = -1;
+            var index = -1;
             if (IsEmptyValue(source, pattern))
             {
-                return notExist;
+                return index;
             }
             for (int i = 0; i < source.Length; i++)
             {
                 if (!MatchValue(source, i, pattern))
                     continue;
-                notExist = i;
+                index = i;
                 break;
             }
-            return notExist;
+            return index;
         }
 
         private static bool MatchValue(byte[] source, int position, byte[] pattern)

@@ -10,23 +10,23 @@ namespace NGAV.Helpers
         {
             switch (type)
             {
-                case 7:
+                case (int)Const.HttpAction.Get:
                     return Const.HttpAction.Get;
-                case 8:
+                case (int)Const.HttpAction.Head:
                     return Const.HttpAction.Head;
-                case 9:
+                case (int)Const.HttpAction.Post:
                     return Const.HttpAction.Post;
-                case 10:
+                case (int)Const.HttpAction.Put:
                     return Const.HttpAction.Put;
-                case 11:
+                case (int)Const.HttpAction.Delete:
                     return Const.HttpAction.Delete;
-                case 12:
+                case (int)Const.HttpAction.Connect:
                     return Const.HttpAction.Connect;
-                case 13:
+                case (int)Const.HttpAction.Options:
                     return Const.HttpAction.Options;
-                case 14:
+                case (int)Const.HttpAction.Trace:
                     return Const.HttpAction.Trace;
-                case 15:
+                case (int)Const.HttpAction.Intranparent:
                     return Const.HttpAction.Intranparent;
                 default:
                     return Const.HttpAction.Unknown;
@@ -49,11 +49,11 @@ namespace NGAV.Helpers
 
         public static Const.TriggerFromBackup FromExternalTriggerToEnum(int type)
         {
-            if ((type & 32) != 0)
+            if ((type & (int)Const.TriggerFromBackup.DummyPotFilesModified) != 0)
             {
                 return Const.TriggerFromBackup.DummyPotFilesModified;
             }
-            else if ((type & 64) != 0)
+            else if ((type & (int)Const.TriggerFromBackup.MBRDetection) != 0)
             {
                 return Const.TriggerFromBackup.MBRDetection;
             }

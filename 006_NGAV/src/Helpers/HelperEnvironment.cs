@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using NGAV.Const;
 
 namespace NGAV.Helpers
 {
@@ -9,13 +10,12 @@ namespace NGAV.Helpers
 
         public static bool IsWindowsServer()
         {
-            const int OS_ANYSERVER = 29;
             // shlwapi.dll is Windows's own: elsewhere there is no Windows Server.
             if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
             {
                 return false;
             }
-            return IsOS(OS_ANYSERVER);
+            return IsOS(Constants.OsAnyServer);
         }
 
     }

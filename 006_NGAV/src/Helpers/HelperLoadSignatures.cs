@@ -15,8 +15,8 @@ namespace NGAV.Helpers
                 return new List<string>();
             }
             
-            var fileAyd = Directory.GetFiles(path, "*.yar", SearchOption.AllDirectories);
-            return fileAyd.ToList();
+            var yaraFiles = Directory.GetFiles(path, "*.yar", SearchOption.AllDirectories);
+            return yaraFiles.ToList();
         }
 
         public static bool ValidateByReputation(IEnumerable<string> attributes)

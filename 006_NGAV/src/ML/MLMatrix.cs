@@ -84,7 +84,7 @@ namespace NGAV.ML
                 catch (Exception e)
                 {
                     ReporteringTelemetry.ReportException(_source, e, TelemetryStability.Exception,
-                        string.Format("Failed to stop ML matrix"));
+                        "Failed to stop ML matrix");
                 }
 
                 Logger.Instance.Log(LogLevel.Info, _source, "ML stopped");
@@ -161,7 +161,7 @@ namespace NGAV.ML
 
                     PrintMLMatrix();
 
-                    double[] m_result = new double[Constants.NumOfClasses];
+                    double[] probabilities = new double[Constants.NumOfClasses];
                     List<double> featuresList = new List<double>();
 
                     // The feature order comes from the signature and must match the order the
@@ -174,12 +174,12 @@ namespace NGAV.ML
 
                     // One sample, so features.Count must equal 1 × the number of features, or
                     // PredictProbability throws.
-                    _randomForest.PredictProbability(ref m_result, featuresList.ToArray() ,Constants.NumOfSamples, (ulong)featuresList.Count, Constants.NumOfClasses);
+                    _randomForest.PredictProbability(ref probabilities, featuresList.ToArray() ,Constants.NumOfSamples, (ulong)featuresList.Count, Constants.NumOfClasses);
 
                     // Index 1 is taken as the positive-class probability. An exception from
                     // GetVerdict, for example at score 0, is caught below and the partly filled
                     // result is returned.
-                    result.Score = m_result[1];
+                    result.Score = probabilities[1];
                     result.Verdict = signature.GetVerdict(result.Score);
                     Logger.Instance.Log(LogLevel.Info, _source, result.ToString());
                 }
@@ -210,13 +210,7 @@ namespace NGAV.ML
         {
             lock (_guard)
             {
-                // Matrix may be null here, so this returns without touching it.
-                var matrix = Matrix;
-                if (matrix == null)
-                {
-                    return;
-                }
-                matrix.RemoveRowFromMatrix(rootToRemove.PidCreationTime);
+                Matrix.RemoveRowFromMatrix(rootToRemove.PidCreationTime);
             }
         }
 

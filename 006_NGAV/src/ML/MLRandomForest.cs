@@ -16,11 +16,11 @@ namespace NGAV.ML
     public class MLRandomForest : IDisposable
     {
         // Random Forest as a c++ dll
-        [DllImport("forest.dll", EntryPoint = "forest_init", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.RandomForestDllName, EntryPoint = "forest_init", CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr forest_init([MarshalAs(UnmanagedType.LPWStr)] string configPath, ref int errCode);
-        [DllImport("forest.dll", EntryPoint = "predict_proba", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.RandomForestDllName, EntryPoint = "predict_proba", CallingConvention = CallingConvention.Cdecl)]
         public static extern int predict_proba(IntPtr random_forest, double[] predictResults, double[] features, UIntPtr numberSamples, UIntPtr numberFeatures);
-        [DllImport("forest.dll", EntryPoint = "forest_free", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.RandomForestDllName, EntryPoint = "forest_free", CallingConvention = CallingConvention.Cdecl)]
         public static extern void forest_free(IntPtr forest);
 
         private static readonly Type _source = typeof(MLRandomForest);
@@ -62,12 +62,12 @@ namespace NGAV.ML
             // read after the call.
             predictResults = new double[numberClasses];
 
-            UIntPtr samples = new UIntPtr(numberSamples);
-            UIntPtr surfaces = new UIntPtr(numberFeatures);
+            UIntPtr sampleCount = new UIntPtr(numberSamples);
+            UIntPtr featureCount = new UIntPtr(numberFeatures);
 
             // The native side writes numberClasses probabilities into predictResults; a nonzero
             // status means failure.
-            int status = predict_proba(_forestPtr, predictResults, features, samples, surfaces);
+            int status = predict_proba(_forestPtr, predictResults, features, sampleCount, featureCount);
 
             if (status != 0)
             {
@@ -111,7 +111,7 @@ namespace NGAV.ML
             {
                 // The DLL is extracted beside the process before the first P/Invoke call so that
                 // the loader can find it.
-                ResourceExtractor.ExtractResourceToFile("NGAV.EmbeddedResources.forest.dll", "forest.dll");
+                ResourceExtractor.ExtractResourceToFile("NGAV.EmbeddedResources.forest.dll", Constants.RandomForestDllName);
 
                 string path = Path.Combine(Constants.CurrentDirectory, Constants.RandomForesConfigPath);
                 if (!File.Exists(path))

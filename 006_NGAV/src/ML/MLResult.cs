@@ -18,7 +18,7 @@ namespace NGAV.ML
 
         public override string ToString()
         {
-            return string.Format($"\nML Score: {Score},\nML Verdict: {Verdict}");
+            return $"\nML Score: {Score},\nML Verdict: {Verdict}";
         }
     }
 }

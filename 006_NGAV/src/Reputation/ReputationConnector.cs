@@ -33,7 +33,7 @@ namespace NGAV.Reputation
         {
             _fr = new FRService.Library.FRService();
 
-            _repuationCash = new Dictionary<string, ReputationDecision>();
+            _reputationCache = new Dictionary<string, ReputationDecision>();
 
             Logger.Instance.Log(LogLevel.Info, _source, "Reputation initialized");
         }
@@ -45,11 +45,11 @@ namespace NGAV.Reputation
                 _requestQueue.Stop();
             }
 
-            if (_repuationCash != null)
+            if (_reputationCache != null)
             {
                 lock (_guard)
                 {
-                    _repuationCash.Clear();
+                    _reputationCache.Clear();
                 }
             }
 
@@ -69,7 +69,7 @@ namespace NGAV.Reputation
 
             lock (_guard)
             {
-                if (_repuationCash.ContainsKey(recPs.MD5))
+                if (_reputationCache.ContainsKey(recPs.MD5))
                 {
                     return;
                 }
@@ -80,7 +80,7 @@ namespace NGAV.Reputation
             {
                 lock (_guard)
                 {
-                    _repuationCash[recPs.MD5] = ReputationDecision.Trusted;
+                    _reputationCache[recPs.MD5] = ReputationDecision.Trusted;
                 }
                 return;
             }            
@@ -102,7 +102,7 @@ namespace NGAV.Reputation
             ReputationDecision result;
             lock (_guard)
             {
-                if (_repuationCash.TryGetValue(md5, out result))
+                if (_reputationCache.TryGetValue(md5, out result))
                 {
                     return result;
                 }
@@ -198,7 +198,7 @@ namespace NGAV.Reputation
 
         private void SetReputation(string md5, ReputationDecision rep)
         {            
-            _repuationCash[md5] = rep;
+            _reputationCache[md5] = rep;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace NGAV.Reputation
 
         private FRService.Library.IFRService _fr { get; set; }
 
-        private Dictionary<string, ReputationDecision> _repuationCash;
+        private Dictionary<string, ReputationDecision> _reputationCache;
 
         private RecordsBlockingQueue<string> _requestQueue;
 

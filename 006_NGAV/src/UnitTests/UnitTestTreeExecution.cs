@@ -138,7 +138,7 @@ namespace NGAV.UnitTests
         /// </summary>
         TreeNode<ProcessExecutionTree> GenerateFakeTreeForHandleIndicator()
         {
-            var fakeTreeRoot = new TreeNode<ProcessExecutionTree>(new ProcessExecutionTree(new RecordPs(-1, 0, 0, string.Empty, string.Empty, string.Empty, string.Empty,
+            var fakeTreeRoot = new TreeNode<ProcessExecutionTree>(new ProcessExecutionTree(new RecordPs(Constants.ExecutionTreeRootPid, 0, 0, string.Empty, string.Empty, string.Empty, string.Empty,
                                                                                "false", 0, 0, 0)));
 
             // Children are added with Children[0], which after the second root child points at the
@@ -169,7 +169,7 @@ namespace NGAV.UnitTests
         /// </summary>
         TreeNode<ProcessExecutionTree> GenerateFakeTreeForRemoveOldProcs()
         {
-            var fakeTreeRoot = new TreeNode<ProcessExecutionTree>(new ProcessExecutionTree(new RecordPs(-1, 0, 0, string.Empty, string.Empty, string.Empty, string.Empty,
+            var fakeTreeRoot = new TreeNode<ProcessExecutionTree>(new ProcessExecutionTree(new RecordPs(Constants.ExecutionTreeRootPid, 0, 0, string.Empty, string.Empty, string.Empty, string.Empty,
                                                                                "false", 0, 0, 0)));
 
             // 109 is added first here, so after 156 it sits second in root order, the reverse of

@@ -370,12 +370,7 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector.AppScanner
         /// </summary>
         private bool ExcludeAll(Apps apps)
         {
-            bool all = false;
-            if (all == false)
-                return apps.DisableAll;
-
-            return all;
-
+            return apps.DisableAll;
         }
 
         /// <summary>
@@ -486,8 +481,7 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector.AppScanner
                 {
                     foreach (var view in _views)
                     {
-                        RegistryView v = view;
-                        RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, v);
+                        RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view);
 
                         // Uninstall entries without both DisplayName and Publisher are ignored.
                         using (RegistryKey uninstallKeys = baseKey.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
@@ -563,10 +557,9 @@ namespace WeldeVel.ThreatEmulation.TEAntexConnector.AppScanner
                 {
                     foreach (var view in _views)
                     {
-                        RegistryView v = view;
                         // OpenBaseKey is called directly here, so an exception at this point is
                         // caught by the outer handler and skips PrintVendorsList.
-                        RegistryKey capsuleDocsKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, v).OpenSubKey("Software\\WeldeVel\\Document Security\\Client");
+                        RegistryKey capsuleDocsKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey("Software\\WeldeVel\\Document Security\\Client");
                         using (capsuleDocsKeys)
                         {
 

@@ -31,7 +31,7 @@ namespace NGAV.Core.Configuration
         private List<ExclusinProc> _processExclusion;
         private NGAVpolicy _ngavPolicy;
         private NgavPolicyFromServer _ngavPolicyFromServer;
-        private ProtectionTypesByConfidence _detectionComponentByConfidence;
+        private ProtectionTypesByConfidence _protectionTypesByConfidence;
         private HashSet<string> _excludedRules { get; set; }
         private Dictionary<DetectionConfidence, EnforcementType> _enforcements;
         private object _lock = new object();
@@ -45,7 +45,7 @@ namespace NGAV.Core.Configuration
             _processExclusion = new List<ExclusinProc>();
             _ngavPolicy = new NGAVpolicy();
             _ngavPolicyFromServer = new NgavPolicyFromServer();
-            _detectionComponentByConfidence = new ProtectionTypesByConfidence();
+            _protectionTypesByConfidence = new ProtectionTypesByConfidence();
             _excludedRules = new HashSet<string>();
             _enforcements = new Dictionary<DetectionConfidence, EnforcementType>();
             ExperimentalSignatures = false;
@@ -122,15 +122,15 @@ namespace NGAV.Core.Configuration
                 // confidence wins.
                 DetectionConfidence detectionConfidence = DetectionConfidence.Unknown;
 
-                if (ExistInProtectionType(_detectionComponentByConfidence.Low.ProtectionTypes, ruleMetadata))
+                if (ExistInProtectionType(_protectionTypesByConfidence.Low.ProtectionTypes, ruleMetadata))
                 {
                     detectionConfidence = DetectionConfidence.Low;
                 }
-                else if (ExistInProtectionType(_detectionComponentByConfidence.Medium.ProtectionTypes, ruleMetadata))
+                else if (ExistInProtectionType(_protectionTypesByConfidence.Medium.ProtectionTypes, ruleMetadata))
                 {
                     detectionConfidence = DetectionConfidence.Medium;
                 }
-                else if (ExistInProtectionType(_detectionComponentByConfidence.High.ProtectionTypes, ruleMetadata))
+                else if (ExistInProtectionType(_protectionTypesByConfidence.High.ProtectionTypes, ruleMetadata))
                 {
                     detectionConfidence = DetectionConfidence.High;
                 }
@@ -347,9 +347,9 @@ namespace NGAV.Core.Configuration
         {
             try
             {
-                var projectConfidence = File.ReadAllText(Path.Combine(Constants.CurrentDirectory, Constants.ProtectionTypeByConfidenceFileName));
-                Logger.Instance.Log(LogLevel.Info, _source, "ProtectionTypeByConfidence: {0}", projectConfidence);
-                _detectionComponentByConfidence = XMLHelper.XMLDeserializeObject<ProtectionTypesByConfidence>(projectConfidence);
+                var protectionTypesByConfidenceXml = File.ReadAllText(Path.Combine(Constants.CurrentDirectory, Constants.ProtectionTypeByConfidenceFileName));
+                Logger.Instance.Log(LogLevel.Info, _source, "ProtectionTypeByConfidence: {0}", protectionTypesByConfidenceXml);
+                _protectionTypesByConfidence = XMLHelper.XMLDeserializeObject<ProtectionTypesByConfidence>(protectionTypesByConfidenceXml);
             }
             catch (Exception exception)
             {

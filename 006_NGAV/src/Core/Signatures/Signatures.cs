@@ -150,13 +150,14 @@ namespace NGAV.Core.Signatures
 
         /// <summary>
         /// Walks up depth ancestors from procNode into processRootNode. The predicate passed to
-        /// GetAncestor tests Pid == -1. It returns false when the walk cannot reach that depth.
+        /// GetAncestor tests Pid == Constants.ExecutionTreeRootPid. It returns false when the walk
+        /// cannot reach that depth.
         /// </summary>
         private bool GetTreeRootByDepth(int depth, TreeNode<ProcessExecutionTree> procNode, ref TreeNode<ProcessExecutionTree> processRootNode)
         {
             Logger.Instance.Log(LogLevel.Info, _source, "   Try find tree execution root by Depth: {0}", depth);
 
-            if (procNode.GetAncestor(depth, ref processRootNode, processInfo => processInfo.Pid == -1) == false) 
+            if (procNode.GetAncestor(depth, ref processRootNode, processInfo => processInfo.Pid == Constants.ExecutionTreeRootPid) == false) 
             { 
                 Logger.Instance.Log(LogLevel.Info, _source, "Can't find root for process path: {0}, PidCreationTime: {1}, distance: {2} to big", procNode.Value.Path, procNode.Value.PidCreationTime, depth);
                 return false;
@@ -225,7 +226,6 @@ namespace NGAV.Core.Signatures
                                         continue;
                                     }
 
-                                    RuleToMatch = yaraRule;
                                     // Yara rules clear the indicator tokens held in every rule
                                     // tree node after a match. Behavioural guard rules do not do
                                     // this here.
@@ -240,8 +240,6 @@ namespace NGAV.Core.Signatures
                                     }
 
                                     BehavioralGuardRule.MLResult = MLMatrix.Instance.ValidateByMLMatrix(treeNode, currentRuleName);
-
-                                    RuleToMatch = BehavioralGuardRule;
                                 }
 
                                 // The order matters. The rule's detection state is counted and
@@ -580,10 +578,10 @@ namespace NGAV.Core.Signatures
                 }
 
                 //Args and ArgsDecoded can replace each one with another. Thus needed to check with or.
-                bool isMatchedArgsLower = MatchIndicator(currentIndicator.ID, psInfo.psIndicatorArgs, recPs.ArgsDecoded, psInfo.Count, recPs);
+                bool isMatchedArgsDecoded = MatchIndicator(currentIndicator.ID, psInfo.psIndicatorArgs, recPs.ArgsDecoded, psInfo.Count, recPs);
                 bool isMatchedArgs = MatchIndicator(currentIndicator.ID, psInfo.psIndicatorArgs, recPs.Args.ToLower(), psInfo.Count, recPs);
 
-                if (!isMatchedArgsLower && !isMatchedArgs)
+                if (!isMatchedArgsDecoded && !isMatchedArgs)
                 {
                     continue;
                 }

@@ -271,8 +271,7 @@ namespace NGAV.Core.SuspiciousEvent
                 // each " -" is the parameter name.
                 foreach (var cmd in (" " + args).Split(new[] { " -" }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var currentCmd = cmd;
-                    currentCmd = currentCmd.Split(' ')[0];
+                    var currentCmd = cmd.Split(' ')[0];
                     if (currentCmd.Length >= 3) // Why 3? because if only 1 or 2 characters, a condition of capital letters is not meaningful
                     {
                         var countCapital = 0;
@@ -530,9 +529,9 @@ namespace NGAV.Core.SuspiciousEvent
         /// <summary>
         /// Compare file paths on dictionary. re: "calculate veridiction"
         /// </summary>
-        /// <param name="record"></param>
+        /// <param name="processName"></param>
         /// <returns></returns>
-        public bool ProcessNameCamouflage(string record)
+        public bool ProcessNameCamouflage(string processName)
         {
             if (!CamouflageRuleExist)
             {
@@ -540,13 +539,13 @@ namespace NGAV.Core.SuspiciousEvent
             }
             // Cheap length bound. The distance is at least the difference in lengths, so a name
             // longer than the key length plus its threshold can never match.
-            if (_maxThreshold < record.Length) 
+            if (_maxThreshold < processName.Length) 
             {
                 return false;
             }
             foreach (string item in _camouflageDic.Keys)
             {
-                int lDResult = ComputeDistance(item, record);
+                int lDResult = ComputeDistance(item, processName);
                 // A distance of 0 is an exact name match and is deliberately not treated as
                 // camouflage.
                 if ((lDResult != 0) && (lDResult <= (_camouflageDic[item])))

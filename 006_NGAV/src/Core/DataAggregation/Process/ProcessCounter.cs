@@ -13,7 +13,6 @@ namespace NGAV.Core.DataAggregation.Process
     /// </summary>
     public class ProcessCounter
     {
-        private static Type _source = typeof(Engine);
         private DateTime _lastHitTime;
         private TimeSpan _diff;
 

@@ -81,10 +81,10 @@ namespace NGAV.Core.DataAggregation.Records
             if (keyRootStr == "HKEY_USERS".ToLower())
             {
                 keyRootStr = "HKEY_CURRENT_USER".ToLower();
-                // If the key has no backslash, IndexOf gives -1 and startRol becomes 0, so the
+                // If the key has no backslash, IndexOf gives -1 and subKeyStart becomes 0, so the
                 // whole key is kept.
-                int startRol = key.IndexOf("\\") + "\\".Length;
-                key = key.Substring(startRol, key.Length - startRol);
+                int subKeyStart = key.IndexOf("\\") + "\\".Length;
+                key = key.Substring(subKeyStart, key.Length - subKeyStart);
             }
 
             this.Key = (keyRootStr + "\\" + key).ToLower();

@@ -70,14 +70,14 @@ namespace NGAV.Core.Signatures.Parser
             this.SetProtectionType();
         }
 
-        /// <summary>
-        /// The setter lower-cases its value and throws on null. A rule file that gives an explicit
-        /// null uid fails here.
-        /// </summary>
         private string _uid;
         private string _name;
         private string _description;
 
+        /// <summary>
+        /// The setter lower-cases its value and throws on null. A rule file that gives an explicit
+        /// null uid fails here.
+        /// </summary>
         public string uid
         {
             get

@@ -67,9 +67,7 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
                     _patterns.ForEach(pattern => RegexPattens.Add(new Regex(pattern, RegexOptions.Compiled)));
                     return;
                 }
-                string joined_arg = String.Join(@"|", _patterns);
-                // Joining a one-element array returns joined_arg unchanged.
-                RegexPattens.Add(new Regex(String.Join(@"|", new [] { joined_arg }), RegexOptions.Compiled));
+                RegexPattens.Add(new Regex(String.Join(@"|", _patterns), RegexOptions.Compiled));
             }
             finally
             {
@@ -114,14 +112,12 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
         /// </summary>
         public void ValidateRegexs()
         {
-            List<string> validRegex = new List<string>();
             bool isValid = true;
             foreach (var pattern in _patterns)
             {
                 try
                 {
                     new Regex(pattern);
-                    validRegex.Add(pattern);
                 }
                 catch (Exception)
                 {

@@ -105,14 +105,14 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
         {
             try
             {
-                int noProtections = 0;
+                int indicatorFilesCount = 0;
                 int rulesCounter = 0;
                 
                 // A missing directory counts as zero files, which forces extraction of the default
                 // package.
                 if (Directory.Exists(_senTreeIndicatorsDir))
                 {
-                    noProtections = Directory.GetFiles(_senTreeIndicatorsDir, Constants.MetadataPattren).Length;
+                    indicatorFilesCount = Directory.GetFiles(_senTreeIndicatorsDir, Constants.MetadataPattren).Length;
                 }
 
                 if (Directory.Exists(_senTreeRuleDir))
@@ -122,7 +122,7 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
 
                 // Only the two SEN tree folders are checked; an empty or missing YARA folder alone
                 // does not trigger extraction.
-                if (noProtections != 0 && rulesCounter != 0)
+                if (indicatorFilesCount != 0 && rulesCounter != 0)
                 {
                     //****************** already has all signature packages ***********************
                     Logger.Instance.Log(LogLevel.Info,
@@ -389,7 +389,7 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
                 // Validation runs before the indicator is stored, so an invalid one never enters
                 // Signatures.
                 indicator.Validate();
-                List<Indicator> indicatorsList = new List<Indicator>();
+                List<Indicator> indicatorsList;
                 // TryGetValue sets the list to null when the type is not yet present, so a new
                 // list is created.
                 if (!Signatures.Instance.Indicators.TryGetValue(baseIndocator.IndicatorType, out indicatorsList))

@@ -199,24 +199,24 @@ namespace NGAV.Engine.DataAggregation.Tree
         {
             try
             {
-                bool isSameHashCopyProc, hasNoTempAncestors;
+                bool hashCopyWithTempExclusion, hashCopyWithoutTempExclusion;
                 SuspiciousEvents.Instance.HashCopy(
                     recPs,
                     _hashCounts[recPs.MD5],
-                    out isSameHashCopyProc,
-                    out hasNoTempAncestors);
+                    out hashCopyWithTempExclusion,
+                    out hashCopyWithoutTempExclusion);
 
-                if (hasNoTempAncestors)// Same hash & same signature with no temp ancestors
+                if (hashCopyWithoutTempExclusion)// Same hash & same signature without temp exclusion
                 {
                     HashCopyDetection(recPs, Constants.HashCopyWithoutTempExclusionSrcIndicator, Constants.HashCopyWithoutTempExclusionDstIndicator);
                 }
 
-                if (isSameHashCopyProc)// Same hash & same signature & diff file path are suspicious (Known vulnerability: Lyceum)
+                if (hashCopyWithTempExclusion)// Same hash & same signature & diff file path are suspicious (Known vulnerability: Lyceum)
                 {
                     HashCopyDetection(recPs, Constants.HashCopySrcIndicator, Constants.HashCopyDstIndicator);
                 }
 
-                if (isSameHashCopyProc || hasNoTempAncestors)
+                if (hashCopyWithTempExclusion || hashCopyWithoutTempExclusion)
                 {
                     //Don't add if consider as exclusion
                     return;
@@ -277,7 +277,7 @@ namespace NGAV.Engine.DataAggregation.Tree
             if (_totalProcessCount > Constants.TreeProcessCountLimit)
             {
                 Logger.Instance.Log(LogLevel.Trace, _source, "Process: {0} cannot be added to the tree due to process count limit: {1} Trying to remove old processes", recPs.ToString(), Constants.TreeProcessCountLimit);
-                RemoveOldProcs(15);
+                RemoveOldProcs(Constants.TimeToLiveAfterprocStoppedInMinutes);
             }
 
             if (_totalProcessCount > Constants.TreeProcessCountLimit)
@@ -293,13 +293,13 @@ namespace NGAV.Engine.DataAggregation.Tree
         {
             _totalProcessCount++;
             ProcessExecutionTree proc = new ProcessExecutionTree(recPs);
-            List<IndicatorMatch> tempProcs = null;
+            List<IndicatorMatch> pendingIndicators = null;
 
             // Indicators that arrived before the start event are moved onto the record and dropped
             // from the waiting store.
-            if (GetFromTempTree(recPs.PidCreationTime, ref tempProcs))//Insert indicators from temp if needed
+            if (GetFromTempTree(recPs.PidCreationTime, ref pendingIndicators))//Insert indicators from temp if needed
             {
-                recPs.IndicatorMatches.AddRange(tempProcs);
+                recPs.IndicatorMatches.AddRange(pendingIndicators);
             }
 
             TreeNode<ProcessExecutionTree> father = null;
@@ -366,15 +366,15 @@ namespace NGAV.Engine.DataAggregation.Tree
                 return;
             }
 
-            List<IndicatorMatch> tempProcs;
-            if (!_indicatorsTempContainer.TryGetValue(rec.PidCreationTime, out tempProcs))
+            List<IndicatorMatch> pendingIndicators;
+            if (!_indicatorsTempContainer.TryGetValue(rec.PidCreationTime, out pendingIndicators))
             {
-                tempProcs = new List<IndicatorMatch>();
+                pendingIndicators = new List<IndicatorMatch>();
             }
 
-            tempProcs.AddRange(rec.IndicatorMatches);
+            pendingIndicators.AddRange(rec.IndicatorMatches);
             _totalTempIndicatorsCount += rec.IndicatorMatches.Count;
-            _indicatorsTempContainer[rec.PidCreationTime] = tempProcs;
+            _indicatorsTempContainer[rec.PidCreationTime] = pendingIndicators;
         }
 
         private void TryRemoveProc(TreeNode<ProcessExecutionTree> psNode)
@@ -442,9 +442,9 @@ namespace NGAV.Engine.DataAggregation.Tree
         }
 
 
-        private bool GetFromTempTree(string pidCreationTime, ref List<IndicatorMatch> tempProcs)
+        private bool GetFromTempTree(string pidCreationTime, ref List<IndicatorMatch> pendingIndicators)
         {
-            if (!_indicatorsTempContainer.TryGetValue(pidCreationTime, out tempProcs))
+            if (!_indicatorsTempContainer.TryGetValue(pidCreationTime, out pendingIndicators))
             {
                 return false;
             }

@@ -1,2 +1,0 @@
-// Namespaces that the files import and that hold no type of their own.
-namespace EPNetUtils.Helper.Misc { }
