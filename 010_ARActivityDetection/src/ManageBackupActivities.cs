@@ -24,7 +24,7 @@ namespace ARActivityDetection
     {
         static volatile ManageBackupActivities _self;
 
-        private HashSet<ProcessKey> _p = new HashSet<ProcessKey>();
+        private HashSet<ProcessKey> _processesDetectsFound = new HashSet<ProcessKey>();
 
         ManageBackupActivities()
         {
@@ -137,7 +137,7 @@ namespace ARActivityDetection
             }
         }
 
-        protected override HashSet<ProcessKey> ProcessesDetectsFound { get { return this._p; } }
+        protected override HashSet<ProcessKey> ProcessesDetectsFound { get { return this._processesDetectsFound; } }
 
         private static object _sync = new object();
     }

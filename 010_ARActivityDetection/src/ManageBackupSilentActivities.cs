@@ -25,7 +25,7 @@ namespace ARActivityDetection
     {
         static volatile ManageBackupSilentActivities _self;
 
-        private HashSet<ProcessKey> _p = new HashSet<ProcessKey>();
+        private HashSet<ProcessKey> _processesDetectsFound = new HashSet<ProcessKey>();
 
         ManageBackupSilentActivities()
         {
@@ -130,7 +130,7 @@ namespace ARActivityDetection
             }
         }
 
-        protected override HashSet<ProcessKey> ProcessesDetectsFound { get { return this._p; } }
+        protected override HashSet<ProcessKey> ProcessesDetectsFound { get { return this._processesDetectsFound; } }
 
         private static object _sync = new object();
     }

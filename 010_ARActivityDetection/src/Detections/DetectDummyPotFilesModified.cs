@@ -43,7 +43,7 @@ namespace ARActivityDetection.Detections
         ///     it continuously writes to multiple registry($IDList) which contains bellow files
         /// </summary>
         private Dictionary<ProcessKey, Dictionary<string, bool>> _processes =
-            new Dictionary<ProcessKey, Dictionary<string, bool>>(1000);
+            new Dictionary<ProcessKey, Dictionary<string, bool>>(MaxProcesses);
 
        
         private object _lock = new object();
@@ -356,7 +356,6 @@ namespace ARActivityDetection.Detections
 
         internal bool CreateRandomDirectory(string policyPath, out string randomDirPath, out string rootNotExistDir)
         {
-            BufferManager db = BufferManager.CreateBufferManager(1, 1024);
             var rnd = new Random(Guid.NewGuid().GetHashCode());
             
             rootNotExistDir = null;
@@ -543,10 +542,10 @@ namespace ARActivityDetection.Detections
         {
             randomFilePath = string.Empty;
 
-            BufferManager db = BufferManager.CreateBufferManager(1, 1024);
+            BufferManager bufferManager = BufferManager.CreateBufferManager(1, 1024);
             var rndFileName = new RandomFileName(new Random(Guid.NewGuid().GetHashCode()), path, suffix, extension);
 
-            BaseRandomFile rndFile = BaseRandomFile.CreateRandomFile(rndFileName, db);
+            BaseRandomFile rndFile = BaseRandomFile.CreateRandomFile(rndFileName, bufferManager);
             // A null generator or a failed write returns false, leaving randomFilePath empty.
             if (rndFile == null || !rndFile.WriteFile()) return false;
 
@@ -556,11 +555,11 @@ namespace ARActivityDetection.Detections
 
         internal bool OverrideRandomFilePath(string destFileName, Extension extension)
         {
-            BufferManager db = BufferManager.CreateBufferManager(1, 1024);
+            BufferManager bufferManager = BufferManager.CreateBufferManager(1, 1024);
 
             BaseRandomFile rndFile =
                 BaseRandomFile.CreateRandomFile(
-                    new RandomFileName(destFileName, extension) { FullPath = destFileName }, db);
+                    new RandomFileName(destFileName, extension) { FullPath = destFileName }, bufferManager);
 
             if (rndFile == null || !rndFile.WriteFile()) return false;
 

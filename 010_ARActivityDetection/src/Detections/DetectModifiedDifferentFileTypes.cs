@@ -17,7 +17,7 @@ namespace ARActivityDetection.Detections
     /// </summary>
     public class DetectModifiedDifferentFileTypes : BaseDetection<BackupEntity, ModifiedDifferentFileTypesPolicy, RangRank<int>>
     {
-        private Dictionary<ProcessKey, HashSet<string>> processes = new Dictionary<ProcessKey, HashSet<string>>(capacity: 1000);
+        private Dictionary<ProcessKey, HashSet<string>> processes = new Dictionary<ProcessKey, HashSet<string>>(MaxProcesses);
 
         public DetectModifiedDifferentFileTypes(ModifiedDifferentFileTypesPolicy policy, DetectionType detectionType) 
             : base(policy, detectionType)

@@ -17,7 +17,7 @@ namespace ARActivityDetection.Detections
     /// </summary>
     public class DetectModifiedFilesPerMinute : BaseDetection<BackupEntity, ModifiedFilesPerMinutePolicy, RangRank<int>>
     {
-        private Dictionary<ProcessKey, DetectDetails> processes = new Dictionary<ProcessKey, DetectDetails>(capacity: 1000);
+        private Dictionary<ProcessKey, DetectDetails> processes = new Dictionary<ProcessKey, DetectDetails>(MaxProcesses);
 
         public DetectModifiedFilesPerMinute(ModifiedFilesPerMinutePolicy policy, DetectionType detectionType) 
             : base(policy, detectionType)

@@ -18,7 +18,7 @@ namespace ARActivityDetection.Detections
     /// </summary>
     public class DetectModifiedSpecificFileType : BaseDetection<BackupEntity, ModifiedSpecificFileTypePolicy, RangRank<int>>
     {
-        private Dictionary<ProcessKey, HashSet<string>> processes = new Dictionary<ProcessKey, HashSet<string>>(capacity:1000);
+        private Dictionary<ProcessKey, HashSet<string>> processes = new Dictionary<ProcessKey, HashSet<string>>(MaxProcesses);
 
         public DetectModifiedSpecificFileType(ModifiedSpecificFileTypePolicy policy, DetectionType detectionType) 
             : base(policy, detectionType)

@@ -16,7 +16,7 @@ namespace ARActivityDetection.Detections
     /// </summary>
     public class DetectTotalModifiedFiles : BaseDetection<BackupEntity, TotalModifiedFilesPolicy, RangRank<int>>
     {
-        private Dictionary<ProcessKey, DetectDetails> processes = new Dictionary<ProcessKey, DetectDetails>(capacity:1000);
+        private Dictionary<ProcessKey, DetectDetails> processes = new Dictionary<ProcessKey, DetectDetails>(MaxProcesses);
 
         public DetectTotalModifiedFiles(TotalModifiedFilesPolicy policy, DetectionType detectionType) 
             : base(policy, detectionType)

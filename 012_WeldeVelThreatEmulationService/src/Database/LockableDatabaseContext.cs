@@ -62,9 +62,9 @@ namespace WeldeVel.ThreatEmulation.Service.Database
         public DBContext AcquireContext()
         {
             Monitor.Enter(this._dbSyncObject);
-            DBContext dBContext = new DBContext(this._dbConnection);
-            this._lendedContexts.Add(dBContext);
-            return dBContext;
+            DBContext context = new DBContext(this._dbConnection);
+            this._lendedContexts.Add(context);
+            return context;
         }
 
         public void OpenDbConnection(string connectionString)
@@ -92,19 +92,17 @@ namespace WeldeVel.ThreatEmulation.Service.Database
         /// </summary>
         public bool SubmitDbChanges(DBContext dbCtx)
         {
-            bool flag;
             try
             {
                 dbCtx.SubmitChanges();
-                flag = true;
+                return true;
             }
             catch (Exception exception)
             {
                 CallbackLogManager.Instance.WriteLog(this._source, EPNetUtils.Core.LogLevel.Error, exception);
                 DataAggregator.Instance.ReportException(exception, TelemetryTypes.TelemetryStability.ServiceWeldevelDatabaseException, string.Empty);
-                flag = false;
+                return false;
             }
-            return flag;
         }
     }
 }

@@ -136,12 +136,7 @@ namespace WeldeVel.ThreatEmulation.Service.Database
 			}
 			set
 			{
-				// Copies made so that the check below compares both value and presence.
-				int? nullable = this._HashId;
-				int? nullable1 = value;
-				// Counts as a change when the values differ or exactly one side is null; null to 0
-				// is a change because GetValueOrDefault alone would treat them as equal.
-				if ((nullable.GetValueOrDefault() != nullable1.GetValueOrDefault() ? true : nullable.HasValue != nullable1.HasValue))
+				if (this._HashId != value)
 				{
 					this.SendPropertyChanging();
 					this._HashId = value;

@@ -32,13 +32,13 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     // Old rules are cleared first, so afterwards the driver only holds signatures
                     // sent in this pass. Any signature whose send fails is therefore simply
                     // missing until the next rebuild.
-                    FilterSendMessagedWrapped(notif, synchronous: true);
+                    FilterSendMessagedWrapped(notif, nonThrow: true);
                 }
 
                 var newAppAssoc = new Dictionary<string, HashSet<string>>();
                 foreach (var signature in signatures)
                 {
-                    // TECLOUD-474 - don't send event 4 for signature with subtype
+                    // Signatures with a subtype get no base-signature message.
                     if (signature.Subtype != null)
                         continue;
 
@@ -46,7 +46,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     // accepts the base signature. A rejected signature gets none of them.
                     using (var notif = TeControlMessageWrapper.BuildFileSignatureRequest(signature))
                     {
-                        if (FilterSendMessagedWrapped(notif, synchronous: true))
+                        if (FilterSendMessagedWrapped(notif, nonThrow: true))
                         {
                             if (signature.sigTrailers != null)
                             {
@@ -54,7 +54,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                                 {
                                     using (var sigTrailerNotification = TeControlMessageWrapper.BuildFileSignatureTrailerRequest(signature.Id, trailer.MagicBytes, trailer.OffsetInFile, trailer.OffsetOrigin))
                                     {
-                                        if (!FilterSendMessagedWrapped(sigTrailerNotification, synchronous: true))
+                                        if (!FilterSendMessagedWrapped(sigTrailerNotification, nonThrow: true))
                                         {
                                             CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.ERR, "***SIG Failed to sent Trailer for signature {0}", signature.Id);
                                         }
@@ -75,7 +75,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                                     using (var appNotif = TeControlMessageWrapper.BuildAssociatedProcessRequest(signature, app))
                                     {
-                                        FilterSendMessagedWrapped(appNotif, synchronous: true);
+                                        FilterSendMessagedWrapped(appNotif, nonThrow: true);
                                     }
                                 }
 
@@ -98,7 +98,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                                             using (var appNotif = TeControlMessageWrapper.BuildAssociatedProcessRequest(signature, app))
                                             {
-                                                FilterSendMessagedWrapped(appNotif, synchronous: true);
+                                                FilterSendMessagedWrapped(appNotif, nonThrow: true);
                                             }
                                         }
                                     }
@@ -110,7 +110,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                             CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.INF, "Sending commit request for sig: {0} ({1})", signature.Id, signature.Exts.First());
                             using (var notifCommit = TeControlMessageWrapper.BuildFileSignatureCommitRequest(signature))
                             {
-                                FilterSendMessagedWrapped(notifCommit, synchronous: true);
+                                FilterSendMessagedWrapped(notifCommit, nonThrow: true);
                             }
 
                         }
@@ -136,12 +136,12 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
             using (var notif = TeControlMessageWrapper.BuildEnableRequest(_OperatingMode))
             {
-                FilterSendMessagedWrapped(notif, synchronous: false);
+                FilterSendMessagedWrapped(notif, nonThrow: false);
             }
 
             using (var notif = TeControlMessageWrapper.BuildMaxFileSizeRequest(_maxFileSize))
             {
-                FilterSendMessagedWrapped(notif, synchronous: false);
+                FilterSendMessagedWrapped(notif, nonThrow: false);
             }
 
             #region Process Exclusions
@@ -149,14 +149,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             // rather than add to it.
             using (var notif = TeControlMessageWrapper.BuildClearProcessExclusionRequest())
             {
-                FilterSendMessagedWrapped(notif, synchronous: false);
+                FilterSendMessagedWrapped(notif, nonThrow: false);
             }
 
             foreach (var excl in processExclusions)
             {
                 using (var notif = TeControlMessageWrapper.BuildProcessExclusionRequest(excl.ProcessSignerName, excl.ProcessPath, excl.ProcessMd5 ?? excl.Md5, excl.ProcessOriginalName))
                 {
-                    FilterSendMessagedWrapped(notif, synchronous: true);
+                    FilterSendMessagedWrapped(notif, nonThrow: true);
                 }
             }
             #endregion
@@ -168,7 +168,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
             InitRegistryMonitor();
         }
 
-        private void Cat()
+        private void ReconfigureAssociations()
         {
             ConfigureAssociations(_reportedSignatures, _eligibleExts);
         }
@@ -267,7 +267,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     // zeroed beforehand so a reply that fills no bytes gives an empty string.
                     uint hr = NativeMethods.FilterSendMessage(_cpepmonPort, request.MemPtr, request.RequestSize, tmp, tmpsize, ref outbuf);
 
-                    if (hr != (uint)0)
+                    if (hr != 0)
                     {
                         throw new Exception(string.Format("Can't FilterSendMessage GetLatestFileName: {0}", hr));
                     }
@@ -367,7 +367,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 #region Remove the port and restore callbacks
                 NativeMethods.CloseHandle(_cpepmonPort);
                 _cpepmonPort = IntPtr.Zero;
-                ee = null;
+                _onFileWritten = null;
                 #endregion
 
                 CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.WRN, "CpepmonBridge deinitialized");

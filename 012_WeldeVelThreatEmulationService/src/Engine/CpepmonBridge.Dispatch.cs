@@ -317,37 +317,37 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                     // This list is a copy taken under the lock, so later changes to
                     // _currentFileEvents do not affect it.
-                    List<CpepmonFsFileEvent> evenList = null;
+                    List<CpepmonFsFileEvent> eventList = null;
 
                     lock (_currentFileEvents)
                     {
-                        evenList = _currentFileEvents.Where(x => x.DbIndex == accessTrigger.DbIndex).ToList();
+                        eventList = _currentFileEvents.Where(x => x.DbIndex == accessTrigger.DbIndex).ToList();
                     }
 
                     // No tracked event matches, so access is allowed and answered at once and
                     // nothing is queued.
-                    if (evenList.Any() == false)
+                    if (eventList.Any() == false)
                     {
                         CallbackLogManager.Instance.WriteLog(_source, LogLevel.Trace, "AccessToProcessingFile missed File Event (probably race condition file already finished processing): dbIndex '{0}', msgId: {1}, by '{2}'", accessTrigger.DbIndex, accessTrigger.ReplyMessageId, accessTrigger.AccessingProcess);
                         accessTrigger.AllowAccessControl = true;
                         accessTrigger.ReplyMessage();
                         return;
                     }
-                    else if (evenList.Count == 1)
+                    else if (eventList.Count == 1)
                     {
                         // The access request is tied to its file event. The queued handler then
                         // decides the reply.
-                        accessTrigger.FileEvent = evenList.First();
+                        accessTrigger.FileEvent = eventList.First();
                     }
                     else
                     {
-                        foreach (var currFileEvent in evenList)
+                        foreach (var currFileEvent in eventList)
                         {
                             CallbackLogManager.Instance.WriteLog(_source, LogLevel.Emergency, "AccessToProcessingFile more than one matching File Event: dbIndex:{0}, msgId: {1}, Path: '{2}'", currFileEvent.DbIndex, currFileEvent.ReplyMessageId, currFileEvent.FileInfo.Path);
                         }
 
-                        //: All file events are suppose to have different dbindex.
-                        accessTrigger.FileEvent = evenList.Last();
+                        // All file events are supposed to have different dbindex.
+                        accessTrigger.FileEvent = eventList.Last();
                     }
 
                     ThreadingUtilities.QueueNonThrowingWorkItem(CpepmonAccessToProcessingFileHandler, accessTrigger);

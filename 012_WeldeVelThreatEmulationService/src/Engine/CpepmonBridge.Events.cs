@@ -102,8 +102,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
         public abstract partial class CpepmonFsFileEvent
         {
-            bool ep;
-            ManualResetEventSlim eq;
+            bool _userAcknowledgedBlocking;
         }
 
         /// <summary>

@@ -151,13 +151,13 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                             if (action != RuleActionEnum.NotDefined)
                                 MatchingRule = matchingRule;
 
-                            // Only when no Skip rule matches is the ee callback invoked, which
+                            // Only when no Skip rule matches is the OnFileWritten callback invoked, which
                             // passes the file on. The result stays Unknown, so the finally block
                             // leaves the event open.
                             if (action == RuleActionEnum.Skip)
                                 result = ImageInfo.VerdictSourceEnum.SkippedByBrowserHandlerOrOtherException;
-                            else if (cpepmonBridge.ee != null)
-                                cpepmonBridge.ee(this);
+                            else if (cpepmonBridge._onFileWritten != null)
+                                cpepmonBridge._onFileWritten(this);
 
                         }
                     }

@@ -20,14 +20,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         {
             public bool UserAcknowledgedBlocking
             {
-                get { return ep; }
-                set { ep = value; }
+                get { return _userAcknowledgedBlocking; }
+                set { _userAcknowledgedBlocking = value; }
             }
 
             public ManualResetEventSlim FileInfoReadyEvent
             {
-                get { return eq; }
-                set { eq = value; }
+                get { return _eventReady; }
+                set { _eventReady = value; }
             }
 
             

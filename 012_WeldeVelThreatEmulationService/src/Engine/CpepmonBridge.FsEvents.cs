@@ -213,7 +213,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         static object _SignatureLock = new object();
         uint _maxFileSize = 0;
         public OperatingModeEnum _OperatingMode = default(OperatingModeEnum);
-        static byte[] _TestBuffer = new byte[1024];
+        static byte[] _TestBuffer = new byte[_TestbufferSize];
         RegistryListMonitorHelper _registryMonitor = null;
         DateTime _lastRegistryUpdate = DateTime.MinValue;
         Timer _registryUpdateTimer = null;

@@ -19,11 +19,11 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 	{
         public event FileWritten OnFileWritten
         {
-            add { ee += value; }
-            remove { ee -= value; }
+            add { _onFileWritten += value; }
+            remove { _onFileWritten -= value; }
         }
         
-		bool FilterSendMessagedWrapped(TeControlMessageWrapper msg, bool synchronous = false)
+		bool FilterSendMessagedWrapped(TeControlMessageWrapper msg, bool nonThrow = false)
 		{
 			int bytesWritten = 0;
 			try
@@ -40,9 +40,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 			catch (Exception ex)
 			{
                 LogCallback.Instance.WriteLog(_source, LogLevel.Error, ex);
-				// With synchronous set, a failure is logged and reported as false to the caller that
-				// waits on it; otherwise the same exception is rethrown after logging.
-				if (!synchronous)
+				// With nonThrow set, a failure is logged and reported as false; otherwise the same
+				// exception is rethrown after logging.
+				if (!nonThrow)
 					throw;
 
 				return false;

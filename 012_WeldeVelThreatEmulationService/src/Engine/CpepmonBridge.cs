@@ -19,7 +19,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         private const int _TestbufferSize = 1024;
         private Thread _workerThread;
         private IntPtr _cpepmonPort;
-        private FileWritten ee;
+        private FileWritten _onFileWritten;
 
         /// <summary>
         /// Invoked by the worker thread until the service shutdown is occurred
@@ -77,12 +77,12 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
 
                     // The driver payload starts directly after FILTER_MESSAGE_HEADER, and the
                     // TE_NOTIFICATION_HEADER comes first.
-                    var ptrMyDataBeforeFrom = new IntPtr(buffer.ToInt64() + Marshal.SizeOf(fmh));
-                    var myDataTeNotificationHeader = (TE_NOTIFICATION_HEADER)Marshal.PtrToStructure(ptrMyDataBeforeFrom, typeof(TE_NOTIFICATION_HEADER));
+                    var notificationPtr = new IntPtr(buffer.ToInt64() + Marshal.SizeOf(fmh));
+                    var notificationHeader = (TE_NOTIFICATION_HEADER)Marshal.PtrToStructure(notificationPtr, typeof(TE_NOTIFICATION_HEADER));
 
-                    if (myDataTeNotificationHeader.ControlCode == NotificationType.NewVolumeDetected)
+                    if (notificationHeader.ControlCode == NotificationType.NewVolumeDetected)
                     {
-                        var ptrDosLetter = new IntPtr(ptrMyDataBeforeFrom.ToInt64() + Marshal.SizeOf(myDataTeNotificationHeader));
+                        var ptrDosLetter = new IntPtr(notificationPtr.ToInt64() + Marshal.SizeOf(notificationHeader));
                         // The drive letter is a UTF-16 char after the notification header. It is
                         // matched against the first char of each drive name, for example 'E' from
                         // "E:\", and the comparison is case-sensitive.
@@ -98,7 +98,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     {
                         // A nonzero ReplyLength means the driver waits for a reply to this
                         // MessageId.
-                        DispatchCpepmonMessage(ptrMyDataBeforeFrom, myDataTeNotificationHeader, fmh.MessageId, fmh.ReplyLength != 0);
+                        DispatchCpepmonMessage(notificationPtr, notificationHeader, fmh.MessageId, fmh.ReplyLength != 0);
                     }
                 }
                 else

@@ -25,7 +25,6 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// <value>
         ///     The instance.
         /// </value>
-        /// <!-- GDPR-10424 -->
         public static StaticAnalysisConnector Instance
         {
             get { return _instance; }
@@ -45,7 +44,6 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// <summary>
         /// Stops this instance.
         /// </summary>
-        /// <!-- GDPR-10424 -->
         public void Stop()
         {
             CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "SA Stop is called");
@@ -60,7 +58,6 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// <summary>
         /// Starts this instance.
         /// </summary>
-        /// <!-- GDPR-10424 -->
         public void Start()
         {
             CallbackLogManager.Instance.WriteLog(_source, LogLevel.Debug, "SA Start is called");
@@ -99,10 +96,9 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// </summary>
         /// <param name="res">The res.</param>
         /// <param name="fileInfo">The file information.</param>
-        /// <!-- GDPR-10424 -->
         public void SendTelemetry(SAResponse res, FileInfo fileInfo, FileReputationInfoDTO reputationInfo = null)
         {
-            // Verdicts of None are not reported.
+            // Benign verdicts are not reported.
             if (res == null || res.VerdictData.verdict == VerdictConfidence.Benign)
                 return;
             _sa.PostTelemetry(res, fileInfo, reputationInfo);
@@ -112,7 +108,6 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         /// </summary>
         /// <param name="fileInfo">The file information.</param>
         /// <returns></returns>
-        /// <!-- GDPR-10424 -->
         public SAResponse Calculate(FileInfo fileInfo)
         {            
             // Returns null when monitoring is off, the engine is missing or failed to start, or
@@ -134,7 +129,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
         {
             // ExactMatch is always malicious. Low, Medium and High give Suspicious when
             // ShouldDetectByPolicy returns true for that level, and Malicious otherwise.
-            // Everything else, None included, is Clean.
+            // Everything else, Benign included, is Clean.
             switch (verdict)
             {
                 case WeldeVel.StaticAnalysis.Const.VerdictConfidence.ExactMatch:
@@ -210,7 +205,7 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                     return VerdictConfidenceEnum.MediumConfidence;
                 case WeldeVel.StaticAnalysis.Const.VerdictConfidence.High:
                     return VerdictConfidenceEnum.HighConfidence;
-                // Any verdict other than Low, Medium or High, including None and ExactMatch, maps
+                // Any verdict other than Low, Medium or High, including Benign and ExactMatch, maps
                 // to LowConfidence.
                 default:
                     return VerdictConfidenceEnum.LowConfidence;

@@ -55,7 +55,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
 
         public void DecideAndEnforce(MaliciousFileInfo mfi, bool isComingfromExtension)
         {
-            MaliciousFromExtensionFileInfo aux = null;
+            MaliciousFromExtensionFileInfo extensionFileInfo = null;
 
             if (!isComingfromExtension)
             {
@@ -70,7 +70,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
                 // Null when an extension caller passes a plain MaliciousFileInfo;
                 // EnforceActionFromExtension would then fail on its first member access, and that
                 // exception is caught below.
-                aux = mfi as MaliciousFromExtensionFileInfo;
+                extensionFileInfo = mfi as MaliciousFromExtensionFileInfo;
             }
 
             CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info,
@@ -92,7 +92,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
                 }
                 else
                 {
-                    EnforceActionFromExtension(aux);
+                    EnforceActionFromExtension(extensionFileInfo);
                 }
             }
             catch (Exception ex)
@@ -290,7 +290,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
                 // rather than the service account's.
                 using (var imp = ImpersonatorHelper.Impersonate())
                 {
-                    var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Packages\Microsoft.MicrosoftEdge_8wekyb3d8bbwe\AC\MicrosoftEdge\User\Default\Recovery\");
+                    var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Utilities.EdgeTabsRecoveryPath);
                     IOUtilities.DeletePath(path, Utilities.Retry, "Anti-exploit cleaned Edge browsing session at {0}");
                 }                
             }
@@ -298,7 +298,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             {
                 using (var imp = ImpersonatorHelper.Impersonate())
                 {
-                    var recoveryPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Internet Explorer\Recovery\");
+                    var recoveryPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Utilities.IETabsRecoveryPath);
                     IOUtilities.DeletePath(recoveryPath, Utilities.Retry, "Anti-exploit cleaned IE browsing session at {0}");
                 }             
             }
@@ -306,7 +306,7 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             {
                 using (var imp = ImpersonatorHelper.Impersonate())
                 {
-                    var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\User Data\Default\Current Session");
+                    var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Utilities.ChromeTabsRecoveryFile);
                     IOUtilities.DeleteFile(path, Utilities.Retry, "Anti-exploit cleaned Chrome browsing session at {0}");
                 }
             }
@@ -314,10 +314,10 @@ namespace WeldeVel.ThreatEmulation.Service.Misc
             {
                 using (var imp = ImpersonatorHelper.Impersonate())
                 {
-                    var firefoxaux = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Mozilla\Firefox\Profiles\");
+                    var profilesPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Utilities.FirefoxTabsProfilePath);
                     // GetDirectories throws if the Profiles folder does not exist. Nothing in this
                     // method catches it, so the exception reaches the caller.
-                    var folderList = System.IO.Directory.GetDirectories(firefoxaux);
+                    var folderList = System.IO.Directory.GetDirectories(profilesPath);
                     foreach (string profileFolder in folderList)
                     {
                         var recoveryPath = System.IO.Path.Combine(profileFolder, @"sessionstore-backups");

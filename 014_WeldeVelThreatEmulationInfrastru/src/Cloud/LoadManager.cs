@@ -188,8 +188,8 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
         /// </summary>
         public void ReportCloudInteractionResult(FileInfo fi, CloudInteractionEnum ci)
         {
-            InspectionSite is0;
-            ExcludedInspectionSite e;
+            InspectionSite failedSite;
+            ExcludedInspectionSite exclusion;
             IncludeExcludedSites();
             if (ci != CloudInteractionEnum.Succesful)
                 lock (_syncLock)
@@ -202,26 +202,26 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
                         return;
                     // The site excluded is the one the file was inspected on, which can differ
                     // from the current one if the current site changed after the file was sent.
-                    is0 = fi.InspectedOn;
+                    failedSite = fi.InspectedOn;
                     //put the site in exclusion list
-                    e = new ExcludedInspectionSite
+                    exclusion = new ExcludedInspectionSite
                     {
-                        Site = is0,
+                        Site = failedSite,
                         Reason = ci,
                         ExclusionTime = DateTime.UtcNow,
                         InclusionTime = DateTime.UtcNow.AddHours(1)
                     };
                     // With at least two sites available here, one remains after removal, so the
                     // First call that follows has a site to take.
-                    _excludedInspectionSites.Add(e);
+                    _excludedInspectionSites.Add(exclusion);
 
                     //remove the site from available list
-                    _availableInspectionSites.Remove(e.Site);
+                    _availableInspectionSites.Remove(exclusion.Site);
 
                     //set current inspection site to the new best site
                     CurrentInspectionSite = _availableInspectionSites.First();
                     CallbackLogManager.Instance.WriteLog(_source, LogLevel.Info,
-                        "Inspection site excluded {0}. Current inspection site {1}", e, CurrentInspectionSite);
+                        "Inspection site excluded {0}. Current inspection site {1}", exclusion, CurrentInspectionSite);
                 }
         }
 
@@ -243,10 +243,10 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
                 clouds = clouds.OrderBy(x => Guid.NewGuid());
                 appliances = appliances.OrderBy(x => Guid.NewGuid());
 
-                var nisl = new List<InspectionSite>();
-                nisl.AddRange(appliances);
-                nisl.AddRange(clouds);
-                _availableInspectionSites = nisl;
+                var organizedSites = new List<InspectionSite>();
+                organizedSites.AddRange(appliances);
+                organizedSites.AddRange(clouds);
+                _availableInspectionSites = organizedSites;
 
                 CurrentInspectionSite = _availableInspectionSites.First();
 
@@ -278,9 +278,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Cloud
 
         public void AddInspectionSite(InspectionSiteTypeEnum type, string serverAddress, string secret)
         {
-            var is0 = new InspectionSite(type, secret, serverAddress);
+            var site = new InspectionSite(type, secret, serverAddress);
             lock (_syncLock)
-                _availableInspectionSites.Add(is0);
+                _availableInspectionSites.Add(site);
         }
 
         public void ClearInspectionSites()

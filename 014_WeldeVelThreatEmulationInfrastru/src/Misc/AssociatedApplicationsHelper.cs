@@ -65,15 +65,13 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
                 foreach (var openWithProg in Registry.Users.OpenSubKey(
                     String.Format(@"{0}\Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\{1}\OpenWithProgids\",sidUser, fileExt)).GetValueNames())
                 {
-                    var prog = openWithProg;
-                    foreach (var cmdLine in GetClassesRootKeyValues(String.Format(@"{0}\shell\open\command\", prog), null,sidClass))
+                    foreach (var cmdLine in GetClassesRootKeyValues(String.Format(@"{0}\shell\open\command\", openWithProg), null,sidClass))
                     {
-                        var cmd = cmdLine;
                         try
                         {
                             // The catch is per command, so one bad command line does not stop the
                             // others.
-                            AddAssociatedApp(cmd, result);
+                            AddAssociatedApp(cmdLine, result);
                         }
                         catch { }
                     }
@@ -85,20 +83,18 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
             // empty list.
             foreach (var openWithProg in GetClassesRootKeyValueNames(String.Format(@"{0}\OpenWithProgids\", fileExt),sidClass))
             {
-                var prog = openWithProg;
-                foreach (var cmdLine in GetClassesRootKeyValues(String.Format(@"{0}\shell\open\command\", prog), null,sidClass))
+                foreach (var cmdLine in GetClassesRootKeyValues(String.Format(@"{0}\shell\open\command\", openWithProg), null,sidClass))
                 {
-                    var cmd = cmdLine;
                     // The helper adds null when the key exists without the value, so null is
                     // skipped here instead of reaching ParseCommandLine.
-                    if (String.IsNullOrEmpty(cmd))
+                    if (String.IsNullOrEmpty(cmdLine))
                     {
                         continue;
                     }
 
                     try
                     {
-                        AddAssociatedApp(cmd, result);
+                        AddAssociatedApp(cmdLine, result);
                     }
                     catch { }
                 }
@@ -124,10 +120,9 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
                         {
                             foreach (var cmdLine in GetClassesRootKeyValues(String.Format(@"Applications\{0}\shell\{1}\command\", progId, subKey), null,sidClass))
                             {
-                                var cmd = cmdLine;
                                 try
                                 {
-                                    AddAssociatedApp(cmd, result);
+                                    AddAssociatedApp(cmdLine, result);
                                 }
                                 catch { }
                             }
@@ -142,21 +137,19 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
             // file exists.
             foreach (var assoc in GetAssociationsFromWindowsRepository(fileExt,sidClass))
             {
-                var ass = assoc;
-                result.Add(ass);
+                result.Add(assoc);
             }
 
             var pathToRealProcess = GetISWMGRPath();
             foreach (var processPath in result)
             {
-                var proc = processPath;
                 // Adding to the set being enumerated would make the next MoveNext throw. The break
                 // right after the add is therefore required, and it also means ISWMGR is added at
                 // most once.
                 if (!String.IsNullOrEmpty(pathToRealProcess) &&
-                    (proc.ToUpper().Contains("WINWORD.EXE") ||
-                    proc.ToUpper().Contains("EXCEL.EXE") ||
-                    proc.ToUpper().Contains("POWERPNT.EXE")))
+                    (processPath.ToUpper().Contains("WINWORD.EXE") ||
+                    processPath.ToUpper().Contains("EXCEL.EXE") ||
+                    processPath.ToUpper().Contains("POWERPNT.EXE")))
                 {
                     result.Add(pathToRealProcess);
                     CallbackLogManager.Instance.WriteLog(_source, LogLevel.LOG_DEBUG, "Adding Capsule Docs '{0}' as assosiated application for ext: {1}", pathToRealProcess, ext);
@@ -495,20 +488,20 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         /// </summary>
         private static void AddAssociatedApp(string cmdLine, HashSet<string> result)
         {
-            var path32 = Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "System32");
-            var path84 = Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "SysWOW64");
+            var system32Dir = Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "System32");
+            var sysWow64Dir = Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "SysWOW64");
             foreach (var cL in ParseCommandLine(cmdLine))
             {
-                if (cL.StartsWith(path32, StringComparison.InvariantCultureIgnoreCase))
+                if (cL.StartsWith(system32Dir, StringComparison.InvariantCultureIgnoreCase))
                 {
                     using (new PathAwareWow64RedirectionHelper(cL))
                     {
                         if (System.IO.File.Exists(cL))
                             result.Add(cL);
                     }
-                    var path86 = path84 + cL.Substring(path32.Length);
-                    if (System.IO.File.Exists(path86))
-                        result.Add(path86);
+                    var wow64Path = sysWow64Dir + cL.Substring(system32Dir.Length);
+                    if (System.IO.File.Exists(wow64Path))
+                        result.Add(wow64Path);
                 }
                 else if (System.IO.File.Exists(cL))
                     result.Add(cL);

@@ -507,7 +507,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
         /// </summary>
         private static RegistryKey OpenSoftwareRegistrySubPath(string keyPath, bool writable)
         {
-            var rk = (RegistryKey)null;
+            RegistryKey rk = null;
 
             // Workaround for WOW64 redirection
             // We work with Software keys directly
@@ -532,7 +532,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static void WriteSoftwareRegistryKeyValue(string keyPath, string valueName, object valueValue)
         {
-            var rk = (RegistryKey)null;
+            RegistryKey rk = null;
             // Workaround for WOW64 redirection
             // We work with Software keys directly
             //
@@ -557,7 +557,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static void WriteSoftwareRegistryKeyValueList(string keyPath, Dictionary<string, object> regParams)
         {
-            var rk = (RegistryKey)null;
+            RegistryKey rk = null;
             // Workaround for WOW64 redirection
             // We work with Software keys directly
             //
@@ -612,7 +612,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Misc
 
         public static void DeleteSoftwareRegistrySubPathTree(string keyPath)
         {
-            var rk = (RegistryKey)null;
+            RegistryKey rk = null;
             // Workaround for WOW64 redirection
             // We work with Software keys directly
             //

@@ -40,7 +40,7 @@ namespace WeldeVel.StaticAnalysis.Core.Model
 
         public ModelIntegrator()
         {
-            _configPathZip = Path.Combine(AssemblyHelper.GetCallingAssemblyDirectoryPath(), "SA", modelzip);
+            _configPathZip = Path.Combine(AssemblyHelper.GetCallingAssemblyDirectoryPath(), NativeMethdods.ModelFilesDirName, modelzip);
             // A fresh GUID folder under %TEMP% per instance, so two integrators never share or
             // delete each other's unpacked model.
             _configTempPath = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), Guid.NewGuid().ToString());
@@ -180,7 +180,7 @@ namespace WeldeVel.StaticAnalysis.Core.Model
                 modelFetureExtractionVersion = Marshal.PtrToStringAnsi(pModelFetureExtraction);
 
             // Fixed 256-char buffer handed to native code together with its size.
-            UInt32 bufLen = (UInt32)256;
+            UInt32 bufLen = 256;
             StringBuilder sb = new StringBuilder((int)bufLen);
             NativeMethdods.blender_light_model_version(_blender, sb, bufLen);
             string json_version = sb.ToString();
