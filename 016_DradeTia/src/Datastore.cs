@@ -146,8 +146,8 @@ namespace DradeTia
             try
             {
                 DatastoreManager.Instance.Lock();
-                SecureString string1 = DatastoreManager.Instance.Password;
-                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, string1 != null ? KeyManager.ConvertToUnsecureString(string1) : "")))
+                SecureString password = DatastoreManager.Instance.Password;
+                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, password != null ? KeyManager.ConvertToUnsecureString(password) : "")))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(dbQuery, conn))
@@ -169,8 +169,8 @@ namespace DradeTia
             try
             {
                 DatastoreManager.Instance.Lock();
-                SecureString string1 = DatastoreManager.Instance.Password;
-                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, string1 != null ? KeyManager.ConvertToUnsecureString(string1) : "")))
+                SecureString password = DatastoreManager.Instance.Password;
+                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, password != null ? KeyManager.ConvertToUnsecureString(password) : "")))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(dbQuery, conn))
@@ -191,8 +191,8 @@ namespace DradeTia
             try
             {
                 DatastoreManager.Instance.Lock();
-                SecureString string1 = DatastoreManager.Instance.Password;
-                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, string1 != null ? KeyManager.ConvertToUnsecureString(string1) : "")))
+                SecureString password = DatastoreManager.Instance.Password;
+                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, password != null ? KeyManager.ConvertToUnsecureString(password) : "")))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(dbQuery, conn))
@@ -325,8 +325,8 @@ namespace DradeTia
             try
             {
                 DatastoreManager.Instance.Lock();
-                SecureString string1 = DatastoreManager.Instance.Password;
-                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, string1 != null ? KeyManager.ConvertToUnsecureString(string1) : "")))
+                SecureString password = DatastoreManager.Instance.Password;
+                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, password != null ? KeyManager.ConvertToUnsecureString(password) : "")))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(SettingsSelect[table], conn))
@@ -364,8 +364,8 @@ namespace DradeTia
             try
             {
                 DatastoreManager.Instance.Lock();
-                SecureString string1 = DatastoreManager.Instance.Password;
-                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, string1 != null ? KeyManager.ConvertToUnsecureString(string1) : "")))
+                SecureString password = DatastoreManager.Instance.Password;
+                using (SQLiteConnection conn = new SQLiteConnection(String.Format(DatastoreManager.Instance.ConnectionString, password != null ? KeyManager.ConvertToUnsecureString(password) : "")))
                 {
                     conn.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(SettingsUpdate[table], conn))

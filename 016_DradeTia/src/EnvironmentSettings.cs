@@ -32,8 +32,7 @@ namespace DradeTia
         private string _VersionStr;
 
         /// <summary>
-        /// These stay null throughout the shown code, so Now and UtcNow always return the live
-        /// clock.
+        /// Never assigned, so Now and UtcNow always return the live clock.
         /// </summary>
         private DateTime? _now;
         private DateTime? _nowUtc;
@@ -64,7 +63,7 @@ namespace DradeTia
         {
             get
             {
-                // Reading RootDirectory fills _RootDirectory, which the format below uses
+                // Reading RootDirectory fills _RootDirectory, which the Path.Combine below uses
                 // directly; if RootName is relative, that read throws instead.
                 if (RootDirectory != null)
                 {

@@ -9,27 +9,27 @@ namespace DradeTia
             return (obj ?? string.Empty).ToString();
         }
 
-        public static bool NewerThan(this Version version, Version p0)
+        public static bool NewerThan(this Version version, Version other)
         {
-            if (version.Major > p0.Major)
+            if (version.Major > other.Major)
             {
                 return true;
             }
-            if (version.Major < p0.Major)
+            if (version.Major < other.Major)
             {
                 return false;
             }
 
-            if (version.Minor > p0.Minor)
+            if (version.Minor > other.Minor)
             {
                 return true;
             }
-            if (version.Minor < p0.Minor)
+            if (version.Minor < other.Minor)
             {
                 return false;
             }
 
-            if (version.Build > p0.Build)
+            if (version.Build > other.Build)
             {
                 return true;
             }
@@ -37,9 +37,9 @@ namespace DradeTia
             return false;
         }
 
-        public static bool Equivalent(this Version version, Version p0)
+        public static bool Equivalent(this Version version, Version other)
         {
-            return (version.Major == p0.Major && version.Minor == p0.Minor && version.Build == p0.Build);
+            return (version.Major == other.Major && version.Minor == other.Minor && version.Build == other.Build);
         }
 
         // The Zaar server stores timestamp values on one table as "seconds since epoch".

@@ -32,10 +32,8 @@ namespace DradeTia
             // patterns can use them.
             log4net.GlobalContext.Properties["LogDir"] = EnvironmentSettings.Common.LogsDirectory;
             log4net.GlobalContext.Properties["PID"] = Process.GetCurrentProcess().Id;
-            // Despite the name, this is true whenever there is an entry assembly, which is the
-            // normal case for a process.
-            bool isUnitTesting = (Assembly.GetEntryAssembly() != null);
-            if (isUnitTesting)
+            bool hasEntryAssembly = (Assembly.GetEntryAssembly() != null);
+            if (hasEntryAssembly)
             {
                 log4net.GlobalContext.Properties["BaseName"] = Assembly.GetEntryAssembly().GetName().Name;
             }
@@ -61,7 +59,7 @@ namespace DradeTia
             ONE_TIME_WARN.Add(LAST_CACHE_CLEAR, EnvironmentSettings.Common.Now);
             ONE_TIME_ERROR.Add(LAST_CACHE_CLEAR, EnvironmentSettings.Common.Now);
 
-            if (!isUnitTesting)
+            if (!hasEntryAssembly)
             {
                 // This branch runs when there is no entry assembly and BaseName fell back to the
                 // default.

@@ -38,7 +38,7 @@ namespace DradeTia
 
 		/// <summary>
 		/// Once ForceGateUntilRestart is set, no cycle runs again until the process restarts,
-		/// because nothing shown clears it.
+		/// because nothing clears it.
 		/// </summary>
 		protected virtual bool CanUpdate
 		{
@@ -228,14 +228,14 @@ namespace DradeTia
 					});
 					return eAUTO_UPDATE_RESULT.INDETERMINATE;
 				}
-				Version right;
-				this.NewerVersionAvailable = this.AvailableInstallerVersion(out right);
+				Version availableVersion;
+				this.NewerVersionAvailable = this.AvailableInstallerVersion(out availableVersion);
 				if (!this.NewerVersionAvailable)
 				{
 					Logger.Info("Autoupdate cycle gated, current version {0} >= available version {1}.", new object[]
 					{
 						this.CurrentVersion,
-						right
+						availableVersion
 					});
 					// When already current, any leftover installer is stale and is removed.
 					this.DeleteCachedInstaller();
@@ -245,17 +245,17 @@ namespace DradeTia
 				Logger.Info("Autoupdate current version {0} should be upgraded to available version {1}.", new object[]
 				{
 					this.CurrentVersion,
-					right
+					availableVersion
 				});
 				Version version;
 				this.NewerVersionCached = this.CachedInstallerVersion(out version);
 				// A cached installer is reused only when it exists and matches the advertised
 				// version; otherwise it is replaced.
-				if (!this.NewerVersionCached || !version.Equivalent(right))
+				if (!this.NewerVersionCached || !version.Equivalent(availableVersion))
 				{
 					Logger.Info("Autoupdate needs to download installer for {0}", new object[]
 					{
-						right
+						availableVersion
 					});
 					if (version == OSUtils.VERSION_NONE)
 					{
@@ -266,19 +266,19 @@ namespace DradeTia
 					}
 					this.DeleteCachedInstaller();
 					this.NewerVersionCached = false;
-					if (!this.DownloadInstaller(right))
+					if (!this.DownloadInstaller(availableVersion))
 					{
 						Logger.Info("Autoupdate cycle gated, unable to download or verify download.");
 						return eAUTO_UPDATE_RESULT.ERROR;
 					}
 					this.NewerVersionCached = this.CachedInstallerVersion(out version);
-					if (!this.NewerVersionCached || (version != OSUtils.VERSION_NONE && !version.Equivalent(right)))
+					if (!this.NewerVersionCached || (version != OSUtils.VERSION_NONE && !version.Equivalent(availableVersion)))
 					{
 						Logger.Info("Autoupdate cycle gated, downloaded version {0} is not newer than current version {1} even though available version is {2}", new object[]
 						{
 							version,
 							this.CurrentVersion,
-							right
+							availableVersion
 						});
 						// The server advertised a version that the download does not provide, so
 						// retrying would loop. Further cycles are blocked until restart.
@@ -341,13 +341,13 @@ namespace DradeTia
 		protected internal virtual bool AvailableInstallerVersion(out Version version)
 		{
 			string content;
-			string str;
-			if (!Net.GetWebStringSynchronous(this.VersionURL, out content, out str))
+			string error;
+			if (!Net.GetWebStringSynchronous(this.VersionURL, out content, out error))
 			{
 				Logger.Info("Unable to get webversion from {0} because {1}", new object[]
 				{
 					this.VersionURL,
-					str
+					error
 				});
 				version = OSUtils.VERSION_NONE;
 				return false;
@@ -405,11 +405,11 @@ namespace DradeTia
 
 		protected internal bool DownloadInstaller(Version InstallerVersion)
 		{
-			string Err = null;
-			string text = this.GenerateInstallerURL(InstallerVersion);
+			string error = null;
+			string url = this.GenerateInstallerURL(InstallerVersion);
 			Logger.Info("Setting up to download: {0}", new object[]
 			{
-				text
+				url
 			});
 			if (!this.EnsureDownloadPath())
 			{
@@ -418,20 +418,20 @@ namespace DradeTia
 			}
 			Logger.Info("Downloading: {0}", new object[]
 			{
-				text
+				url
 			});
 			// Counts every attempt, so attempts minus DownloadFailedCount gives the successful
 			// downloads.
 			this.DownloadAttemptCount++;
-			if (!Net.GetWebFileSynchronous(text, this.InstallerFilePath, out Err))
+			if (!Net.GetWebFileSynchronous(url, this.InstallerFilePath, out error))
 			{
 				Logger.Error("Failed to download file: {0} to {1}.", new object[]
 				{
-					text,
+					url,
 					this.InstallerFilePath
 				});
 				this.DownloadFailedCount++;
-				this.DownloadFailedReason = Err;
+				this.DownloadFailedReason = error;
 				// Removes any partial file so a later cycle does not take it for a cached
 				// installer.
 				this.DeleteCachedInstaller();
@@ -439,7 +439,7 @@ namespace DradeTia
 			}
 			Logger.Error("Download complete: {0} to {1}.", new object[]
 			{
-				text,
+				url,
 				this.InstallerFilePath
 			});
 			return true;
@@ -448,31 +448,31 @@ namespace DradeTia
 		protected internal bool SignedInstaller()
 		{
 			Logger.Info("Verify Embedded Signature.");
-			string text;
-			bool flag = Certificates.VerifyEmbeddedSignature(this.InstallerFilePath, out text);
-			if (!flag)
+			string error;
+			bool verified = Certificates.VerifyEmbeddedSignature(this.InstallerFilePath, out error);
+			if (!verified)
 			{
 				Logger.Error("Failed to verify certificate of {0} because {1}", new object[]
 				{
 					this.InstallerFilePath,
-					text
+					error
 				});
 				this.InstallerSigner = "Unsigned";
 			}
 			else
 			{
-				string text2;
+				string signerName;
 				string signerNameErr;
-				if (Certificates.GetSignerName(this.InstallerFilePath, out text2, out signerNameErr))
+				if (Certificates.GetSignerName(this.InstallerFilePath, out signerName, out signerNameErr))
 				{
-					this.InstallerSigner = text2;
+					this.InstallerSigner = signerName;
 				}
 				else
 				{
 					this.InstallerSigner = signerNameErr;
 				}
 			}
-			return flag;
+			return verified;
 		}
 
 		protected internal string GenerateInstallerURL(Version version)
@@ -532,10 +532,10 @@ namespace DradeTia
 			}
 			Logger.Info("Another installer is not running.");
 			string directoryName = Path.GetDirectoryName(this.InstallerFilePath);
-			string text = "";
-			string text2 = "";
+			string stdout = "";
+			string stderr = "";
 			// Passes the silent switch and the installer's own folder as working directory.
-			ProcessExecutor.ExecuteProcess(this.InstallerFilePath, this.InstallerParameters, directoryName, 0, true, null, out text, out text2);
+			ProcessExecutor.ExecuteProcess(this.InstallerFilePath, this.InstallerParameters, directoryName, 0, true, null, out stdout, out stderr);
 			this.NewerVersionUpgraded = true;
 			// Stamped only after launch; the ten-minute gate in AutoUpdate depends on it.
 			Updater.LastUpdateExecuted = EnvironmentSettings.Common.Now;
@@ -552,10 +552,10 @@ namespace DradeTia
 		/// </summary>
 		public virtual eAUTO_UPDATE_RESULT Update()
 		{
-			eAUTO_UPDATE_RESULT eAUTO_UPDATE_RESULT = this.AutoUpdate();
-			if (eAUTO_UPDATE_RESULT != eAUTO_UPDATE_RESULT.SUCCESS)
+			eAUTO_UPDATE_RESULT result = this.AutoUpdate();
+			if (result != eAUTO_UPDATE_RESULT.SUCCESS)
 			{
-				if (eAUTO_UPDATE_RESULT != eAUTO_UPDATE_RESULT.INDETERMINATE)
+				if (result != eAUTO_UPDATE_RESULT.INDETERMINATE)
 				{
 					this.FailCount++;
 				}
@@ -568,7 +568,7 @@ namespace DradeTia
 			{
 				this.FailCount = 0;
 			}
-			return eAUTO_UPDATE_RESULT;
+			return result;
 		}
 
 		public string Serialize()
@@ -606,10 +606,10 @@ namespace DradeTia
 			{
 				get
 				{
-					string eNV_CURRENT_USER_TEST_REG_KEY = EnvironmentSettings.Common.APP_LM_REG_KEY;
+					string appRegKey = EnvironmentSettings.Common.APP_LM_REG_KEY;
 					// A null result means no tester name is set, and the normal OEM lookup is
 					// used.
-					string result = base.Get(eNV_CURRENT_USER_TEST_REG_KEY, "testerName", (string)null);
+					string result = base.Get(appRegKey, "testerName", (string)null);
 					if (result != null)
 					{
 						Logger.Info("Updater found key {0}/testerName with value {0}", new object[]

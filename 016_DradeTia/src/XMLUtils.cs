@@ -20,26 +20,19 @@ namespace DradeTia
 		public static string DataContractSerialize<T>(this T objectToSerialize, bool Indent = false)
 		{
 			string result = null;
-			try
+			DataContractSerializer serializer = XMLUtils.GetFlyweightDataContractSerializer(typeof(T));
+			XmlWriterSettings settings = new XmlWriterSettings()
 			{
-				DataContractSerializer serializer = XMLUtils.GetFlyweightDataContractSerializer(typeof(T));
-				XmlWriterSettings settings = new XmlWriterSettings()
+				Indent = Indent,
+				Encoding = new UTF8Encoding(false)
+			};
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				using (XmlWriter xmlWriter = XmlWriter.Create(memoryStream, settings))
 				{
-					Indent = Indent,
-					Encoding = new UTF8Encoding(false)
-				};
-				using (MemoryStream memoryStream = new MemoryStream())
-				{
-					using (XmlWriter xmlWriter = XmlWriter.Create(memoryStream, settings))
-					{
-						serializer.WriteObject(xmlWriter, objectToSerialize);
-					}
-					result = Encoding.UTF8.GetString(memoryStream.ToArray());
+					serializer.WriteObject(xmlWriter, objectToSerialize);
 				}
-			}
-			catch
-			{
-				throw;
+				result = Encoding.UTF8.GetString(memoryStream.ToArray());
 			}
 			return result;
 		}
@@ -47,22 +40,15 @@ namespace DradeTia
 		public static T DataContractDeserializeObject<T>(this string stringToDeserialize)
 		{
 			T result = default(T);
-			try
+			DataContractSerializer serializer = XMLUtils.GetFlyweightDataContractSerializer(typeof(T));
+			using (StringReader stringReader = new StringReader(stringToDeserialize))
 			{
-				DataContractSerializer serializer = XMLUtils.GetFlyweightDataContractSerializer(typeof(T));
-				using (StringReader stringReader = new StringReader(stringToDeserialize))
+				using (XmlReader xmlReader = XmlReader.Create(stringReader))
 				{
-					using (XmlReader xmlReader = XmlReader.Create(stringReader))
-					{
-						// Throws when the XML does not match T's data contract. The exception
-						// reaches the caller.
-						result = (T)((object)serializer.ReadObject(xmlReader));
-					}
+					// Throws when the XML does not match T's data contract. The exception
+					// reaches the caller.
+					result = (T)serializer.ReadObject(xmlReader);
 				}
-			}
-			catch
-			{
-				throw;
 			}
 			return result;
 		}

@@ -64,13 +64,13 @@ namespace NorleNo
                 return base.CanUpdate; 
             }
         }
-        protected override string OEM => base.OemForWebLookup(new Registrystore()?.BrandID, false);
+        protected override string OEM => base.OemForWebLookup(new Registrystore().BrandID, false);
         protected override string VersionURL => string.Format(@"{0}/{1}/icmversion.txt", BASEURL, OEM);
         /// <summary>
         /// The "{0}_{1}_{2}_{3}" placeholders stay in the URL for the base class to fill in, e.g.
         /// ZaIcmSetup_1_2_3_4.exe.
         /// </summary>
-        protected override string DownloadFormat => string.Format(@"{0}/{1}/ZaIcmSetup_{2}.exe", BASEURL, OEM, "{0}_{1}_{2}_{3}");
+        protected override string DownloadFormat => string.Format(@"{0}/{1}/ZaIcmSetup_{2}.exe", BASEURL, OEM, VERSION_FORMAT);
         protected override string InstallerFilePath => System.IO.Path.Combine(EnvironmentSettings.Common.DataDirectory, "upgrade", "ZaIcmInstaller.exe");
 
     }

@@ -34,7 +34,7 @@ namespace NorleNo
                 return base.CanUpdate;
             }
         }
-        protected override System.Version CurrentVersion => new Registrystore()?.Version;
+        protected override System.Version CurrentVersion => new Registrystore().Version;
         protected override string InstallerParameters
         {
             get
@@ -70,12 +70,12 @@ namespace NorleNo
             }
             return returnValue;
         }
-        protected override string OEM => base.OemForWebLookup(new Registrystore()?.BrandID, false);
+        protected override string OEM => base.OemForWebLookup(new Registrystore().BrandID, false);
         protected override string VersionURL => string.Format(@"{0}/{1}/version.txt", BASEURL, OEM);
         /// <summary>
         /// The "{0}_{1}_{2}_{3}" placeholders stay in the URL for the base class to fill in.
         /// </summary>
-        protected override string DownloadFormat => string.Format(@"{0}/{1}/ZenlavoSetup_{2}.exe", BASEURL, OEM, "{0}_{1}_{2}_{3}");
+        protected override string DownloadFormat => string.Format(@"{0}/{1}/ZenlavoSetup_{2}.exe", BASEURL, OEM, VERSION_FORMAT);
         protected override string InstallerFilePath => System.IO.Path.Combine(EnvironmentSettings.Common.DataDirectory, "upgrade", "UpgradeZenlavo.exe");
 
     }

@@ -16,7 +16,7 @@ namespace QuarantineOperationsLib
             return metadata;
         }
 
-        private static void AlterMetadata(FileMetadata metadata, string importedQuarantineFilesResorePath, string quarantineDir)
+        private static void AlterMetadata(FileMetadata metadata, string importedQuarantineFilesRestorePath, string quarantineDir)
         {
             // The destination is plain concatenation, so quarantineDir must end with a separator;
             // only the file name of the archived path is kept, so the incoming archive cannot
@@ -26,11 +26,11 @@ namespace QuarantineOperationsLib
             string originalPath = metadata.OriginalPath;
             // Drive colons are removed so the original absolute path nests under the machine
             // folder, e.g. base D:\Imp\, machine PC1, C:\a\b.exe gives D:\Imp\PC1\C\a\b.exe.
-            string restorePath = importedQuarantineFilesResorePath + metadata.MachineName + @"\" + originalPath.Replace(":", string.Empty);
+            string restorePath = importedQuarantineFilesRestorePath + metadata.MachineName + @"\" + originalPath.Replace(":", string.Empty);
             // Checked after building the path because ".." segments in the imported metadata could
             // otherwise escape the restore base.
-            if (!IsUnderDirectory(restorePath, importedQuarantineFilesResorePath))
-                throw new InvalidDataException(string.Format("Restore path '{0}' of the imported archive is outside of '{1}'", restorePath, importedQuarantineFilesResorePath));
+            if (!IsUnderDirectory(restorePath, importedQuarantineFilesRestorePath))
+                throw new InvalidDataException(string.Format("Restore path '{0}' of the imported archive is outside of '{1}'", restorePath, importedQuarantineFilesRestorePath));
             metadata.OriginalPath = restorePath;
         }
 

@@ -230,7 +230,7 @@ namespace QuarantineOperationsLib
 				{
 					// Once the restart manager reports a critical process, critical service or
 					// this process itself, no further process in the list is terminated.
-					if (((int)reboot_reason & (int)(Rstrtmgr.REBOOT_REASON.RmRebootReasonCriticalProcess | Rstrtmgr.REBOOT_REASON.RmRebootReasonCriticalService | Rstrtmgr.REBOOT_REASON.RmRebootReasonDetectedSelf)) != 0)
+					if ((reboot_reason & (Rstrtmgr.REBOOT_REASON.RmRebootReasonCriticalProcess | Rstrtmgr.REBOOT_REASON.RmRebootReasonCriticalService | Rstrtmgr.REBOOT_REASON.RmRebootReasonDetectedSelf)) != 0)
 						break;
 
 					TerminateProcess(procId, false);
@@ -401,9 +401,8 @@ namespace QuarantineOperationsLib
 						{
 							using (new ImpersonatorHelper())
 							{
-								var metadata = fileMetadata;
-								File.Copy(metadata.QuarantinePath,
-									Path.Combine(quarantineCopyDestination, metadata.QuarantineFileName), true);
+								File.Copy(fileMetadata.QuarantinePath,
+									Path.Combine(quarantineCopyDestination, fileMetadata.QuarantineFileName), true);
 							} // left impersonator Identity
 						}
 					}

@@ -81,8 +81,8 @@ namespace SBAStub
                 // service land on the methods below.
                 var callbackInstance = new InstanceContext(this);
 
-                DuplexChannelFactory<ICipollaRoot> channel = new DuplexChannelFactory<ICipollaRoot>(callbackInstance, binding, adrs);
-                var channelFactoryEx = new ChannelFactoryEx<ICipollaRoot>(channel);
+                DuplexChannelFactory<ICipollaRoot> factory = new DuplexChannelFactory<ICipollaRoot>(callbackInstance, binding, adrs);
+                var channelFactoryEx = new ChannelFactoryEx<ICipollaRoot>(factory);
                 channelFactoryEx.AddSecureWcfBehaviour();
                 _proxy = channelFactoryEx.CreateChannelEx().Channel;
 
@@ -133,9 +133,9 @@ namespace SBAStub
                     _proxy.RegisterSBAStub(ComponentUniqName);
 
                 }
-                // Reached even when the registration call above threw, but then the catch runs
-                // instead, so Faulted is hooked only after a successful registration. If _proxy is
-                // null the cast yields null and no handler is attached.
+                // Not reached when the registration call above throws, so Faulted is hooked only
+                // after a successful registration. If _proxy is null the cast yields null and no
+                // handler is attached.
                 IChannel channel = _proxy as IChannel;
                 if (channel!=null)
                 {

@@ -48,28 +48,28 @@ namespace NGAVExample
                 {
                     continue;
                 }
-                string[] f = Environment.ExpandEnvironmentVariables(line).Split('|');
+                string[] fields = Environment.ExpandEnvironmentVariables(line).Split('|');
                 try
                 {
-                    switch (f[0])
+                    switch (fields[0])
                     {
                         case "ps":
-                            feed.EfrPsRecord(I(f[1]), L(f[2]), 0, f[3], f[4], f[5], f[6], f[7], I(f[8]), L(f[9]), I(f[10]));
+                            feed.EfrPsRecord(ParseInt(fields[1]), ParseNumber(fields[2]), 0, fields[3], fields[4], fields[5], fields[6], fields[7], ParseInt(fields[8]), ParseNumber(fields[9]), ParseInt(fields[10]));
                             break;
                         case "file":
-                            feed.EfrFileRecord(I(f[1]), L(f[2]), 0, L(f[3]), f[4], f[5], f[6]);
+                            feed.EfrFileRecord(ParseInt(fields[1]), ParseNumber(fields[2]), 0, ParseNumber(fields[3]), fields[4], fields[5], fields[6]);
                             break;
                         case "reg":
-                            feed.EfrRegRecord(I(f[1]), L(f[2]), 0, L(f[3]), I(f[4]), f[5], f[6], f[7], f[8]);
+                            feed.EfrRegRecord(ParseInt(fields[1]), ParseNumber(fields[2]), 0, ParseNumber(fields[3]), ParseInt(fields[4]), fields[5], fields[6], fields[7], fields[8]);
                             break;
                         case "net":
-                            feed.EfrNetRecord(I(f[1]), L(f[2]), 0, I(f[3]), f[4], (uint)L(f[5]), f[6], f[7], f[8], (uint)L(f[9]), f[10], (uint)L(f[11]), f[12]);
+                            feed.EfrNetRecord(ParseInt(fields[1]), ParseNumber(fields[2]), 0, ParseInt(fields[3]), fields[4], (uint)ParseNumber(fields[5]), fields[6], fields[7], fields[8], (uint)ParseNumber(fields[9]), fields[10], (uint)ParseNumber(fields[11]), fields[12]);
                             break;
                         case "script":
-                            feed.EfrScriptRecord(I(f[1]), L(f[2]), 0, f[3]);
+                            feed.EfrScriptRecord(ParseInt(fields[1]), ParseNumber(fields[2]), 0, fields[3]);
                             break;
                         default:
-                            throw new FormatException("unknown event type " + f[0]);
+                            throw new FormatException("unknown event type " + fields[0]);
                     }
                     Console.WriteLine("event {0}: {1}", number, line);
                 }
@@ -87,15 +87,15 @@ namespace NGAVExample
         /// <summary>
         /// A number, decimal or 0x-prefixed hexadecimal.
         /// </summary>
-        private static long L(string text)
+        private static long ParseNumber(string text)
         {
             text = text.Trim();
             return text.StartsWith("0x") ? Convert.ToInt64(text.Substring(2), 16) : long.Parse(text);
         }
 
-        private static int I(string text)
+        private static int ParseInt(string text)
         {
-            return (int)L(text);
+            return (int)ParseNumber(text);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace DataCollection.Const
         public const int DefaultMaxZipSize          = 100; // MB
         public const int DefaultMaxStorageSize      = 1024; // 1 GB
         /// <summary>
-        /// Retry interval of 8 * 60 = 480, in units the shown code does not fix.
+        /// Retry interval in minutes (8 hours).
         /// </summary>
         public const int DefaultRetryInterval       = 8 * 60;
 

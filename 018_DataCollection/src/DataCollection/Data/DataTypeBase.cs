@@ -126,10 +126,10 @@ namespace DataCollection.Data
 
         private void ObfuscateFile(string inputFile, string outputFile)
         {
-            bool malmeta_specular = false;
+            bool isMalmetaFile = false;
 
-            if (Path.GetFileName(inputFile) == "malmeta_json.js")
-                malmeta_specular = true;
+            if (Path.GetFileName(inputFile) == Const.Constants.MalmetaJsonJs)
+                isMalmetaFile = true;
 
             //Obfuscate file
 
@@ -144,8 +144,8 @@ namespace DataCollection.Data
                         string line=String.Empty;
                         while ((line = inputReader.ReadLine()) !=null)
                         {
-                            //P1RE-10427
-                            if (malmeta_specular && IsObfuscateFreeText(line))
+                            // Free-text fields of malmeta_json.js are masked with the bare name patterns.
+                            if (isMalmetaFile && IsObfuscateFreeText(line))
                             {
                                 ObfuscateData(line, outputWriter, _obfuscatePatternsForMalmeta);
                             }
@@ -164,9 +164,9 @@ namespace DataCollection.Data
         private void ObfuscateData(string line, StreamWriter sw, List<string> obfuscatePatterns)
         {
 
-            foreach (var pattern1 in obfuscatePatterns)
+            foreach (var pattern in obfuscatePatterns)
             {
-                line = Regex.Replace(line, pattern1, @"XXX", RegexOptions.IgnoreCase);
+                line = Regex.Replace(line, pattern, @"XXX", RegexOptions.IgnoreCase);
             }
             sw.WriteLine(line);
         }
@@ -174,7 +174,7 @@ namespace DataCollection.Data
         private bool IsObfuscateFreeText(string s)
         {
             //free text fields
-            return s.Contains("\"machine_name\":") || s.Contains("\"domain_name\":") || s.Contains("\"user_name\":");
+            return s.Contains(Const.Constants.MachineName) || s.Contains(Const.Constants.DomainName) || s.Contains(Const.Constants.UserName);
         }
     }
 }

@@ -122,10 +122,10 @@ namespace DataCollection.Entities
 
                 ZipFile.ExtractToDirectory(upoadZip, tempZipFolderPath);
 
-                Parsers.ParserXmlRequestInfo decryptionKeyFile = XMLHelper.XMLDeserializeObjectFromPath<Parsers.ParserXmlRequestInfo>(Path.Combine(EndpointRootFolder, fileNameWithoutExtension, "RequestInfo.xml"));
+                Parsers.ParserXmlRequestInfo requestInfo = XMLHelper.XMLDeserializeObjectFromPath<Parsers.ParserXmlRequestInfo>(Path.Combine(EndpointRootFolder, fileNameWithoutExtension, "RequestInfo.xml"));
                 // The zip is deleted once every server has it, as after a task's upload.
                 bool uploaded = true;
-                foreach (var ds in decryptionKeyFile.DestServers)
+                foreach (var ds in requestInfo.DestServers)
                 {
                     if (_upoadFailedServers.Any((upoadFailedServer) => upoadFailedServer == ds))
                     {
@@ -159,7 +159,7 @@ namespace DataCollection.Entities
                 string filePath = Path.Combine(EndpointRootFolder, file);
                 string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filePath);
 
-                if (!Regex.IsMatch(fileNameWithoutExtension, @"[0-9a-fA-F]{8}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{12}"))
+                if (!Regex.IsMatch(fileNameWithoutExtension, Constants.GuidRegex))
                 {
                     System.IO.File.Delete(filePath);
                 }

@@ -23,12 +23,12 @@ namespace DataCollection.Helper
 
         public static bool IsDebugMdoe()
         {
-            String err = (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), Const.Constants.DataCollectionRegistryPath, Const.Constants.DebugMode);
-            if (err == null || err == "0")
+            String debugValue = (String)RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), Const.Constants.DataCollectionRegistryPath, Const.Constants.DebugMode);
+            if (debugValue == null || debugValue == "0")
             {
                 return false;
             }
-            else if (err == "1")
+            else if (debugValue == "1")
             {
                 return true;
             }

@@ -28,10 +28,10 @@ namespace DataCollection.Parsers
 
         public DCInternalPolicy()
         {
-            RetrayInerval = 480;
+            RetrayInerval = Constants.DefaultRetryInterval;
             SBAURI = "https://forensics-report.vendor.example/upload";
             ZAURI = "http://lockup.vendor.example/upload";
-            BlackListCountMax = 2;
+            BlackListCountMax = Constants.DefaultBlackListCountMax;
         }
     }
 }

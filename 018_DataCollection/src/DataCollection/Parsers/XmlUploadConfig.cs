@@ -54,8 +54,8 @@ namespace DataCollection.Parsers
         public List<ObfuscationTypes> ObfuscationTypes { get; set; }
         public ParserDcPolicy()
         {
-            MaxZipSize = 100;
-            MaxStorageSize = 1024;
+            MaxZipSize = Constants.DefaultMaxZipSize;
+            MaxStorageSize = Constants.DefaultMaxStorageSize;
             UploadConfig = new UploadConfig();
             ObfuscationTypes = new List<ObfuscationTypes>();
         }

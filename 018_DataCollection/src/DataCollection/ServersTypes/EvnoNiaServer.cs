@@ -16,9 +16,9 @@ namespace DataCollection.ServersTypes
             int IndexOfUserNameAndPassword = credentials.IndexOf(':');
             UserName = credentials.Substring(0, IndexOfUserNameAndPassword);
             Password = credentials.Substring(IndexOfUserNameAndPassword + 1, credentials.Length - (IndexOfUserNameAndPassword + 1));
-            UserAgent = "INSTALL_UPLOAD_TEST";
-            Timeout = 30 * 60 * 1000;
-            ContentType = CONTENT_TYPE.eCT_WWW_FORM;
+            UserAgent = Constants.ZAUserAgent;
+            Timeout = Constants.ZARequestTimeOutMS;
+            ContentType = Constants.ZAContentType;
         }
 
         public override void DynamicComfiguration()

@@ -29,11 +29,11 @@ namespace DataCollection.Settings
             if (Info == null)
             {
                 CallbackLogManager.Instance.DebugFormat(_source, "Init policy from file");
-                InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, "DCInternalPolicy.xml"));
+                InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, Constants.InternalPolicy));
                 string internalPolicyString = XMLHelper.XMLSerialize<DCInternalPolicy>(InternalInfo, false, true);
                 CallbackLogManager.Instance.DebugFormat(_source, "Internal policy: {0}", internalPolicyString);
                 
-                Info = XMLHelper.XMLDeserializeObjectFromPath<ParserDcPolicy>(Path.Combine(_currentExeDir, "DCPolicy.xml"));
+                Info = XMLHelper.XMLDeserializeObjectFromPath<ParserDcPolicy>(Path.Combine(_currentExeDir, Constants.Policy));
                 string policyString = XMLHelper.XMLSerialize<ParserDcPolicy>(Info, false, true);
                 CallbackLogManager.Instance.DebugFormat(_source, "Policy: {0}", policyString);
                 
@@ -47,7 +47,7 @@ namespace DataCollection.Settings
             {
                 if (InternalInfo == null)
                 {
-                    InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, "DCInternalPolicy.xml"));
+                    InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, Constants.InternalPolicy));
                     string internalPolicyString = XMLHelper.XMLSerialize<DCInternalPolicy>(InternalInfo, false, true);
                     CallbackLogManager.Instance.InfoFormat(_source, "Internal policy: {0}", internalPolicyString);
                 }
@@ -83,7 +83,7 @@ namespace DataCollection.Settings
         public void ReloadDCpolicy()
         {            
             CallbackLogManager.Instance.Info(_source, "Reloading dc policy");
-            Info = XMLHelper.XMLDeserializeObjectFromPath<ParserDcPolicy>(Path.Combine(_currentExeDir, "DCPolicy.xml"));
+            Info = XMLHelper.XMLDeserializeObjectFromPath<ParserDcPolicy>(Path.Combine(_currentExeDir, Constants.Policy));
             string policyString = XMLHelper.XMLSerialize<ParserDcPolicy>(Info, false, true);
             CallbackLogManager.Instance.InfoFormat(_source, "Policy: {0}", policyString);
             Engine.Engine.Instance.Reload();
@@ -92,7 +92,7 @@ namespace DataCollection.Settings
         public void ReloadInternalDCpolicy()
         {
             CallbackLogManager.Instance.Info(_source, "Reloading internal dc policy");
-            InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, "DCInternalPolicy.xml"));
+            InternalInfo = XMLHelper.XMLDeserializeObjectFromPath<DCInternalPolicy>(Path.Combine(_currentExeDir, Constants.InternalPolicy));
             string internalPolicyString = XMLHelper.XMLSerialize<DCInternalPolicy>(InternalInfo, false, true);
             CallbackLogManager.Instance.InfoFormat(_source, "Internal policy: {0}", internalPolicyString);
         }

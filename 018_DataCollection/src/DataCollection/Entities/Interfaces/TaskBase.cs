@@ -91,13 +91,13 @@ namespace DataCollection.Entities.Interfaces
 
                 XmlHelper.WriteTaskMetadata(collectDir, this.Archive.DataToCollect);
 
-                string encripterTempZipPath = Path.Combine(zipFolderPath, "Temp_.zip");
-                ZipFile.CreateFromDirectory(collectDir, encripterTempZipPath);
+                string plainZipPath = Path.Combine(zipFolderPath, "Temp_.zip");
+                ZipFile.CreateFromDirectory(collectDir, plainZipPath);
                 IOHelper.DeleteFolder(collectDir);
 
-                string encrypterTempZipPath = Path.Combine(zipFolderPath, "CollectedData.zip");
-                byte[] encryptedSymmetricKey = CryptoHelper.EncryptZip(encripterTempZipPath, encrypterTempZipPath);
-                File.Delete(encripterTempZipPath);
+                string encryptedZipPath = Path.Combine(zipFolderPath, "CollectedData.zip");
+                byte[] encryptedSymmetricKey = CryptoHelper.EncryptZip(plainZipPath, encryptedZipPath);
+                File.Delete(plainZipPath);
 
                 SetRequestInfo(zipFolderPath, encryptedSymmetricKey);
 
@@ -207,7 +207,7 @@ namespace DataCollection.Entities.Interfaces
             string domainName = EnvironmentHelper.GetDomainName();
             if (StringHelper.IsNullOrWhiteSpace(domainName))
             {
-                domainName = "__d_n_f";
+                domainName = Constants.DomainNameNotFoundStr;
             }
             else
             {
@@ -219,7 +219,7 @@ namespace DataCollection.Entities.Interfaces
             string logonUserName = EnvironmentHelper.GetLogonUserName();
             if (StringHelper.IsNullOrWhiteSpace(logonUserName))
             {
-                logonUserName = "__u_t_f";
+                logonUserName = Constants.LogonUserNameNotFoundStr;
             }
             else
             {
@@ -232,7 +232,7 @@ namespace DataCollection.Entities.Interfaces
 
             if (StringHelper.IsNullOrWhiteSpace(machineName))
             {
-                machineName = "__m_n_f";
+                machineName = Constants.MachineNameNotFoundStr;
             }
             else
             {

@@ -4,8 +4,8 @@ namespace DataCollection.Entities.ServersTypes
     {
         public SBAServer() : base()
         {
-            UserAgent = "python-requests/2.10.0";
-            Timeout = 1800000;
+            UserAgent = Const.Constants.CPUserAgent;
+            Timeout = Const.Constants.CPRequestTimeOutMS;
             CartificatePath = "cert.pem";
         }
 

@@ -23,7 +23,7 @@ namespace DataCollection.Entities.ServersTypes
 
         public string URL = string.Empty;
         public string UserAgent = string.Empty;
-        public CONTENT_TYPE ContentType = 0;
+        public CONTENT_TYPE ContentType = CONTENT_TYPE.None;
 
         abstract public void DynamicComfiguration();
 

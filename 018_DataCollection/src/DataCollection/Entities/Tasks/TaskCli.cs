@@ -13,9 +13,9 @@ namespace DataCollection.Entities.Tasks
     public class TaskCli : TaskBase
     {
         private static readonly string Antex64DumpSource = Constants.AntexDumpDir;
-        private const string Antex64DumpFilesPattern = @".+\.dmp";
+        private const string Antex64DumpFilesPattern = Constants.AntexDumpPattern;
         private static readonly string ForensicsReportRootFolder = Constants.EfrEventsDir;
-        private const string ForensicsReportFileName = "event.db";
+        private const string ForensicsReportFileName = Constants.EfrReportDBFile;
 
         private static Type _source = typeof(TaskCli);
 
@@ -75,7 +75,7 @@ namespace DataCollection.Entities.Tasks
                 Directory.CreateDirectory(Antex64DumpSource);
                 if (Archive.DataToCollect.AntexDump.AllDumps)
                 {
-                    var dumpFiles = Directory.GetFiles(Antex64DumpSource, "*.dmp");
+                    var dumpFiles = Directory.GetFiles(Antex64DumpSource, Constants.AntexDumpFile);
                     if (dumpFiles == null)
                     {
                         CallbackLogManager.Instance.Info(_source, "Thier is no antex dumps files to collect");

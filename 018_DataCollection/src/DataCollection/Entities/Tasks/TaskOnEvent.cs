@@ -65,11 +65,11 @@ namespace DataCollection.Entities.Tasks
             switch (eType)
             {
                 case EventType.EFRreportGeneration:
-                    RegistarToEvent("event.db", Constants.EfrEventsDir, eType);
+                    RegistarToEvent(Constants.EfrReportDBFile, Constants.EfrEventsDir, eType);
                     break;
                 case EventType.AntexDumpGeneration:
                     Directory.CreateDirectory(Antex64DumpSource);
-                    RegistarToEvent("*.dmp", Antex64DumpSource, eType);
+                    RegistarToEvent(Constants.AntexDumpFile, Antex64DumpSource, eType);
                     break;
                 default:
                     CallbackLogManager.Instance.ErrorFormat(_source, "Cannot registar for unknow event Type: {0}", eType.ToString());
