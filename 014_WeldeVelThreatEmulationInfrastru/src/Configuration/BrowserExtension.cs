@@ -1,4 +1,3 @@
-using WeldeVel.ThreatEmulation.Infrastructure.Configuration.PolicyConverter;
 using System;
 using System.Xml.Serialization;
 

@@ -1,4 +1,3 @@
-using WeldeVel.ThreatEmulation.Infrastructure.Configuration.PolicyConverter;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

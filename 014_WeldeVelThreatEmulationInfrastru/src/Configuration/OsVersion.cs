@@ -1,4 +1,3 @@
-using WeldeVel.ThreatEmulation.Infrastructure.Configuration.PolicyConverter;
 using System.Xml.Serialization;
 
 namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration

@@ -16,9 +16,7 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
     using WeldeVel.ThreatEmulation.Infrastructure.File;
     using static WeldeVel.ThreatEmulation.Infrastructure.File.FileInfo;
     using WeldeVel.ThreatEmulation.Infrastructure.Misc;
-    using WeldeVel.ThreatEmulation.Infrastructure.Telemetry;
     using WeldeVel.ThreatEmulation.Infrastructure.TelemetryTypes;
-    using WeldeVel.ThreatEmulation.Infrastructure.Windows;
 
     using EPNetDAF;
 

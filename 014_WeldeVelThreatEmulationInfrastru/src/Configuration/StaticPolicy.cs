@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using EPNetUtils.Core;
 using System.ComponentModel;
-using WeldeVel.ThreatEmulation.Infrastructure.Cloud.Licensing;
 
 namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
 {

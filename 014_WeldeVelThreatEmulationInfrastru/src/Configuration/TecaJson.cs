@@ -8,7 +8,6 @@ using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using EPNetUtils.Helper;
 using EPNetUtils.Core;
 using WeldeVel.ThreatEmulation.Infrastructure.File;
-using WeldeVel.ThreatEmulation.Infrastructure.Windows;
 
 namespace WeldeVel.ThreatEmulation.Infrastructure.Configuration
 {

@@ -4,14 +4,10 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 
-using WeldeVel.ThreatEmulation.Infrastructure.Cache;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud;
 using WeldeVel.ThreatEmulation.Infrastructure.Cloud.Json;
-using WeldeVel.ThreatEmulation.Infrastructure.Cloud.JsonObjects;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
-using WeldeVel.ThreatEmulation.Infrastructure.File.Container;
 using WeldeVel.ThreatEmulation.Infrastructure.Globals;
-using WeldeVel.ThreatEmulation.Infrastructure.Globals.Results;
 using EPNetDAF;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;

@@ -1,5 +1,3 @@
-using WeldeVel.ThreatEmulation.Infrastructure.Config;
-using WeldeVel.ThreatEmulation.Infrastructure.Utils;
 using EPNetUtils.Core;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;

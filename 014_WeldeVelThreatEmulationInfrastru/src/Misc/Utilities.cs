@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.DirectoryServices.ActiveDirectory;
 using System.Security.Cryptography;
-using WeldeVel.ThreatEmulation.Infrastructure.Models;
 using EPNetUtils.Helper;
 using EPNetUtils.Helper.Log;
 using System.Linq;
