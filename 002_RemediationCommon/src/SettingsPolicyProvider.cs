@@ -89,7 +89,8 @@ namespace RemediationCommon
             }
             catch (Exception)
             {
-                // UpdatePolicy has already logged the error; returning false makes the fetch thread retry.
+                // UpdatePolicy has already logged the error; returning false makes the fetch
+                // thread retry.
                 return false;
             }
         }

@@ -103,7 +103,8 @@ namespace NGAV.Core
             {
                 try
                 {
-                    // Removes processes stopped more than TimeToLiveAfterprocStoppedInMinutes minutes ago.
+                    // Removes processes stopped more than TimeToLiveAfterprocStoppedInMinutes
+                    // minutes ago.
                     TreeExecution.Instance.RemoveOldProcs(Constants.TimeToLiveAfterprocStoppedInMinutes);
                 }
                 catch (Exception ex)

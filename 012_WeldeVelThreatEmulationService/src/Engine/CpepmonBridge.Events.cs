@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading;
 using WeldeVel.ThreatEmulation.Infrastructure.Configuration;
 using WeldeVel.ThreatEmulation.Infrastructure.Misc;
 using WeldeVel.ThreatEmulation.Service.UserInterface;

@@ -151,8 +151,8 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                             if (action != RuleActionEnum.NotDefined)
                                 MatchingRule = matchingRule;
 
-                            // Only when no Skip rule matches is the OnFileWritten callback invoked, which
-                            // passes the file on. The result stays Unknown, so the finally block
+                            // Only when no Skip rule matches is the OnFileWritten callback
+                            // invoked, which passes the file on. The result stays Unknown, so the finally block
                             // leaves the event open.
                             if (action == RuleActionEnum.Skip)
                                 result = ImageInfo.VerdictSourceEnum.SkippedByBrowserHandlerOrOtherException;

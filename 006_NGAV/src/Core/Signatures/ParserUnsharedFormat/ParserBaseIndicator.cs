@@ -58,7 +58,9 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
                 // patterns, and ToString shows empty as True.
                 if (ToLower.ToLower() != "false")
                 {
-                    _patterns = _patterns.ConvertAll(pattern => LowerPatternLiterals(pattern));
+                    // Escapes (\S, \p{Lu}, ...) keep their case, so their meaning does not change.
+                    _patterns = _patterns.ConvertAll(pattern => Regex.Replace(pattern, @"\\[pP]\{[^}]*\}|\\.|[^\\]+",
+                        part => part.Value.StartsWith(@"\") ? part.Value : part.Value.ToLower()));
                 }
                 // Unique keeps one regex per pattern; otherwise the patterns are OR-ed into a
                 // single regex, so ["a","b"] becomes "a|b".
@@ -76,34 +78,6 @@ namespace NGAV.Core.Signatures.ParserUnsharedFormat
                 _patterns.Clear();
             }
             
-        }
-
-        // Lowercases a pattern but keeps escape letters and \p{...} / \P{...} category names as written.
-        private static string LowerPatternLiterals(string pattern)
-        {
-            var sb = new System.Text.StringBuilder(pattern.Length);
-            for (int i = 0; i < pattern.Length; i++)
-            {
-                char c = pattern[i];
-                if (c == '\\' && i + 1 < pattern.Length)
-                {
-                    char e = pattern[++i];
-                    sb.Append(c).Append(e);
-                    if ((e == 'p' || e == 'P') && i + 1 < pattern.Length && pattern[i + 1] == '{')
-                    {
-                        int end = pattern.IndexOf('}', i + 1);
-                        if (end < 0)
-                        {
-                            end = pattern.Length - 1;
-                        }
-                        sb.Append(pattern, i + 1, end - i);
-                        i = end;
-                    }
-                    continue;
-                }
-                sb.Append(char.ToLower(c));
-            }
-            return sb.ToString();
         }
 
         /// <summary>
