@@ -25,6 +25,20 @@ namespace RemediationCommonTests
                    "</RemediationPolicy></EFRPolicy>";
         }
 
+        private static readonly string WinDir = Path.Combine(Path.GetTempPath(), "windir");
+
+        /// <summary>
+        /// The agent's self-protection configuration, read once when the first check runs.
+        /// </summary>
+        [ClassInitialize]
+        public static void SelfProtectionConfiguration(TestContext context)
+        {
+            Environment.SetEnvironmentVariable("WINDIR", WinDir);
+            Directory.CreateDirectory(EPNetDAF.DAFWrapper.PolicyFolder);
+            File.WriteAllText(Path.Combine(EPNetDAF.DAFWrapper.PolicyFolder, "vsconfig.xml"), "<?xml version=\"1.0\"?><vsconfig><rulegroup name=\"protourfiles\">" +
+                "<ruleentry allow=\"false\"><itementry param=\"filename\" value=\"WINSYSDIR/agent.dll\" /></ruleentry></rulegroup></vsconfig>");
+        }
+
         private static string Entry(string type, string value) => "<entry ListType=\"" + type + "\">" + value + "</entry>";
 
         private static string RemediationPolicyOf(string efrPolicy)
@@ -81,6 +95,7 @@ namespace RemediationCommonTests
             Assert.IsTrue(FalsePositiveHelper.CheckFalsePositiveDeletion("/tmp/x.exe", "abcd", noHashes, false));
             Assert.IsFalse(FalsePositiveHelper.CheckFalsePositiveDeletion("/tmp/x.exe", "ffff", new[] { "ffff", "eeee" }, false));
             Assert.IsTrue(FalsePositiveHelper.CheckFalsePositiveTermination("/tmp/x.exe", System.Diagnostics.Process.GetCurrentProcess().Id, false));
+            Assert.IsTrue(FalsePositiveHelper.CheckFalsePositiveDeletion(Path.Combine(WinDir, "SysWOW64", "agent.dll"), "00", noHashes, false));
 
             ExclusionListHelper.Instance.UpdateExclusionList(RemediationPolicyOf(Policy(3, "/q", true, Entry("Folder", "/srv/safe"))), false);
 

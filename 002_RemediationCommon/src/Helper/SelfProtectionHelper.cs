@@ -89,13 +89,13 @@ namespace RemediationCommon.Helper
         {
             foreach (XmlNode node in _nodes)
             {
-                var path = node.Attributes["value"].Value;
+                var value = node.Attributes["value"].Value;
 
-                path = ReplaceSpecialFolders(path);
+                var path = ReplaceSpecialFolders(value);
 
-                if (path.Contains("WINSYSDIR"))
+                if (value.Contains("WINSYSDIR"))
                 {
-                    path = ReplaceSpecialFolders(path.Replace("WINSYSDIR", "SYSWOWDIR")).Trim();
+                    path = ReplaceSpecialFolders(value.Replace("WINSYSDIR", "SYSWOWDIR")).Trim();
                 }
 
                 if (IsDirectory(node))
