@@ -173,6 +173,10 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
 
         public bool StartExtensionsConnector(Infrastructure.IEngine.IEngine svc, bool isDebugging = false)
         {
+            // A live connector keeps its monitors, authorization GUID and Chrome manager: the
+            // extension holds that GUID until the policy is configured again.
+            if (isInitialized) return true;
+
             engine = svc;
             isChromeAlive = new ExtensionDeploymentMonitoring((int)BrowserType.CHROME,engine);
             isIEAlive = new ExtensionDeploymentMonitoring((int)BrowserType.IE,engine);
@@ -181,11 +185,6 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
             authorizationValue = System.Guid.NewGuid().ToString();
             // Load the browser extension manager.
             chromeExtension = new ChromeExtensionManager(authorizationValue);
-
-            // The monitors, the authorization GUID and the Chrome manager are rebuilt before this
-            // early return. Calling start again on a live connector therefore changes the GUID
-            // while the listener keeps running.
-            if (isInitialized) return true;
 
             // Initilize the connector
             if (!InitializeListener())

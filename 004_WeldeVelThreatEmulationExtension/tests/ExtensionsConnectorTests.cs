@@ -86,6 +86,7 @@ namespace ExtensionsConnectorTests
             Assert.IsTrue(ExtensionsConnector.Instance.StartExtensionsConnector(engine));
             try
             {
+                Assert.IsTrue(ExtensionsConnector.Instance.StartExtensionsConnector(engine)); // already running
                 Assert.AreEqual("Success", Post("TEEvent", "{\"TEjson\":{\"browser\":\"chrome\",\"file_name\":\"invoice.pdf\",\"file_size\":\"1234\",\"file_type\":\"PDF\"," +
                     "\"file_sha1\":\"a9993e364706816aba3e25717850c26c9cd0d89d\",\"file_url\":\"http://example.test/invoice.pdf\",\"log_date\":\"" + LogDate + "\"," +
                     "\"te_cookie\":\"cookie\",\"te\":{\"combined_verdict\":\"benign\",\"images\":[]},\"userAgent\":\"UA\"}}"));
