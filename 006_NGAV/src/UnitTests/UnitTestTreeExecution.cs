@@ -133,6 +133,40 @@ namespace NGAV.UnitTests
             Assert.IsTrue(MatchTrees(fakeTreeRoot, evaluatedTreeRoot));
         }
         /// <summary>
+        /// The size limits count only what the tree holds: stop events of processes it never held,
+        /// starts it refuses and a Clean leave no count behind.
+        /// </summary>
+        [TestMethod]
+        public void ExecutionTreeLimitsCountOnlyTheProcessesItHolds()
+        {
+            TreeExecution.Instance.Clean(0);
+            ReporteringTelemetry.IsEnabled = false;
+            Func<int, string, RecordPs> start = (pid, md5) => EfrPsRecord(pid, 1, 0, "", "", md5, "", "false", 0, 0, 17);
+            Func<int, bool> held = pid => TreeExecution.Instance.Root.Children.Any(node => node.Value.PidCreationTime == pid + "_1");
+
+            for (int pid = 90001; pid <= 90003; pid++)
+                TreeExecution.Instance.HandleIndicator(EfrPsRecord(pid, 1, 0, "", "", "", "", "false", 0, 0, 18));
+            TreeExecution.Instance.RemoveOldProcs(0);
+            for (int pid = 1; pid <= Constants.TreeProcessCountLimit + 1; pid++)
+                TreeExecution.Instance.HandleIndicator(start(pid, pid.ToString()));
+            for (int pid = 10001; pid <= 10000 + Constants.HashDictionaryCountLimit; pid++)
+                TreeExecution.Instance.HandleIndicator(start(pid, "copied"));
+            Assert.IsFalse(held(10001), "a start past the size limit was taken");
+
+            TreeExecution.Instance.HandleIndicator(EfrPsRecord(1, 1, 0, "", "", "1", "", "false", 0, 0, 18));
+            TreeExecution.Instance.HandleIndicator(EfrPsRecord(2, 1, 0, "", "", "2", "", "false", 0, 0, 18));
+            TreeExecution.Instance.RemoveOldProcs(0);
+            TreeExecution.Instance.HandleIndicator(start(20000, "copied"));
+            Assert.IsTrue(held(20000), "the refused starts were counted for their hash");
+
+            TreeExecution.Instance.HandleIndicator(start(20001, "20001"));
+            TreeExecution.Instance.Clean(0);
+            TreeExecution.Instance.HandleIndicator(start(30000, "30000"));
+            Assert.IsTrue(held(30000), "the count outlived Clean");
+            TreeExecution.Instance.Clean(0);
+        }
+
+        /// <summary>
         /// Builds the expected tree for the build test; the -1 root stands for the tree root with
         /// no real process.
         /// </summary>

@@ -46,7 +46,7 @@ namespace NGAV.Core.DataAggregation.Records
 
         public long PCreationTime { get; set; }
 
-        public TimeSpan PStoppedTime { get; set; }
+        public DateTime PStoppedTime { get; set; }
 
         public ProcessOp Op { get; set; }
 
@@ -73,9 +73,7 @@ namespace NGAV.Core.DataAggregation.Records
 
             if (this.Op == ProcessOp.Stopped)
             {
-                // Only the UTC time of day is kept, with no date, so values from different days
-                // can compare in the wrong order.
-                this.PStoppedTime = DateTime.UtcNow.TimeOfDay;
+                this.PStoppedTime = DateTime.UtcNow;
             }
 
             this.RecordType = DataType.Process;

@@ -82,14 +82,14 @@ namespace NGAV.Engine.DataAggregation.Tree
                                 return;
                             }
 
-                            // Runs before the tree size check, so a process refused for tree size
-                            // has still bumped its hash count.
-                            if (!CheckLimitSizeForProc(recPs))
+                            // The tree size check runs first, so a process refused for tree size
+                            // does not count toward its hash.
+                            if (!CheckLimitSize(recPs))
                             {
                                 return;
                             }
 
-                            if (!CheckLimitSize(recPs))
+                            if (!CheckLimitSizeForProc(recPs))
                             {
                                 return;
                             }
@@ -128,9 +128,7 @@ namespace NGAV.Engine.DataAggregation.Tree
                 foreach (var recPs in _procsToRemove)
                 {
                     TreeNode<ProcessExecutionTree> removedNode = null;
-                    // Only the time of day is compared, so around midnight the difference goes
-                    // negative and the process is kept until the next pass.
-                    if ((DateTime.UtcNow.TimeOfDay - recPs.PStoppedTime) < TimeSpan.FromMinutes(timeToLiveInMinutes))
+                    if ((DateTime.UtcNow - recPs.PStoppedTime) < TimeSpan.FromMinutes(timeToLiveInMinutes))
                     {
                         continue;
                     }
@@ -151,11 +149,11 @@ namespace NGAV.Engine.DataAggregation.Tree
                     else
                     {
                         TryRemoveProc(removedNode);
+                        // Lowered only for processes that Add counted.
+                        _totalProcessCount--;
                     }
                 }
 
-                // Lowered by every expired entry, including those never added to the tree.
-                _totalProcessCount -= procsToDelete.Count;
                 Logger.Instance.Log(LogLevel.Trace, _source, "Removed processes count: {0}", procsToDelete.Count);
                 // Removed after the loop because _procsToRemove cannot change while it is being
                 // enumerated.
@@ -170,9 +168,10 @@ namespace NGAV.Engine.DataAggregation.Tree
             {
                 try
                 {
-                    // Clears only the root's children; _totalProcessCount and
-                    // _totalTempIndicatorsCount keep their values.
+                    // Clears the root's children and the counters that follow them.
                     Root.Clear();
+                    _totalProcessCount = 0;
+                    _totalTempIndicatorsCount = 0;
                     _procsToRemove.Clear();
                     _indicatorsTempContainer.Clear();
                     _hashCounts.Clear();
@@ -236,12 +235,12 @@ namespace NGAV.Engine.DataAggregation.Tree
         private void HashCopyDetection(RecordPs recPs, string hashCopySrcIndicator, string hashCopyDstIndicator)
         {
             TreeNode<ProcessExecutionTree> src;
-            // src is null if the reference process has already left the tree, and the next line
-            // then throws into the caller's catch.
-            _flattenTree.TryGetValue(_hashCounts[recPs.MD5].PidCreationTime, out src);
-
-            src.Value.IndicatorMatches.Add(new IndicatorMatch(hashCopySrcIndicator, src.Value.ToStringStatistics()));
-            Signatures.Instance.MatchRule(src, src.Value.IndicatorMatches);
+            // The reference process may have left the tree already; the copy is still marked.
+            if (_flattenTree.TryGetValue(_hashCounts[recPs.MD5].PidCreationTime, out src))
+            {
+                src.Value.IndicatorMatches.Add(new IndicatorMatch(hashCopySrcIndicator, src.Value.ToStringStatistics()));
+                Signatures.Instance.MatchRule(src, src.Value.IndicatorMatches);
+            }
             recPs.AddIndicator(hashCopyDstIndicator);
         }
 
