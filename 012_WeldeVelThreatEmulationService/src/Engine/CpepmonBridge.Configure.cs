@@ -588,11 +588,14 @@ namespace WeldeVel.ThreatEmulation.Service.Engine
                 CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.WRN,
                 "Backup Interrupted by AccessViolation - exclusive access to file: '{0}'", fileInfo.Path);
                 CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.INF, error);
+                fileInfo.BackupPath = resultingBackupPath;
                 return BackupResult.Exception;
             }
             catch (Exception error)
             {
                 CallbackLogManager.Instance.WriteLog(_source, EPNetUtils.Core.LogLevel.INF, error);
+                // As above: a partly written or rejected backup is removed later.
+                fileInfo.BackupPath = resultingBackupPath;
                 return BackupResult.Exception;
             }
             finally

@@ -45,14 +45,17 @@ namespace WeldeVel.ThreatEmulation.Infrastructure.File
         [DataMember]
         public volatile bool FileUpdated;
 
+        private static readonly Random _idRandom = new Random();
+
         /// <summary>
         ///     Constructor
         /// </summary>
         public FileInfo()
         {
-            // Id is a random 64-bit value over the full ulong range, drawn from a fresh Random per
-            // instance, so uniqueness is not guaranteed.
-            Id = Utilities.RandomUInt64(0x0, 0xFFFFFFFFFFFFFFFF, new Random());
+            // Id is a random 64-bit value over the full ulong range, drawn from one Random shared
+            // by all instances: fresh ones seeded in the same tick would give the same Id.
+            lock (_idRandom)
+                Id = Utilities.RandomUInt64(0x0, 0xFFFFFFFFFFFFFFFF, _idRandom);
             FileUpdated = false;
         }
 

@@ -84,8 +84,15 @@ namespace DataCollection.Entities
                 signalToStop = false;
                 while (!signalToStop)
                 {
-                    DeleteOldDirs();
-                    CollectEncryptedZips();
+                    try
+                    {
+                        DeleteOldDirs();
+                        CollectEncryptedZips();
+                    }
+                    catch (Exception e)
+                    {
+                        CallbackLogManager.Instance.ErrorFormat(_source, "Exception occurred during post collect archives, exception: {0}", e.ToString());
+                    }
                     _event.WaitOne(TimeSpan.FromMinutes(Settings.Policy.Instance.InternalInfo.RetrayInerval));
                 }
 
