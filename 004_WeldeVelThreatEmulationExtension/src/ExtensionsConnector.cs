@@ -262,6 +262,9 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
             // The failure counter is a field that is reset only after a port is registered. After
             // one failed call it stays at MAX_RANDOMIZE_PORT_TRIES, so a later call skips the loop
             // and returns false without trying any port.
+            // One Random for all tries: new ones built close together are seeded alike and would
+            // pick the same taken port again.
+            Random rnd = new Random();
             while (!portRegistered && (MAX_RANDOMIZE_PORT_TRIES > numberOfFailedRandomizePortTries))
             {
                 try
@@ -270,12 +273,9 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
                     // Start. A listener whose Start threw stays in the field until the next try
                     // replaces it.
                     listener = new HttpListener();
-                    Random rnd = new Random();
 
                     // Random.Next treats its upper bound as exclusive, so ports run from 49152 to
-                    // 65534 and 65535 itself is never picked. A new Random is built on each try,
-                    // so tries that land close together may be seeded alike and pick the same
-                    // port, which still counts as a failed try.
+                    // 65534 and 65535 itself is never picked.
                     listeningPort = rnd.Next(49152, 65535);
 
                     listener.Prefixes.Add("http://localhost:" + listeningPort + "/");
