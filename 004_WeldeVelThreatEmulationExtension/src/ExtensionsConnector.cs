@@ -259,12 +259,12 @@ namespace WeldeVel.ThreatEmulation.ExtensionsConnector
         private bool RandomizePortAndStartListener()
         {
             bool portRegistered = false;
-            // The failure counter is a field that is reset only after a port is registered. After
-            // one failed call it stays at MAX_RANDOMIZE_PORT_TRIES, so a later call skips the loop
-            // and returns false without trying any port.
             // One Random for all tries: new ones built close together are seeded alike and would
             // pick the same taken port again.
             Random rnd = new Random();
+            // The failure counter is a field that is reset only after a port is registered. After
+            // one failed call it stays at MAX_RANDOMIZE_PORT_TRIES, so a later call skips the loop
+            // and returns false without trying any port.
             while (!portRegistered && (MAX_RANDOMIZE_PORT_TRIES > numberOfFailedRandomizePortTries))
             {
                 try

@@ -132,6 +132,7 @@ namespace NGAV.UnitTests
 
             Assert.IsTrue(MatchTrees(fakeTreeRoot, evaluatedTreeRoot));
         }
+
         /// <summary>
         /// The size limits count only what the tree holds: stop events of processes it never held,
         /// starts it refuses and a Clean leave no count behind.
